@@ -1,0 +1,116 @@
+namespace Wellavik.UI.Automation.Provider;
+
+public interface IExpandCollapseProvider
+{
+    ExpandCollapseState ExpandCollapseState { get; }
+
+    void Expand();
+
+    void Collapse();
+}
+
+public interface IGridItemProvider
+{
+    int Row { get; }
+
+    int Column { get; }
+
+    int RowSpan { get; }
+
+    int ColumnSpan { get; }
+
+    UIElement ContainingGrid { get; }
+}
+
+public interface IGridProvider
+{
+    int RowCount { get; }
+
+    int ColumnCount { get; }
+
+    UIElement GetItem(int row, int column);
+}
+
+public interface IInvokeProvider
+{
+    void Invoke();
+}
+
+public interface IScrollItemProvider
+{
+    void ScrollIntoView();
+}
+
+public interface ISelectionItemProvider
+{
+    bool IsSelected { get; }
+
+    UIElement SelectionContainer { get; }
+
+    void Select();
+
+    void AddToSelection();
+
+    void RemoveFromSelection();
+}
+
+public interface ISelectionProvider
+{
+    bool CanSelectMultiple { get; }
+
+    bool IsSelectionRequired { get; }
+
+    System.Collections.Generic.IReadOnlyList<UIElement> GetSelection();
+}
+
+public interface ITableItemProvider
+{
+    System.Collections.Generic.IReadOnlyList<UIElement> GetColumnHeaderItems();
+}
+
+public interface ITableProvider
+{
+    System.Collections.Generic.IReadOnlyList<UIElement> GetColumnHeaders();
+}
+
+public interface ITextAttributeProvider
+{
+    TextAttribute GetAttributes(int index, out int start, out int end);
+
+    (int, int) GetLineRange(int index);
+
+    (int, int) GetParagraphRange(int index);
+}
+
+public interface ITextProvider
+{
+    int TextLength { get; }
+
+    string GetText(int start, int length);
+
+    int SelectionStart { get; }
+
+    int SelectionLength { get; }
+
+    int CaretIndex { get; }
+
+    void Select(int start, int length);
+
+    Wellavik.UI.Media.Rect GetCharacterBounds(int index);
+}
+
+public interface IToggleProvider
+{
+    ToggleState ToggleState { get; }
+
+    void Toggle();
+}
+
+public interface IValueProvider
+{
+    string Value { get; }
+
+    bool IsReadOnly { get; }
+
+    void SetValue(string value);
+}

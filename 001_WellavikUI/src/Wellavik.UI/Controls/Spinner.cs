@@ -1,0 +1,17 @@
+using Wellavik.UI.Ereignisse;
+using Wellavik.UI.Eingabe;
+using Wellavik.UI.Inhalt;
+using Wellavik.UI.Markup;
+using Wellavik.UI.Media;
+
+namespace Wellavik.UI.Controls;
+
+/// <summary>
+/// Ereignisdaten eines Drehschritts; <see cref="UsingMouseWheel"/> gibt an, ob er vom Mausrad kam.
+/// </summary>
+public sealed class SpinEventArgs : RoutedEventArgs
+{
+    public SpinDirection Direction { get; }
+
+    public bool UsingMouseWheel { get; }
+}
