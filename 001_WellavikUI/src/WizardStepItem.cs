@@ -111,8 +111,8 @@ public class WizardStepItem : Control
 
     protected override void OnApplyTemplate()
     {
-        _text = GetTemplateChild<TextBlock>("PART_Text", erforderlich: false);
-        _nummer = GetTemplateChild<TextBlock>("PART_Nummer", erforderlich: false);
+        _text = GetTemplateChild<TextBlock>("PART_Text", required: false);
+        _nummer = GetTemplateChild<TextBlock>("PART_Nummer", required: false);
         Beschrifte();
     }
 

@@ -12,15 +12,6 @@ namespace Wellavik.UI.Kxaml;
 /// <summary>Übersetzt eine KXAML-Seite in einen C#-Quelltext.</summary>
 internal sealed partial class Uebersetzer
 {
-    private sealed partial record Objekt
-    {
-        public ITypeSymbol? Typ { get; init; }
-
-        public INamedTypeSymbol? StilZiel { get; init; }
-
-        public int StilTiefe { get; init; }
-    }
-
     private sealed record Wert(
         string Ausdruck,
         ITypeSymbol? Typ,
@@ -52,7 +43,7 @@ internal sealed partial class Uebersetzer
 
     private sealed class Grundwert
     {
-        public Ort? Ort { get; set; }
+        public Ort Ort { get; set; }
         public string Name { get; set; } = "";
         public KxAttribut Attribut { get; set; } = default!;
         public Rahmen Rahmen { get; set; } = default!;

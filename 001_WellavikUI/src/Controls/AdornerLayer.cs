@@ -135,7 +135,7 @@ public sealed class AdornerLayer : FrameworkElement
     private Rect Lage(UIElement element)
     {
         Matrix zuLokal = default;
-        if (!Sichtbar(element) || !GleicheWurzel(element) || !LokalZuWurzel.TryInvert(ref zuLokal))
+        if (!Sichtbar(element) || !GleicheWurzel(element) || !LokalZuWurzel.TryInvert(out zuLokal))
             return Rect.Empty;
 
         var transform = element.LokalZuWurzel * zuLokal;

@@ -377,7 +377,7 @@ internal sealed class DiagrammFlaeche : FrameworkElement, IScrollInhalt
                         .LineTo(basis.X - quergerichtet * breite, basis.Y + kurvenhaft * breite)
                         .LineTo(basis.X + quergerichtet * breite, basis.Y - kurvenhaft * breite)
                         .Close()
-                        .Build(FillRule.Nonzero);
+                        .Build(FillRule.NonZero);
                     dc.DrawGeometry(pinsel, null, pfeil);
 
                     _punkte[^1] = basis;

@@ -35,7 +35,7 @@ public sealed class DragEventArgs : RoutedEventArgs
         var trans = Matrix.Identity;
         int schritte = 0;
         Matrix um;
-        for (Visual? v = element; v is not null && schritte < Visual.MaxTiefe; v = v.VisualParent, schritte++)
+        for (Visual? v = element; v is not null && schritte < Visual.MaxBaumTiefe; v = v.VisualParent, schritte++)
         {
             trans *= v.LokalZuEltern;
         }

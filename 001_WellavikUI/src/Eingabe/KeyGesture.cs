@@ -124,7 +124,7 @@ public readonly record struct KeyGesture(Key Taste, ModifierKeys Modifikatoren) 
         // die Ziffernreihe: 0–9 stehen für D0–D9.
         if (t.Length == 1 && t[0] is >= '0' and <= '9')
         {
-            return Key.D0 + (t[0] - '0');
+            return Key.D0 + (byte)(t[0] - '0');
         }
 
         // Kurznamen und deutsche Benennungen — alles andere sind Enum-Namen.

@@ -295,7 +295,7 @@ public class ButtonSpinner : Spinner
     /// <param name="e">Der Tastendruck.</param>
     private void TasteRunter(KeyEventArgs e)
     {
-        if (e.Handled || !AllowSpin || e.Modifikatoren != ModifierKeys.Keine)
+        if (e.Handled || !AllowSpin || e.Modifikatoren != ModifierKeys.None)
             return;
         if (e.Key != Key.Up && e.Key != Key.Down)
             return;

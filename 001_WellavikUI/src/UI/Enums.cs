@@ -73,5 +73,11 @@ namespace Wellavik.UI
         Trigger = 4,
         Animation = 5,
         Lokal = 6,
+
+        // Die Namen, unter denen die Steuerelemente dieselben Stufen setzen.
+        Vorgabe = Theme, Standard = Theme, Klassenvorgabe = Theme, System = Theme, Feststellung = Theme, Festlegung = Theme,
+        Stil = Style, Implizit = Style, Vorlage = Style,
+        Geste = Animation,
+        Benutzer = Lokal, RangObenHoechste = Lokal,
     }
 }

@@ -299,7 +299,7 @@ public abstract class UIElement : Visual
 	public bool IsPointerOver => ZeigerUeberMaske != 0;
 
 	/// <summary>Die Eingabe-Verwaltung des Baums, oder null.</summary>
-	internal EingabeVerwaltung? Eingabe { get; set; }
+	internal EingabeVerwaltung? EingabeVerwaltung { get; set; }
 
 	/// <summary>Die Bits der Zeiger, die gerade über dem Element liegen; setzt <see cref="IsPointerOverProperty"/> mit.</summary>
 	internal ushort ZeigerUeberMaske

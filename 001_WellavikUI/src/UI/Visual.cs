@@ -758,7 +758,7 @@ public abstract class Visual : WellavikObject
 			return null;
 		}
 		Media.Matrix zuLokal = default;
-		if (!LokalZuEltern.TryInvert(ref zuLokal))
+		if (!LokalZuEltern.TryInvert(out zuLokal))
 		{
 			return null;
 		}

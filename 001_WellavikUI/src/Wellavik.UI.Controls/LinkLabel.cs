@@ -234,7 +234,7 @@ namespace Wellavik.UI.Controls
         {
             _hyperlinks.Clear();
             _vorhandene.Clear();
-            _text = GetTemplateChild<TextBlock>("PART_Text", throwError: true);
+            _text = GetTemplateChild<TextBlock>("PART_Text", required: true);
             _ungueltig = true;
         }
 

@@ -259,3 +259,80 @@ internal abstract class Wertspeicher(int index)
 
     public System.IDisposable? Bindung;
 }
+
+/// <summary>Die Werte einer typisierten Eigenschaft auf einem Objekt: je Stufe ein Wert, dazu der wirksame Wert nach Vorrang und Begrenzung.</summary>
+internal sealed class Wertspeicher<T>(WellavikProperty<T> eigenschaft, T standard) : Wertspeicher(eigenschaft.Index)
+{
+    /// <summary>Die Werte je Stufe, nach <see cref="Vorrang"/> geordnet.</summary>
+    private readonly T[] _stufen = new T[(int)Vorrang.Lokal + 1];
+
+    /// <summary>Der Standardwert für den Typ des Objekts.</summary>
+    private readonly T _standard = standard;
+
+    /// <summary>Die Eigenschaft, deren Werte hier liegen.</summary>
+    public readonly WellavikProperty<T> Eigenschaft = eigenschaft;
+
+    /// <summary>Die Beobachter jeder wirksamen Wertänderung.</summary>
+    public Action<WellavikObject, T, T>? Beobachter;
+
+    /// <summary>Der Wert der stärksten gesetzten Stufe nach der Begrenzung; ohne gesetzte Stufe der Standardwert.</summary>
+    public T Wirksam { get; private set; } = standard;
+
+    /// <summary>Der Wert, der auf der Stufe liegt.</summary>
+    public T Lies(Vorrang stufe) => _stufen[(int)stufe];
+
+    /// <summary>Legt den Wert auf die Stufe; scheitert die Begrenzung, bleibt die Stufe wie zuvor.</summary>
+    /// <returns>Ob sich der wirksame Wert geändert hat.</returns>
+    public bool Setze(WellavikObject objekt, Vorrang stufe, T wert, out T alt)
+    {
+        var vorher = _stufen[(int)stufe];
+        var gesetzt = Gesetzt;
+        _stufen[(int)stufe] = wert;
+        Gesetzt |= (byte)(1 << (int)stufe);
+        try
+        {
+            return Bestimme(objekt, out alt);
+        }
+        catch
+        {
+            _stufen[(int)stufe] = vorher;
+            Gesetzt = gesetzt;
+            throw;
+        }
+    }
+
+    /// <summary>Nimmt den Wert der Stufe heraus.</summary>
+    /// <returns>Ob sich der wirksame Wert geändert hat.</returns>
+    public bool Loesche(WellavikObject objekt, Vorrang stufe, out T alt)
+    {
+        alt = Wirksam;
+        if (!Hat(stufe))
+            return false;
+        _stufen[(int)stufe] = default!;
+        Gesetzt &= (byte)~(1 << (int)stufe);
+        return Bestimme(objekt, out alt);
+    }
+
+    /// <summary>Lässt den Wert erneut durch die Begrenzung laufen.</summary>
+    /// <returns>Ob sich der wirksame Wert geändert hat.</returns>
+    public bool BegrenzeNeu(WellavikObject objekt, out T alt) => Bestimme(objekt, out alt);
+
+    /// <summary>Bestimmt den wirksamen Wert: die stärkste gesetzte Stufe, sonst der Standardwert, danach die Begrenzung.</summary>
+    private bool Bestimme(WellavikObject objekt, out T alt)
+    {
+        alt = Wirksam;
+        var roh = _standard;
+        for (var stufe = Vorrang.Lokal; stufe >= Vorrang.Geerbt; stufe--)
+        {
+            if (Hat(stufe))
+            {
+                roh = _stufen[(int)stufe];
+                break;
+            }
+        }
+        var metadata = Eigenschaft.Metadata;
+        var neu = metadata.Begrenzung is { } begrenzung && (HatWert || metadata.BegrenztStandard) ? begrenzung(objekt, roh) : roh;
+        Wirksam = neu;
+        return !EqualityComparer<T>.Default.Equals(alt, neu);
+    }
+}

@@ -229,7 +229,7 @@ public sealed class UIElementCollection : System.Collections.Generic.IReadOnlyLi
         {
             while (++_index < _stand.Length)
             {
-                Visual? messgang = _stand[_index];
+                WellavikObject messgang = _stand[_index];
                 if (messgang is UIElement element)
                 {
                     _aktuell = element;

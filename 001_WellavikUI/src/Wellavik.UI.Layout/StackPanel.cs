@@ -2,16 +2,6 @@ using Wellavik.UI.Media;
 
 namespace Wellavik.UI.Layout;
 
-/// <summary>Die Achse, in der ein StackPanel die Kinder reiht.</summary>
-public enum Orientation
-{
-    /// <summary>Untereinander.</summary>
-    Vertical,
-
-    /// <summary>Nebeneinander.</summary>
-    Horizontal
-}
-
 /// <summary>Reiht die Kinder der Reihe nach - an der Hauptachse so breit bzw. hoch, wie das Kind will, an der anderen Achse
 /// die volle verfügbare Breite.</summary>
 public class StackPanel : Panel

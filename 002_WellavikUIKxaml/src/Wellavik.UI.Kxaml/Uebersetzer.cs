@@ -67,7 +67,7 @@ sealed partial class Uebersetzer
                 Melde("KX0600", ort, teil.Length, $"{aktuell.ToDisplayString()} hat keine öffentliche lesbare Eigenschaft „{teil}“.");
                 return null;
             }
-            _funde?.Neu(new Fund(FundArt.Pfad, ort, teil.Length, teil, (ISymbol)eigenschaft ?? feld.Feld));
+            _funde?.Neu(new Fund(FundArt.Pfadstufe, ort, teil.Length, teil, (ISymbol)eigenschaft ?? feld.Feld));
             ITypeSymbol typ = feld is not null ? WellavikPropertyTyp(feld.Feld.Type) : eigenschaft.Type;
             bool letzte = i == teile.Length - 1;
             string quelle = aktuell.WithNullableAnnotation(NullableAnnotation.NotAnnotated).ToDisplayString(Format);
@@ -271,7 +271,7 @@ sealed partial class Uebersetzer
         {
             h = (h ^ ch) * 16777619;
         }
-        string name = pfad[(Math.Max(pfad.LastIndexOf('/'), pfad.LastIndexOf('\\')) + 1)..];
+        string name = pfad.Substring(Math.Max(pfad.LastIndexOf('/'), pfad.LastIndexOf('\\')) + 1);
         var sb = new StringBuilder();
         foreach (char ch in name)
         {
@@ -319,8 +319,8 @@ sealed partial class Uebersetzer
             return null;
         }
         int punkt = klasse.Wert.LastIndexOf('.');
-        string ns = punkt < 0 ? "" : klasse.Wert[..punkt];
-        _klassenName = klasse.Wert[(punkt + 1)..];
+        string ns = punkt < 0 ? "" : klasse.Wert.Substring(0, punkt);
+        _klassenName = klasse.Wert.Substring(punkt + 1);
         _basis = basis;
         _klasse = _c.GetTypeByMetadataName(klasse.Wert);
         _funde?.Neu(new Fund(FundArt.Klasse, klasse.WertOrt, klasse.Wert.Length, klasse.Wert, _klasse));

@@ -171,7 +171,7 @@ namespace Wellavik.UI.Kxaml
                 string text = Normalisiere(einzig.Text, true, true);
                 string ausdruck = Wandle(text, ziel.Typ, ziel, rahmen, einzig.Ort);
                 if (ausdruck != null)
-                    Zuweisen(obj, ziel, new Wert(ausdruck), einzig.Ort, 1);
+                    Zuweisen(obj, ziel, new Wert(ausdruck, null), einzig.Ort, 1);
             }
             else
                 BaueObjekt(einzig, rahmen, wert =>

@@ -5,7 +5,6 @@ using Wellavik.UI.Automation;
 using Wellavik.UI.Dienste;
 using Wellavik.UI.Ereignisse;
 using Wellavik.UI.Eingabe;
-using Wellavik.UI.Externe;
 using Wellavik.UI.Media;
 using Wellavik.UI.Reaktiv;
 

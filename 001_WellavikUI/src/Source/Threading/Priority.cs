@@ -8,4 +8,10 @@ public enum DispatcherPrioritaet : byte
     Layout,
     Normal,
     Eingabe,
+
+    // Die Namen, unter denen Aufrufer dieselben Stufen nennen.
+    ContextIdle = Hintergrund,
+    Render = Rendern,
+    Angezeigt = Rendern,
+    System = Eingabe,
 }

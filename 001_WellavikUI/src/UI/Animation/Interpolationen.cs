@@ -1,4 +1,5 @@
 using Color = Wellavik.UI.Media.Color;
+using Wellavik.UI.Media;
 
 namespace Wellavik.UI.Animation
 {

@@ -7,8 +7,9 @@ namespace Wellavik.UI.Controls;
 /// davor und danach.
 /// </summary>
 public sealed class SelectionChangedEventArgs(
+    RoutedEvent routedEvent,
     IReadOnlyList<object> addedItems,
-    IReadOnlyList<object> removedItems) : RoutedEventArgs
+    IReadOnlyList<object> removedItems) : RoutedEventArgs(routedEvent)
 {
     public IReadOnlyList<object> AddedItems { get; } = addedItems;
     public IReadOnlyList<object> RemovedItems { get; } = removedItems;

@@ -68,8 +68,8 @@ public readonly record struct EingabeEreignis
     /// <summary>Das eingegebene Zeichen.</summary>
     public Rune Zeichen { get; private init; }
 
-    /// <summary>Der Text einer Komposition, <see cref="EingabeArt.KompositionParken"/> und
-    /// <see cref="EingabeArt.KompositionBetrieb"/>. Nie <see langword="null"/>.</summary>
+    /// <summary>Der Text einer Komposition, <see cref="EingabeArt.KompositionBeginn"/> und
+    /// <see cref="EingabeArt.KompositionAenderung"/>. Nie <see langword="null"/>.</summary>
     public string KompositionsText
     {
         get => kompositionsText ?? "";
@@ -87,7 +87,7 @@ public readonly record struct EingabeEreignis
     public DragDropEffects Erlaubt { get; private init; }
 
     /// <summary><see langword="true"/>, wenn das Ereignis von einem Zeiger stammt.</summary>
-    public bool IstZeiger => Art <= EingabeArt.ZeigerAbhandenkommen;
+    public bool IstZeiger => Art <= EingabeArt.ZeigerAbgebrochen;
 
     /// <summary>
     /// Erzeugt ein Ereignis für einen Zeiger.
@@ -105,7 +105,7 @@ public readonly record struct EingabeEreignis
         long zeit = 0,
         float druck = 0.5f)
     {
-        if (!(art is EingabeArt.ZeigerBewegt or EingabeArt.ZeigerGedrückt or EingabeArt.ZeigerLosgelassen or EingabeArt.ZeigerVerlassen or EingabeArt.ZeigerAbhandenkommen))
+        if (!(art is EingabeArt.ZeigerBewegt or EingabeArt.ZeigerGedrueckt or EingabeArt.ZeigerLosgelassen or EingabeArt.ZeigerVerlassen or EingabeArt.ZeigerAbgebrochen))
             throw new ArgumentOutOfRangeException(nameof(art), art, "Keine Zeigerart (für das Rad gilt EingabeEreignis.Rad).");
         return new EingabeEreignis()
         {
@@ -132,7 +132,7 @@ public readonly record struct EingabeEreignis
         ModifierKeys modifikatoren = ModifierKeys.None,
         long zeit = 0)
     {
-        if (art is not (EingabeArt.AblageHinüber or EingabeArt.AblageVorüber or EingabeArt.Ablegung))
+        if (art is not (EingabeArt.AblageDarueber or EingabeArt.AblageVerlassen or EingabeArt.AblageAbgelegt))
             throw new ArgumentOutOfRangeException(nameof(art), art, "Keine Art einer Ablage.");
         return new EingabeEreignis()
         {
@@ -210,7 +210,7 @@ public readonly record struct EingabeEreignis
     /// in die Mitte eines Ersatzzeichenpaares gesetzt.</remarks>
     public static EingabeEreignis Komposition(EingabeArt art, string text, int cursor = -1, long zeit = 0)
     {
-        if (art is not (EingabeArt.KompositionParken or EingabeArt.KompositionBetrieb or EingabeArt.KompositionAufheben))
+        if (art is not (EingabeArt.KompositionBeginn or EingabeArt.KompositionAenderung or EingabeArt.KompositionEnde))
             throw new ArgumentOutOfRangeException(nameof(art), art, "Keine Kompositionsart.");
         text ??= "";
         if (text.Length > MaxKomposition)

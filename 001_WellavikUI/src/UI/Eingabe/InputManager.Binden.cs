@@ -65,16 +65,15 @@ public class KeyBinding : InputBinding
     }
 
     /// <summary><see cref="KeyGesture.Taste"/> von <see cref="Gesture"/>.</summary>
-    /// <remarks>Gibt <see cref="Key.NichtKenntlich"/>, falls <see cref="Gesture"/> <see langword="null"/> ist. Legt beim
+    /// <remarks>Gibt <see cref="Key.None"/>, falls <see cref="Gesture"/> <see langword="null"/> ist. Legt beim
     /// Setzen eine neue <see cref="Gesture"/> an, falls keine gesetzt ist.</remarks>
     public Key Key
     {
-        get => Gesture?.Taste ?? Key.NichtKenntlich;
+        get => Gesture?.Taste ?? Key.None;
         set
         {
             KeyGesture gesture = (Gesture is not null) ? (KeyGesture)Gesture : new();
-            gesture.Taste = value;
-            Gesture = gesture;
+            Gesture = gesture with { Taste = value };
         }
     }
 
@@ -87,8 +86,7 @@ public class KeyBinding : InputBinding
         set
         {
             KeyGesture gesture = (Gesture is not null) ? (KeyGesture)Gesture : new();
-            gesture.Modifikatoren = value;
-            Gesture = gesture;
+            Gesture = gesture with { Modifikatoren = value };
         }
     }
 
@@ -135,7 +133,7 @@ public sealed class InputBindingCollection : Collection<InputBinding>
         for (int i = 0; i < Count; i++)
         {
             if (this[i] is not KeyBinding bind) continue;
-            if (!bind.Gesture.Passt(e.Key, e.Modifikatoren)) continue;
+            if (bind.Gesture?.Passt(e.Key, e.Modifikatoren) != true) continue;
             if (bind.Fuehre()) return true;
         }
         return false;

@@ -5,6 +5,9 @@ namespace Wellavik.UI.Ereignisse;
 /// </summary>
 public partial class RoutedEventArgs : EventArgs
 {
+    /// <summary>Legt die Ereignisdaten für das <paramref name="routedEvent"/> an.</summary>
+    public RoutedEventArgs(RoutedEvent routedEvent) => RoutedEvent = routedEvent;
+
     /// <summary>
     /// Das <see cref="RoutedEvent"/>, zu dem diese Vorlage gehört.</summary>
     public RoutedEvent RoutedEvent { get; internal set; } = null!;

@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using Wellavik.Text;
 using Wellavik.UI.Media;
 
 namespace Wellavik.UI.Layout;

@@ -17,11 +17,11 @@ namespace Wellavik.UI.Themes
 
             FluentRand rand = k.Teil<FluentRand>("PART_Rand", new FluentRand());
             k.Binde(rand, FluentRand.CornerRadiusProperty, ContentControl.CornerRadiusProperty);
-            k.Binde(rand, FluentRand.DickeProperty, c => c.BorderThickness.Top, children: Control.BorderThicknessProperty);
-            k.Binde(rand, FluentRand.RandProperty, c => R(c, Hervorgehoben(c, akzent) ? Fluent.Farben.AkzentRand : RandFuer(c)), children: Zustaende);
+            k.Binde(rand, FluentRand.DickeProperty, c => c.BorderThickness.Top, zustände: Control.BorderThicknessProperty);
+            k.Binde(rand, FluentRand.RandProperty, c => R(c, Hervorgehoben(c, akzent) ? Fluent.Farben.AkzentRand : RandFuer(c)), zustände: Zustaende);
             k.Binde(rand, FluentRand.UntenProperty, c => Von(c) is Zustand.Gedrueckt or Zustand.Aus
             ? R(c, Hervorgehoben(c, akzent) ? Fluent.Farben.AkzentRand : Fluent.Farben.Rand)
-            : Hervorgehoben(c, akzent) ? R(c, Fluent.Farben.AkzentRandUnten) : UntenFuer(c), children: Zustaende);
+            : Hervorgehoben(c, akzent) ? R(c, Fluent.Farben.AkzentRandUnten) : UntenFuer(c), zustände: Zustaende);
 
             UIElement darsteller = ContentControl.Darsteller(k);
             if (pfeil) darsteller = DropDownButton.MitPfeil(darsteller);
@@ -80,11 +80,11 @@ namespace Wellavik.UI.Themes
                     HorizontalAlignment = HorizontalAlignment.Center,
                     VerticalAlignment = VerticalAlignment.Center
                 };
-                k.Binde(punkt, FrameworkElement.WidthProperty, c => Punkt(c), children: Zustaende);
-                k.Binde(punkt, FrameworkElement.HeightProperty, c => Punkt(c), children: Zustaende);
-                k.Binde(punkt, Border.CornerRadiusProperty, c => new CornerRadius(Punkt(c) / 2), children: Zustaende);
-                k.Binde(punkt, Border.BackgroundProperty, c => R(c, Von(c) == Zustand.Aus ? Fluent.Farben.TextAufAkzentAus : Fluent.Farben.TextAufAkzent), children: Zustaende);
-                k.Binde(punkt, Visual.VisibilityProperty, c => c is ToggleButton b && b.IsChecked == true ? Visibility.Visible : Visibility.Collapsed, children: Zustaende);
+                k.Binde(punkt, FrameworkElement.WidthProperty, c => Punkt(c), zustände: Zustaende);
+                k.Binde(punkt, FrameworkElement.HeightProperty, c => Punkt(c), zustände: Zustaende);
+                k.Binde(punkt, Border.CornerRadiusProperty, c => new CornerRadius(Punkt(c) / 2), zustände: Zustaende);
+                k.Binde(punkt, Border.BackgroundProperty, c => R(c, Von(c) == Zustand.Aus ? Fluent.Farben.TextAufAkzentAus : Fluent.Farben.TextAufAkzent), zustände: Zustaende);
+                k.Binde(punkt, Visual.VisibilityProperty, c => c is ToggleButton b && b.IsChecked == true ? Visibility.Visible : Visibility.Collapsed, zustände: Zustaende);
                 zeichen = punkt;
             }
             else
@@ -95,8 +95,8 @@ namespace Wellavik.UI.Themes
                     true => GlyphenForm.Haken,
                     false => GlyphenForm.Keine,
                     null => GlyphenForm.Strich,
-                }, children: Zustaende);
-                k.Binde(haken, FluentGlyphe.FuellungProperty, c => R(c, Von(c) == Zustand.Aus ? Fluent.Farben.TextAufAkzentAus : Fluent.Farben.TextAufAkzent), children: Zustaende);
+                }, zustände: Zustaende);
+                k.Binde(haken, FluentGlyphe.FuellungProperty, c => R(c, Von(c) == Zustand.Aus ? Fluent.Farben.TextAufAkzentAus : Fluent.Farben.TextAufAkzent), zustände: Zustaende);
                 zeichen = haken;
             }
 
@@ -143,14 +143,14 @@ namespace Wellavik.UI.Themes
             var innen = new Border();
             k.Binde(innen, Border.BorderThicknessProperty, c => new Thickness(Mass(c, ThemeMasse.FokusInnenDicke, 1d)));
             k.Binde(innen, Border.BorderBrushProperty, c => R(c, Fluent.Farben.FokusInnen));
-            k.Binde(innen, Border.CornerRadiusProperty, c => Plus(c.CornerRadius, Mass(c, ThemeMasse.FokusAbstand, 3d) - Mass(c, ThemeMasse.FokusDicke, 2d)), children: Control.CornerRadiusProperty);
+            k.Binde(innen, Border.CornerRadiusProperty, c => Plus(c.CornerRadius, Mass(c, ThemeMasse.FokusAbstand, 3d) - Mass(c, ThemeMasse.FokusDicke, 2d)), zustände: Control.CornerRadiusProperty);
 
             var aussen = k.Teil<Border>("PART_Fokus", new Border { Child = innen });
             k.Binde(aussen, Border.BorderThicknessProperty, c => new Thickness(Mass(c, ThemeMasse.FokusDicke, 2d)));
             k.Binde(aussen, FrameworkElement.MarginProperty, c => new Thickness(-Mass(c, ThemeMasse.FokusAbstand, 3d)));
             k.Binde(aussen, Border.BorderBrushProperty, c => R(c, Fluent.Farben.FokusAussen));
-            k.Binde(aussen, Border.CornerRadiusProperty, c => Plus(c.CornerRadius, Mass(c, ThemeMasse.FokusAbstand, 3d)), children: Control.CornerRadiusProperty);
-            k.Binde(aussen, Visual.VisibilityProperty, c => c.IsFocusVisible ? Visibility.Visible : Visibility.Hidden, children: Control.IsFocusVisibleProperty);
+            k.Binde(aussen, Border.CornerRadiusProperty, c => Plus(c.CornerRadius, Mass(c, ThemeMasse.FokusAbstand, 3d)), zustände: Control.CornerRadiusProperty);
+            k.Binde(aussen, Visual.VisibilityProperty, c => c.IsFocusVisible ? Visibility.Visible : Visibility.Hidden, zustände: Control.IsFocusVisibleProperty);
             return aussen;
         }
 

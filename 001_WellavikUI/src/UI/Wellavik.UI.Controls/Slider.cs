@@ -166,7 +166,7 @@ public class Slider : RangeBase
     private void Taste(KeyEventArgs e)
     {
         Key k = Schreibrichtung.Waagrecht(this, e.Key);
-        if (e.Handled || e.Modifikatoren != Wellavik.UI.Eingabe.Tastenbezug.Kein) return;
+        if (e.Handled || e.Modifikatoren != Wellavik.UI.Eingabe.ModifierKeys.None) return;
         double schritt;
         switch (k)
         {

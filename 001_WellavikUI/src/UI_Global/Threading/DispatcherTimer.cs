@@ -33,7 +33,7 @@ namespace Wellavik.UI.Threading
         public DispatcherTimer(Dispatcher dispatcher, DispatcherPrioritaet prioritaet = DispatcherPrioritaet.Hintergrund)
         {
             ArgumentNullException.ThrowIfNull(dispatcher);
-            if (prioritaet > DispatcherPrioritaet.Hintergrund)
+            if (prioritaet > DispatcherPrioritaet.Eingabe)
             {
                 throw new ArgumentOutOfRangeException(nameof(prioritaet), prioritaet, "Unbekannter Vorrang.");
             }

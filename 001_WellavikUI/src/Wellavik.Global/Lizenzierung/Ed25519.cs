@@ -8,6 +8,9 @@ namespace Wellavik.UI.Lizenzierung;
 /// <summary>Ed25519-Signaturen über der Krypto-Bibliothek.</summary>
 internal static class Ed25519
 {
+    /// <summary>Länge einer Signatur in Byte.</summary>
+    public const int GroesseSignatur = 64;
+
     /// <summary>Erzeugt einen neuen geheimen Schlüssel.</summary>
     public static byte[] NeuerGeheimerSchluessel() => RandomNumberGenerator.GetBytes(32);
 
@@ -34,6 +37,9 @@ public sealed class LizenzException : InvalidOperationException
 {
     /// <summary>Das Merkmal, dessen Lizenz fehlt.</summary>
     public string Merkmal { get; }
+
+    /// <summary>Die Ausnahme für das Merkmal, dessen Lizenz fehlt.</summary>
+    public LizenzException(string merkmal) : base($"Das Merkmal „{merkmal}“ ist nicht lizenziert.") => Merkmal = merkmal;
 }
 
 /// <summary>Die Lizenzen der Oberflächenbibliothek: Ausgabe, geführte Lizenzen und die Prüfung einzelner Merkmale.</summary>
@@ -42,7 +48,7 @@ public static class WellavikLizenz
     public const int Hauptversion = 0;
 
     /// <summary>Der öffentliche Schlüssel des Ausstellers (64 Hex-Zeichen).</summary>
-    private static byte[] Aussteller => Convert.FromHexString("");
+    private static byte[] Aussteller => Convert.FromHexString(Ausstellerschluessel.Hex);
 
     /// <summary>Die gebaute Ausgabe.</summary>
     private const WellavikAusgabe Gebaut = WellavikAusgabe.Frei;
@@ -51,7 +57,7 @@ public static class WellavikLizenz
     private static readonly object Sperre = new();
 
     /// <summary>Der Zustand des Prozesses.</summary>
-    private static readonly Zustand Global = new(WellavikAusgabe.Frei, Aussteller, Lizenzkatalog.FuerAlleFrei);
+    private static readonly Zustand Global = new(Gebaut, Aussteller, Lizenzkatalog.FuerAlleFrei);
 
     /// <summary>Der Zustand des laufenden Threads im Test.</summary>
     [ThreadStatic] private static Zustand? t_test;

@@ -15,7 +15,13 @@ public enum AutomationZustand : ushort
     Mehrzeilig = 256,
     Mehrfachauswahl = 512,
     HatPopup = 1024,
-    Editierbar = 2048
+    Editierbar = 2048,
+    Versteckt = 4096,
+    Geschlossen = 8192,
+    Verfuegbar = Aktiv,
+    Aufgedrueckt = Aufgeklappt,
+    Gespannt = Aufgeklappt,
+    EinblendMoeglich = HatPopup
 }
 
 public enum ExpandCollapseState : byte

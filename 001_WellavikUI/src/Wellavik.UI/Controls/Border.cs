@@ -182,7 +182,7 @@ public class Border : FrameworkElement
         var schluessel = (new Size(Bounds.Width, Bounds.Height), ecken);
         if (_flaeche is null || _flaecheRund != rund)
         {
-            _flaeche = PathGeometry.EigenerPuffer(rund, 1, rund ? FillRule.Nonzero : FillRule.Evenodd);
+            _flaeche = PathGeometry.EigenerPuffer(rund, 1, rund ? FillRule.NonZero : FillRule.EvenOdd);
             _flaecheRund = rund;
             _flaecheGilt = false;
         }
@@ -210,7 +210,7 @@ public class Border : FrameworkElement
         var schluessel = (new Size(Bounds.Width, Bounds.Height), rand, ecken);
         if (_ring is null || _ringRund != rund)
         {
-            _ring = PathGeometry.EigenerPuffer(rund, 2, FillRule.Evenodd);
+            _ring = PathGeometry.EigenerPuffer(rund, 2, FillRule.EvenOdd);
             _ringRund = rund;
             _ringGilt = false;
         }

@@ -519,7 +519,7 @@ public class CodeEditor : Control
 
         Rect caret = _ansicht.CaretBereich();
         Matrix um = default;
-        if (!LokalZuWurzel.TryInvert(ref um)) return;
+        if (!LokalZuWurzel.TryInvert(out um)) return;
 
         Point lage = um.Transform(_ansicht.LokalZuWurzel.Transform(new Point(caret.X, caret.Y)));
         eingabe.MeldeTexteingabe(this, !IsReadOnly, new Rect(lage.X, lage.Y, caret.Width, caret.Height),
@@ -1215,7 +1215,7 @@ public class CodeEditor : Control
     internal Rect ZeichenRechteck(int index)
     {
         Matrix um = default;
-        if (_ansicht is null || !LokalZuWurzel.TryInvert(ref um)) return default;
+        if (_ansicht is null || !LokalZuWurzel.TryInvert(out um)) return default;
 
         var (zeile, spalte) = _dokument.Position(Math.Clamp(index, 0, _dokument.Laenge));
         if (Verborgen.IstVerborgen(zeile)) return default;

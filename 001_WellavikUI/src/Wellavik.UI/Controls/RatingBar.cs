@@ -421,7 +421,7 @@ public class RatingBar : Control
     private void Taste(KeyEventArgs e)
     {
         Key taste = Schreibrichtung.Waagrecht(this, e.Key);
-        if (e.Handled || IsIndicator || !IsEnabled || e.Modifikatoren != ModifierKeys.Keine) return;
+        if (e.Handled || IsIndicator || !IsEnabled || e.Modifikatoren != ModifierKeys.None) return;
         double schritt = StepSize;
         double? wert = taste switch
         {

@@ -245,7 +245,7 @@ public class Ribbon : Control
     private readonly List<(string Tip, UIElement Ziel)> _keyTips = new();
     private RibbonApplicationMenu? _menue;
     private Button? _anwendungsknopf;
-    private Wellavik.UI.Controls.Primitives.Popup? _menueKlappe;
+    private Popup? _menueKlappe;
     private KeyTipEbene? _keyTipEbene;
 
     /// <summary>Sind KeyTips angezeigt (s071)?</summary>

@@ -11,6 +11,12 @@ namespace Wellavik.UI.Controls;
 /// </summary>
 public sealed class SpinEventArgs : RoutedEventArgs
 {
+    public SpinEventArgs(SpinDirection direction, bool usingMouseWheel) : base(Spinner.SpinEvent)
+    {
+        Direction = direction;
+        UsingMouseWheel = usingMouseWheel;
+    }
+
     public SpinDirection Direction { get; }
 
     public bool UsingMouseWheel { get; }

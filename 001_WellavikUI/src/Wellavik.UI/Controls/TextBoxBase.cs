@@ -64,7 +64,7 @@ public abstract class TextBoxBase : Control
     public static readonly WellavikProperty<Tastaturart> TastaturProperty = WellavikProperty.Register<TextBoxBase, Tastaturart>(nameof(Tastatur),
         new PropertyMetadata<Tastaturart>(Tastaturart.Text)
         {
-            Validierung = w => w <= Tastaturart.Adresse,
+            Validierung = w => w <= Tastaturart.Suche,
             Geaendert = (o, _, _) => ((TextBoxBase)o).MeldeTexteingabe()
         });
 
@@ -72,7 +72,7 @@ public abstract class TextBoxBase : Control
     public static readonly WellavikProperty<Eingabeaktion> EingabeaktionProperty = WellavikProperty.Register<TextBoxBase, Eingabeaktion>(nameof(Eingabeaktion),
         new PropertyMetadata<Eingabeaktion>(Eingabeaktion.Standard)
         {
-            Validierung = w => w <= Eingabeaktion.Keine,
+            Validierung = w => w <= Eingabeaktion.Senden,
             Geaendert = (o, _, _) => ((TextBoxBase)o).MeldeTexteingabe()
         });
 
@@ -1274,7 +1274,7 @@ public abstract class TextBoxBase : Control
         if (!IsFocused)
             return true;
 
-        if (aktion is Eingabeaktion.Weiter or Eingabeaktion.Abschluss &&
+        if (aktion is Eingabeaktion.Weiter or Eingabeaktion.Fertig &&
             EingabeVerwaltung.Von(this) is { } verwaltung)
         {
             if (aktion == Eingabeaktion.Weiter && verwaltung.BewegeFokus(false))

@@ -41,7 +41,7 @@ public class Wizard : Control
 		Standard = ControlTemplate.Fuer<Wizard>((w, k) =>
 		{
 			var titel = k.Teil("PART_Titel", new TextBlock { FontWeight = 600 });
-			k.Binde(titel, TextElement.FontSizeProperty, c => TextElement.GetFontSize(c) * 1.25, teile: [TextElement.FontSizeProperty]);
+			k.Binde(titel, TextElement.FontSizeProperty, c => TextElement.GetFontSize(c) * 1.25, zustände: [TextElement.FontSizeProperty]);
 
 			var beschreibung = k.Teil("PART_Beschreibung", new TextBlock { TextWrapping = TextWrapping.Wrap });
 			k.Binde(beschreibung, TextElement.ForegroundProperty, c => c.FindResource<Brush>(ThemeFarben.TextSekundaer));
@@ -86,9 +86,9 @@ public class Wizard : Control
 			Grid.SetColumnSpan(unten, 2);
 
 			var rahmen = new Border { Child = raster };
-			k.Binde(rahmen, Border.BackgroundProperty, c => c.Background ?? c.FindResource<Brush>(ThemeFarben.Flaeche), teile: [BackgroundProperty]);
-			k.Binde(rahmen, Border.BorderBrushProperty, c => c.BorderBrush ?? c.FindResource<Brush>(ThemeFarben.Rand), teile: [BorderBrushProperty]);
-			k.Binde(rahmen, Border.BorderThicknessProperty, c => c.BorderThickness, teile: [BorderThicknessProperty]);
+			k.Binde(rahmen, Border.BackgroundProperty, c => c.Background ?? c.FindResource<Brush>(ThemeFarben.Flaeche), zustände: [BackgroundProperty]);
+			k.Binde(rahmen, Border.BorderBrushProperty, c => c.BorderBrush ?? c.FindResource<Brush>(ThemeFarben.Rand), zustände: [BorderBrushProperty]);
+			k.Binde(rahmen, Border.BorderThicknessProperty, c => c.BorderThickness, zustände: [BorderThicknessProperty]);
 
 			return rahmen;
 		});

@@ -52,10 +52,10 @@ namespace Wellavik.UI.Eingabe
             wurzel.PruefeZugriff();
             if (wurzel.VisualParent != null)
                 throw new ArgumentException("Die Wurzel darf keinen Elternteil haben.", nameof(wurzel));
-            if (wurzel.Eingabe != null)
+            if (wurzel.EingabeVerwaltung != null)
                 throw new InvalidOperationException("Die Wurzel hat schon eine Eingabeverwaltung.");
             Wurzel = wurzel;
-            wurzel.Eingabe = this;
+            wurzel.EingabeVerwaltung = this;
         }
 
         public UIElement Wurzel { get; }
@@ -239,7 +239,7 @@ namespace Wellavik.UI.Eingabe
             Visual wurzel = element;
             for (int tiefe = 0; wurzel.VisualParent is { } eltern && tiefe < 1024; tiefe++)
                 wurzel = eltern;
-            return (wurzel as UIElement)?.Eingabe;
+            return (wurzel as UIElement)?.EingabeVerwaltung;
         }
 
         public UIElement ZeigerUeber(uint zeigerId)
@@ -508,7 +508,7 @@ namespace Wellavik.UI.Eingabe
                 zug.Abbrechen();
                 return true;
             }
-            UIElement ziel = Fokus ?? Wurzel;
+            UIElement ziel = Fokus ?? (Wurzel as Fensterwurzel)?.Inhalt ?? Wurzel;
             bool runter = e.Art == EingabeArt.TasteGedrueckt;
             var args = _tastenArgs ??= new KeyEventArgs(UIElement.PreviewKeyDownEvent);
             if (args.Source != null) args = new KeyEventArgs(UIElement.PreviewKeyDownEvent);

@@ -67,9 +67,9 @@ public class Polyline : Shape
 			var geschlossen = Geschlossen;
 			var schritte = new PathVerb[koordinaten.Length + (geschlossen ? 1 : 0)];
 
-			Array.Fill(schritte, PathVerb.Line);
+			Array.Fill(schritte, PathVerb.LineTo);
 
-			schritte[0] = PathVerb.Move;
+			schritte[0] = PathVerb.MoveTo;
 
 			if (geschlossen)
 			{

@@ -149,8 +149,8 @@ public class NumericUpDown : RangeBase
 	protected override void OnApplyTemplate()
 	{
 		_text = GetTemplateChild<TextBox>("PART_Text");
-		_hoch = GetTemplateChild<RepeatButton>("PART_Hoch", pflicht: false);
-		_runter = GetTemplateChild<RepeatButton>("PART_Runter", pflicht: false);
+		_hoch = GetTemplateChild<RepeatButton>("PART_Hoch", required: false);
+		_runter = GetTemplateChild<RepeatButton>("PART_Runter", required: false);
 		ZeigeWert();
 		SetzeTastatur();
 	}

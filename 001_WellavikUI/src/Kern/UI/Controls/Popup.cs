@@ -205,9 +205,9 @@ public partial class Popup : FrameworkElement
 		return new Rect(links, oben, rechts - links, unten - oben);
 	}
 
-	private sealed partial class PopupEintrag : OverlayEintrag
+	private sealed partial class PopupEintrag(Popup besitzer) : OverlayEintrag(besitzer)
 	{
-		private Popup _besitzer;
+		private Popup _besitzer = besitzer;
 
 		protected override Point Platziere(Size fenster, Size kind) => _besitzer.Lage(fenster, kind);
 		protected override void OnSchliessenVerlangt() => _besitzer.IsOpen = false;

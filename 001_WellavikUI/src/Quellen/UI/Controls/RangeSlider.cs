@@ -313,12 +313,12 @@ public class RangeSlider : Control
         var outBrush = new Border();
         k.Binde(outBrush, Border.BackgroundProperty,
             c => c.IsEnabled ? c.Background : c.FindResource<Brush>(ThemeFarben.BereichsreglerSpurAus, null),
-            properties: [IsEnabledProperty, BackgroundProperty]);
+            zustände: [IsEnabledProperty, BackgroundProperty]);
         var inBrush = new Border();
         k.Binde(inBrush, Border.BackgroundProperty,
             c => c.IsEnabled ? TextElement.WirksamerVordergrund(c)
                              : c.FindResource<Brush>(ThemeFarben.BereichsreglerSpurAus, null),
-            properties: [IsEnabledProperty, TextElement.ForegroundProperty]);
+            zustände: [IsEnabledProperty, TextElement.ForegroundProperty]);
 
         var track = k.Teil<Doppelbahn>(
             "PART_Track", new Doppelbahn(regler, outBrush, inBrush,
@@ -327,10 +327,10 @@ public class RangeSlider : Control
         var upperTick = Teilstriche(k, TickPlacement.BottomRight);
         k.Binde(lowerTick, DockPanel.DockProperty,
             c => ((RangeSlider)c).Orientation == Orientation.Vertical ? Dock.Left : Dock.Top,
-            properties: OrientationProperty);
+            zustände: OrientationProperty);
         k.Binde(upperTick, DockPanel.DockProperty,
             c => ((RangeSlider)c).Orientation == Orientation.Vertical ? Dock.Right : Dock.Bottom,
-            properties: OrientationProperty);
+            zustände: OrientationProperty);
         return new DockPanel { Children = { lowerTick, upperTick, track } };
     }
 
@@ -349,20 +349,20 @@ public class RangeSlider : Control
         k.Binde(bar, TickBar.OrientationProperty, OrientationProperty);
         k.Binde(bar, TickBar.IsDirectionReversedProperty,
             c => Umgekehrt((RangeSlider)c),
-            properties: [OrientationProperty, IsDirectionReversedProperty]);
+            zustände: [OrientationProperty, IsDirectionReversedProperty]);
         k.Binde(bar, TickBar.FillProperty,
             c => c.FindResource<Brush>(ThemeFarben.TextSekundaer, null) ?? TextElement.WirksamerVordergrund(c));
         k.Binde(bar, VisibilityProperty,
             c => ((RangeSlider)c).TickPlacement == seite
                 || ((RangeSlider)c).TickPlacement == TickPlacement.Both
                     ? Visibility.Visible : Visibility.Collapsed,
-            properties: TickPlacementProperty);
+            zustände: TickPlacementProperty);
         k.Binde(bar, WidthProperty,
             c => ((RangeSlider)c).Orientation == Orientation.Vertical ? 4d : double.NaN,
-            properties: OrientationProperty);
+            zustände: OrientationProperty);
         k.Binde(bar, HeightProperty,
             c => ((RangeSlider)c).Orientation == Orientation.Vertical ? double.NaN : 4d,
-            properties: OrientationProperty);
+            zustände: OrientationProperty);
         return bar;
     }
 

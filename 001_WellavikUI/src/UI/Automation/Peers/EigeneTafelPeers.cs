@@ -325,7 +325,7 @@ public class TerminalViewAutomationPeer(TerminalView owner) : UIElementAutomatio
     public int SelectionStart => Terminal.BarriereAuswahl().Start;
 
     /// <summary>Die Länge der Auswahl, in Zeichen; leer für einen Nur-Caret.</summary>
-    public int SelectionLength => Terminal.BarriereAuswahl().Length;
+    public int SelectionLength => Terminal.BarriereAuswahl().Laenge;
 
     /// <summary>Die Caret-Lage im Puffer.</summary>
     public int CaretIndex => Terminal.BarriereCaret();

@@ -358,7 +358,7 @@ public static class Gesten
             {
                 if (v is not UIElement el) continue;
                 ManipulationModes m = el.ManipulationMode;
-                if (m == ManipulationModes.Ausgeschaltet) continue;
+                if (m == ManipulationModes.None) continue;
                 return el.IsEnabled && (art != ZeigerArt.Maus || (m & ManipulationModes.Maus) != 0) ? el : null;
             }
             return null;
@@ -384,7 +384,7 @@ public static class Gesten
         /// <summary>Ziel noch vorhanden, von der Verwaltung gefuehrt, aktiviert und manipulierbar?</summary>
         private bool Gueltig()
             => _ziel is { } z && _eingabe is not null && EingabeVerwaltung.Von(z) == _eingabe
-               && z.IsEnabled && z.ManipulationMode != ManipulationModes.Ausgeschaltet;
+               && z.IsEnabled && z.ManipulationMode != ManipulationModes.None;
 
         /// <summary>
         /// Darf die Geste jetzt beginnen? Erst wenn sie wirklich etwas zu sagen hat: eine

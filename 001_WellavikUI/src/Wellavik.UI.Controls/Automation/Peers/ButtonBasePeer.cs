@@ -25,9 +25,9 @@ public class ButtonBaseAutomationPeer : UIElementAutomationPeer, IInvokeProvider
 /// <summary>
 /// Stellt einen Verweis dar.
 /// </summary>
-public class HyperlinkButtonAutomationPeer : ButtonBaseAutomationPeer
+public class HyperlinkButtonAutomationPeer(HyperlinkButton verweis) : ButtonBaseAutomationPeer(verweis)
 {
-    private readonly HyperlinkButton verweis;
+    private readonly HyperlinkButton verweis = verweis;
 
     /// <inheritdoc />
     public override string GetHelpText()

@@ -5,9 +5,9 @@ namespace Wellavik.UI.Automation.Peers;
 /// Die Zeile einer Kalenderansicht. Die Zelle des Datums meldet der
 /// <see cref="CalendarDayButtonAutomationPeer"/>.
 /// </summary>
-internal sealed class KalenderzeilePeer : UIElementAutomationPeer
+internal sealed class KalenderzeilePeer(Kalenderzeile zeile) : UIElementAutomationPeer(zeile)
 {
-    private readonly Kalenderzeile zeile;
+    private readonly Kalenderzeile zeile = zeile;
 
     /// <inheritdoc />
     public override AutomationRolle GetRolle()
@@ -25,9 +25,9 @@ internal sealed class KalenderzeilePeer : UIElementAutomationPeer
 /// <summary>
 /// Der Kopf einer Kalenderansicht — die Wochentage, die Monate.
 /// </summary>
-internal sealed class KalenderkopfPeer : UIElementAutomationPeer
+internal sealed class KalenderkopfPeer(Kalenderkopf kopf) : UIElementAutomationPeer(kopf)
 {
-    private readonly Kalenderkopf kopf;
+    private readonly Kalenderkopf kopf = kopf;
 
     /// <inheritdoc />
     public override AutomationRolle GetRolle()
@@ -54,9 +54,9 @@ internal sealed class KalenderkopfPeer : UIElementAutomationPeer
 /// <summary>
 /// Der Knopf im Kopf des Kalenders — der Titel, die Pfeile.
 /// </summary>
-internal sealed class KalenderknopfPeer : ButtonBaseAutomationPeer
+internal sealed class KalenderknopfPeer(Kalenderknopf knopf) : ButtonBaseAutomationPeer(knopf)
 {
-    private readonly Kalenderknopf knopf;
+    private readonly Kalenderknopf knopf = knopf;
 
     /// <inheritdoc />
     public override string GetName()

@@ -133,7 +133,7 @@ internal sealed class DokumentText
 		SatzAbsatz? gesetzt = Gesetzt(abs);
 		Matrix hinSichtbar = default;
 		if (gesetzt is null || ansicht() is not { } flaeche
-			|| !textbox.LokalZuWurzel.TryInvert(ref hinSichtbar))
+			|| !textbox.LokalZuWurzel.TryInvert(out hinSichtbar))
 		{
 			return default;
 		}

@@ -38,10 +38,10 @@ internal sealed class SegmentfeldPeer : UIElementAutomationPeer
 /// Zelle bietet die <see cref="IRangeValueProvider"/>- und
 /// <see cref="IValueProvider"/>-Muster; <c>Wert</c> und <c>Bereich</c> sind die der Zelle.
 /// </summary>
-internal sealed class SegmentzellePeer : UIElementAutomationPeer, IRangeValueProvider, IValueProvider
+internal sealed class SegmentzellePeer(Segmentzelle zelle) : UIElementAutomationPeer(zelle), IRangeValueProvider, IValueProvider
 {
 	/// <summary>Die Zelle.</summary>
-	private Segmentzelle _zelle;
+	private Segmentzelle _zelle = zelle;
 
 	/// <summary>Das Feldteil.</summary>
 	[UebersetzungsNeutral]

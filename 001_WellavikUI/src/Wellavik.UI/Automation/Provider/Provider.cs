@@ -36,9 +36,45 @@ public interface IInvokeProvider
     void Invoke();
 }
 
+public interface IRangeValueProvider
+{
+    double Value { get; }
+
+    double Minimum { get; }
+
+    double Maximum { get; }
+
+    double SmallChange { get; }
+
+    double LargeChange { get; }
+
+    bool IsReadOnly { get; }
+
+    void SetValue(double value);
+}
+
 public interface IScrollItemProvider
 {
     void ScrollIntoView();
+}
+
+public interface IScrollProvider
+{
+    double HorizontalScrollPercent { get; }
+
+    double VerticalScrollPercent { get; }
+
+    double HorizontalViewSize { get; }
+
+    double VerticalViewSize { get; }
+
+    bool HorizontallyScrollable { get; }
+
+    bool VerticallyScrollable { get; }
+
+    void Scroll(ScrollAmount horizontalAmount, ScrollAmount verticalAmount);
+
+    void SetScrollPercent(double horizontalPercent, double verticalPercent);
 }
 
 public interface ISelectionItemProvider
@@ -77,9 +113,9 @@ public interface ITextAttributeProvider
 {
     TextAttribute GetAttributes(int index, out int start, out int end);
 
-    (int, int) GetLineRange(int index);
+    (int Start, int Ende) GetLineRange(int index);
 
-    (int, int) GetParagraphRange(int index);
+    (int Start, int Ende) GetParagraphRange(int index);
 }
 
 public interface ITextProvider
@@ -104,6 +140,21 @@ public interface IToggleProvider
     ToggleState ToggleState { get; }
 
     void Toggle();
+}
+
+public interface ITransformProvider
+{
+    bool CanMove { get; }
+
+    bool CanResize { get; }
+
+    bool CanRotate { get; }
+
+    void Move(double x, double y);
+
+    void Resize(double width, double height);
+
+    void Rotate(double degrees);
 }
 
 public interface IValueProvider

@@ -30,11 +30,11 @@ public sealed class ListViewGroupHeader : FrameworkElement
 
     private static readonly PathGeometry Offen = new PathBuilder()
         .MoveTo(-4, -2).LineTo(4, -2).LineTo(0, 3)
-        .Close().Build(FillRule.Nonzero);
+        .Close().Build(FillRule.NonZero);
 
     private static readonly PathGeometry Geschlossen = new PathBuilder()
         .MoveTo(-2, -4).LineTo(3, 0).LineTo(-2, 4)
-        .Close().Build(FillRule.Nonzero);
+        .Close().Build(FillRule.NonZero);
 
     private readonly Zelltext _text = new Zelltext
     {

@@ -331,9 +331,9 @@ public class AutoCompleteBox : Control
         if (_popup is not null)
             _popup.Closed -= PopupZu;
 
-        _textfeld = GetTemplateChild<TextBox>("PART_TextBox", erforderlich: false);
-        _popup = GetTemplateChild<Popup>("PART_Popup", erforderlich: false);
-        _liste = GetTemplateChild<ListBox>("PART_SelectingItemsControl", erforderlich: false);
+        _textfeld = GetTemplateChild<TextBox>("PART_TextBox", required: false);
+        _popup = GetTemplateChild<Popup>("PART_Popup", required: false);
+        _liste = GetTemplateChild<ListBox>("PART_SelectingItemsControl", required: false);
 
         if (_textfeld is { } t)
         {

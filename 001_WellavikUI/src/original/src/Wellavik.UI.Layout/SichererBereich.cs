@@ -2,29 +2,6 @@ using Wellavik.UI.Media;
 
 namespace Wellavik.UI.Layout;
 
-/// <summary>Die Fugen, die ein <see cref="SichererBereich"/> stehen lässt - einzeln oder zusammen.</summary>
-[Flags]
-public enum Kanten
-{
-    /// <summary>Keine Fuge.</summary>
-    Keine = 0,
-
-    /// <summary>Die linke Fuge.</summary>
-    Links = 1,
-
-    /// <summary>Die obere Fuge.</summary>
-    Oben = 2,
-
-    /// <summary>Die rechte Fuge.</summary>
-    Rechts = 4,
-
-    /// <summary>Die untere Fuge.</summary>
-    Unten = 8,
-
-    /// <summary>Alle Fugen.</summary>
-    Alle = Links | Oben | Rechts | Unten,
-}
-
 /// <summary>Packt seinen Inhalt in die Fugen, die das Fenster freilässt - die Notch vor allem, aber auch die Home-Leiste am Boden.
 /// Ein Bereich ohne Einzüge macht nichts: die Fugen sind dann 0, der Inhalt nimmt den ganzen Platz ein.</summary>
 [Wellavik.UI.Markup.ContentProperty("Child")]

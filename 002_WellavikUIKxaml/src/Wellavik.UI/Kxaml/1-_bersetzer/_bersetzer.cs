@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Linq;
 using Wellavik.UI;
-using Wellavik.UI.Markup;
 
 namespace Wellavik.UI.Kxaml {
     /// <summary>

@@ -140,7 +140,7 @@ public sealed class DockFloatingWindow : Control
             Child = new DockPanel { Children = { zu, zurueck, titel } },
         });
         k.Binde(titelleiste, Border.BackgroundProperty,
-            static c => DockFarben.Titel(c, ((DockFloatingWindow)c).IsActive), observiert: IsActiveProperty);
+            static c => DockFarben.Titel(c, ((DockFloatingWindow)c).IsActive), zustände: IsActiveProperty);
         // Oben abgerundet, unten in den Inhalt übergehend.
         k.Binde(titelleiste, Border.CornerRadiusProperty, static c =>
         {
@@ -148,7 +148,7 @@ public sealed class DockFloatingWindow : Control
             return new CornerRadius(r.TopLeft, r.TopRight, 0, 0);
         });
         k.Binde(titelleiste, TextElement.ForegroundProperty,
-            static c => DockFarben.TitelText(c, ((DockFloatingWindow)c).IsActive), observiert: IsActiveProperty);
+            static c => DockFarben.TitelText(c, ((DockFloatingWindow)c).IsActive), zustände: IsActiveProperty);
         DockPanel.SetDock(titelleiste, Dock.Top);
 
         Border inhalt = k.Teil("PART_Inhalt", new Border());

@@ -1,0 +1,31 @@
+namespace Wellavik.UI.Media;
+
+/// <summary>Ein Punkt in der Ebene.</summary>
+public readonly struct Point : IEquatable<Point>
+{
+	public Point(double x, double y)
+	{
+		X = x;
+		Y = y;
+	}
+
+	public double X { get; }
+
+	public double Y { get; }
+
+	public bool Equals(Point other) => X.Equals(other.X) && Y.Equals(other.Y);
+
+	public override bool Equals(object? obj) => obj is Point p && Equals(p);
+
+	public override int GetHashCode() => HashCode.Combine(X, Y);
+
+	public static bool operator ==(Point a, Point b) => a.Equals(b);
+
+	public static bool operator !=(Point a, Point b) => !a.Equals(b);
+
+	public static Point operator +(Point a, Point b) => new(a.X + b.X, a.Y + b.Y);
+
+	public static Point operator -(Point a, Point b) => new(a.X - b.X, a.Y - b.Y);
+
+	public override string ToString() => FormattableString.Invariant($"{X},{Y}");
+}

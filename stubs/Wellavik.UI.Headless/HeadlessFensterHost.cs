@@ -1,0 +1,253 @@
+// Stand-in für das Fenstersystem des Betriebssystems: die Fenster stehen nur im Speicher (Titel,
+// Größe, Zustand, Besitzer, Sperre, aktiv, offen); ihre Eingaben kommen als Zeilen (Eingabezeile),
+// ihre Bilder gehen als Dateien hinaus (SvgSchreiber). Ein Bildschirm wird nicht gebraucht.
+using System.ComponentModel;
+using Wellavik.UI.App;
+using Wellavik.UI.Controls;
+using Wellavik.UI.Eingabe;
+using Wellavik.UI.Media;
+
+namespace Wellavik.UI.Headless;
+
+/// <summary>Der kopflose Fensterhost: jedes verbundene Fenster bekommt seine <see cref="Fensterwurzel"/> und bleibt im Speicher.</summary>
+public sealed class HeadlessFensterHost : IFensterHost
+{
+	private readonly List<HeadlessFenster> _offen = [];
+	private HeadlessFenster? _erstes;
+
+	/// <summary>Die Zwischenablage aller Fenster des Host.</summary>
+	public SpeicherZwischenablage Zwischenablage { get; } = new();
+
+	/// <summary>Die Datei, in die das letzte Bild des ersten Fensters beim Schließen geht; ohne sie keine.</summary>
+	public string? LetztesBildDatei { get; init; }
+
+	/// <summary>Wohin unverständliche Eingabezeilen gemeldet werden.</summary>
+	public TextWriter Fehler { get; set; } = Console.Error;
+
+	/// <summary>Die offenen Fenster, in der Reihenfolge des Zeigens.</summary>
+	public IReadOnlyList<HeadlessFenster> Fenster => _offen;
+
+	/// <summary>Das aktive Fenster; es bekommt die Eingaben.</summary>
+	public HeadlessFenster? Aktiv { get; private set; }
+
+	/// <inheritdoc/>
+	public IFensterVerbindung Verbinde(Window fenster)
+	{
+		HeadlessFenster verbindung = new(this, fenster);
+		_erstes ??= verbindung;
+		return verbindung;
+	}
+
+	/// <summary>Führt eine Eingabezeile am aktiven Fenster aus; eine unverständliche wird an <see cref="Fehler"/> gemeldet und übersprungen.</summary>
+	/// <returns>Ob die Zeile verstanden wurde.</returns>
+	public bool Fuehre(string zeile, int nummer = 0)
+	{
+		if (Eingabezeile.Fuehre(this, zeile, out string? fehler))
+			return true;
+		Fehler.WriteLine($"Eingabe{(nummer > 0 ? " Zeile " + nummer : "")}: {fehler} – übersprungen: {zeile}");
+		return false;
+	}
+
+	/// <summary>Schließt alle offenen Fenster, wie am Ende der Eingabe.</summary>
+	public void SchliesseAlle()
+	{
+		for (int i = _offen.Count - 1; i >= 0; i--)
+		{
+			if (i < _offen.Count)
+				_offen[i].Schliesse();
+		}
+	}
+
+	internal void Zeige(HeadlessFenster fenster)
+	{
+		_offen.Add(fenster);
+		Aktiviere(fenster);
+	}
+
+	internal void Aktiviere(HeadlessFenster fenster)
+	{
+		if (ReferenceEquals(Aktiv, fenster))
+			return;
+		HeadlessFenster? vorher = Aktiv;
+		Aktiv = fenster;
+		vorher?.MeldeAktiv(false);
+		fenster.MeldeAktiv(true);
+	}
+
+	internal void Entferne(HeadlessFenster fenster)
+	{
+		_offen.Remove(fenster);
+		if (ReferenceEquals(Aktiv, fenster))
+		{
+			Aktiv = null;
+			if (_offen.Count > 0)
+				Aktiviere(_offen[^1]);
+		}
+		if (ReferenceEquals(fenster, _erstes) && LetztesBildDatei is { } datei && fenster.LetztesBild is not null)
+			fenster.SchreibeBild(datei);
+	}
+}
+
+/// <summary>Ein Fenster im Speicher: die Verbindung eines <see cref="Window"/> mit dem kopflosen Host.</summary>
+public sealed class HeadlessFenster : IFensterVerbindung
+{
+	private readonly HeadlessFensterHost _host;
+	private readonly Bildtakt _takt;
+
+	internal HeadlessFenster(HeadlessFensterHost host, Window fenster)
+	{
+		_host = host;
+		Fenster = fenster;
+		Titel = fenster.Title;
+		Groesse = new Size(double.IsNaN(fenster.Width) ? Window.StandardGroesse.Width : fenster.Width,
+			double.IsNaN(fenster.Height) ? Window.StandardGroesse.Height : fenster.Height);
+		Wurzel = new Fensterwurzel(fenster);
+		Wurzel.Eingabe.Zwischenablage = host.Zwischenablage;
+		_takt = new Bildtakt(Wurzel, () => Groesse, (bild, schmutz) =>
+		{
+			LetztesBild = bild;
+			Schmutz = schmutz;
+		});
+	}
+
+	/// <summary>Das gezeigte Fenster.</summary>
+	public Window Fenster { get; }
+
+	/// <summary>Die Wurzel des Fensters mit seiner Eingabeverwaltung.</summary>
+	public Fensterwurzel Wurzel { get; }
+
+	/// <summary>Der Titel in der (gedachten) Titelzeile.</summary>
+	public string Titel { get; private set; }
+
+	/// <summary>Die Größe der Fensterfläche; 800×600, wenn das Fenster keine setzt.</summary>
+	public Size Groesse { get; private set; }
+
+	/// <summary>Der Zustand des Fensters.</summary>
+	public WindowState Zustand { get; private set; }
+
+	/// <summary>Das besitzende Fenster.</summary>
+	public HeadlessFenster? Besitzer { get; private set; }
+
+	/// <summary>Ob das Fenster für Eingaben gesperrt ist, etwa unter einem Dialog.</summary>
+	public bool Gesperrt { get; private set; }
+
+	/// <summary>Ob das Fenster gezeigt und nicht geschlossen ist.</summary>
+	public bool Offen { get; private set; }
+
+	/// <summary>Ob das Fenster aktiv ist.</summary>
+	public bool Aktiv { get; private set; }
+
+	/// <summary>Das zuletzt gezeichnete Bild.</summary>
+	public DrawingList? LetztesBild { get; private set; }
+
+	/// <summary>Der geänderte Bereich des zuletzt gezeichneten Bildes.</summary>
+	public Rect Schmutz { get; private set; }
+
+	/// <summary>Die Lage des Zeigers, zuletzt gemeldet.</summary>
+	public Point Zeigerlage { get; internal set; }
+
+	/// <summary>Die gedrückten Zeigertasten.</summary>
+	public ZeigerTasten Zeigertasten { get; internal set; }
+
+	/// <inheritdoc/>
+	public event Action<Size>? GroesseGeaendert;
+
+	/// <inheritdoc/>
+	public event Action<WindowState>? ZustandGeaendert;
+
+	/// <inheritdoc/>
+	public event Action<bool>? AktivGeaendert;
+
+	/// <inheritdoc/>
+	public event Action<CancelEventArgs>? SchliessenAngefragt;
+
+	/// <inheritdoc/>
+	public event Action? Geschlossen;
+
+	/// <inheritdoc/>
+	public void SetzeTitel(string titel) => Titel = titel;
+
+	/// <inheritdoc/>
+	public void SetzeGroesse(Size groesse)
+	{
+		Groesse = groesse;
+		_takt.Fordere();
+	}
+
+	/// <inheritdoc/>
+	public void SetzeZustand(WindowState zustand) => Zustand = zustand;
+
+	/// <inheritdoc/>
+	public void SetzeBesitzer(IFensterVerbindung? besitzer) => Besitzer = besitzer as HeadlessFenster;
+
+	/// <inheritdoc/>
+	public void Sperre(bool gesperrt) => Gesperrt = gesperrt;
+
+	/// <inheritdoc/>
+	public void Zeige()
+	{
+		Offen = true;
+		GroesseGeaendert?.Invoke(Groesse);
+		_host.Zeige(this);
+	}
+
+	/// <inheritdoc/>
+	public void Aktiviere()
+	{
+		if (Offen)
+			_host.Aktiviere(this);
+	}
+
+	/// <inheritdoc/>
+	public void Schliesse()
+	{
+		if (!Offen)
+			return;
+		Offen = false;
+		_takt.Beende();
+		_host.Entferne(this);
+		Geschlossen?.Invoke();
+	}
+
+	/// <summary>Der Nutzer schließt das Fenster am Kreuz: <see cref="Window.Closing"/> kann es abbrechen.</summary>
+	public void SchliesseVomNutzer()
+	{
+		CancelEventArgs e = new();
+		SchliessenAngefragt?.Invoke(e);
+		if (!e.Cancel)
+			Schliesse();
+	}
+
+	/// <summary>Der Nutzer ändert die Größe des Fensters.</summary>
+	public void AendereGroesse(Size groesse)
+	{
+		Groesse = groesse;
+		GroesseGeaendert?.Invoke(groesse);
+		_takt.Fordere();
+	}
+
+	/// <summary>Gibt ein Eingabeereignis an die Eingabeverwaltung; ein gesperrtes Fenster nimmt keines an.</summary>
+	/// <returns>Ob das Ereignis verarbeitet wurde.</returns>
+	public bool Sende(in EingabeEreignis e) => !Gesperrt && Wurzel.Eingabe.Verarbeite(in e);
+
+	/// <summary>Zeichnet sofort ein Bild; es steht danach in <see cref="LetztesBild"/>.</summary>
+	public DrawingList Zeichne()
+	{
+		_takt.Zeichne();
+		return LetztesBild!;
+	}
+
+	/// <summary>Schreibt <see cref="LetztesBild"/> als SVG nach <paramref name="datei"/> und als Liste der Zeichenbefehle daneben (.txt).</summary>
+	public void SchreibeBild(string datei)
+	{
+		if (LetztesBild is null)
+			throw new InvalidOperationException("Das Fenster hat noch kein Bild gezeichnet.");
+		SvgSchreiber.Schreibe(LetztesBild, Groesse, datei);
+	}
+
+	internal void MeldeAktiv(bool aktiv)
+	{
+		Aktiv = aktiv;
+		AktivGeaendert?.Invoke(aktiv);
+	}
+}
