@@ -175,7 +175,11 @@ public sealed class HeadlessFenster : IFensterVerbindung
 	}
 
 	/// <inheritdoc/>
-	public void SetzeZustand(WindowState zustand) => Zustand = zustand;
+	public void SetzeZustand(WindowState zustand)
+	{
+		Zustand = zustand;
+		ZustandGeaendert?.Invoke(zustand);
+	}
 
 	/// <inheritdoc/>
 	public void SetzeBesitzer(IFensterVerbindung? besitzer) => Besitzer = besitzer as HeadlessFenster;

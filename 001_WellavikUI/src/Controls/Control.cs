@@ -33,11 +33,23 @@ public class Control : FrameworkElement
 	public static readonly WellavikProperty<VerticalAlignment> VerticalContentAlignmentProperty = WellavikProperty.Register<Control, VerticalAlignment>(
 		nameof(VerticalContentAlignment), new PropertyMetadata<VerticalAlignment>(VerticalAlignment.Stretch));
 
+	private static readonly WellavikPropertyKey<bool> IsFocusVisiblePropertyKey = WellavikProperty.RegisterReadOnly<Control, bool>(
+		nameof(IsFocusVisible), new PropertyMetadata<bool>(false));
+
+	/// <summary>Ob das Element den Fokus hält und ihn durch die Tastatur bekam: dann zeigt es den Fokusrahmen.</summary>
+	public static readonly WellavikProperty<bool> IsFocusVisibleProperty = IsFocusVisiblePropertyKey.Property;
+
 	/// <summary>Die Vorlage, die zuletzt gebaut wurde.</summary>
 	private ControlTemplate? _angewandt;
 	private bool _vorlageGueltig;
 	private VorlagenKontext? _kontext;
 	private UIElement? _wurzel;
+
+	public Control()
+	{
+		Abonniere(IsFocusedProperty, static (o, _, neu) => ((Control)o).SetValue(IsFocusVisiblePropertyKey,
+			neu && Eingabe.EingabeVerwaltung.Von((Control)o)?.FokusDurchTastatur == true));
+	}
 
 	/// <summary>Die gesetzte Vorlage; ohne sie baut die <see cref="StandardVorlage"/>.</summary>
 	public ControlTemplate? Template
@@ -97,6 +109,9 @@ public class Control : FrameworkElement
 		get => GetValue(VerticalContentAlignmentProperty);
 		set => SetValue(VerticalContentAlignmentProperty, value);
 	}
+
+	/// <inheritdoc cref="IsFocusVisibleProperty"/>
+	public bool IsFocusVisible => GetValue(IsFocusVisibleProperty);
 
 	/// <summary>Die Textfarbe, die wirklich gilt: die gesetzte oder geerbte, sonst die des Themes.</summary>
 	public Brush? WirksamerVordergrund() => TextElement.WirksamerVordergrund(this);

@@ -124,7 +124,7 @@ public sealed class HelpProvider
 
     private void Taste(UIElement element, KeyEventArgs e)
     {
-        if (e.Handled || e.Key != Key.F1 || e.Modifikatoren != Modifikatoren.Keine
+        if (e.Handled || e.Key != Key.F1 || e.Modifikatoren != ModifierKeys.None
             || !_hilfe.TryGetValue(element, out var h) || !h.Zeigen)
         {
             return;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Wellavik.UI.Automation;
 using Wellavik.UI.Ereignisse;
 using Wellavik.UI.Eingabe;
-using Wellavik.UI.Graphics;
 using Wellavik.UI.Markup;
 using Wellavik.UI.Media;
 using Wellavik.UI.Text;
@@ -80,20 +79,20 @@ public class TextBlock : FrameworkElement
 
     public static readonly WellavikProperty<TextWrapping> TextWrappingProperty = WellavikProperty.Register<TextBlock, TextWrapping>(
         nameof(TextWrapping),
-        new PropertyMetadata<TextWrapping>(TextWrapping.NoWrap) { Validierung = w => w <= TextWrapping.Wrap, Geaendert = (o, _, _) => o.InvalidateMeasure() });
+        new PropertyMetadata<TextWrapping>(TextWrapping.NoWrap) { Validierung = w => w <= TextWrapping.Wrap, Geaendert = (o, _, _) => ((UIElement)o).InvalidateMeasure() });
 
     public TextWrapping TextWrapping { get => GetValue(TextWrappingProperty); set => SetValue(TextWrappingProperty, value); }
 
     public static readonly WellavikProperty<TextTrimming> TextTrimmingProperty = WellavikProperty.Register<TextBlock, TextTrimming>(
         nameof(TextTrimming),
-        new PropertyMetadata<TextTrimming>(TextTrimming.None) { Validierung = w => w <= TextTrimming.CharacterEllipsis, Geaendert = (o, _, _) => o.InvalidateMeasure() });
+        new PropertyMetadata<TextTrimming>(TextTrimming.None) { Validierung = w => w <= TextTrimming.CharacterEllipsis, Geaendert = (o, _, _) => ((UIElement)o).InvalidateMeasure() });
 
     /// <summary>Ob ein Text, der nicht in die Breite will, das Ende der Zeile mit einer Auslassung endet.</summary>
     public TextTrimming TextTrimming { get => GetValue(TextTrimmingProperty); set => SetValue(TextTrimmingProperty, value); }
 
     public static readonly WellavikProperty<TextAusrichtung> TextAlignmentProperty = WellavikProperty.Register<TextBlock, TextAusrichtung>(
         nameof(TextAlignment),
-        new PropertyMetadata<TextAusrichtung>(TextAusrichtung.Leading) { Validierung = w => w <= TextAusrichtung.Trailing, Geaendert = (o, _, _) => o.InvalidateArrange() });
+        new PropertyMetadata<TextAusrichtung>(TextAusrichtung.Leading) { Validierung = w => w <= TextAusrichtung.Trailing, Geaendert = (o, _, _) => ((UIElement)o).InvalidateArrange() });
 
     /// <summary>Die waagerechte Ausrichtung der Zeilen.</summary>
     public TextAusrichtung TextAlignment { get => GetValue(TextAlignmentProperty); set => SetValue(TextAlignmentProperty, value); }

@@ -252,7 +252,7 @@ public class ButtonSpinner : Spinner
         base.OnApplyTemplate();
         _hoch = GetTemplateChild<RepeatButton>("PART_IncreaseButton", false);
         _runter = GetTemplateChild<RepeatButton>("PART_DecreaseButton", false);
-        foreach ((RepeatButton? knopf, Standardtext art) in new[] { (_hoch, Standardtext.DrehknopfErhoehung), (_runter, Standardtext.DrehknopfVerringerung) })
+        foreach ((RepeatButton? knopf, Standardtext art) in new[] { (_hoch, Standardtext.Erhoehen), (_runter, Standardtext.Verringern) })
             if (knopf is not null)
             {
                 knopf.Focusable = false;

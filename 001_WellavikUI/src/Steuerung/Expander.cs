@@ -35,7 +35,7 @@ public class Expander : HeaderedContentControl
         new PropertyMetadata<ExpandDirection>(ExpandDirection.Down)
         {
             Validierung = r => r <= ExpandDirection.Right,
-            Geaendert = (o, _, _) => o.InvalidateMeasure(),
+            Geaendert = (o, _, _) => ((UIElement)o).InvalidateMeasure(),
         });
 
     static Expander()

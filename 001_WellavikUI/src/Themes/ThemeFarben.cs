@@ -1,4 +1,4 @@
-using Wellavik.UI.Fluent;
+using static Wellavik.UI.Themes.Fluent;
 using Wellavik.UI.Media;
 
 namespace Wellavik.UI.Themes;

@@ -1,5 +1,4 @@
 using Wellavik.UI.Bindung;
-using Wellavik.UI.Lizenzierung;
 using Wellavik.UI.Media;
 
 namespace Wellavik.UI;
@@ -53,11 +52,7 @@ public class FrameworkElement : UIElement
 
 	/// <summary>Der eigene <see cref="UI.Style"/>; er liegt über dem Standard-Style des Themes.</summary>
 	public static readonly WellavikProperty<Style?> StyleProperty = WellavikProperty.Register<FrameworkElement, Style?>(
-		nameof(Style), new PropertyMetadata<Style?>(null)
-		{
-			Validierung = static s => s is null || typeof(FrameworkElement).IsAssignableFrom(s.TargetType),
-			Geaendert = static (o, _, neu) => ((FrameworkElement)o).StilGewechselt(neu)
-		});
+		nameof(Style), new PropertyMetadata<Style?>(null) { Geaendert = static (o, _, neu) => ((FrameworkElement)o).StilGewechselt(neu) });
 
 	/// <summary>Das Theme des Teilbaums; vererbt, ohne Wert gilt <see cref="UI.Theme.Standard"/>.</summary>
 	public static readonly WellavikProperty<Theme?> ThemeProperty = WellavikProperty.Register<FrameworkElement, Theme?>(
@@ -84,11 +79,6 @@ public class FrameworkElement : UIElement
 
 	/// <summary>Die Größe, die der Inhalt vor dem Beschneiden auf die Höchstmaße wünschte (ohne Außenabstand).</summary>
 	private Size _unbeschnitten;
-
-	public FrameworkElement()
-	{
-		Lizenzwaechter.Pruefe(GetType());
-	}
 
 	// ---- Größe, Abstand, Ausrichtung -------------------------------------------
 

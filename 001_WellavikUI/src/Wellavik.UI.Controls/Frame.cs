@@ -1,4 +1,5 @@
 using Wellavik.UI.Animation;
+using Wellavik.UI.Automation;
 using Wellavik.UI.Ereignisse;
 
 namespace Wellavik.UI.Controls;

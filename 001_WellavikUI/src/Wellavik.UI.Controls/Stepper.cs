@@ -14,7 +14,7 @@ public sealed class Stepper : RangeBase
 		FocusableProperty.OverrideMetadata(typeof(Stepper), true);
 		Ereignisse.EventManager.RegisterClassHandler<KeyEventArgs>(typeof(Stepper), KeyDownEvent, (s, e) =>
 		{
-			if (e.Handled || e.Modifikatoren != Modifikatoren.Keine)
+			if (e.Handled || e.Modifikatoren != ModifierKeys.None)
 				return;
 			int richtung = Schreibrichtung.Waagrecht((Stepper)s, e.Key) switch { Key.Up or Key.Right => 1, Key.Left or Key.Down => -1, _ => 0 };
 			if (richtung == 0)

@@ -373,6 +373,11 @@ public partial class Window : ContentControl {
         }
     }
 
+    /// <summary>Die gewünschte Größe: <see cref="FrameworkElement.Width"/> und <see cref="FrameworkElement.Height"/>, wo gesetzt, sonst die <see cref="StandardGroesse"/>.</summary>
+    internal Size Wunschgroesse => new(
+        double.IsNaN(Width) ? StandardGroesse.Width : Width,
+        double.IsNaN(Height) ? StandardGroesse.Height : Height);
+
     /// <summary>
     /// Gibt die Größe an den Host weiter, außer bei der Übernahme vom Host (SPEC §9.5, Schluss 11).
     /// </summary>
@@ -457,7 +462,7 @@ public partial class Window : ContentControl {
     /// Die Fenster, die diesem gehören (SPEC §12.4).
     /// </summary>
     public IReadOnlyList<Window> OwnedWindows => _besessene is { Count: > 0 } b
-        ? new WrittenList<Window>(b.ToArray())
+        ? new System.Collections.ObjectModel.ReadOnlyCollection<Window>(b.ToArray())
         : Array.Empty<Window>();
 
     /// <summary>Ob gerade eine Bitte um Schließen läuft.</summary>
@@ -631,6 +636,9 @@ public partial class Window : ContentControl {
 
     /// <summary>Wenn der Host eine geänderte Lage meldet (SPEC §13.42).</summary>
     public event EventHandler? LocationChanged;
+
+    /// <summary>Ob das Fenster eine Lage auf dem Hostbildschirm hat: <see cref="Left"/> und <see cref="Top"/> sind gesetzt.</summary>
+    internal bool HatLage => !double.IsNaN(Left) && !double.IsNaN(Top);
 
     /// <summary>Gültig sind <c>NaN</c> und endliche Werte bis <c>±1.000.000</c> DIP (SPEC §12.3).</summary>
     private static bool GueltigeLage(double wert) =>

@@ -1,4 +1,3 @@
-using Wellavik.UI.Graphics.Rendering;
 using Wellavik.UI.Media;
 using Wellavik.UI.Text;
 

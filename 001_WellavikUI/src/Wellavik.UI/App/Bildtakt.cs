@@ -12,7 +12,7 @@ namespace Wellavik.UI.App;
 public sealed class Bildtakt
 {
 	/// <summary>Der Abstand der Bilder, solange Animationen laufen.</summary>
-	public const int TaktMs = 16;
+	private const int TaktMs = 16;
 
 	private readonly Fensterwurzel _wurzel;
 	private readonly Func<Size> _groesse;
@@ -20,6 +20,7 @@ public sealed class Bildtakt
 	private readonly Dispatcher _dispatcher;
 	private readonly DispatcherTimer _zeitgeber;
 	private bool _angefordert;
+	private bool _beendet;
 
 	/// <summary>Beginnt den Takt der Wurzel <paramref name="wurzel"/> am Dispatcher dieses Threads.</summary>
 	/// <param name="wurzel">Die Wurzel des Fensters.</param>
@@ -44,15 +45,17 @@ public sealed class Bildtakt
 	/// <summary>Reiht ein Bild ein, wenn noch keines eingereiht ist.</summary>
 	public void Fordere()
 	{
-		if (_angefordert)
+		if (_angefordert || _beendet)
 			return;
 		_angefordert = true;
 		_dispatcher.Post(DispatcherPrioritaet.Rendern, Zeichne);
 	}
 
-	/// <summary>Zeichnet sofort ein Bild und gibt es dem Host.</summary>
+	/// <summary>Zeichnet sofort ein Bild und gibt es dem Host; nach <see cref="Beende"/> keines mehr.</summary>
 	public void Zeichne()
 	{
+		if (_beendet)
+			return;
 		_angefordert = false;
 		_zeitgeber.Stop();
 		var (bild, schmutz) = _wurzel.Bild(_dispatcher.Uhr.Jetzt, _groesse());
@@ -68,6 +71,6 @@ public sealed class Bildtakt
 		_wurzel.BildAngefordert -= Fordere;
 		_wurzel.Eingabe.TaktAngefordert -= Fordere;
 		_zeitgeber.Stop();
-		_angefordert = true;
+		_beendet = true;
 	}
 }

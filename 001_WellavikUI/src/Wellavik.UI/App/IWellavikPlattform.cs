@@ -6,7 +6,7 @@ namespace Wellavik.UI.App;
 /// <summary>
 /// Die Plattform, auf der eine Anwendung läuft: sie zeigt die Fenster und liefert die Eingaben.
 /// <see cref="WellavikApp.Starte(WellavikAnwendung)"/> nimmt die Plattform der Baugruppe
-/// <see cref="WellavikApp.Plattformbaugruppe"/>, die das Programm mitbringt.
+/// <c>Wellavik.UI.Headless</c>, die das Programm mitbringt.
 /// </summary>
 public interface IWellavikPlattform
 {

@@ -12,9 +12,10 @@ namespace Wellavik.UI.App;
 public static class WellavikApp
 {
 	/// <summary>Der Name der Baugruppe, deren <see cref="IWellavikPlattform"/> der Start ohne genannte Plattform nimmt.</summary>
-	public const string Plattformbaugruppe = "Wellavik.UI.Headless";
+	private const string Plattformbaugruppe = "Wellavik.UI.Headless";
 
-	/// <summary>Startet die Anwendung auf der Plattform, die das Programm mitbringt.</summary>
+	/// <summary>Startet die Anwendung auf der Plattform, die das Programm mitbringt: die Baugruppe
+	/// <c>Wellavik.UI.Headless</c> mit ihrer Umsetzung von <see cref="IWellavikPlattform"/>.</summary>
 	/// <returns>Der Rückgabewert des Programms: 0, der Wert aus <see cref="WellavikAnwendung.Beende"/>,
 	/// oder 1, wenn eine Ausnahme unbehandelt blieb.</returns>
 	public static int Starte(WellavikAnwendung anwendung)

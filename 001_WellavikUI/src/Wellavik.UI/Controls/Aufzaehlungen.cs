@@ -319,7 +319,8 @@ public enum FlyoutPlacementMode : byte
     Bottom,
     Left,
     Right,
-    Full
+    Full,
+    Middle
 }
 
 public enum FontStyle : byte
@@ -837,7 +838,10 @@ public enum Standardtext : byte
     Fett,
     FettKursiv,
     Unterstrichen,
-    Durchgestrichen
+    Durchgestrichen,
+
+    // Die Namen, unter denen Aufrufer dieselben Texte nennen.
+    SymbolInfo = Information, SymbolWarnung = Warnung, SymbolFehler = Fehler, SymbolSchild = Schild, DatumAusserhalbBereich = DatumAusserhalb,
 }
 
 public enum StretchDirection : byte

@@ -38,7 +38,7 @@ public partial class Chip
 
 	private void TasteRunter (KeyEventArgs e)
 	{
-		if (e.Handled || !ReferenceEquals (e.Source, this) || e.Modifikatoren != EingabeModifikatoren.Keine)
+		if (e.Handled || !ReferenceEquals (e.Source, this) || e.Modifikatoren != ModifierKeys.None)
 			return;
 		if (e.Key is not (Key.Back or Key.Delete))
 			return;

@@ -1,13 +1,10 @@
 using Wellavik.UI.Automation;
-using Wellavik.UI.Darstellung;
 using Wellavik.UI.Ereignisse;
 using Wellavik.UI.Eigenschaften;
 using Wellavik.UI.Eingabe;
-using Wellavik.UI.Geometrie;
 using Wellavik.UI.Input;
 using Wellavik.UI.Layout;
 using Wellavik.UI.Lauf;
-using Wellavik.UI.Renderer;
 using System;
 using System.Buffers;
 using System.Collections;

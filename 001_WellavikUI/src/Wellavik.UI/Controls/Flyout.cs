@@ -1,5 +1,4 @@
 using Wellavik.UI;
-using Wellavik.UI.Anordnung;
 using Wellavik.UI.Eingabe;
 using Wellavik.UI.Layout;
 using Wellavik.UI.Markup;

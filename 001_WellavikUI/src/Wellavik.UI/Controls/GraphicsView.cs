@@ -139,6 +139,19 @@ internal sealed partial class Zeichenleinwand : ICanvas
 
 	public const int MaxZustaende = 256;
 
+	/// <summary>Die Leinwand für einen Zeichenlauf von <paramref name="ansicht"/> in <paramref name="context"/>, mit dem Grundzustand: schwarzer Strich der Stärke 1, weiße Füllung, schwarze Schrift in 12 px, volle Deckkraft.</summary>
+	public Zeichenleinwand(GraphicsView ansicht, DrawingContext context)
+	{
+		_ansicht = ansicht;
+		_context = context;
+		StrokeColor = Color.FromRgb(0, 0, 0);
+		StrokeSize = 1;
+		FillColor = Color.FromRgb(255, 255, 255);
+		FontColor = Color.FromRgb(0, 0, 0);
+		FontSize = 12;
+		Alpha = 1;
+	}
+
 	private readonly Stack<Zustand> _gespeichert = [];
 	private int _tiefe;
 

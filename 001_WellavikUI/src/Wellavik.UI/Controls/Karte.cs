@@ -1,5 +1,4 @@
 using Wellavik.UI;
-using Wellavik.UI.Anordnung;
 using Wellavik.UI.Automation;
 using Wellavik.UI.Ereignisse;
 using Wellavik.UI.Eingabe;
@@ -79,17 +78,17 @@ public class Card : ContentControl
         // Schattenrand — um die Erhebung nach unten versetzt, Pinsel je Erhebungsstufe
         Border karte = new();
         k.Binde(karte, Border.CornerRadiusProperty, CornerRadiusProperty);
-        k.Binde(karte, FrameworkElement.MarginProperty, c => new Thickness(0, ((Card)c).Elevation, 0, -((Card)c).Elevation), ElevationProperty);
-        k.Binde(karte, Border.BackgroundProperty, c => Schatten(((Card)c).Elevation), ElevationProperty);
+        k.Binde(karte, FrameworkElement.MarginProperty, c => new Thickness(0, ((Card)c).Elevation, 0, -((Card)c).Elevation), zustände: ElevationProperty);
+        k.Binde(karte, Border.BackgroundProperty, c => Schatten(((Card)c).Elevation), zustände: ElevationProperty);
 
         // Kopf — fettgedruckt, nur bei belegt
         ContentPresenter kopf = new() { Margin = new Thickness(0, 0, 0, 8) };
         kopf.SetValue(TextElement.FontWeightProperty, 600);
         k.Binde(kopf, ContentPresenter.ContentProperty, HeaderProperty);
-        k.Binde(kopf, VisibilityProperty, c => ((Card)c).Header is null ? Visibility.Collapsed : Visibility.Visible, HeaderProperty);
+        k.Binde(kopf, VisibilityProperty, c => ((Card)c).Header is null ? Visibility.Collapsed : Visibility.Visible, zustände: HeaderProperty);
         ContentPresenter fuss = new() { Margin = new Thickness(0, 12, 0, 0) };
         k.Binde(fuss, ContentPresenter.ContentProperty, FooterProperty);
-        k.Binde(fuss, VisibilityProperty, c => ((Card)c).Footer is null ? Visibility.Collapsed : Visibility.Visible, FooterProperty);
+        k.Binde(fuss, VisibilityProperty, c => ((Card)c).Footer is null ? Visibility.Collapsed : Visibility.Visible, zustände: FooterProperty);
 
         StackPanel inhalt = new();
         inhalt.Children.Add(kopf);
@@ -104,11 +103,11 @@ public class Card : ContentControl
         k.Binde(kartenboden, Border.PaddingProperty, PaddingProperty);
         k.Binde(kartenboden, Border.CornerRadiusProperty, CornerRadiusProperty);
         k.Binde(kartenboden, Border.BorderThicknessProperty, BorderThicknessProperty);
-        k.Binde(kartenboden, Border.BorderBrushProperty, c => c.BorderBrush ?? c.FindResource<Brush>(ThemeFarben.Rand) ?? Hellgrau, BorderBrushProperty);
+        k.Binde(kartenboden, Border.BorderBrushProperty, c => c.BorderBrush ?? c.FindResource<Brush>(ThemeFarben.Rand) ?? Hellgrau, zustände: BorderBrushProperty);
         k.Binde(kartenboden, Border.BackgroundProperty,
             c => (c is Card { IsClickable: true } && c.IsPointerOver ? c.FindResource<Brush>(ThemeFarben.FlaecheUeber) : null)
                 ?? c.Background ?? c.FindResource<Brush>(ThemeFarben.Flaeche) ?? Weiss,
-            BackgroundProperty, IsPointerOverProperty, IsClickableProperty);
+            zustände: [BackgroundProperty, IsPointerOverProperty, IsClickableProperty]);
         return new Grid { Children = { karte, kartenboden, FluentVorlagen.Fokusrahmen(k) } };
     });
 
@@ -170,7 +169,7 @@ public class Card : ContentControl
 
     private void Taste(KeyEventArgs e)
     {
-        if (!IsClickable || e.Handled || e.Source != this || e.Modifikatoren != Tastenmodifikatoren.Keine) return;
+        if (!IsClickable || e.Handled || e.Source != this || e.Modifikatoren != ModifierKeys.None) return;
         if (e.Key != Key.Enter && e.Key != Key.Space || e.Wiederholung) return;
         e.Handled = true;
         if (IsEnabled)

@@ -389,7 +389,7 @@ namespace Wellavik.UI.Controls
 
         private void Taste(KeyEventArgs e)
         {
-            if (e.Handled || e.Modifikatoren != Modifikatoren.Keine) return;
+            if (e.Handled || e.Modifikatoren != ModifierKeys.None) return;
             switch (e.Key)
             {
                 case Key.Up: Schritt(SmallChange); e.Handled = true; break;

@@ -20,6 +20,8 @@ internal sealed class BereichsGriffAutomationPeer : UIElementAutomationPeer, IRa
 {
     private BereichsGriff griff;
 
+    public BereichsGriffAutomationPeer(BereichsGriff owner) : base(owner) => griff = owner;
+
     private RangeSlider Regler => griff.Regler;
 
     private bool Oben => !griff.IstUnten;

@@ -12,6 +12,8 @@ internal sealed class SchliessknopfAutomationPeer : ButtonBaseAutomationPeer
 {
     private Schliessknopf knopf;
 
+    public SchliessknopfAutomationPeer(Schliessknopf owner) : base(owner) => knopf = owner;
+
     public override string? GetName()
     {
         var name = base.GetName();

@@ -1,6 +1,5 @@
 using Wellavik.UI.Ereignisse;
 using Wellavik.UI.Eingabe;
-using Wellavik.UI.Inhalt;
 using Wellavik.UI.Markup;
 using Wellavik.UI.Media;
 

@@ -1,5 +1,4 @@
 using System.Text;
-using Wellavik.UI.Graphics;
 
 namespace Wellavik.UI.Controls;
 

@@ -72,7 +72,6 @@ public class ScrollViewer : FrameworkElement
 
 	static ScrollViewer()
 	{
-		UIElement.FocusableProperty.OverrideMetadata(typeof(ScrollViewer), true);
 		EventManager.RegisterClassHandler<PointerWheelEventArgs>(typeof(ScrollViewer), PointerWheelChangedEvent,
 			static (s, e) => ((ScrollViewer)s).Rad(e), false);
 		EventManager.RegisterClassHandler<KeyEventArgs>(typeof(ScrollViewer), KeyDownEvent,

@@ -23,11 +23,6 @@ public sealed class PathGeometry
 	private int _punktZahl;
 	private Rect? _grenzen;
 
-	/// <summary>Die leere Geometrie.</summary>
-	public PathGeometry() : this([], [], FillRule.NonZero)
-	{
-	}
-
 	/// <summary>
 	/// Die Geometrie aus den Befehlen und ihren Punkten; beide Felder werden übernommen,
 	/// nicht kopiert.
@@ -587,10 +582,16 @@ public sealed class PathGeometry
 			fehler = null;
 			var regel = FillRule.EvenOdd;
 			Leerraum();
-			if (_stelle + 1 < _text.Length && _text[_stelle] == 'F' && _text[_stelle + 1] is '0' or '1')
+			if (_stelle < _text.Length && _text[_stelle] is 'F' or 'f')
 			{
-				regel = _text[_stelle + 1] == '1' ? FillRule.NonZero : FillRule.EvenOdd;
-				_stelle += 2;
+				_stelle++;
+				Leerraum();
+				if (_stelle >= _text.Length || _text[_stelle] is not ('0' or '1'))
+				{
+					fehler = $"Pfaddaten: nach F steht 0 oder 1, an Stelle {_stelle + 1}.";
+					return null;
+				}
+				regel = _text[_stelle++] == '1' ? FillRule.NonZero : FillRule.EvenOdd;
 			}
 			var g = new PathGeometry([], [], regel, true);
 			var aktuell = default(Point);
@@ -615,6 +616,11 @@ public sealed class PathGeometry
 				else
 				{
 					_stelle++;
+				}
+				if (g._befehlZahl == 0 && befehl is not ('M' or 'm'))
+				{
+					fehler = $"Pfaddaten: sie beginnen mit M, nicht mit „{befehl}“.";
+					return null;
 				}
 				var relativ = char.IsLower(befehl);
 				var basis = relativ ? aktuell : default;

@@ -9,9 +9,9 @@ public readonly struct Point : IEquatable<Point>
 		Y = y;
 	}
 
-	public double X { get; }
+	public double X { get; init; }
 
-	public double Y { get; }
+	public double Y { get; init; }
 
 	public bool Equals(Point other) => X.Equals(other.X) && Y.Equals(other.Y);
 
@@ -22,10 +22,6 @@ public readonly struct Point : IEquatable<Point>
 	public static bool operator ==(Point a, Point b) => a.Equals(b);
 
 	public static bool operator !=(Point a, Point b) => !a.Equals(b);
-
-	public static Point operator +(Point a, Point b) => new(a.X + b.X, a.Y + b.Y);
-
-	public static Point operator -(Point a, Point b) => new(a.X - b.X, a.Y - b.Y);
 
 	public override string ToString() => FormattableString.Invariant($"{X},{Y}");
 }

@@ -154,8 +154,8 @@ public sealed class Schrift
 	/// <summary>Ob die Schrift Variationsachsen hat (fvar).</summary>
 	public bool IstVariabel { get; }
 
-	/// <summary>Die Achsenwerte einer Instanz; leer bei der Grundinstanz.</summary>
-	public Schriftvariationen? Variationen { get; private set; }
+	/// <summary>Die Achsenwerte einer Instanz; <see langword="null"/> bei der Grundinstanz.</summary>
+	internal Schriftvariationen? Variationen { get; private set; }
 
 	/// <summary>Woher die Schrift stammt.</summary>
 	internal SchriftHerkunft Herkunft { get; }

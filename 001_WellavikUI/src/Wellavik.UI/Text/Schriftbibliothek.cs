@@ -22,11 +22,6 @@ public sealed class Schriftbibliothek
 	private Schrift[] _eintraege = [];
 	private readonly Dictionary<(int Zeichen, Schrift Grund), Schrift> _fuerZeichen = [];
 
-	/// <summary>Eine Bibliothek mit den Grenzen 128 MB je Datei, 10000 Dateien und 20000 Schriften.</summary>
-	public Schriftbibliothek() : this(134217728L, 10000, 20000)
-	{
-	}
-
 	/// <param name="maxBytes">Die größte Schriftdatei, die aufgenommen wird.</param>
 	/// <param name="maxDateien">Die meisten Dateien, die <see cref="DurchsucheSystemschriften"/> liest.</param>
 	/// <param name="maxSchriften">Die meisten Schriften der Bibliothek; weitere werden übergangen.</param>
@@ -53,7 +48,8 @@ public sealed class Schriftbibliothek
 	public void DurchsucheSystemschriften()
 	{
 		var dateien = new List<string>();
-		var optionen = new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 };
+		// Verknüpfte Verzeichnisse können Schleifen bilden: die Tiefe ist begrenzt.
+		var optionen = new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0, MaxRecursionDepth = 16 };
 		foreach (var verzeichnis in Systemverzeichnisse())
 		{
 			if (!Directory.Exists(verzeichnis)) continue;
@@ -183,7 +179,7 @@ public sealed class Schriftbibliothek
 	{
 		long punkte = (s.Kursiv == kursiv ? 0 : 1_000_000) + Math.Abs(s.Breite - breite) * 10_000L;
 		int unterschied = s.Gewicht - gewicht;
-		// Wie bei CSS: ab 500 lieber schwerer, darunter lieber leichter.
+		// Bei gleichem Abstand wie bei CSS: ab 500 der schwerere Schnitt, darunter der leichtere.
 		bool richtung = gewicht >= 500 ? unterschied >= 0 : unterschied <= 0;
 		return punkte + Math.Abs(unterschied) * 2L + (richtung ? 0 : 1);
 	}
@@ -194,6 +190,12 @@ public sealed class Schriftbibliothek
 		string ersatzname = Path.GetFileNameWithoutExtension(name.Replace('\\', '/').Split('/')[^1]);
 		try
 		{
+			if (daten.Length >= 4 && Schrift.U32(daten, 0) == Schrift.Kennung("wOFF"))
+			{
+				// WOFF: die Tabellen einzeln gepackt; entpackt ergeben sie die Schriftdatei, die dann neu gelesen wird.
+				daten = Entpacke(daten);
+				lader = null;
+			}
 			if (daten.Length >= 12 && Schrift.U32(daten, 0) == Schrift.Kennung("ttcf"))
 			{
 				uint anzahl = Schrift.U32(daten, 8);
@@ -219,6 +221,63 @@ public sealed class Schriftbibliothek
 			_fuerZeichen.Clear();
 		}
 		return neu.Count;
+	}
+
+	/// <summary>Baut aus einer WOFF-Datei (Version 1) die TrueType- oder OpenType-Datei, deren Tabellen sie gepackt enthält.</summary>
+	private static byte[] Entpacke(byte[] woff)
+	{
+		int anzahl = Schrift.U16(woff, 12);
+		var tabellen = new (uint Kennung, uint Pruefsumme, byte[] Daten)[anzahl];
+		for (int i = 0; i < anzahl; i++)
+		{
+			int p = 44 + 20 * i;
+			uint kennung = Schrift.U32(woff, p), anfang = Schrift.U32(woff, p + 4), gepackt = Schrift.U32(woff, p + 8),
+				laenge = Schrift.U32(woff, p + 12);
+			if ((long)anfang + gepackt > woff.Length || laenge > 1L << 28) throw new InvalidDataException("Eine WOFF-Tabelle reicht über das Dateiende.");
+			var daten = new byte[laenge];
+			if (gepackt >= laenge) Array.Copy(woff, anfang, daten, 0, laenge);
+			else
+			{
+				try
+				{
+					using var strom = new System.IO.Compression.ZLibStream(new MemoryStream(woff, (int)anfang, (int)gepackt),
+						System.IO.Compression.CompressionMode.Decompress);
+					strom.ReadExactly(daten);
+				}
+				catch (Exception ex) when (ex is IOException or EndOfStreamException)
+				{
+					throw new InvalidDataException("Eine WOFF-Tabelle lässt sich nicht entpacken.", ex);
+				}
+			}
+			tabellen[i] = (kennung, Schrift.U32(woff, p + 16), daten);
+		}
+		using var ziel = new MemoryStream();
+		void Schreibe(uint wert, int bytes)
+		{
+			for (int b = bytes - 1; b >= 0; b--) ziel.WriteByte((byte)(wert >> (8 * b)));
+		}
+		int potenz = 1, stufe = 0;
+		while (potenz * 2 <= anzahl) (potenz, stufe) = (potenz * 2, stufe + 1);
+		Schreibe(Schrift.U32(woff, 4), 4);
+		Schreibe((uint)anzahl, 2);
+		Schreibe((uint)potenz * 16, 2);
+		Schreibe((uint)stufe, 2);
+		Schreibe((uint)(anzahl * 16 - potenz * 16), 2);
+		long lage = 12 + 16L * anzahl;
+		foreach (var (kennung, pruefsumme, daten) in tabellen)
+		{
+			Schreibe(kennung, 4);
+			Schreibe(pruefsumme, 4);
+			Schreibe((uint)lage, 4);
+			Schreibe((uint)daten.Length, 4);
+			lage += (daten.Length + 3) & ~3;
+		}
+		foreach (var (_, _, daten) in tabellen)
+		{
+			ziel.Write(daten);
+			for (int rest = (4 - daten.Length % 4) % 4; rest > 0; rest--) ziel.WriteByte(0);
+		}
+		return ziel.ToArray();
 	}
 
 	/// <summary>Die Verzeichnisse, in denen das Betriebssystem Schriften ablegt.</summary>

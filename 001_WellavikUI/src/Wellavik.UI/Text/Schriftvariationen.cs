@@ -14,7 +14,7 @@ public sealed class Schriftvariationen
 	}
 
 	/// <summary>Die Achsen mit ihren Werten in der gelesenen Reihenfolge; eine doppelte Achse gilt mit dem letzten Wert.</summary>
-	public IReadOnlyList<(string Achse, double Wert)> Werte { get; }
+	internal IReadOnlyList<(string Achse, double Wert)> Werte { get; }
 
 	/// <summary>
 	/// Liest <c>"achse=wert"</c>-Paare, getrennt durch Leerraum oder Kommas. Unlesbare Paare werden übergangen.

@@ -11,7 +11,6 @@ using System;
 using System.Runtime.InteropServices;
 using Wellavik.UI.Themes;
 using Wellavik.UI.Imaging;
-using Wellavik.UI.Graphics;
 
 
 
@@ -25,7 +24,7 @@ internal static partial class FluentVorlagen
 	private static Style LeistenknopfStil => _leistenknopfStil ??= new Style(typeof(ButtonBase), ButtonStil)
 		.Setze(Control.TemplateProperty, LeistenknopfVorlage)
 		.Setze(Control.PaddingProperty, new Thickness(8, 4, 8, 4))
-		.Setze(Control.BorderThicknessProperty, default)
+		.Setze(Control.BorderThicknessProperty, default(Thickness))
 		.Setze(FrameworkElement.MarginProperty, new Thickness(1))
 		.Setze(FrameworkElement.MinHeightProperty, 28d);
 

@@ -444,6 +444,41 @@ public abstract partial class Shape : FrameworkElement, IWertelistenBeobachter
         return double.IsFinite(eng.X) && double.IsFinite(eng.Y) && double.IsFinite(eng.Width) && double.IsFinite(eng.Height);
     }
 
+    /// <summary>
+    /// Die Geometrie ohne die Figuren, die einen unendlichen oder undefinierten Punkt enthalten;
+    /// bleibt keine übrig, die leere.
+    /// </summary>
+    private static PathGeometry Saeubere(PathGeometry g)
+    {
+        var befehle = g.Verbs;
+        var punkte = g.Points;
+        var neueBefehle = new List<PathVerb>(befehle.Length);
+        var neuePunkte = new List<Point>(punkte.Length);
+        int p = 0;
+        for (int i = 0; i < befehle.Length;)
+        {
+            // Eine Figur reicht bis vor das nächste MoveTo.
+            int ende = i + 1;
+            while (ende < befehle.Length && befehle[ende] != PathVerb.MoveTo)
+                ende++;
+            int anfang = p;
+            bool endlich = true;
+            for (int j = i; j < ende; j++)
+            {
+                int zahl = befehle[j] switch { PathVerb.MoveTo or PathVerb.LineTo => 1, PathVerb.QuadraticTo => 2, PathVerb.CubicTo => 3, _ => 0 };
+                for (int k = 0; k < zahl; k++, p++)
+                    endlich &= double.IsFinite(punkte[p].X) && double.IsFinite(punkte[p].Y);
+            }
+            if (endlich)
+            {
+                neueBefehle.AddRange(befehle[i..ende]);
+                neuePunkte.AddRange(punkte[anfang..p]);
+            }
+            i = ende;
+        }
+        return neueBefehle.Count == 0 ? Leer : new PathGeometry(neueBefehle.ToArray(), neuePunkte.ToArray(), g.FillRule);
+    }
+
     private static double Fest(double w) => double.IsFinite(w) ? w : 0d;
 
     private static double Positiv(double w) => double.IsFinite(w) && w > 0d ? w : 0d;

@@ -29,7 +29,7 @@ public sealed class TextElement
     });
 
     public static readonly WellavikProperty<Brush?> ForegroundProperty =
-        WellavikProperty.RegisterAttached<TextElement, Brush?>(nameof(Foreground),
+        WellavikProperty.RegisterAttached<TextElement, Brush?>("Foreground",
             new PropertyMetadata<Brush?>(null)
             {
                 Inherits = true,
@@ -37,11 +37,11 @@ public sealed class TextElement
             });
 
     public static readonly WellavikProperty<string> FontFamilyProperty =
-        WellavikProperty.RegisterAttached<TextElement, string>(nameof(FontFamily),
+        WellavikProperty.RegisterAttached<TextElement, string>("FontFamily",
             new PropertyMetadata<string>("") { Inherits = true, Validierung = static w => w is not null, Geaendert = Neumessen });
 
     public static readonly WellavikProperty<double> FontSizeProperty =
-        WellavikProperty.RegisterAttached<TextElement, double>(nameof(FontSize),
+        WellavikProperty.RegisterAttached<TextElement, double>("FontSize",
             new PropertyMetadata<double>(double.NaN)
             {
                 Inherits = true,
@@ -53,7 +53,7 @@ public sealed class TextElement
     /// 1–1000, 400 normal.
     /// </summary>
     public static readonly WellavikProperty<int> FontWeightProperty =
-        WellavikProperty.RegisterAttached<TextElement, int>(nameof(FontWeight),
+        WellavikProperty.RegisterAttached<TextElement, int>("FontWeight",
             new PropertyMetadata<int>(400) { Inherits = true, Validierung = static w => w is >= 1 and <= 1000, Geaendert = Neumessen });
 
     public static readonly WellavikProperty<FontStyle> FontStyleProperty =
@@ -69,7 +69,7 @@ public sealed class TextElement
     /// Breitenstufe 1–9, die Stufen von OpenType: 1 sehr kompakt, 5 normal, 9 sehr weit.
     /// </summary>
     public static readonly WellavikProperty<int> FontStretchProperty =
-        WellavikProperty.RegisterAttached<TextElement, int>(nameof(FontStretch),
+        WellavikProperty.RegisterAttached<TextElement, int>("FontStretch",
             new PropertyMetadata<int>(5)
             {
                 Inherits = true,
@@ -81,7 +81,7 @@ public sealed class TextElement
     /// Variationsliste als Text <c>"wght=450 wdth=87.5"</c>. Eine statische Schrift übergeht sie stillschweigend.
     /// </summary>
     public static readonly WellavikProperty<string> FontVariationsProperty =
-        WellavikProperty.RegisterAttached<TextElement, string>(nameof(FontVariations),
+        WellavikProperty.RegisterAttached<TextElement, string>("FontVariations",
             new PropertyMetadata<string>("") { Inherits = true, Validierung = static w => w is not null, Geaendert = Neumessen });
 
     /// <summary>
@@ -149,6 +149,8 @@ public sealed class TextElement
 
         var italic = stil == FontStyle.Italic;
         var schrift = familie.Length > 0 ? bibliothek.Finde(familie, gewicht, breite, italic) : null;
+        // Eine unbekannte Familie fällt auf die des Themes zurück.
+        schrift ??= bibliothek.Finde(kontext.FindResource(Theme.Schriftfamilie, "") ?? "", gewicht, breite, italic);
         schrift ??= bibliothek.Rueckfall(gewicht, breite, italic);
 
         if (schrift is not null && schrift.IstVariabel && !string.IsNullOrEmpty(variationen))

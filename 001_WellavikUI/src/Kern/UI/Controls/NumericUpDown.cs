@@ -175,7 +175,7 @@ public class NumericUpDown : RangeBase
 
 	private void Taste(KeyEventArgs e)
 	{
-		if (e.Handled || e.Modifikatoren != TastenModifikatoren.Keine)
+		if (e.Handled || e.Modifikatoren != ModifierKeys.None)
 			return;
 		switch (e.Key)
 		{

@@ -20,10 +20,12 @@ public class ElementNotEnabledException : InvalidOperationException
 
     /// <summary>Prüft eine Bedienung: was nicht zugänglich ist, nimmt niemand entgegen,
     /// ob aus der Oberfläche oder von einer Hilfstechnik.</summary>
-    public static void WennInaktiv(UIElement element, string aktion)
+    /// <returns>Das geprüfte, aktive Element.</returns>
+    public static UIElement WennInaktiv(UIElement element, string aktion)
     {
         ArgumentNullException.ThrowIfNull(element);
         if (!element.IsEnabled)
             throw new ElementNotEnabledException(aktion + " ist nicht möglich: Das Element ist nicht aktiv.");
+        return element;
     }
 }

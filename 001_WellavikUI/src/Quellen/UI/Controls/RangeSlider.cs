@@ -2,11 +2,8 @@ using System;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using Wellavik.UI.Animation;
-using Wellavik.UI.Auswertung;
 using Wellavik.UI.Automation;
 using Wellavik.UI.Automation.Peers;
-using Wellavik.UI.Controls.Primitives;
-using Wellavik.UI.Controls.Vorlagen;
 using Wellavik.UI.Ereignisse;
 using Wellavik.UI.Eingabe;
 using Wellavik.UI.Layout;
@@ -615,7 +612,7 @@ public class RangeSlider : Control
     private void Taste(KeyEventArgs e)
     {
         var taste = Schreibrichtung.Waagrecht(this, e.Key);
-        if (e.Handled || e.Modifikatoren != Modifier.Kein || e.Source is null) return;
+        if (e.Handled || e.Modifikatoren != ModifierKeys.None || e.Source is null) return;
         bool oben;
         if (e.Source == _oben) oben = true;
         else if (e.Source == _unten) oben = false;

@@ -165,7 +165,7 @@ public class TabStrip : Selector, ITaktTeilnehmer
         ItemsHost?.InvalidateVisual();
         if (SelectedIndex >= 0 && ItemContainerGenerator.ContainerFromIndex(SelectedIndex) is FrameworkElement reiter)
         {
-            reiter.BringIntoView();
+            BringIndexIntoView(SelectedIndex);
         }
     }
 

@@ -136,21 +136,19 @@ namespace Wellavik.UI.Layout
                     switch (GetDock(kind))
                     {
                         case Dock.Left:
-                            platz.Width = gemessen.Width;
+                            platz = new Rect(platz.X, platz.Y, gemessen.Width, platz.Height);
                             links = Summe(links, gemessen.Width);
                             break;
                         case Dock.Right:
-                            platz.X = Rest(Rest(endgroesse.Width, rechts), gemessen.Width);
-                            platz.Width = gemessen.Width;
+                            platz = new Rect(Rest(Rest(endgroesse.Width, rechts), gemessen.Width), platz.Y, gemessen.Width, platz.Height);
                             rechts = Summe(rechts, gemessen.Width);
                             break;
                         case Dock.Top:
-                            platz.Height = gemessen.Height;
+                            platz = new Rect(platz.X, platz.Y, platz.Width, gemessen.Height);
                             oben = Summe(oben, gemessen.Height);
                             break;
                         default:
-                            platz.Y = Rest(Rest(endgroesse.Height, unten), gemessen.Height);
-                            platz.Height = gemessen.Height;
+                            platz = new Rect(platz.X, Rest(Rest(endgroesse.Height, unten), gemessen.Height), platz.Width, gemessen.Height);
                             unten = Summe(unten, gemessen.Height);
                             break;
                     }

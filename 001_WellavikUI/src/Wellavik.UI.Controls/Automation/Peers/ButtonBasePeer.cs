@@ -17,7 +17,7 @@ public class ButtonBaseAutomationPeer : UIElementAutomationPeer, IInvokeProvider
     /// <inheritdoc />
     public void Invoke()
     {
-        _ = ElementNotEnabledException.WennInaktiv(Owner, "Auslösen");
+        ElementNotEnabledException.WennInaktiv(Owner, "Auslösen");
         ((ButtonBase)Owner).KlickeDurchAutomation();
     }
 }
@@ -70,7 +70,7 @@ public class ToggleButtonAutomationPeer : ButtonBaseAutomationPeer, IToggleProvi
     /// <inheritdoc />
     public void Toggle()
     {
-        _ = ElementNotEnabledException.WennInaktiv(Owner, "Umschalten");
+        ElementNotEnabledException.WennInaktiv(Owner, "Umschalten");
         ((ToggleButton)Owner).SchalteDurchAutomation();
     }
 }

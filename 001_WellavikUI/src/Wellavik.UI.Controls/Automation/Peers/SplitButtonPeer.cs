@@ -41,14 +41,14 @@ public class SplitButtonAutomationPeer : UIElementAutomationPeer, IInvokeProvide
     /// <inheritdoc />
     public void Invoke()
     {
-        _ = ElementNotEnabledException.WennInaktiv(Owner, "Auslösen");
+        ElementNotEnabledException.WennInaktiv(Owner, "Auslösen");
         Knopf.LoeseHauptteilAus();
     }
 
     /// <inheritdoc />
     public void Expand()
     {
-        _ = ElementNotEnabledException.WennInaktiv(Owner, "Aufklappen");
+        ElementNotEnabledException.WennInaktiv(Owner, "Aufklappen");
         Knopf.OeffneKlappe();
     }
 
@@ -80,7 +80,7 @@ public class ToggleSplitButtonAutomationPeer : SplitButtonAutomationPeer, IToggl
     /// <inheritdoc />
     public void Toggle()
     {
-        _ = ElementNotEnabledException.WennInaktiv(Owner, "Umschalten");
+        ElementNotEnabledException.WennInaktiv(Owner, "Umschalten");
         ToggleSplitButton knopf = (ToggleSplitButton)Owner;
         knopf.IsChecked = !knopf.IsChecked;
     }
@@ -119,7 +119,7 @@ public class DropDownButtonAutomationPeer : ButtonBaseAutomationPeer, IExpandCol
     /// <inheritdoc />
     public void Expand()
     {
-        _ = ElementNotEnabledException.WennInaktiv(Owner, "Aufklappen");
+        ElementNotEnabledException.WennInaktiv(Owner, "Aufklappen");
         Knopf.OeffneKlappe();
     }
 

@@ -1,3 +1,5 @@
+using CMedia = Wellavik.UI.Media;
+
 namespace Wellavik.UI.Controls.Dokumente;
 
 /// <summary>

@@ -331,7 +331,7 @@ namespace Wellavik.UI.Controls
 
 		private void TasteRunter(KeyEventArgs e)
 		{
-			if (e.Handled || e.Key != Key.Enter || e.Modifikatoren != Modifikatoren.None || e.Source != _text)
+			if (e.Handled || e.Key != Key.Enter || e.Modifikatoren != ModifierKeys.None || e.Source != _text)
 			{
 				return;
 			}

@@ -12,9 +12,15 @@ namespace Wellavik.UI;
 /// <typeparam name="T">Datentyp des Wertes an diesem Pfad.</typeparam>
 /// <param name="Pfad">Pfad, der am Datenkontext gelesen wird.</param>
 /// <param name="Wert">Wert, den der Pfad annehmen muss.</param>
-public sealed record DatenBedingung<TQuelle, T>(IBindingPath<TQuelle, T> Pfad, T Wert) : Bedingung
+public sealed class DatenBedingung<TQuelle, T>(IBindingPath<TQuelle, T> Pfad, T Wert) : Bedingung(FrameworkElement.DataContextProperty)
     where TQuelle : class
 {
+    /// <summary>Pfad, der am Datenkontext gelesen wird.</summary>
+    public IBindingPath<TQuelle, T> Pfad { get; } = Pfad;
+
+    /// <summary>Wert, den der Pfad annehmen muss.</summary>
+    public T Wert { get; } = Wert;
+
     internal override object? WertAlsObjekt => Wert;
     internal override bool Teilbar => false;
 

@@ -356,7 +356,7 @@ public class TerminalView : Control
             _angesagt = _puffer.Stand;
         }
         if (meldung.Length > 0)
-            Automation.AutomationBeobachtung.Meldung(this, meldung.ToString(), Automation.AutomationLiveSetting.Polite);
+            Wellavik.UI.Automation.AutomationBeobachtung.Meldung(this, meldung.ToString(), Wellavik.UI.Automation.AutomationLiveSetting.Polite);
     }
 
     private (long Stand, long Verworfen, string Text, int[] Anfang) _barriere = (-1, -1, "", Array.Empty<int>());

@@ -1,6 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
 
-using Wellavik.UI.Graphics.Collections;
 using Wellavik.UI.Media;
 using Wellavik.UI.Text;
 

@@ -1,7 +1,5 @@
-using Wellavik.UI.Anzeige;
 using Wellavik.UI.Animation;
 using Wellavik.UI.Eingabe;
-using Wellavik.UI.Zeichnen;
 using System;
 namespace Wellavik.UI.Controls.Charts
 {
