@@ -216,7 +216,7 @@ internal sealed class Aufgabenfenster : Dialogfenster
 
     private void TasteRunter(object? sender, KeyEventArgs e)
     {
-        if (e.Handled || e.Modifikatoren != ModifikatorTasten.Keine || _beendet) return;
+        if (e.Handled || e.Modifikatoren != ModifierKeys.None || _beendet) return;
 
         if (e.Key == Key.F1)
         {

@@ -243,5 +243,5 @@ internal sealed class Monatsblock
     public Monatsblock(int index) => Index = index;
 
     public int Index { get; }
-    public required Kalendermonat Host { get; init; }
+    public Kalendermonat? Host { get; init; }
 }

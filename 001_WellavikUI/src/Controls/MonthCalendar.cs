@@ -1,5 +1,3 @@
-using Wellavik.UI.Input;
-
 namespace Wellavik.UI.Controls;
 
 /// <summary>

@@ -707,7 +707,7 @@ public class TextBlock : FrameworkElement
         /// <summary>Die Eingabetaste ohne Umschalttasten löst den Verweis aus.</summary>
         private void TasteRunter(KeyEventArgs e)
         {
-            if (e.Handled || e.Source != this || e.Key != Key.Enter || e.Modifikatoren != Tastenmodifikatoren.Keine) return;
+            if (e.Handled || e.Source != this || e.Key != Key.Enter || e.Modifikatoren != ModifierKeys.None) return;
             e.Handled = true;
             Ausloesen();
         }

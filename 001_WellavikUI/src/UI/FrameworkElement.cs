@@ -342,6 +342,9 @@ public class FrameworkElement : UIElement
 		if (ReferenceEquals(alt, neu))
 			return;
 		WendeThemeStilAn();
+		// Derselbe Style kann in beiden Themes stehen; seine Ressourcen kommen jetzt aus dem neuen.
+		_themeStil?.Wende();
+		_stil?.Wende();
 		OnThemeChanged(alt, neu);
 	}
 

@@ -117,7 +117,7 @@ public class Page : UserControl
     /// <summary>Neue Seite mit der Automatisierungsrolle Gruppe ([SP2.9]).</summary>
     public Page()
     {
-        Automation.Rolle = AutomationRolle.Gruppe;
+        Automation.Rolle = Wellavik.UI.Automation.AutomationRolle.Gruppe;
     }
 
     /// <summary>Überschrift der Seite.</summary>

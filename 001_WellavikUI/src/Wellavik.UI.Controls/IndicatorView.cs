@@ -53,7 +53,7 @@ public sealed class IndicatorView : Control
 		Ereignisse.EventManager.RegisterClassHandler<KeyEventArgs>(typeof(IndicatorView), KeyDownEvent, (s, e) =>
 		{
 			IndicatorView ansicht = (IndicatorView)s;
-			if (e.Handled || e.Modifikatoren != Modifikatoren.Keine)
+			if (e.Handled || e.Modifikatoren != ModifierKeys.None)
 				return;
 			int ziel = Schreibrichtung.Waagrecht(ansicht, e.Key) switch { Key.Left => ansicht.Position - 1, Key.Right => ansicht.Position + 1, _ => -1 };
 			if (ziel is < 0 || ziel >= ansicht.Count)

@@ -1,5 +1,3 @@
-using Wellavik.UI.Localization;
-
 namespace Wellavik.UI.Controls;
 
 /// <summary>

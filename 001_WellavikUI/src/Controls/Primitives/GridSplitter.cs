@@ -526,7 +526,7 @@ public class GridSplitter : Thumb
         // Pfeiltasten gelten relativ zur Schreibrichtung.
         Key taste = Schreibrichtung.Waagrecht(this, e.Key);
 
-        if (e.Handled || e.Modifikatoren != TastenModifikatoren.Keine)
+        if (e.Handled || e.Modifikatoren != ModifierKeys.None)
             return;
 
         // Escape: laufendes Ziehen abbrechen und die alten Längen herstellen.

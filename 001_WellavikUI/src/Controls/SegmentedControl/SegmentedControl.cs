@@ -339,7 +339,7 @@ public class SegmentedControl : Selector
 		Key taste = Schreibrichtung.Waagrecht(this, e.Key);
 
 		// nur ungehandelte Tasten ohne Modifikatoren auf eigenen Segmenten
-		if (e.Handled || e.Modifikatoren != Modifikatoren.Keiner
+		if (e.Handled || e.Modifikatoren != ModifierKeys.None
 			|| e.Source is not SegmentedControlItem gedrueckt
 			|| ItemsControl.ItemsControlFromItemContainer(gedrueckt) != this)
 		{

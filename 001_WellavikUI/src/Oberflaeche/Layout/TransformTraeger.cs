@@ -48,6 +48,20 @@ internal sealed class TransformTraeger : FrameworkElement
         }
     }
 
+    /// <summary>Misst das getragene Element; der Träger wünscht, was es wünscht.</summary>
+    protected override Size MeasureOverride(Size verfuegbar)
+    {
+        _kind?.Measure(verfuegbar);
+        return _kind?.DesiredSize ?? default;
+    }
+
+    /// <summary>Legt das getragene Element über die ganze Fläche des Trägers; der Transform wirkt darüber.</summary>
+    protected override Size ArrangeOverride(Size endgroesse)
+    {
+        _kind?.Arrange(new Rect(0, 0, endgroesse.Width, endgroesse.Height));
+        return endgroesse;
+    }
+
     /// <summary>Das Element selbst wird vom Treffertest nie getroffen.</summary>
     protected override bool HitTestCore(Point lokal) => false;
 

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Linq;
-using Wellavik.UI.Daten;
 using Wellavik.UI.Eingabe;
 using Wellavik.UI.Ereignisse;
 
@@ -787,7 +786,7 @@ public class TreeDataGrid : DataGrid
     {
         var taste = Schreibrichtung.Waagrecht(this, e.Key);
 
-        if (e.Handled || IsEditing || e.Modifikatoren != Modifikatoren.Keine)
+        if (e.Handled || IsEditing || e.Modifikatoren != ModifierKeys.None)
             return;
 
         var zeile = CurrentCell.Zeile < 0 ? SelectedIndex : CurrentCell.Zeile;

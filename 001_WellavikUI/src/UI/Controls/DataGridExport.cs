@@ -30,7 +30,7 @@ public static class DataGridExport
     /// </param>
     /// <param name="mitKopf">Schreibt bei CSV und TSV eine Kopfzeile mit den Spaltenüberschriften.</param>
     /// <param name="trennzeichen">
-    /// Das Trennzeichen. Bei <see cref="DataGridExportFormat.Tabs"/> wird es ignoriert.
+    /// Das Trennzeichen. Bei <see cref="DataGridExportFormat.Tsv"/> wird es ignoriert.
     /// </param>
     /// <param name="kultur">Nummernformat; <see langword="null"/> folgt der aktuellen Kultur.</param>
     /// <returns>
@@ -83,7 +83,7 @@ internal sealed class Tabellenausgabe
     {
         _grid = grid;
         _format = format;
-        _trenner = format == DataGridExportFormat.Tabs ? '\t' : trenner;
+        _trenner = format == DataGridExportFormat.Tsv ? '\t' : trenner;
         _kultur = kultur;
         for (int i = 0; i < grid.Columns.Count; i++)
         {
@@ -283,7 +283,7 @@ internal sealed class Tabellenausgabe
     /// </summary>
     private void Feld(ReadOnlySpan<char> text)
     {
-        if (_format == DataGridExportFormat.Tabs)
+        if (_format == DataGridExportFormat.Tsv)
         {
             // Im TSV wird nichts umschlossen; Tabulator und Zeilenwechsel werden zu Leerzeichen.
             foreach (char z in text)

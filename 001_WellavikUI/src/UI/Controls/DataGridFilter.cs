@@ -10,7 +10,7 @@ public readonly record struct Spaltenfilter(string Schluessel, FilterVergleich V
     /// Zerlegt den Freitext eines Auswahlfeldes: ein Vorsatzzeichen (<c>=</c> <c>&lt;&gt;</c>
     /// <c>&lt;</c> <c>&lt;=</c> <c>&gt;</c> <c>&gt;=</c>) bestimmt den Vergleich, der Rest
     /// ist der Wert. Ohne Vorsatzzeichen gilt der ganze Text als Wert für den Vergleich
-    /// <see cref="FilterVergleich.Wort"/>; ein leeres Feld ergibt <see langword="null"/>.
+    /// <see cref="FilterVergleich.Enthaelt"/>; ein leeres Feld ergibt <see langword="null"/>.
     /// </summary>
     public static (FilterVergleich Vergleich, string Wert)? Zerlege(string? text)
     {
@@ -24,6 +24,6 @@ public readonly record struct Spaltenfilter(string Schluessel, FilterVergleich V
                  })
             if (t.StartsWith(praefix, StringComparison.Ordinal))
                 return (wert, t[praefix.Length..].Trim());
-        return (FilterVergleich.Wort, t);
+        return (FilterVergleich.Enthaelt, t);
     }
 }

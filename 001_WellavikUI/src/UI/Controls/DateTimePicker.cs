@@ -1,10 +1,8 @@
 using System;
-using Wellavik.Global.Globalization;
 using Wellavik.UI.Automation;
 using Wellavik.UI.Eingabe;
 using Wellavik.UI.Ereignisse;
 using Wellavik.UI.Text;
-using Wellavik.UI.Text.Formating;
 
 namespace Wellavik.UI.Controls;
 

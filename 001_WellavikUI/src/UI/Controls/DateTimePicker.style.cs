@@ -1,11 +1,9 @@
 using System;
-using Wellavik.Global.Globalization;
 using Wellavik.UI.Automation;
 using Wellavik.UI.Automation.Peers;
 using Wellavik.UI.Eingabe;
 using Wellavik.UI.Ereignisse;
 using Wellavik.UI.Layout;
-using Wellavik.UI.Text.Formating;
 
 namespace Wellavik.UI.Controls;
 

@@ -84,7 +84,13 @@ public enum CodeArt : byte
     Operator,
     Typ,
     Funktion,
-    Variable
+    Variable,
+    /// <summary>Gewöhnlicher Text; dasselbe wie <see cref="Text"/>.</summary>
+    Normal = Text,
+    /// <summary>Ein Zeichenliteral; gefärbt wie eine <see cref="Zeichenkette"/>.</summary>
+    Zeichen = Zeichenkette,
+    /// <summary>Ein Abfrageparameter; gefärbt wie eine <see cref="Variable"/>.</summary>
+    Parameter = Variable
 }
 
 public enum CodeSchwere : byte
@@ -199,6 +205,12 @@ public enum DataGridRowDetailsVisibilityMode : byte
     Collapsed,
     Visible,
     VisibleWhenSelected
+}
+
+public enum DataGridSelectionMode : byte
+{
+    Single,
+    Extended
 }
 
 public enum DataGridSelectionUnit : byte
@@ -968,4 +980,77 @@ public enum TerminalCursorForm : byte
     Block,
     Unterstrich,
     Balken
+}
+
+/// <summary>Ergebnis eines Meldungsfensters: der Knopf, mit dem es geschlossen wurde.</summary>
+public enum MessageBoxResult : byte
+{
+    None,
+    OK,
+    Cancel,
+    Abort,
+    Retry,
+    Ignore,
+    Yes,
+    No,
+    TryAgain,
+    Continue
+}
+
+/// <summary>Die Knopfreihe eines Meldungsfensters.</summary>
+public enum MessageBoxButton : byte
+{
+    OK,
+    OKCancel,
+    AbortRetryIgnore,
+    YesNoCancel,
+    YesNo,
+    RetryCancel,
+    CancelTryContinue
+}
+
+/// <summary>Das Sinnbild eines Meldungsfensters.</summary>
+public enum MessageBoxImage : byte
+{
+    None,
+    Hand,
+    Question,
+    Exclamation,
+    Asterisk
+}
+
+/// <summary>Ergebnis eines Aufgabendialogs: der Knopf, mit dem er geschlossen wurde.</summary>
+public enum TaskDialogResult : byte
+{
+    None,
+    OK,
+    Cancel,
+    Abort,
+    Retry,
+    Ignore,
+    Yes,
+    No,
+    Close,
+    Help,
+    TryAgain,
+    Continue
+}
+
+/// <summary>Der mitgelieferte Filter einer <see cref="AutoCompleteBox"/>; <see cref="Custom"/> nimmt den eigenen.</summary>
+public enum AutoCompleteFilterMode : byte
+{
+    None,
+    StartsWith,
+    StartsWithCaseSensitive,
+    StartsWithOrdinal,
+    StartsWithOrdinalCaseSensitive,
+    Contains,
+    ContainsCaseSensitive,
+    ContainsOrdinal,
+    ContainsOrdinalCaseSensitive,
+    Equals,
+    EqualsCaseSensitive,
+    EqualsOrdinal,
+    EqualsOrdinalCaseSensitive,
+    Custom
 }

@@ -190,7 +190,7 @@ public class CheckedListBox : ListBox
     /// <param name="e">Der Anklick.</param>
     private void VorDruck(PointerEventArgs e)
     {
-        if (e.Handled || e.GeaenderteTaste != ZeigerTasten.Links || e.Modifikatoren != Modifikatoren.None) return;
+        if (e.Handled || e.GeaenderteTaste != ZeigerTasten.Links || e.Modifikatoren != ModifierKeys.None) return;
         CheckedListBoxItem eintrag = null;
         for (Visual v = e.Source as Visual; v != null && !ReferenceEquals(v, this); v = v.VisualParent)
         {
@@ -210,7 +210,7 @@ public class CheckedListBox : ListBox
     /// <param name="e">Der Tastendruck.</param>
     private void VorTaste(KeyEventArgs e)
     {
-        if (e.Handled || e.Key != Key.Space || e.Modifikatoren != Modifikatoren.None) return;
+        if (e.Handled || e.Key != Key.Space || e.Modifikatoren != ModifierKeys.None) return;
         int index = FokusIndex;
         if (index < 0 || index >= Items.Count) return;
         Schalte(index);

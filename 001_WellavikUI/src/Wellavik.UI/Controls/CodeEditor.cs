@@ -1386,7 +1386,7 @@ public class CodeEditor : Control
         Schriftbibliothek aus = TextElement.WirksameBibliothek(this);
         foreach (string familie in Festbreitenschriften)
         {
-            Schrift? s = aus.Finde(familie, GetValue(TextElement.FontWeightProperty), FontStretch.Normal, false);
+            Schrift? s = aus.Finde(familie, GetValue(TextElement.FontWeightProperty), 5, false);
             if (s is not null) return s;
         }
         return TextElement.LoeseSchrift(this, "monospace", GetValue(TextElement.FontWeightProperty), FontStyle.Normal);

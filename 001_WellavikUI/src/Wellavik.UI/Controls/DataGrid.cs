@@ -1,10 +1,7 @@
 using Wellavik.UI.Automation;
 using Wellavik.UI.Ereignisse;
-using Wellavik.UI.Eigenschaften;
 using Wellavik.UI.Eingabe;
-using Wellavik.UI.Input;
 using Wellavik.UI.Layout;
-using Wellavik.UI.Lauf;
 using System;
 using System.Buffers;
 using System.Collections;

@@ -67,7 +67,7 @@ public class DatePickerAutomationPeer : UIElementAutomationPeer, IValueProvider,
         bool unveraendert = Feld.Text == value;
         Feld.Text = value;
         if (unveraendert)
-            Feld.UebernimmWennGeaendert(erzwingen: true);
+            Feld.UebernimmWennGeaendert(fehlertextNeu: true);
     }
 
     public void Expand()

@@ -10,6 +10,13 @@ public sealed partial class FixedDocument
 {
     private Size? _groesse;
 
+    /// <summary>Die Größe jeder Seite in geräteunabhängigen Pixeln; ohne Vorgabe <see cref="FlowDocumentPageViewer.A4"/>.</summary>
+    public Size Seitengroesse
+    {
+        get => _groesse ?? FlowDocumentPageViewer.A4;
+        set => _groesse = value;
+    }
+
     /// <summary>Die Seiten in Reihenfolge.</summary>
     public List<PageContent> Pages { get; } = [];
 

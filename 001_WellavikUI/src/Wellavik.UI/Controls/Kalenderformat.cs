@@ -424,7 +424,7 @@ public sealed class Kalenderformat
         var index = 0;
         while (Musterzerleger.Naechster(muster, ref index, jahrVierstellig, out var teil))
         {
-            if (teil.Art == Musterteilart.WoertlichesZeichen)
+            if (teil.Art == MusterArt.Literal)
             {
                 for (var i = teil.InhaltStart; i < teil.InhaltEnde; i++)
                     schreiber.Zeichen(muster[i]);

@@ -110,7 +110,7 @@ public class NavigationViewItem : ContentControl
         EventManager.RegisterClassHandler<KeyEventArgs>(typeof(NavigationViewItem), KeyDownEvent, static (s, e) =>
         {
             var a = (NavigationViewItem)s;
-            if (e.Handled || e.Modifikatoren != Tastenmodifikatoren.Keine || e.Source != a) return;
+            if (e.Handled || e.Modifikatoren != ModifierKeys.None || e.Source != a) return;
             if (e.Key is Key.Enter or Key.Space) { e.Handled = true; a.NavigationsAnsicht?.Ausgeloest(a); }
         });
     }

@@ -1,5 +1,6 @@
 using System.Runtime.CompilerServices;
 using Wellavik.UI.Automation.Peers;
+using Wellavik.UI.Controls.Text;
 using Wellavik.UI.Ereignisse;
 using Wellavik.UI.Eingabe;
 using Wellavik.UI.Media;

@@ -1,4 +1,5 @@
 using System;
+using Wellavik.UI.Layout;
 
 namespace Wellavik.UI.Controls;
 

@@ -1,3 +1,4 @@
+using System.ComponentModel;
 namespace Wellavik.UI.Controls;
 
 using Wellavik.UI.Animation;

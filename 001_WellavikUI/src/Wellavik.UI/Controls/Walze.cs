@@ -567,10 +567,10 @@ internal sealed class WalzePeer : UIElementAutomationPeer
 /// Bedienhilfe einer Zeile: eine sichtbare Zeile mit Text ist ein auswählbarer
 /// Listeneintrag, die übrigen haben keine Rolle.
 /// </summary>
-internal sealed class WalzenzeilePeer : UIElementAutomationPeer,
+internal sealed class WalzenzeilePeer(Walzenzeile zeile) : UIElementAutomationPeer(zeile),
     Wellavik.UI.Automation.Provider.ISelectionItemProvider
 {
-    private Walzenzeile _zeile;
+    private Walzenzeile _zeile = zeile;
 
     private bool Sichtbar => _zeile.Stelle >= 1 && _zeile.Stelle <= _zeile.Walze.SichtbareZeilen
         && _zeile.Text.Length > 0;

@@ -20,7 +20,11 @@ internal static partial class FluentVorlagen
         /// <summary>
         /// Zeigt an, dass die Taste deaktiviert ist.
         /// </summary>
-        Aus
+        Aus,
+        /// <summary>
+        /// Zeigt an, dass die Taste ausgewählt ist.
+        /// </summary>
+        Ausgewaehlt
     }
 
     private readonly record struct SymbolDaten(Wellavik.UI.Media.PathGeometry Daten, RessourcenSchluessel<Wellavik.UI.Media.Brush> Farbe, Standardtext Name);

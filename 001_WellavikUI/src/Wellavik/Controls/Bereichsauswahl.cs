@@ -624,3 +624,13 @@ public sealed class Bereichsauswahl
 }
 
 public readonly record struct DataGridCellInfo(int Zeile, DataGridColumn Spalte);
+
+/// <summary>
+/// Ein Bereich gewählter Zeilen: <see cref="Von"/> bis ausschließlich <see cref="Bis"/>.
+/// </summary>
+public readonly record struct Zeilenbereich(int Von, int Bis);
+
+/// <summary>
+/// Eine Änderung der <see cref="Bereichsauswahl"/>: wie viele Zeilen hinzugekommen und wie viele weggefallen sind.
+/// </summary>
+public readonly record struct AuswahlAenderung(int Hinzugekommen, int Weggefallen);

@@ -1,6 +1,5 @@
 using Wellavik.UI.Dienste;
 using Wellavik.UI.Eingabe;
-using Wellavik.UI.Konstruktion;
 using Wellavik.UI.Media;
 using Wellavik.UI.Text;
 

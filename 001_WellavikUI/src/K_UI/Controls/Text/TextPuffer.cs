@@ -1,5 +1,6 @@
 using System.Globalization;
 
+using Wellavik.UI.Controls.Text;
 using Wellavik.UI.Threading;
 
 using Undo = Wellavik.UI.Controls.AenderungsArt;

@@ -303,6 +303,8 @@ internal static partial class FluentVorlagen
             return Zustand.Aus;
         if (c is ButtonBase { IsPressed: true })
             return Zustand.Gedrueckt;
+        if (c is CalendarButton { HasSelectedDays: true })
+            return Zustand.Ausgewaehlt;
         return c.IsPointerOver ? Zustand.Ueber : Zustand.Normal;
     }
 

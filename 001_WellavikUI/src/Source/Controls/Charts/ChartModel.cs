@@ -40,14 +40,6 @@ public enum MarkerShape : byte
     Triangle,
 }
 
-/// <summary>Stapelung der Balken.</summary>
-public enum StackMode : byte
-{
-    None,
-    Stacked,
-    Percent,
-}
-
 /// <summary>Erlaubte Zoomachsen.</summary>
 public enum ZoomMode : byte
 {

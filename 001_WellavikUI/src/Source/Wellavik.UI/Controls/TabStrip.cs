@@ -241,7 +241,7 @@ public class TabStrip : Selector, ITaktTeilnehmer
     {
         // Die Pfeiltaste nach der Schreibrichtung gekehrt.
         Key taste = Eingabe.Schreibrichtung.Waagrecht(this, e.Key);
-        if (e.Handled || Items.Count == 0 || e.Modifikatoren != Tastenmodifikatoren.Keine)
+        if (e.Handled || Items.Count == 0 || e.Modifikatoren != ModifierKeys.None)
         {
             return;
         }

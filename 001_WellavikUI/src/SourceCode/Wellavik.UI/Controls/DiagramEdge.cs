@@ -14,7 +14,7 @@ namespace Wellavik.UI.Controls
         public static readonly WellavikProperty<string?> LabelProperty =
             Register<string?>(nameof(Label), null);
         public static readonly WellavikProperty<EdgeRouting> RoutingProperty =
-            Register<EdgeRouting>(nameof(Routing), EdgeRouting.Straight, w => w is EdgeRouting.Straight or EdgeRouting.OrthogonalElbow);
+            Register<EdgeRouting>(nameof(Routing), EdgeRouting.Straight, w => w is EdgeRouting.Straight or EdgeRouting.Orthogonal);
         public static readonly WellavikProperty<EdgeArrowHead> ArrowHeadProperty =
             Register<EdgeArrowHead>(nameof(ArrowHead), EdgeArrowHead.End, w => w is EdgeArrowHead.End or EdgeArrowHead.None);
         public static readonly WellavikProperty<Brush?> StrokeProperty =

@@ -14,6 +14,13 @@ public partial class FlowDocumentPageViewer : Control
 	/// Das Standardblatt: A4 hoch bei 96 Bildpunkt je Zoll.
 	/// </summary>
 	public static readonly Wellavik.UI.Media.Size A4 = new(794, 1123);
+
+	/// <summary>
+	/// Das Blatt des Dokuments: seine Seitenbreite und -höhe, wo sie gesetzt sind, sonst die von <see cref="A4"/>.
+	/// </summary>
+	private static Wellavik.UI.Media.Size Blatt(FlowDocument dokument) =>
+		new(double.IsNaN(dokument.PageWidth) ? A4.Width : dokument.PageWidth,
+			double.IsNaN(dokument.PageHeight) ? A4.Height : dokument.PageHeight);
 	/// <summary>
 	/// Das Dokument, dessen Seiten gezeigt werden.
 	/// </summary>

@@ -245,9 +245,7 @@ public class InkCanvas : Control
             for (var i = 0; i < punkte.Count; i++)
             {
                 var p = punkte[i];
-                p.X = punkte[i].X + dx;
-                p.Y = punkte[i].Y + dy;
-                punkte[i] = p;
+                punkte[i] = p with { X = p.X + dx, Y = p.Y + dy };
             }
             s.Invalidate();
         }

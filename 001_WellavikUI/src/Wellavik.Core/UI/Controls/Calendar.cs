@@ -823,6 +823,117 @@ namespace Wellavik.UI.Controls
             return AddMonate(monat, -(Anzahl - 1)) ?? monat;
         }
 
+        /// <summary>
+        /// Zieht die ganze Sicht dem Zustand nach: Ebene, Blätterknöpfe, Heute-Knopf,
+        /// Titel, Wochentagsköpfe, Tage mit Auswahl und Sperren, Wochennummern und
+        /// im Jahr- und Jahrzehntmodus die Monats- bzw. Jahresknöpfe.
+        /// </summary>
+        internal void Aktualisiere()
+        {
+            _aufbauten++;
+            var format = Format;
+            var anzeige = DisplayDate;
+            var modus = DisplayMode;
+            var start = DisplayDateStart;
+            var ende = DisplayDateEnd;
+            _heute = HeuteTag;
+
+            ZeigeEbene(modus);
+            AktualisiereNavigation(anzeige, modus, start, ende);
+            AktualisiereHeute(format, _heute);
+            var erster = FirstDayOfWeek;
+            for (int i = 0; i < _bloecke.Length; i++)
+            {
+                var b = _bloecke[i];
+                var monat = ErsterMonat(anzeige, i);
+                b.HatMonat = monat.HasValue;
+                b.Monat = monat.GetValueOrDefault();
+                if (modus != CalendarMode.Month)
+                {
+                    if (i == 0)
+                        AktualisiereTitel(format, anzeige, modus, b);
+                    continue;
+                }
+                AktualisiereTitel(format, b.Monat, modus, b);
+                AktualisiereKopf(format, b, erster);
+                if (b.Tage == null)
+                    continue;
+                var raster = Monatsraster.Fuer(b.Monat, erster);
+                AktualisiereTage(b, raster, i == 0, i == _bloecke.Length - 1, start, ende);
+                AktualisiereWochennummern(format, b, raster);
+            }
+            if (modus == CalendarMode.Month)
+                AktualisiereTabStop();
+            else
+                AktualisiereJahre(format, anzeige, modus, start, ende);
+        }
+
+        /// <summary>
+        /// Setzt die Tagesknöpfe eines Blocks. Tage der Nachbarmonate zeigt nur der erste
+        /// bzw. letzte Block, Tage außerhalb von Anfang und Ende bleiben leer.
+        /// </summary>
+        private void AktualisiereTage(Monatsblock b, Monatsraster raster, bool ersterBlock, bool letzterBlock,
+            DateTime? start, DateTime? ende)
+        {
+            if (!b.HatMonat)
+            {
+                for (int z = 0; z < b.Tage.Length; z++)
+                {
+                    b.Gesperrt[z] = false;
+                    b.Tage[z].Setze(null, null, false, false, false, false, false);
+                }
+                return;
+            }
+            var pruefer = IstGesperrt;
+            bool hervorheben = IsTodayHighlighted;
+            DateTime? hoverVon = null, hoverBis = null;
+            if (_hoverStart is { } hs && _hoverEnd is { } he)
+            {
+                hoverVon = hs <= he ? hs : he;
+                hoverBis = hs <= he ? he : hs;
+            }
+            int aufrufe = 0;
+            for (int z = 0; z < b.Tage.Length; z++)
+            {
+                var knopf = b.Tage[z];
+                DateTime? datum = raster.Tag(z);
+                bool imMonat = raster.ImMonat(z);
+                if (!imMonat && !(raster.VorMonat(z) ? ersterBlock : letzterBlock)
+                    || datum is { } d0 && (start is { } s && d0 < s.Date || ende is { } e && d0 > e.Date))
+                    datum = null;
+                if (datum is not { } tag)
+                {
+                    b.Gesperrt[z] = false;
+                    knopf.Setze(null, null, false, false, false, false, false);
+                    continue;
+                }
+                bool geprueft = false;
+                if (pruefer != null && aufrufe++ < MaxPrueferAufrufe)
+                {
+                    try { geprueft = pruefer(tag); }
+                    catch (Exception ex) { MeldeSicher(ex); }
+                }
+                b.Gesperrt[z] = geprueft;
+                knopf.Setze(tag, Zahlen[tag.Day - 1],
+                    hervorheben && tag == _heute,
+                    SelectedDates.EnthaeltTag(tag),
+                    !imMonat,
+                    geprueft || BlackoutDates.Contains(tag),
+                    hoverVon is { } von && tag >= von && tag <= hoverBis!.Value,
+                    IstFett(tag));
+            }
+        }
+
+        /// <summary>Der Titel des Monats im Block <paramref name="block"/>, je nach Modus.</summary>
+        internal string Monatstitel(int block)
+        {
+            if (ErsterMonat(DisplayDate, block) is not { } monat)
+                return "";
+            Span<char> puffer = stackalloc char[64];
+            int n = Titeltext(Format, monat, DisplayMode, puffer);
+            return n > 0 ? new string(puffer[..n]) : "";
+        }
+
         /// <summary>Beschriftet die Wochentagsköpfe und den Kopf der Wochennummern.</summary>
         private void AktualisiereKopf(Kalenderformat format, Monatsblock b, DayOfWeek erster)
         {

@@ -8,7 +8,6 @@ using Wellavik.UI.Automation.Peers;
 using Wellavik.UI.Eingabe;
 using Wellavik.UI.Ereignisse;
 using Wellavik.UI.Media;
-using Wellavik.UI.Objekte;
 using Wellavik.UI.Text;
 
 namespace Wellavik.UI.Controls.Charts;
@@ -376,7 +375,7 @@ public class PieChart : Control
     /// der gemeldete Text.</summary>
     private void Taste(KeyEventArgs e)
     {
-        if (e.Handled || e.Modifikatoren != FallModifikatoren.Keine) return;
+        if (e.Handled || e.Modifikatoren != ModifierKeys.None) return;
         var gezeigt = Slices.Where(s => s.Zaehlt).ToList();
         if (gezeigt.Count == 0) return;
         int aktuell = _ueber == null ? -1 : gezeigt.IndexOf(_ueber);

@@ -1,4 +1,7 @@
+using System.Globalization;
+using System.Text;
 using CMedia = Wellavik.UI.Media;
+using CText = Wellavik.UI.Controls;
 
 namespace Wellavik.UI.Controls.Dokumente;
 

@@ -5,7 +5,7 @@ using Wellavik.UI.Ereignisse;
 using Wellavik.UI.Eingabe;
 using Wellavik.UI.Layout;
 using Wellavik.UI.Media;
-using Wellavik.UI.Platform;
+using Wellavik.UI.Controls.Text;
 using Keys = Wellavik.UI.Eingabe.Key;
 
 namespace Wellavik.UI.Controls.Dokumente;
@@ -641,7 +641,7 @@ public class RichTextBox : Control
         for (int i = von; i < bis; i++)
         {
             int m = _modell.Lage(i).Absatz;
-            if (_modell.Lage(i).Offset >= _modell.Absaetze[m].Laenge)
+            if (_modell.Lage(i).Stelle >= _modell.Absaetze[m].Laenge)
             {
                 continue;   // Grenze am Absatzende: betrifft keines seiner Zeichen
             }
@@ -959,7 +959,7 @@ public class RichTextBox : Control
             return;
         }
 
-        if (rueckwaerts && _modell.Lage(_caret).Offset == 0 &&
+        if (rueckwaerts && _modell.Lage(_caret).Stelle == 0 &&
             _modell.Absaetze[_modell.Lage(_caret).Absatz] is { Liste: var listeM} && listeM != TextMarkerStyle.None)
         {
             Absatz("Liste", a => a.Liste = TextMarkerStyle.None);

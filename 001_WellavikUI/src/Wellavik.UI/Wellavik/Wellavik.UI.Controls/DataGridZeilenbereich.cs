@@ -112,8 +112,8 @@ internal sealed class DataGridZeilenbereich : FrameworkElement, Layout.IScrollIn
     public void Aendere(ZeilenAenderung aenderung)
     {
         _neuGemeldet = true;
-        if (aenderung.Art == ZeilenAenderungsArt.Zurueckgesetzt) _grid.AutoZuruecksetzen();
-        if (aenderung.Art is ZeilenAenderungsArt.Verschoben or ZeilenAenderungsArt.Geaendert or ZeilenAenderungsArt.Zurueckgesetzt)
+        if (aenderung.Art == ZeilenAenderungsArt.Neu) _grid.AutoZuruecksetzen();
+        if (aenderung.Art is ZeilenAenderungsArt.Eingefuegt or ZeilenAenderungsArt.Entfernt or ZeilenAenderungsArt.Ersetzt or ZeilenAenderungsArt.Neu)
             _karte.Leere();
         if (aenderung.Art == ZeilenAenderungsArt.Geladen)
         {
@@ -405,7 +405,7 @@ internal sealed class DataGridZeilenbereich : FrameworkElement, Layout.IScrollIn
             var lage = _grid.SpaltenLage(i);
             var zurBildSicht = spalte.Visibility == Visibility.Visible
                 && (_grid.IstEingefroren(i) || ReferenceEquals(spalte, nochBearbeitet)
-                    || (spalte.Width.GridUnitType == DataGridLengthUnitType.Auto && !_grid.AutoFest(i))
+                    || (spalte.Width.GridUnitType == GridUnitType.Auto && !_grid.AutoFest(i))
                     || (gemessen && lage + _grid.SpaltenBreite(i) >= links && lage <= rechts));
             if (zurBildSicht != _spaltenFenster[i])
             {
@@ -544,7 +544,7 @@ internal sealed class DataGridZeilenbereich : FrameworkElement, Layout.IScrollIn
         if (BerechneSpaltenFenster() | spaltenFenster)
         {
             foreach (var zeile in _aktiv)
-                if (zeile.RealisiereSpalten(bereit: true)) ZeigeAuswahl(zeile);
+                if (zeile.RealisiereSpalten(zeigen: true)) ZeigeAuswahl(zeile);
         }
         _gesamtB = _grid.GesamtBreite;
         var breite = _grid.BreitenStand;

@@ -1274,7 +1274,7 @@ public class TerminalView : Control
     private void Metriken()
     {
         var bibliothek = TextElement.WirksameBibliothek(this);
-        var familie = FontFamily;
+        var familie = GetValue(TextElement.FontFamilyProperty);
         var gefunden = (Wellavik.UI.Text.Schrift)null;
         if (string.IsNullOrEmpty(familie))
             foreach (var name in CodeEditor.Festbreitenschriften)

@@ -27,7 +27,7 @@ public class CalendarAutomationPeer : UIElementAutomationPeer, ISelectionProvide
         get
         {
             CalendarSelectionMode modus = Kalender.SelectionMode;
-            return modus == CalendarSelectionMode.AusgewaehlteTage || modus == CalendarSelectionMode.AusgewaehlterBereich;
+            return modus == CalendarSelectionMode.MultipleRange || modus == CalendarSelectionMode.SingleRange;
         }
     }
 
