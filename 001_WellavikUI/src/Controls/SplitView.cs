@@ -448,7 +448,7 @@ public class SplitView : Control, ITaktTeilnehmer
     protected override void OnApplyTemplate()
     {
         base.OnApplyTemplate();
-        _flaeche = VorlagenWurzel as Flaeche;
+        _flaeche = Vorlagenwurzel as Flaeche;
         if (_flaeche is not null) _flaeche.Besitzer = this;
         if (GetTemplateChild<Border>("PART_Schleier", false) is { } schleier)
             schleier.PointerPressed += (_, e) => e.Handled = Schliesse();

@@ -171,7 +171,7 @@ public class AppBar : Control
         // Die Außenhülle trägt Hintergrund und Umrandung.
         _rahmen = new Border { Child = aufbau };
         k.Binde(_rahmen, Border.BackgroundProperty,
-            c => !((AppBar)c).IsGerollt || ((AppBar)c).Verhalten == AppBarVerhalten.KeineAenderung ? ((AppBar)c).Background : ((AppBar)c).GerolltHintergrund ?? ((AppBar)c).Background,
+            c => !((AppBar)c).IsGerollt || ((AppBar)c).Verhalten == AppBarVerhalten.Fest ? ((AppBar)c).Background : ((AppBar)c).GerolltHintergrund ?? ((AppBar)c).Background,
             null, BackgroundProperty, GerolltHintergrundProperty, IsGerolltProperty, VerhaltenProperty);
         k.Binde(_rahmen, Border.BorderBrushProperty, BorderBrushProperty);
         k.Binde(_rahmen, Border.BorderThicknessProperty, BorderThicknessProperty);

@@ -33,7 +33,7 @@ public class DockSplitPanel : Panel
 
     /// <summary>Der angeheftete Anteil eines Kindes an dem ihm zugeteilten Raum.</summary>
     public static readonly WellavikProperty<GridLength> LengthProperty =
-        WellavikProperty.RegisterAttached<DockSplitPanel, GridLength>(nameof(Length), new(GridLength.Star(1))
+        WellavikProperty.RegisterAttached<DockSplitPanel, GridLength>("Length", new(GridLength.Star(1))
         {
             Validierung = l => l.GridUnitType != GridUnitType.Auto,
             // A change has to re-measure the parent, not this Panel.
@@ -42,7 +42,7 @@ public class DockSplitPanel : Panel
 
     /// <summary>Das kleinste Maß, auf das der Benutzer ein Kind ziehen kann.</summary>
     public static readonly WellavikProperty<double> MinLengthProperty =
-        WellavikProperty.RegisterAttached<DockSplitPanel, double>(nameof(MinLength), new(40)
+        WellavikProperty.RegisterAttached<DockSplitPanel, double>("MinLength", new(40)
         {
             Validierung = m => double.IsFinite(m) && m >= 0,
             // Same reason as Length above.

@@ -1,5 +1,4 @@
 using Wellavik.UI.Automation;
-using Wellavik.UI.Controls.Primitives;
 using Wellavik.UI.Layout;
 using Wellavik.UI.Media;
 using Wellavik.UI.Themes;

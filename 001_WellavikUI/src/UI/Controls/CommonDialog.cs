@@ -1,4 +1,3 @@
-using Wellavik.UI.Controls.Primitives;
 using Wellavik.UI.Layout;
 using Wellavik.UI.Lizenzierung;
 using Wellavik.UI.Media;

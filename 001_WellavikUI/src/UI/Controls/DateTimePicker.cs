@@ -91,7 +91,7 @@ public partial class DateTimePicker : Control, IZeitklappenbesitzer
 
     /// <summary>Sagt, ob der Fokus im Feld steht.</summary>
     private static readonly WellavikPropertyKey<bool> SegmentFokusKey =
-        WellavikProperty.RegisterReadOnly<DateTimePicker, bool>(nameof(SegmentFokus));
+        WellavikProperty.RegisterReadOnly<DateTimePicker, bool>("SegmentFokus");
 
     /// <summary>Sagt, ob der Fokus im Feld steht.</summary>
     internal static readonly WellavikProperty<bool> SegmentFokusProperty = SegmentFokusKey.Property;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Wellavik.UI.Animation;
 using Wellavik.UI.Automation;
-using Wellavik.UI.Controls.Primitives;
 using Wellavik.UI.Eingabe;
 using Wellavik.UI.Ereignisse;
 using Wellavik.UI.Layout;
@@ -26,7 +25,7 @@ public class ListBox : Selector
             nameof(SelectionMode),
             new PropertyMetadata<SelectionMode>(UI.Controls.SelectionMode.Single)
             {
-                Validierung = static m => m is >= SelectionMode.Disabled and <= SelectionMode.Multiple,
+                Validierung = static m => m <= SelectionMode.Extended,
                 Geaendert = static (o, _, neu) => ((ListBox)o).Auswahl.Modus = neu
             });
 
@@ -281,7 +280,7 @@ public class ListBox : Selector
                 Auswahl.Leertaste(mod);
                 e.Handled = true;
                 return;
-            case Key.A when mod == ModifierKeys.Control && SelectionMode != SelectionMode.Disabled:
+            case Key.A when mod == ModifierKeys.Control && SelectionMode != SelectionMode.Single:
                 Auswahl.AlleAuswaehlen();
                 e.Handled = true;
                 return;

@@ -212,7 +212,7 @@ public class MenuItem : HeaderedItemsControl
             var m = (MenuItem)c;
             return m.InputGestureText.Length > 0 && m.Role == MenuItemRole.SubmenuItem
                 ? Visibility.Visible : Visibility.Collapsed;
-        }, InputGestureTextProperty, RoleProperty);
+        }, null, InputGestureTextProperty, RoleProperty);
 
         k.Binde(haken, Visual.VisibilityProperty, static c =>
         {
@@ -220,10 +220,10 @@ public class MenuItem : HeaderedItemsControl
             return i.IsChecked ? Visibility.Visible
                 : i.Role is MenuItemRole.SubmenuItem or MenuItemRole.SubmenuHeader
                     ? Visibility.Hidden : Visibility.Collapsed;
-        }, IsCheckedProperty, RoleProperty);
+        }, null, IsCheckedProperty, RoleProperty);
         k.Binde(pfeil, Visual.VisibilityProperty, static c =>
             ((MenuItem)c).Role == MenuItemRole.SubmenuHeader
-                ? Visibility.Visible : Visibility.Collapsed, RoleProperty);
+                ? Visibility.Visible : Visibility.Collapsed, null, RoleProperty);
         if (haken is FrameworkElement he)
         {
             he.Margin = new Thickness(0, 0, 8, 0);
@@ -263,7 +263,7 @@ public class MenuItem : HeaderedItemsControl
         k.Binde(klappe, Popup.IsOpenProperty, IsSubmenuOpenProperty);
         k.Binde(klappe, Popup.PlacementProperty, static c =>
             ((MenuItem)c).Role == MenuItemRole.TopLevelHeader
-                ? PlacementMode.Bottom : PlacementMode.Right, RoleProperty);
+                ? PlacementMode.Bottom : PlacementMode.Right, null, RoleProperty);
 
         return klappe;
     }
@@ -364,7 +364,7 @@ public class MenuItem : HeaderedItemsControl
         }
         else
         {
-            wurzel?.SchliesseAlle(inklusiveWurzel: true);
+            wurzel?.SchliesseAlle(fokusZurueck: true);
         }
 
         RaiseEvent(new RoutedEventArgs(ClickEvent));
@@ -681,7 +681,7 @@ public class MenuItem : HeaderedItemsControl
         IsSubmenuOpen = !IsSubmenuOpen;
         if (!IsSubmenuOpen && Role == MenuItemRole.TopLevelHeader)
         {
-            Wurzel()?.SchliesseAlle(inklusiveWurzel: true);
+            Wurzel()?.SchliesseAlle(fokusZurueck: true);
         }
     }
 
@@ -811,7 +811,7 @@ public class MenuItem : HeaderedItemsControl
                 }
                 else
                 {
-                    Wurzel()?.SchliesseAlle(inklusiveWurzel: true);
+                    Wurzel()?.SchliesseAlle(fokusZurueck: true);
                 }
                 break;
 

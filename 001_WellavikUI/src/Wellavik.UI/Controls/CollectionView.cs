@@ -294,7 +294,7 @@ public class CollectionView : Control
 		{
 			var sichtbar = new System.Collections.Generic.List<CollectionViewItem>();
 			sichtbar.AddRange(_container.Where(c => c.VisualParent is { Visibility: Visibility.Visible }));
-			return new Stueckwerk<CollectionViewItem>(sichtbar);
+			return sichtbar.AsReadOnly();
 		}
 	}
 

@@ -80,8 +80,7 @@ public partial class DataGrid
     /// <summary>Die Zeilen messen sich neu, wo ihre Details erscheinen oder gehen.</summary>
     private void DetailsNeu()
     {
-        foreach (var zeile in Zeilenbereich.Zeilen)
-            zeile.InvalidateMeasure();
+        ZeilenNeuMessen();
         Zeilenbereich.DetailsGeaendert();
     }
 

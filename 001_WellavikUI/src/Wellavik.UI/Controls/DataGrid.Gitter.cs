@@ -513,10 +513,18 @@ public partial class DataGrid : Control
         if (_dispatcher is { } dispatcher) dispatcher.Post(DispatcherPrioritaet.Normal, arbeit);
     }
 
-    /// <summary>Alle gebildeten Zeilen zeigen sich neu.</summary>
+    /// <summary>Alle gebildeten Zeilen zeigen sich neu und messen sich neu – Höhe, Gruppenköpfe und Details können
+    /// anders sein.</summary>
     private void ZeilenNeu()
     {
         Zeilenbereich.Aendere(new ZeilenAenderung(ZeilenAenderungsArt.Ersetzt, 0, ZeilenAnzahl));
+        ZeilenNeuMessen();
+    }
+
+    private void ZeilenNeuMessen()
+    {
+        foreach (var zeile in Zeilenbereich.Zeilen)
+            zeile.InvalidateMeasure();
     }
 
     #region Quelle und Sicht
@@ -551,7 +559,8 @@ public partial class DataGrid : Control
         BaueSicht();
     }
 
-    /// <summary>Ändert sich Sortierung, Filter oder Gruppierung, wird die Sicht vor dem nächsten Gebrauch neu gebaut.</summary>
+    /// <summary>Ändert sich ein Filter, wird die Sicht vor dem nächsten Gebrauch neu gebaut – so fasst ein Messlauf die
+    /// Tastenanschläge im Filterfeld zusammen.</summary>
     private void SichtNeu()
     {
         _sichtAusstehend = true;
@@ -602,6 +611,7 @@ public partial class DataGrid : Control
         try { UebertrageAuswahl(gewaehlt, altSortiert, sicht as SortierteQuelle, ReferenceEquals(alt, basis) || alt is SortierteQuelle); }
         finally { _auswahlStill = false; }
         Zeilenbereich.Aendere(new ZeilenAenderung(ZeilenAenderungsArt.Neu, 0, 0));
+        ZeilenNeuMessen();
     }
 
     /// <summary>Die gewählten Zeilen der bisherigen Sicht, als Stellen in der Quelle.</summary>
@@ -741,6 +751,7 @@ public partial class DataGrid : Control
         if (aenderung.Art != ZeilenAenderungsArt.Geladen && _gruppenSpalten.Count > 0) BaueGruppen();
         if (aenderung.Art is ZeilenAenderungsArt.Eingefuegt or ZeilenAenderungsArt.Entfernt or ZeilenAenderungsArt.Neu) _zellen.Clear();
         Zeilenbereich.Aendere(aenderung);
+        if (Gruppen is not null && aenderung.Art != ZeilenAenderungsArt.Geladen) ZeilenNeuMessen();
     }
 
     /// <summary>Hat sich unter einer sortierten Sicht die Quelle geändert, folgt die Auswahl ihren Zeilen.</summary>
@@ -811,7 +822,7 @@ public partial class DataGrid : Control
             catch (Exception ex) when (Anwendung.Melde(ex)) { }
             return;
         }
-        SichtNeu();
+        BaueSicht();
     }
 
     /// <summary>Eine Ableitung, die selbst sortiert, übernimmt den Klick und liefert <see langword="true"/>.</summary>
@@ -849,7 +860,7 @@ public partial class DataGrid : Control
         _gruppenSpalten.Clear();
         _gruppenSpalten.AddRange(spalten);
         Zugeklappt.Clear();
-        SichtNeu();
+        BaueSicht();
     }
 
     /// <summary>Klappt die Gruppe der Ebene auf oder zu, in der die Zeile liegt.</summary>

@@ -186,7 +186,7 @@ public abstract class Inline : WellavikObject
 
     public static readonly WellavikProperty<BaselineAlignment> BaselineAlignmentProperty = WellavikProperty.Register<Inline, BaselineAlignment>(nameof(BaselineAlignment), new PropertyMetadata<BaselineAlignment>(Wellavik.UI.Controls.BaselineAlignment.Baseline)
     {
-        Validierung = ausrichtung => ausrichtung <= BaselineAlignment.Top,
+        Validierung = ausrichtung => ausrichtung <= BaselineAlignment.Subscript,
         Geaendert = (o, _, _) => ((Inline)o).Geaendert()
     });
 

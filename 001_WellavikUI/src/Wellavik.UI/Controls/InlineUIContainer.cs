@@ -18,7 +18,7 @@ public class InlineUIContainer : Inline
 
     public UIElement? Child { get => GetValue(ChildProperty); set => SetValue(ChildProperty, value); }
 
-    internal override void Sammle(StringBuilder text, List<(int Start, int Laenge, Inline Inline)> stuecke, ref int besucht)
+    internal override void Sammle(StringBuilder text, List<(int Start, int Laenge, Inline Quelle)> stuecke, ref int besucht)
     {
         stuecke.Add((text.Length, 1, this));
         text.Append('\uFFFC');

@@ -1,6 +1,5 @@
 using Wellavik.UI.Animation;
 using Wellavik.UI.Automation;
-using Wellavik.UI.Controls.Primitives;
 using Wellavik.UI.Eingabe;
 using Wellavik.UI.Ereignisse;
 using Wellavik.UI.Layout;

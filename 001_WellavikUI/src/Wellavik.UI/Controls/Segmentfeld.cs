@@ -465,7 +465,7 @@ internal sealed class Segmentfeld : Control
         if (int.TryParse(text, NumberStyles.None, CultureInfo.InvariantCulture, out int v))
         { SetzeSegment(index, v); return; }
         var format = Format;
-        if (art is Segmentart.MonatName or Segmentart.MonatKurz)
+        if (art is Segmentart.MonatName)
         {
             for (int m = 1; m <= 12; m++)
                 if (string.Equals(text, format.MonatsName(m), StringComparison.OrdinalIgnoreCase)

@@ -43,7 +43,7 @@ public abstract class Selector : ItemsControl
     /// </summary>
     public static readonly WellavikProperty<bool> IsSelectedProperty =
         WellavikProperty.RegisterAttached<Selector, bool>(
-            nameof(IsSelected),
+            "IsSelected",
             new PropertyMetadata<bool>(false)
             {
                 Geaendert = static (o, _, neu) => ContainerGeaendert(o, neu)

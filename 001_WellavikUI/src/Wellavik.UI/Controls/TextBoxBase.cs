@@ -210,6 +210,7 @@ public abstract class TextBoxBase : Control
 
     static TextBoxBase()
     {
+        FocusableProperty.OverrideMetadata(typeof(TextBoxBase), true);
         EventManager.RegisterClassHandler<KeyEventArgs>(typeof(TextBoxBase), KeyDownEvent,
             (s, e) => ((TextBoxBase)s).Taste(e));
         EventManager.RegisterClassHandler<TextInputEventArgs>(typeof(TextBoxBase), TextInputEvent,

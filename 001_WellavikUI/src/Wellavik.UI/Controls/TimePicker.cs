@@ -215,6 +215,9 @@ public class TimePicker : Control, IZeitklappenbesitzer
 
     internal string Platzhalter => PlaceholderText ?? Standardtexte.Text(Standardtext.ZeitWaehlen);
 
+    /// <summary>Der angezeigte Inhalt: die gewählte Zeit im Muster des Kastens; ohne Wahl leer.</summary>
+    internal string Text => SelectedTime is { } zeit ? SegmentFormat.Formatiere(Basis + zeit, Muster) : "";
+
     internal bool IstZwoelf => ClockIdentifier == Zwoelfstunden;
 
     /// <summary>Der gesetzte Wert von <see cref="ClockIdentifierProperty"/>, ohne Vorgabe.</summary>

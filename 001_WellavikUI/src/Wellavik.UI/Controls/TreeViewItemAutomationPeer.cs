@@ -122,7 +122,7 @@ public class TreeViewItemAutomationPeer : UIElementAutomationPeer, IExpandCollap
 
         var baum = Baum();
         var knoten = Knoten();
-        var wurf = baum.SchalteHaken(knoten, anfrage: false);
+        var wurf = baum.SchalteHaken(knoten, mitAuswahl: false);
         if (wurf == HakenErgebnis.Gesperrt)
             throw new ElementNotEnabledException(baum.LiesSperre(knoten) ?? "Das Kästchen ist gesperrt.");
         if (wurf == HakenErgebnis.Verstoss)

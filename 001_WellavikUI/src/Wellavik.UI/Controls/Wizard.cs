@@ -380,7 +380,7 @@ public class Wizard : Control
 			{
 				_schrittVon[page] = schritt = new WizardStepItem(this, page);
 			}
-			schritt.Setze(++nummer, i == _index ? WizardStepState.Aktuell : _besucht.Contains(page) ? WizardStepState.Besucht : WizardStepState.Offen);
+			schritt.Setze(++nummer, i == _index ? WizardStepState.Current : _besucht.Contains(page) ? WizardStepState.Completed : WizardStepState.Upcoming);
 			_schrittListe.Add(schritt);
 		}
 		foreach (var page in _schrittVon.Keys.Where(p => !ReferenceEquals(p.Wizard, this)).ToArray())

@@ -709,9 +709,12 @@ internal static partial class FluentVorlagen
 
 	private static readonly Style SenkrechterLeistentrennerStil = Trennerstil(senkrecht: true);
 
-	/// <summary>Eine Benachrichtigung: Kennstreifen nach Art, daneben Titel und Text.</summary>
-	private static readonly ControlTemplate KartenVorlage = ControlTemplate.Fuer<NotificationCard>((_, k) =>
+	/// <summary>Eine Benachrichtigung: Kennstreifen nach Art, daneben Titel und Text, rechts oben der Schließknopf.</summary>
+	private static readonly ControlTemplate KartenVorlage = ControlTemplate.Fuer<NotificationCard>((karte, k) =>
 	{
+		var schliess = k.Teil("PART_Schliessknopf", new Schliessknopf { VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(8, 0, 0, 0) });
+		schliess.Click += (_, _) => karte.SchliessenVerlangt?.Invoke();
+		DockPanel.SetDock(schliess, Dock.Right);
 		var streifen = new Border { Width = 3, CornerRadius = new CornerRadius(1.5), Margin = new Thickness(0, 0, 12, 0) };
 		k.Binde(streifen, Border.BackgroundProperty, c => Kennfarbe(c, ((NotificationCard)c).NotificationType), null, NotificationCard.NotificationTypeProperty);
 		var titel = new TextBlock { TextWrapping = TextWrapping.Wrap };
@@ -721,7 +724,7 @@ internal static partial class FluentVorlagen
 		k.Binde(text, TextBlock.TextProperty, c => ((NotificationCard)c).Message, null, NotificationCard.MessageProperty);
 		var texte = new StackPanel { Spacing = 4, Children = { titel, text } };
 		DockPanel.SetDock(streifen, Dock.Left);
-		var flaeche = new Border { Child = new DockPanel { Children = { streifen, texte } }, Padding = new Thickness(12), BorderThickness = new Thickness(1) };
+		var flaeche = new Border { Child = new DockPanel { Children = { streifen, schliess, texte } }, Padding = new Thickness(12), BorderThickness = new Thickness(1) };
 		k.Binde(flaeche, Border.BackgroundProperty, c => R(c, ThemeFarben.DialogFlaeche));
 		k.Binde(flaeche, Border.BorderBrushProperty, c => R(c, ThemeFarben.DialogRand));
 		k.Binde(flaeche, Border.CornerRadiusProperty, c => c.FindResource(ThemeMasse.BenachrichtigungRadius, new CornerRadius(8)));

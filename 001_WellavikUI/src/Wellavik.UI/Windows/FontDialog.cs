@@ -80,7 +80,7 @@ public sealed class FontDialog : CommonDialog
 		       .ToArray();
 	}
 
-	private protected override (UIElement inhalt, Action ausSeite) Baue(Window owner)
+	private protected override (UIElement Inhalt, Action Uebernimm) Baue(Window owner)
 	{
 		static StackPanel Spalte(Standardtext titel, UIElement inhalt) =>
 			new()

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using Wellavik.UI.Automation;
-using Wellavik.UI.Controls.Primitives;
 using Wellavik.UI.Eingabe;
 using Wellavik.UI.Ereignisse;
 using Wellavik.UI.Layout;
@@ -28,7 +27,7 @@ public partial class MdiClient : Control
         WellavikProperty.Register<MdiClient, MdiDarstellung>("Darstellung",
             new(MdiDarstellung.Reiter)
             {
-                Validierung = d => d is MdiDarstellung.Reiter or MdiDarstellung.Wolke,
+                Validierung = d => d is MdiDarstellung.Reiter or MdiDarstellung.Fenster,
                 Geaendert = (o, _, _) => ((MdiClient)o).Sichtbare(),
             });
 

@@ -32,7 +32,7 @@ public class Shell : Control
         nameof(FlyoutBehavior),
         new PropertyMetadata<FlyoutBehavior>(FlyoutBehavior.Flyout)
         {
-            Validierung = b => b is FlyoutBehavior.Neben or FlyoutBehavior.Flyout or FlyoutBehavior.Locked,
+            Validierung = b => b is FlyoutBehavior.Disabled or FlyoutBehavior.Flyout or FlyoutBehavior.Locked,
             Geaendert = static (o, _, _) => ((Shell)(object)o).Neu()
         });
 

@@ -246,7 +246,7 @@ internal static partial class FluentVorlagen
         k.Binde<Brush?>(rahmen, Border.BackgroundProperty,
             c => c.IsPointerOver && c.IsEnabled ? R(c, Fluent.Farben.LeisteFlaeche) : null, Schnell, abhaengig);
         k.Binde<CornerRadius>(rahmen, Border.CornerRadiusProperty,
-            c => new CornerRadius(Dicke(c) / 2d), null, default);
+            c => new CornerRadius(Dicke(c) / 2d), null);
         k.Binde<double>(rahmen, FrameworkElement.WidthProperty,
             c => Senkrecht(c) ? Dicke(c) : double.NaN, null, abhaengig);
         k.Binde<double>(rahmen, FrameworkElement.HeightProperty,
@@ -263,14 +263,14 @@ internal static partial class FluentVorlagen
         knopf.Template = PfeilVorlage;
 
         var glyphe = new FluentGlyphe();
-        k.Binde<double>(glyphe, FrameworkElement.WidthProperty, c => Dicke(c), null, default);
-        k.Binde<double>(glyphe, FrameworkElement.HeightProperty, c => Dicke(c), null, default);
+        k.Binde<double>(glyphe, FrameworkElement.WidthProperty, c => Dicke(c), null);
+        k.Binde<double>(glyphe, FrameworkElement.HeightProperty, c => Dicke(c), null);
         k.Binde<GlyphenForm>(glyphe, FluentGlyphe.FormProperty,
             c => Senkrecht(c)
                 ? (vor ? GlyphenForm.PfeilUnten : GlyphenForm.PfeilOben)
                 : (vor ? GlyphenForm.PfeilRechts : GlyphenForm.PfeilLinks),
             null, [ScrollBar.OrientationProperty]);
-        k.Binde<Brush?>(glyphe, FluentGlyphe.FuellungProperty, c => R(c, Fluent.Farben.TextSekundaer), null, default);
+        k.Binde<Brush?>(glyphe, FluentGlyphe.FuellungProperty, c => R(c, Fluent.Farben.TextSekundaer), null);
         knopf.Content = glyphe;
 
         k.Binde<Visibility>(knopf, Visual.VisibilityProperty,

@@ -116,7 +116,7 @@ internal static class RibbonInhalt
             return b;
         }
 
-        object? FlacheKachel() => Symbol(14) ?? label;
+        object? FlacheKachel() => (object?)Symbol(14) ?? label;
 
         UIElement? Symbol(double schrift)
         {

@@ -193,6 +193,9 @@ namespace Wellavik.UI.Controls
             return z.Length == s.Length && z.SequenceEqual(s);
         }
 
+        /// <summary>Ein Wort mit fester Bedeutung aus <see cref="Literale"/>, etwa ein Wahrheitswert.</summary>
+        private static bool IstWahrheit(ReadOnlySpan<char> w) => Literale.Contains(w.ToString());
+
         /// <summary>Grobe Prüfung auf eine Zahl mit Vorzeichen, Punkt und Exponent.</summary>
         private static bool IstZahl(ReadOnlySpan<char> w)
         {

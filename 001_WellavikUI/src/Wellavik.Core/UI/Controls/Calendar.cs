@@ -837,6 +837,9 @@ namespace Wellavik.UI.Controls
             var start = DisplayDateStart;
             var ende = DisplayDateEnd;
             _heute = HeuteTag;
+            // Vor dem Anwenden der Vorlage gibt es nichts zu zeigen.
+            if (_bloecke.Length == 0)
+                return;
 
             ZeigeEbene(modus);
             AktualisiereNavigation(anzeige, modus, start, ende);

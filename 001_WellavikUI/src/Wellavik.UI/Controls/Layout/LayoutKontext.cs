@@ -29,17 +29,17 @@ internal sealed class LayoutKontext
   public double FensterVon => Versatz - Vorlauf;
   public double FensterBis => Versatz + Sicht + Vorlauf;
 
-  public (double Quer, double Laengs) Miss(
+  public (double Bezug, double Gegenlage) Miss(
     int index,
     double querPlatz,
     double laengsPlatz)
-    => _repeater.MissElement(index, querPlatz, laengsPlatz, erneut: true);
+    => _repeater.MissElement(index, querPlatz, laengsPlatz, behalten: true);
 
-  public (double Quer, double Laengs) Groesse(
+  public (double Bezug, double Gegenlage) Groesse(
     int index,
     double querPlatz,
     double laengsPlatz)
-    => _repeater.MissElement(index, querPlatz, laengsPlatz, erneut: false);
+    => _repeater.MissElement(index, querPlatz, laengsPlatz, behalten: false);
 
   public void Platziere(
     int index,

@@ -79,7 +79,7 @@ public sealed class SwipeView : ContentControl
         {
             var e = new System.Collections.Generic.List<UIElement>();
             e.AddRange((_versatz < 0 ? _rechts : _links).Children.OfType<UIElement>());
-            return new Bündel<UIElement>(e);
+            return e.AsReadOnly();
         }
     }
 

@@ -41,7 +41,7 @@ public sealed class ListViewGroupHeader : FrameworkElement
         TextAlignment = TextAusrichtung.Links
     };
 
-    private ListViewGruppe? _gruppe;
+    private ListViewGruppe _gruppe;
 
     internal ListViewGroupHeader()
     {

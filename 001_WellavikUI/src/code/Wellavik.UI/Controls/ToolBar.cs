@@ -444,7 +444,7 @@ public class ToolBar : ItemsControl
 			if (!HasOverflowItems) { IsOverflowOpen = false; return; }
 
 			FuelleMenue();
-			OverflowMenu.PlacementTarget = OverflowButton ?? this;
+			OverflowMenu.PlacementTarget = (UIElement?)OverflowButton ?? this;
 			OverflowMenu.IsOpen = true;
 		}
 		else if (OverflowMenu.IsOpen) OverflowMenu.IsOpen = false;

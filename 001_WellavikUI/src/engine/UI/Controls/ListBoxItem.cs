@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Wellavik.UI.Automation;
 using Wellavik.UI.Automation.Peers;
-using Wellavik.UI.Controls.Primitives;
 using Wellavik.UI.Eingabe;
 using Wellavik.UI.Ereignisse;
 using Wellavik.UI.Layout;

@@ -67,3 +67,13 @@ public sealed class CodeZeilensprung : Control
             k.Binde(b, Border.BorderBrushProperty, c => c.FindResource<Wellavik.UI.Media.Brush>(ThemeFarben.RandStark, null));
         }));
 }
+
+/// <summary>Wendet eine Handlung auf ein frisch gebautes Element an und gibt es zurück, für Vorlagen in einem Ausdruck.</summary>
+internal static class VorlagenErweiterung
+{
+    public static T Also<T>(this T wert, Action<T> handlung)
+    {
+        handlung(wert);
+        return wert;
+    }
+}

@@ -189,6 +189,6 @@ public sealed class JsonSprache : ICodeSprache, ICodeVorschlaege
 			ziel.Add(new(wort, CodeVorschlagArt.Schluesselwort));
 		}
 
-		Vorschlagshilfe.Dokumentwoerter(dokument, index, static c => char.IsLetterOrDigit(c) || c == '_', ziel, Literale, mindestLaenge: 3);
+		Vorschlagshilfe.Dokumentwoerter(dokument, index, static c => char.IsLetterOrDigit(c) || c == '_', ziel, Literale, minLaenge: 3);
 	}
 }
