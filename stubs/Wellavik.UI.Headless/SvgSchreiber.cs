@@ -44,6 +44,7 @@ public static class SvgSchreiber
 
 	private static void SvgBefehle(StringBuilder s, DrawingList bild, int tiefe, ref int kennung)
 	{
+		int anfang = tiefe;
 		foreach (Zeichenbefehl befehl in bild.Befehle)
 		{
 			s.Append(' ', tiefe);
@@ -95,7 +96,7 @@ public static class SvgSchreiber
 					tiefe++;
 					break;
 				case PopBefehl:
-					if (tiefe > 1)
+					if (tiefe > anfang)
 					{
 						tiefe--;
 						s.Length -= 1;
@@ -108,18 +109,20 @@ public static class SvgSchreiber
 			}
 		}
 		// Ein Push ohne Pop endet mit der Zeichnung.
-		for (; tiefe > 1; tiefe--)
-			s.Append("</g>\n");
+		for (; tiefe > anfang; tiefe--)
+			s.Append(' ', tiefe - 1).Append("</g>\n");
 	}
 
 	/// <summary>Füllung und Strich als SVG-Attribute; Verläufe werden vor dem Element definiert.</summary>
 	private static string Malweise(StringBuilder s, Brush? fuellung, Pen? stift, ref int kennung)
 	{
 		StringBuilder a = new();
-		a.Append(" fill=\"").Append(Farbe(s, fuellung, "fill", a, ref kennung)).Append('"');
+		string farbe = Farbe(s, fuellung, "fill", a, ref kennung);
+		a.Append(" fill=\"").Append(farbe).Append('"');
 		if (stift?.Brush is { } pinsel && stift.Thickness > 0)
 		{
-			a.Append(" stroke=\"").Append(Farbe(s, pinsel, "stroke", a, ref kennung)).Append('"');
+			farbe = Farbe(s, pinsel, "stroke", a, ref kennung);
+			a.Append(" stroke=\"").Append(farbe).Append('"');
 			a.Append(F($" stroke-width=\"{stift.Thickness}\""));
 			a.Append(" stroke-linecap=\"").Append(stift.LineCap switch { PenLineCap.Round => "round", PenLineCap.Square => "square", _ => "butt" }).Append('"');
 			a.Append(" stroke-linejoin=\"").Append(stift.LineJoin switch { PenLineJoin.Round => "round", PenLineJoin.Bevel => "bevel", _ => "miter" }).Append('"');
@@ -213,9 +216,10 @@ public static class SvgSchreiber
 
 	private static void ListenBefehle(StringBuilder s, DrawingList bild, int tiefe)
 	{
+		int anfang = tiefe;
 		foreach (Zeichenbefehl befehl in bild.Befehle)
 		{
-			if (befehl is PopBefehl && tiefe > 0)
+			if (befehl is PopBefehl && tiefe > anfang)
 				tiefe--;
 			s.Append(' ', 2 * tiefe);
 			switch (befehl)

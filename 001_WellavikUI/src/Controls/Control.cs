@@ -9,6 +9,8 @@ namespace Wellavik.UI.Controls;
 /// </summary>
 public class Control : FrameworkElement
 {
+	static Control() => FocusableProperty.OverrideMetadata(typeof(Control), true);
+
 	public static readonly WellavikProperty<ControlTemplate?> TemplateProperty = WellavikProperty.Register<Control, ControlTemplate?>(
 		nameof(Template), new PropertyMetadata<ControlTemplate?>(null) { Geaendert = static (o, _, _) => ((Control)o).BaueVorlageNeu() });
 

@@ -1,4 +1,5 @@
 using Wellavik.UI.Bindung;
+using Wellavik.UI.Lizenzierung;
 using Wellavik.UI.Media;
 
 namespace Wellavik.UI;
@@ -10,6 +11,12 @@ namespace Wellavik.UI;
 /// </summary>
 public class FrameworkElement : UIElement
 {
+	/// <summary>Prüft beim Erzeugen, ob das Merkmal des Typs lizenziert ist (<see cref="Lizenzwaechter"/>).</summary>
+	public FrameworkElement()
+	{
+		Lizenzwaechter.Pruefe(GetType());
+	}
+
 	/// <summary>Die gewünschte Breite; <see cref="double.NaN"/> heißt: aus dem Inhalt.</summary>
 	public static readonly WellavikProperty<double> WidthProperty = WellavikProperty.Register<FrameworkElement, double>(
 		nameof(Width), new PropertyMetadata<double>(double.NaN) { Validierung = IstLaenge, Geaendert = MessungUngueltig });

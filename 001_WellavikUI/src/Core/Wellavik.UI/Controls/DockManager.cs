@@ -678,6 +678,144 @@ public class DockManager : Control
         _ => "bottom",
     };
 
+    /// <summary>Liest eine mit <see cref="SaveLayout"/> geschriebene Anordnung und baut sie mit den Inhalten des Bereichs (nach <see cref="DockContent.Id"/>) neu auf; ein unlesbarer Text ändert nichts und gibt <c>Success = false</c> mit Meldungen.</summary>
+    public DockLayoutResult LoadLayout(string layout)
+    {
+        ArgumentNullException.ThrowIfNull(layout);
+        PruefeZugriff();
+        var meldungen = new List<string>();
+        Knoten? wurzel;
+        var verstecke = new List<VersteckPlan>();
+        var schwebende = new List<FensterPlan>();
+        var geschlossen = new List<(string Id, int Gruppe)>();
+        string? aktiv;
+        try
+        {
+            using var doc = JsonDocument.Parse(layout, new JsonDocumentOptions { MaxDepth = MaxTiefe });
+            var e = doc.RootElement;
+            if (e.ValueKind != JsonValueKind.Object || Text(e, "format") != LayoutFormat) throw new AnordnungsFehler($"Kein „{LayoutFormat}“-Text.");
+            if (Zahl(e, "version") != LayoutVersion) throw new AnordnungsFehler($"Unbekannte Fassung {Zahl(e, "version")}.");
+            var zaehler = 0;
+            wurzel = e.TryGetProperty("root", out var r) && r.ValueKind != JsonValueKind.Null ? LiesKnoten(r, ref zaehler, meldungen) : null;
+            foreach (var v in Liste(e, "autoHidden"))
+            {
+                var seite = Text(v, "side") switch
+                {
+                    "left" => Dock.Left,
+                    "right" => Dock.Right,
+                    "top" => Dock.Top,
+                    "bottom" => Dock.Bottom,
+                    var s => Gezaehmt(Dock.Left, $"Unbekannte Seite „{s}“: links.", meldungen),
+                };
+                var groesse = Zahl(v, "size") is double g and > 0 and <= MaxPixel ? g : Gezaehmt(SeitenBreite, "Unsinnige Größe: Vorgabe.", meldungen);
+                verstecke.Add(new VersteckPlan(seite, (int)(Zahl(v, "group") ?? -1), groesse, Ids(v), Text(v, "selected")));
+            }
+            foreach (var f in Liste(e, "floating"))
+            {
+                var zahlen = Liste(f, "bounds").Select(b => b.ValueKind == JsonValueKind.Number && b.TryGetDouble(out var d) && double.IsFinite(d) && Math.Abs(d) <= MaxPixel ? d : double.NaN).ToList();
+                Rect? lage = zahlen.Count == 4 && zahlen.All(double.IsFinite) && zahlen[2] > 0 && zahlen[3] > 0 ? new Rect(zahlen[0], zahlen[1], zahlen[2], zahlen[3]) : null;
+                if (lage is null) meldungen.Add("Unsinnige Lage eines schwebenden Fensters: Vorgabe.");
+                schwebende.Add(new FensterPlan(lage, f.TryGetProperty("document", out var d2) && d2.ValueKind == JsonValueKind.True, Ids(f), Text(f, "selected")));
+            }
+            foreach (var c in Liste(e, "closed"))
+                if (Text(c, "id") is { Length: > 0 } id) geschlossen.Add((id, (int)(Zahl(c, "group") ?? -1)));
+            aktiv = Text(e, "active");
+        }
+        catch (Exception ex) when (ex is JsonException or AnordnungsFehler or InvalidOperationException)
+        {
+            meldungen.Add(ex.Message);
+            return new DockLayoutResult(false, meldungen);
+        }
+
+        // Die Inhalte nach Id; jede Id wird einmal vergeben, eine unbekannte gemeldet.
+        var vorrat = new Dictionary<string, DockContent>();
+        foreach (var inhalt in Contents)
+            if (inhalt.Id.Length > 0) vorrat.TryAdd(inhalt.Id, inhalt);
+        DockContent? Nimm(string id)
+        {
+            if (vorrat.Remove(id, out var inhalt)) return inhalt;
+            meldungen.Add($"Unbekannte Id „{id}“.");
+            return null;
+        }
+
+        // Alles abbauen: ausgefahrene und ausgeblendete Inhalte, Gruppen im Baum und schwebende Fenster.
+        FahreEin();
+        foreach (var versteck in _verstecke)
+            foreach (var p in versteck.Fenster) p.VersteckIn = null;
+        _verstecke.Clear();
+        foreach (var gruppe in Groups.ToList())
+            foreach (var inhalt in gruppe.Items.ToArray()) gruppe.Items.Remove(inhalt);
+        foreach (var fenster in _fenster.ToArray()) SchliesseFenster(fenster.Group);
+
+        UIElement Baue(Knoten k)
+        {
+            UIElement element;
+            if (k is TeilungsKnoten t)
+            {
+                var teilung = new DockSplitPanel { Orientation = t.Richtung };
+                foreach (var kind in t.Kinder) teilung.Children.Add(Baue(kind));
+                element = teilung;
+            }
+            else
+            {
+                var g = (GruppenKnoten)k;
+                element = Fuelle(new DockTabGroup { IsDocumentGroup = g.Dokument }, g.Inhalte, g.Gewaehlt);
+            }
+            if (k.Laenge is { } laenge) DockSplitPanel.SetLength(element, laenge);
+            if (k.Min is { } min) DockSplitPanel.SetMinLength(element, min);
+            return element;
+        }
+        DockTabGroup Fuelle(DockTabGroup gruppe, List<string> ids, string? gewaehlt)
+        {
+            foreach (var id in ids)
+                if (Nimm(id) is { } inhalt) gruppe.Items.Add(inhalt);
+            if (gruppe.Items.FirstOrDefault(c => c.Id == gewaehlt) is { } wahl) gruppe.SelectedContent = wahl;
+            return gruppe;
+        }
+
+        _intern = true;
+        try
+        {
+            Root = null;
+        }
+        finally
+        {
+            _intern = false;
+        }
+        Root = wurzel is null ? null : Baue(wurzel);
+        var gruppen = GruppenIn(Root).ToList();
+        DockTabGroup Gruppe(int index) => index >= 0 && index < gruppen.Count ? gruppen[index] : new DockTabGroup();
+
+        foreach (var plan in verstecke)
+        {
+            var panes = new List<DockPane>();
+            foreach (var id in plan.Inhalte)
+                if (Nimm(id) is DockPane pane) panes.Add(pane);
+            if (panes.Count == 0) continue;
+            foreach (var pane in panes) pane.VersteckIn = this;
+            _verstecke.Add(new Versteck(panes, Gruppe(plan.Gruppe), plan.Seite, plan.Groesse, panes.Find(p => p.Id == plan.Gewaehlt) ?? panes[0]));
+        }
+        BaueLeisten();
+
+        foreach (var plan in schwebende)
+        {
+            var gruppe = new DockTabGroup { IsDocumentGroup = plan.Dokument };
+            var lage = plan.Lage ?? new Rect((Bounds.Width - SchwebeGroesse.Width) / 2, (Bounds.Height - SchwebeGroesse.Height) / 2, SchwebeGroesse.Width, SchwebeGroesse.Height);
+            var fenster = new DockFloatingWindow(this, gruppe, lage);
+            _fenster.Add(fenster);
+            Fuelle(gruppe, plan.Inhalte, plan.Gewaehlt);
+            if (gruppe.Items.Count == 0) _fenster.Remove(fenster);
+            else ZeigeFenster(fenster);
+        }
+
+        _geschlossen.Clear();
+        foreach (var (id, index) in geschlossen)
+            if (index >= 0 && index < gruppen.Count && _geschlossen.Count < MaxEintraege) _geschlossen[id] = gruppen[index];
+        foreach (var uebrig in vorrat.Keys) meldungen.Add($"„{uebrig}“ steht nicht in der Anordnung.");
+        SetValue(ActiveContentProperty, aktiv is not null && Find(aktiv) is { } a ? a : null);
+        return new DockLayoutResult(true, meldungen);
+    }
+
     /// <summary>Liest einen Knoten samt Kindern; unsinnige Längen werden gemeldet und ersetzt, unlesbare Knoten brechen ab.</summary>
     private static Knoten LiesKnoten(JsonElement e, ref int zaehler, List<string> meldungen)
     {

@@ -277,7 +277,7 @@ public sealed class TextPuffer
 			if (letzter.Art == art)
 				switch (art)
 				{
-					case Undo.Einfuegen when alt.IsEmpty &&
+					case Undo.Tippen when alt.IsEmpty &&
 							von == letzter.Lage + letzter.NeuLaenge &&
 							Platz(neu.Length):
 						Haenge(neu);
@@ -335,7 +335,7 @@ public sealed class TextPuffer
 		Haenge(neu);
 		_schritte[_anzahl++] = eigener;
 		_position = _anzahl;
-		_offen = art is Undo.Einfuegen or Undo.Loeschen;
+		_offen = art is Undo.Tippen or Undo.Loeschen;
 	}
 
 	private bool Platz(int mehr) => _protokollLaenge + mehr <= MaxProtokoll;
