@@ -294,7 +294,7 @@ public class ItemsTests
 		var wiederholer = new ItemsRepeater
 		{
 			ItemsSource = Enumerable.Range(0, 10_000).ToList(),
-			ItemTemplate = new DataTemplate(d => new TextBlock { Text = d!.ToString(), Height = 20 }),
+			ItemTemplate = new DataTemplate(d => new TextBlock { Text = $"{d}", Height = 20 }),
 			Layout = new StackLayout(),
 		};
 		wiederholer.ElementPrepared += (_, _) => vorbereitet++;
@@ -375,7 +375,7 @@ public class ItemsTests
 			ItemsSource = daten,
 			EmptyView = "Nichts da",
 			RemainingItemsThreshold = 2,
-			ItemTemplate = new DataTemplate(d => new TextBlock { Text = d!.ToString(), Height = 30 }),
+			ItemTemplate = new DataTemplate(d => new TextBlock { Text = $"{d}", Height = 30 }),
 		};
 		var erreicht = 0;
 		ansicht.RemainingItemsThresholdReached += (_, _) => erreicht++;

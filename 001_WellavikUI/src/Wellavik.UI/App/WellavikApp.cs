@@ -1,6 +1,7 @@
 using System.Reflection;
 using Wellavik.UI.Controls;
 using Wellavik.UI.Reaktiv;
+using Wellavik.UI.Themes;
 using Wellavik.UI.Threading;
 
 namespace Wellavik.UI.App;
@@ -46,6 +47,8 @@ public static class WellavikApp
 			{
 				Window fenster = anwendung.ErzeugeHauptfenster();
 				fenster.Resources.MergedDictionaries.Add(anwendung.Resources);
+				// Ohne eigenes Theme gilt die Designsprache der Plattform oder die aus WELLAVIK_UI_THEME.
+				fenster.Theme ??= ThemeAuswahl.Erzeuge(ThemeAuswahl.Erkenne(), dunkel: false);
 				fenster.Closed += (_, _) => anwendung.Beende(anwendung.Ende ?? 0);
 				fenster.Show(anwendung.Fensterhost);
 				plattform.Laufe(dispatcher);

@@ -87,7 +87,7 @@ public class ColorView : Control
     public static readonly WellavikProperty<ColorSpectrumComponents> ColorSpectrumComponentsProperty = WellavikProperty.Register<ColorView, ColorSpectrumComponents>(
         nameof(ColorSpectrumComponents), new PropertyMetadata<ColorSpectrumComponents>(ColorSpectrumComponents.SaturationValue)
         {
-            Validierung = static w => w is >= ColorSpectrumComponents.HueSaturation and <= ColorSpectrumComponents.HueValue,
+            Validierung = static w => w <= ColorSpectrumComponents.HueValue,
             Geaendert = (o, a, b) => ((ColorView)(object)o).FlaecheGeaendert(),
         });
 

@@ -262,7 +262,7 @@ internal static partial class FluentVorlagen
 		var knoepfe = Knopfreihe(k);
 		foreach (var ergebnis in karte.SichtbareFolge())
 		{
-			var knopf = new Button { Content = Meldungskarte.Beschriftung(ergebnis), MinWidth = 96 };
+			var knopf = new Button { Content = Meldungskarte.Beschriftung(ergebnis), MinWidth = 96, IsCancel = ergebnis == karte.Abbruch };
 			if (ergebnis == karte.Standard)
 			{
 				knopf.Style = AkzentButton;

@@ -26,7 +26,7 @@ public partial class Popup : FrameworkElement
 	public static readonly WellavikProperty<PlacementMode> PlacementProperty =
 		WellavikProperty.Register<Popup, PlacementMode>(nameof(Placement), new PropertyMetadata<PlacementMode>(PlacementMode.Bottom)
 		{
-			Validierung = p => p <= PlacementMode.Center,
+			Validierung = p => p <= PlacementMode.Absolute,
 			Geaendert = (o, _, _) => ((Popup)o).Neu(),
 		});
 	public static readonly WellavikProperty<UIElement> PlacementTargetProperty =
