@@ -18,6 +18,12 @@ public sealed class HeadlessFensterHost : IFensterHost
 	/// <summary>Die Zwischenablage aller Fenster des Host.</summary>
 	public SpeicherZwischenablage Zwischenablage { get; } = new();
 
+	/// <summary>Die Dateiauswahl aller Fenster des Host.</summary>
+	public SkriptDateiauswahl Dateiauswahl { get; } = new();
+
+	/// <summary>Der Druckdienst aller Fenster des Host.</summary>
+	public AufzeichnenderDruckdienst Druckdienst { get; } = new();
+
 	/// <summary>Die Datei, in die das letzte Bild des ersten Fensters beim Schließen geht; ohne sie keine.</summary>
 	public string? LetztesBildDatei { get; init; }
 
@@ -103,6 +109,8 @@ public sealed class HeadlessFenster : IFensterVerbindung
 			double.IsNaN(fenster.Height) ? Window.StandardGroesse.Height : fenster.Height);
 		Wurzel = new Fensterwurzel(fenster);
 		Wurzel.Eingabe.Zwischenablage = host.Zwischenablage;
+		Wurzel.Eingabe.Dateiauswahl = host.Dateiauswahl;
+		Wurzel.Eingabe.Druckdienst = host.Druckdienst;
 		_takt = new Bildtakt(Wurzel, () => Groesse, (bild, schmutz) =>
 		{
 			LetztesBild = bild;

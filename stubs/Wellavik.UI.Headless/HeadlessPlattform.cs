@@ -4,6 +4,7 @@
 // Textdateien hinaus (SvgSchreiber).
 using Wellavik.UI.App;
 using Wellavik.UI.Controls;
+using Wellavik.UI.Dienste;
 using Wellavik.UI.Threading;
 
 namespace Wellavik.UI.Headless;
@@ -32,9 +33,17 @@ public sealed class HeadlessPlattform : IWellavikPlattform
 	/// <inheritdoc/>
 	public IFensterHost Fensterhost => Host;
 
+	/// <summary>Die Adressen, die die Anwendung öffnen wollte (<see cref="Anwendung.VerweisOeffner"/>).</summary>
+	public VerweisProtokoll Verweise { get; } = new();
+
+	/// <summary>Die Symbole der Taskleiste (<see cref="TrayIcon.Dienst"/>).</summary>
+	public SpeicherTaskleiste Taskleiste { get; } = new();
+
 	/// <inheritdoc/>
 	public void Laufe(Dispatcher dispatcher)
 	{
+		Anwendung.VerweisOeffner = Verweise.Oeffne;
+		TrayIcon.Dienst = Taskleiste;
 		Thread leser = new(() => Lies(dispatcher)) { IsBackground = true, Name = "Wellavik.UI.Headless Eingabe" };
 		leser.Start();
 	}

@@ -507,13 +507,12 @@ public class RichTextBox : Control
         try
         {
             _modell.In(Document);
+            Document.Melde();
         }
         finally
         {
             _schreibt = false;
         }
-
-        Document.Melde();
     }
 
     private void Absatz(string art, Action<EditAbsatz> aendern)
