@@ -1,7 +1,8 @@
 // Stand-in für die Plattform des Betriebssystems (Fenstersystem und Eingabegeräte): ein Host ohne
 // Bildschirm. Die Fenster stehen im Speicher (HeadlessFensterHost), die Eingaben kommen als Zeilen
 // von der Standardeingabe (siehe README, Abschnitt „Kopflos starten“), die Bilder gehen als SVG- und
-// Textdateien hinaus (SvgSchreiber).
+// Textdateien hinaus (SvgSchreiber). Verweise werden nur aufgeschrieben (VerweisProtokoll), die Symbole
+// der Taskleiste stehen im Speicher (SpeicherTaskleiste).
 using Wellavik.UI.App;
 using Wellavik.UI.Controls;
 using Wellavik.UI.Dienste;

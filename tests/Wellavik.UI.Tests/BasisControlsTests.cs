@@ -1,11 +1,362 @@
+using System.Globalization;
 using Wellavik.UI.Controls;
+using Wellavik.UI.Eingabe;
+using Wellavik.UI.Headless;
+using Wellavik.UI.Layout;
 using Wellavik.UI.Media;
+using Wellavik.UI.Threading;
 using Xunit;
 
 namespace Wellavik.UI.Tests;
 
 public class BasisControlsTests
 {
+	/// <summary>Ein Fenster des kopflosen Host mit einem Inhalt oben links, ein Dispatcher mit Handuhr und die Eingabe als Zeilen, wie sie ein Nutzer gibt.</summary>
+	private sealed class Fenster : IDisposable
+	{
+		private readonly Dispatcher? _eigener;
+		private readonly Uhr _vorher;
+		public readonly Handuhr Uhr = new();
+		public readonly HeadlessFensterHost Host = new() { Fehler = TextWriter.Null };
+		public readonly Window Window;
+
+		public Fenster(params UIElement[] inhalt)
+		{
+			_eigener = Dispatcher.Aktuell is null ? Dispatcher.Erzeuge() : null;
+			_vorher = Dispatcher.Aktuell!.Uhr;
+			Dispatcher.Aktuell.Uhr = Uhr;
+			var stapel = new StackPanel { HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top };
+			foreach (UIElement element in inhalt)
+				stapel.Children.Add(element);
+			Window = new Window { Width = 500, Height = 400, Content = stapel };
+			Window.Show(Host);
+			Bild();
+		}
+
+		/// <summary>Lässt <paramref name="ms"/> Millisekunden vergehen, arbeitet ab und zeichnet.</summary>
+		public void Bild(long ms = 16)
+		{
+			Uhr.Vor(ms);
+			Dispatcher.Aktuell!.Abarbeiten();
+			Host.Aktiv!.Zeichne();
+		}
+
+		/// <summary>Gibt die Zeilen ein und zeichnet danach.</summary>
+		public void Eingabe(params string[] zeilen)
+		{
+			foreach (string zeile in zeilen)
+			{
+				Assert.True(Host.Fuehre(zeile), zeile);
+				Bild();
+			}
+		}
+
+		/// <summary>Klickt auf das Element bei den Anteilen <paramref name="x"/>/<paramref name="y"/> seiner Größe.</summary>
+		public void Klicke(UIElement element, double x = 0.5, double y = 0.5)
+		{
+			string stelle = Stelle(element, x, y);
+			Eingabe("druecke " + stelle, "lasse " + stelle);
+		}
+
+		public void Dispose()
+		{
+			Window.Close();
+			if (Dispatcher.Aktuell is { } d)
+				d.Uhr = _vorher;
+			_eigener?.Dispose();
+		}
+	}
+
+	/// <summary>Die Stelle im Fenster bei den Anteilen <paramref name="x"/>/<paramref name="y"/> des Elements, als Worte einer Eingabezeile.</summary>
+	private static string Stelle(UIElement element, double x = 0.5, double y = 0.5)
+	{
+		Point p = element.LokalZuWurzel.Transform(new Point(element.Bounds.Width * x, element.Bounds.Height * y));
+		return string.Create(CultureInfo.InvariantCulture, $"{p.X} {p.Y}");
+	}
+
+	/// <summary>Das erste Element vom Typ <typeparamref name="T"/> unter <paramref name="wurzel"/>.</summary>
+	private static T Finde<T>(Visual wurzel, Func<T, bool>? passt = null) where T : Visual
+	{
+		var offen = new Stack<Visual>();
+		offen.Push(wurzel);
+		while (offen.Count > 0)
+		{
+			Visual v = offen.Pop();
+			if (v is T treffer && (passt is null || passt(treffer)))
+				return treffer;
+			for (int i = v.VisualChildrenCount - 1; i >= 0; i--)
+				offen.Push(v.GetVisualChild(i));
+		}
+		throw new InvalidOperationException($"Kein {typeof(T).Name} unter {wurzel}.");
+	}
+
+	// ---- 05.1 Schaltflächen ----
+
+	[Fact]
+	public void Button_klickt_mit_Zeiger_und_Leertaste_gesperrt_nicht()
+	{
+		var knopf = new Button { Content = "OK", Width = 80, Height = 30 };
+		int klicks = 0;
+		knopf.Click += (_, _) => klicks++;
+		using var f = new Fenster(knopf);
+
+		f.Klicke(knopf);
+		Assert.True(knopf.Focus());
+		f.Eingabe("taste Space");
+		Assert.Equal(2, klicks);
+
+		knopf.IsEnabled = false;
+		f.Klicke(knopf);
+		Assert.Equal(2, klicks);
+	}
+
+	[Fact]
+	public void RepeatButton_wiederholt_beim_Halten()
+	{
+		var knopf = new RepeatButton { Content = "+", Width = 40, Height = 30, Delay = 200, Interval = 100 };
+		int klicks = 0;
+		knopf.Click += (_, _) => klicks++;
+		using var f = new Fenster(knopf);
+
+		f.Eingabe("druecke " + Stelle(knopf));
+		for (int i = 0; i < 60; i++)
+			f.Bild();
+		f.Eingabe("lasse " + Stelle(knopf));
+
+		Assert.InRange(klicks, 8, 10);
+	}
+
+	// ---- 05.2 Verweisknopf ----
+
+	[Fact]
+	public void HyperlinkButton_fragt_an_und_gilt_als_besucht()
+	{
+		var verweis = new HyperlinkButton { Content = "Wellavik", NavigateUri = new Uri("https://example.org/") };
+		Uri? angefragt = null;
+		verweis.RequestNavigate += (_, e) => { angefragt = e.Uri; e.Handled = true; };
+		using var f = new Fenster(verweis);
+
+		f.Klicke(verweis);
+
+		Assert.Equal(new Uri("https://example.org/"), angefragt);
+		Assert.True(verweis.IsVisited);
+	}
+
+	// ---- 05.4 / 05.5 Klappknöpfe und Flyouts ----
+
+	[Fact]
+	public void Flyout_oeffnet_am_Knopf_und_schliesst_beim_Druck_daneben_ein_Teil_haengt_nur_an_einem_Knopf()
+	{
+		var knopf = new Button { Content = "Mehr", Width = 80, Height = 30 };
+		var flyout = new Flyout { Content = new Button { Content = "Innen" } };
+		knopf.Flyout = flyout;
+		using var f = new Fenster(knopf);
+
+		f.Klicke(knopf);
+		Assert.True(flyout.IsOpen);
+		f.Eingabe("druecke 450 350", "lasse 450 350"); // ein Druck daneben schließt es
+		Assert.False(flyout.IsOpen);
+
+		var teil = new Border();
+		_ = new SplitButton { Flyout = teil };
+		Assert.Throws<InvalidOperationException>(() => new DropDownButton { Flyout = teil });
+	}
+
+	// ---- 05.3 Umschalter und Optionen ----
+
+	[Fact]
+	public void RadioButton_schaltet_die_Gruppe_ueber_Container_hinweg_aus()
+	{
+		var a = new RadioButton { Content = "A", GroupName = "g" };
+		var b = new RadioButton { Content = "B", GroupName = "g" };
+		var c = new RadioButton { Content = "C" };
+		var d = new RadioButton { Content = "D" };
+		using var f = new Fenster(new StackPanel { Children = { a, c, d } }, new Border { Child = b });
+		a.IsChecked = true;
+		c.IsChecked = true;
+
+		f.Klicke(b);
+		Assert.Equal([false, true, true], new[] { a.IsChecked == true, b.IsChecked == true, c.IsChecked == true });
+
+		f.Klicke(d); // die namenlosen Geschwister sind eine eigene Gruppe
+		Assert.Equal([true, false, true], new[] { b.IsChecked == true, c.IsChecked == true, d.IsChecked == true });
+	}
+
+	[Fact]
+	public void CheckBox_dreistufig_geht_wahr_unbestimmt_falsch()
+	{
+		var kasten = new CheckBox { Content = "Drei", IsThreeState = true, IsChecked = false };
+		using var f = new Fenster(kasten);
+		var stand = new List<bool?>();
+		for (int i = 0; i < 3; i++)
+		{
+			f.Klicke(kasten);
+			stand.Add(kasten.IsChecked);
+		}
+		Assert.Equal([true, null, false], stand);
+	}
+
+	// ---- 05.6 Schieberegler ----
+
+	[Fact]
+	public void Slider_rastet_ein_und_folgt_der_Pfeiltaste()
+	{
+		var regler = new Slider { Minimum = 0, Maximum = 10, TickFrequency = 2, IsSnapToTickEnabled = true, SmallChange = 1, Width = 200 };
+		using var f = new Fenster(regler);
+
+		Assert.Equal(4, regler.Eingerastet(3.1));
+		regler.Value = 4;
+		Assert.True(regler.Focus());
+		f.Eingabe("taste Right");
+		Assert.Equal(6, regler.Value);
+	}
+
+	[Fact]
+	public void RangeBase_weist_NaN_ab_und_zieht_Maximum_und_Wert_mit()
+	{
+		var regler = new Slider { Maximum = 10, Value = 5 };
+		Assert.ThrowsAny<ArgumentException>(() => regler.Value = double.NaN);
+		regler.Minimum = 20;
+		Assert.Equal((20d, 20d), (regler.Maximum, regler.Value));
+	}
+
+	// ---- 05.7 Bereichsregler ----
+
+	[Fact]
+	public void RangeSlider_haelt_den_Abstand_und_meldet_jede_Aenderung()
+	{
+		var regler = new RangeSlider { MinSeparation = 10, LowerValue = 20, UpperValue = 50 };
+		int meldungen = 0;
+		regler.ValuesChanged += (_, _) => meldungen++;
+
+		regler.LowerValue = 80;
+
+		Assert.Equal((40d, 50d), (regler.LowerValue, regler.UpperValue));
+		Assert.Equal(1, meldungen);
+	}
+
+	// ---- 05.9 Zahleneingabe ----
+
+	[Fact]
+	public void NumberBox_Rechne_rechnet_und_weist_Unsinn_ab()
+	{
+		var kultur = CultureInfo.InvariantCulture;
+		Assert.Equal(14, NumberBox.Rechne("2*(3+4)", kultur));
+		Assert.Equal(512, NumberBox.Rechne("2^3^2", kultur));
+		Assert.Null(NumberBox.Rechne("2*(3", kultur));
+		Assert.Null(NumberBox.Rechne(new string('(', 70) + "1" + new string(')', 70), kultur));
+		Assert.Null(NumberBox.Rechne("1+" + new string('1', 1000), kultur));
+	}
+
+	[Fact]
+	public void NumericUpDown_kappt_getippte_Zahl_und_folgt_den_Pfeilen_NumberBox_rechnet()
+	{
+		var drehfeld = new NumericUpDown { Width = 120 };
+		var zahl = new NumberBox { AcceptsExpression = true, Width = 120 };
+		using var f = new Fenster(drehfeld, zahl);
+
+		f.Klicke(Finde<TextBox>(drehfeld));
+		f.Eingabe("taste A strg", "text 150", "taste Enter");
+		Assert.Equal(100, drehfeld.Value);
+		f.Eingabe("taste Down");
+		Assert.Equal(99, drehfeld.Value);
+		f.Eingabe("taste A strg", "text zwei", "taste Enter");
+		Assert.Equal(99, drehfeld.Value);
+
+		f.Klicke(Finde<TextBox>(zahl));
+		f.Eingabe("text 2*(3+4)", "taste Enter");
+		Assert.Equal(14, zahl.Value);
+	}
+
+	[Fact]
+	public void ColorView_liest_Hex_und_behaelt_die_Farbe_bei_Unlesbarem()
+	{
+		var wahl = new ColorView { Layout = ColorViewLayout.Stacked, Width = 360 };
+		var meldungen = new List<(Color Alt, Color Neu)>();
+		wahl.ColorChanged += (_, e) => meldungen.Add((e.OldColor, e.NewColor));
+		using var f = new Fenster(wahl);
+		Color vorher = wahl.Color;
+		var hex = Finde<TextBox>(wahl, t => t.Automation.Name == Standardtexte.Text(Standardtext.Hexwert));
+
+		f.Klicke(hex);
+		f.Eingabe("taste A strg", "text #FF8000", "taste Tab");
+		Assert.Equal(Color.FromRgb(255, 128, 0), wahl.Color);
+		Assert.Equal([(vorher, Color.FromRgb(255, 128, 0))], meldungen);
+
+		f.Klicke(hex);
+		f.Eingabe("taste A strg", "text #GG12", "taste Tab");
+		Assert.Equal(Color.FromRgb(255, 128, 0), wahl.Color);
+	}
+
+	// ---- 05.10 DomainUpDown ----
+
+	[Fact]
+	public void DomainUpDown_springt_mit_Wrap_vom_ersten_zum_letzten()
+	{
+		var auswahl = new DomainUpDown { Wrap = true };
+		foreach (string eintrag in new[] { "rot", "gruen", "blau" })
+			auswahl.Items.Add(eintrag);
+		auswahl.SelectedIndex = 0;
+
+		auswahl.UpButton();
+		Assert.Equal(2, auswahl.SelectedIndex);
+		auswahl.DownButton();
+		Assert.Equal(0, auswahl.SelectedIndex);
+	}
+
+	// ---- 05.11 Bewertung ----
+
+	[Fact]
+	public void RatingBar_halber_Stern_per_Klick_erneuter_Klick_loescht()
+	{
+		var sterne = new RatingBar { StepSize = 0.5, IsClearEnabled = true };
+		using var f = new Fenster(sterne);
+		double x = 2.25 / 5; // die linke Hälfte des dritten von fünf Sternen
+
+		f.Klicke(sterne, x);
+		Assert.Equal(2.5, sterne.Rating);
+		f.Klicke(sterne, x);
+		Assert.Equal(0, sterne.Rating);
+
+		sterne.IsIndicator = true;
+		f.Klicke(sterne, x);
+		Assert.Equal(0, sterne.Rating);
+	}
+
+	// ---- 05.12 Behälter, Chips, Abzeichen ----
+
+	[Fact]
+	public void Expander_klappt_mit_Enter_InfoBadge_kappt_PersonPicture_kuerzt()
+	{
+		var klappe = new Expander { Header = "Kopf", Content = "Inhalt" };
+		using var f = new Fenster(klappe);
+		Assert.True(klappe.Focus());
+		f.Eingabe("taste Enter");
+		Assert.True(klappe.IsExpanded);
+
+		Assert.Equal("99+", new InfoBadge { Value = 150, MaxValue = 99 }.Anzeige);
+		Assert.Equal("AB", PersonPicture.InitialenAus("Anna Berg"));
+	}
+
+	[Fact]
+	public void ChipGroup_Einzelwahl_loest_den_vorigen_und_haelt_den_letzten()
+	{
+		var eins = new Chip { Content = "Eins", IsCheckable = true };
+		var zwei = new Chip { Content = "Zwei", IsCheckable = true };
+		var gruppe = new ChipGroup { IsSelectionRequired = true };
+		gruppe.Items.Add(eins);
+		gruppe.Items.Add(zwei);
+		using var f = new Fenster(gruppe);
+
+		f.Klicke(eins);
+		f.Klicke(zwei);
+		Assert.Equal([false, true], new[] { eins.IsChecked == true, zwei.IsChecked == true });
+		Assert.Same(zwei, gruppe.SelectedItem);
+
+		f.Klicke(zwei);
+		Assert.True(zwei.IsChecked);
+	}
+
 	// ---- 05.13 Farbwahl: die Rechnung darunter ----
 
 	[Fact]

@@ -23,6 +23,13 @@ public class OverlayEintrag : FrameworkElement
         EventManager.RegisterClassHandler<PointerWheelEventArgs>(typeof(OverlayEintrag),
             PointerWheelChangedEvent,
             (s, e) => ((OverlayEintrag)s).Ausserhalb(e), false);
+        // Escape aus dem Inhalt eines leicht schließbaren Eintrags verlangt das Schließen wie ein Druck daneben.
+        EventManager.RegisterClassHandler<KeyEventArgs>(typeof(OverlayEintrag), KeyDownEvent, static (s, e) =>
+        {
+            if (e.Handled || e.Key != Key.Escape || !((OverlayEintrag)s).LeichtSchliessbar) return;
+            e.Handled = true;
+            ((OverlayEintrag)s).VerlangeSchliessen();
+        }, false);
     }
 
     /// <summary>Erstellt einen Eintrag, der zu <paramref name="besitzer"/> gehört.</summary>

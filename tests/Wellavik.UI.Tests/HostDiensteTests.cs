@@ -1,0 +1,160 @@
+using System.Globalization;
+using Wellavik.UI.App;
+using Wellavik.UI.Controls;
+using Wellavik.UI.Dienste;
+using Wellavik.UI.Headless;
+using Wellavik.UI.Media;
+using Xunit;
+
+namespace Wellavik.UI.Tests;
+
+/// <summary>
+/// Die Dienste des Host hinter den Fächern der Eingabeverwaltung, <see cref="TrayIcon.Dienst"/> und
+/// <see cref="Anwendung.VerweisOeffner"/>: Dateidialoge, Drucken, Taskleiste, Verweise und Pipette, je
+/// Aufgabe ein Gang durch ein Fenster des kopflosen Host.
+/// </summary>
+public sealed class HostDiensteTests
+{
+	/// <summary>Eine Anwendung, deren Hauptfenster und Start der Test vorgibt.</summary>
+	private sealed class TestApp(Func<Window> erzeuge, Action start) : WellavikAnwendung
+	{
+		protected internal override void OnStart() => start();
+
+		protected internal override Window ErzeugeHauptfenster() => erzeuge();
+	}
+
+	private static string Z(double wert) => wert.ToString(CultureInfo.InvariantCulture);
+
+	private static T Finde<T>(Visual wurzel, Func<T, bool> passt) where T : Visual
+	{
+		Stack<Visual> offen = new();
+		offen.Push(wurzel);
+		while (offen.Count > 0)
+		{
+			Visual v = offen.Pop();
+			if (v is T t && passt(t))
+				return t;
+			for (int i = v.VisualChildrenCount - 1; i >= 0; i--)
+				offen.Push(v.GetVisualChild(i));
+		}
+		throw new InvalidOperationException($"Kein {typeof(T).Name} gefunden.");
+	}
+
+	private static bool ZeichnetText(DrawingList bild)
+		=> bild.Befehle.Any(b => b is GlyphenBefehl || b is ZeichnungBefehl z && ZeichnetText(z.Zeichnung));
+
+	// 11.11 -----------------------------------------------------------------------------------------
+
+	[Fact]
+	public async Task Dateidialoge_des_Fensters_liefern_die_vorbereitete_Wahl_gefiltert_und_ohne_Antwort_nichts()
+	{
+		using KopflosesFenster k = new();
+		Window w = new();
+		k.Zeige(w);
+		string ordner = Directory.CreateTempSubdirectory("wellavik-dateien").FullName;
+		IDateiauswahl auswahl = w.Dateiauswahl!;
+
+		k.Host.Dateiauswahl.Antworten.Enqueue([Path.Combine(ordner, "bild.png"), Path.Combine(ordner, "notiz.txt"), Path.Combine(ordner, "liste.csv")]);
+		IReadOnlyList<Datei> geoeffnet = await auswahl.OeffneAsync(new DateiOeffnenOptionen { Mehrfach = true, Dateitypen = [Dateityp.Text] });
+		Assert.Equal(["notiz.txt", "liste.csv"], geoeffnet.Select(d => d.Name));
+		Assert.Empty(await auswahl.OeffneAsync(new DateiOeffnenOptionen()));
+
+		k.Host.Dateiauswahl.Antworten.Enqueue([Path.Combine(ordner, "bericht")]);
+		Datei gespeichert = await auswahl.SpeichereAsync(new DateiSpeichernOptionen { Standardendung = ".CSV" });
+		Assert.Equal(Path.Combine(ordner, "bericht.csv"), gespeichert.Pfad);
+		Assert.Null(await auswahl.SpeichereAsync(new DateiSpeichernOptionen()));
+
+		k.Host.Dateiauswahl.Antworten.Enqueue([ordner]);
+		Assert.Equal(ordner, Assert.Single(await auswahl.WaehleOrdnerAsync(new OrdnerOptionen())).Pfad);
+		Assert.Empty(await auswahl.WaehleOrdnerAsync(new OrdnerOptionen()));
+	}
+
+	[Fact]
+	public async Task Eine_relative_Antwort_und_eine_falsche_Standardendung_werden_abgewiesen()
+	{
+		using KopflosesFenster k = new();
+		Window w = new();
+		k.Zeige(w);
+
+		k.Host.Dateiauswahl.Antworten.Enqueue(["relativ/notiz.txt"]);
+		await Assert.ThrowsAsync<ArgumentException>(() => w.Dateiauswahl!.OeffneAsync(new DateiOeffnenOptionen()));
+		await Assert.ThrowsAsync<ArgumentException>(() => w.Dateiauswahl!.SpeichereAsync(new DateiSpeichernOptionen { Standardendung = "a/b" }));
+	}
+
+	// 11.12 -----------------------------------------------------------------------------------------
+
+	[Fact]
+	public async Task Drucken_zeichnet_jede_Seite_auf_auch_aus_der_Druckvorschau()
+	{
+		using KopflosesFenster k = new();
+		Druckauftrag auftrag = new(2, i => new TextBlock { Text = "Seite " + (i + 1) });
+		PrintPreview vorschau = new() { Auftrag = auftrag };
+		Window w = new() { Width = 900, Height = 700, Content = vorschau };
+		k.Zeige(w);
+
+		Assert.True(await w.Druckdienst!.DruckeAsync(auftrag));
+		Assert.Equal(2, k.Host.Druckdienst.Seiten.Count);
+		Assert.All(k.Host.Druckdienst.Seiten, seite => Assert.True(ZeichnetText(seite)));
+
+		bool? gedruckt = null;
+		vorschau.Gedruckt += (_, ergebnis) => gedruckt = ergebnis;
+		Button drucken = Finde<Button>(vorschau, b => Equals(b.Content, Standardtexte.Text(Standardtext.Drucken)));
+		Point mitte = drucken.LokalZuWurzel.Transform(new Point(drucken.Bounds.Width / 2, drucken.Bounds.Height / 2));
+		k.Zeile($"druecke {Z(mitte.X)} {Z(mitte.Y)}", $"lasse {Z(mitte.X)} {Z(mitte.Y)}");
+		Assert.True(gedruckt);
+		Assert.Equal(4, k.Host.Druckdienst.Seiten.Count);
+	}
+
+	// 11.17, 05.2 -----------------------------------------------------------------------------------
+
+	[Fact]
+	public void Die_Plattform_zeigt_und_entfernt_Taskleistensymbole_und_schreibt_Verweise_nur_auf()
+	{
+		Func<Uri, bool>? oeffner = Anwendung.VerweisOeffner;
+		try
+		{
+			TrayIcon symbol = new() { ToolTipText = "Wellavik" };
+			Hyperlink verweis = new(new Run("Handbuch Handbuch")) { NavigateUri = new Uri("https://example.org/handbuch") };
+			TextBlock block = new() { FontSize = 40 };
+			block.Inlines.Add(verweis);
+			HeadlessPlattform plattform = null!;
+			int gezeigt = -1;
+			Window fenster = new() { Content = block };
+			fenster.KeyDown += (_, _) =>
+			{
+				gezeigt = plattform.Taskleiste.Symbole.Count;
+				symbol.Dispose();
+				verweis.NavigateUri = new Uri("javascript:alert(1)");
+			};
+			plattform = new(new StringReader("druecke 20 20\nlasse 20 20\ntaste A\ndruecke 20 20\nlasse 20 20\nschliesse\n"));
+			plattform.Host.Fehler = new StringWriter();
+
+			// Ohne Dienst der Taskleiste bleibt das Symbol bloß gemerkt.
+			TrayIcon.Dienst = null;
+			Assert.Equal(0, WellavikApp.Starte(new TestApp(() => fenster, () => symbol.IsVisible = true), plattform));
+
+			Assert.Equal("", plattform.Host.Fehler.ToString());
+			Assert.Equal(1, gezeigt);
+			Assert.Empty(plattform.Taskleiste.Symbole);
+			Assert.Equal([new Uri("https://example.org/handbuch")], plattform.Verweise.Geoeffnet);
+		}
+		finally
+		{
+			Anwendung.VerweisOeffner = oeffner;
+			TrayIcon.Dienst = null;
+		}
+	}
+
+	// 05.13 -----------------------------------------------------------------------------------------
+
+	[Fact]
+	public void ColorView_verbirgt_den_Pipettenknopf_ohne_Pipette_des_Host()
+	{
+		using KopflosesFenster k = new();
+		ColorView farbe = new();
+		HeadlessFenster f = k.Zeige(new Window { Width = 600, Height = 500, Content = farbe });
+
+		Assert.Null(f.Wurzel.Eingabe.Pipette);
+		Assert.Equal(Visibility.Collapsed, farbe.PipettenKnopf!.Visibility);
+	}
+}
