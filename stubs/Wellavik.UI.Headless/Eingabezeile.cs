@@ -3,6 +3,8 @@
 // README (Abschnitt „Kopflos starten“):
 //   zeiger X Y | druecke X Y [links|rechts|mitte] | lasse X Y [links|rechts|mitte] | rad DX DY
 //   taste NAME [strg] [alt] [umschalt] [win] | text TEXT | groesse B H | bild DATEI.svg | schliesse
+//   pipette #RRGGBB (die Farbe, die die Pipette vom Bildschirm nimmt)
+//   hinaus none|copy|move|link (was ein Ziel außerhalb des Fensters mit dem hinausgezogenen Inhalt tut)
 //   leere Zeilen und Zeilen mit # am Anfang werden übersprungen.
 using System.Globalization;
 using System.Text;
@@ -68,6 +70,14 @@ internal static class Eingabezeile
 				return true;
 			case "schliesse" when worte.Length == 0:
 				f.SchliesseVomNutzer();
+				return true;
+			case "pipette" when worte.Length == 1 && worte[0].Length == 7 && worte[0][0] == '#'
+				&& uint.TryParse(worte[0].AsSpan(1), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out uint rgb):
+				host.Pipette.Farbe = Color.FromRgb((byte)(rgb >> 16), (byte)(rgb >> 8), (byte)rgb);
+				return true;
+			case "hinaus" when worte.Length == 1 && Enum.TryParse(worte[0], true, out DragDropEffects wirkung)
+				&& !int.TryParse(worte[0], out _) && wirkung != DragDropEffects.All:
+				host.ZiehenHinaus.Wirkung = wirkung;
 				return true;
 		}
 		fehler = "nicht verstanden";

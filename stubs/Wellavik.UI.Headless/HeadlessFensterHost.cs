@@ -1,8 +1,10 @@
 // Stand-in für das Fenstersystem des Betriebssystems: die Fenster stehen nur im Speicher (Titel,
 // Größe, Zustand, Besitzer, Sperre, aktiv, offen); ihre Eingaben kommen als Zeilen (Eingabezeile),
-// ihre Bilder gehen als Dateien hinaus (SvgSchreiber). Ein Bildschirm wird nicht gebraucht.
+// ihre Bilder gehen als Dateien hinaus (SvgSchreiber). Ein Bildschirm wird nicht gebraucht. Solange ein
+// Fenster offen ist, hängt an seinem Barrierebaum die Hilfstechnik (AutomationsProtokoll).
 using System.ComponentModel;
 using Wellavik.UI.App;
+using Wellavik.UI.Automation;
 using Wellavik.UI.Controls;
 using Wellavik.UI.Eingabe;
 using Wellavik.UI.Media;
@@ -23,6 +25,15 @@ public sealed class HeadlessFensterHost : IFensterHost
 
 	/// <summary>Der Druckdienst aller Fenster des Host.</summary>
 	public AufzeichnenderDruckdienst Druckdienst { get; } = new();
+
+	/// <summary>Die Pipette aller Fenster des Host.</summary>
+	public SkriptPipette Pipette { get; } = new();
+
+	/// <summary>Das Hinausziehen aus allen Fenstern des Host.</summary>
+	public AufzeichnendesHinausziehen ZiehenHinaus { get; } = new();
+
+	/// <summary>Die Hilfstechnik am Barrierebaum aller Fenster des Host.</summary>
+	public AutomationsProtokoll Automation { get; } = new();
 
 	/// <summary>Die Datei, in die das letzte Bild des ersten Fensters beim Schließen geht; ohne sie keine.</summary>
 	public string? LetztesBildDatei { get; init; }
@@ -111,6 +122,9 @@ public sealed class HeadlessFenster : IFensterVerbindung
 		Wurzel.Eingabe.Zwischenablage = host.Zwischenablage;
 		Wurzel.Eingabe.Dateiauswahl = host.Dateiauswahl;
 		Wurzel.Eingabe.Druckdienst = host.Druckdienst;
+		Wurzel.Eingabe.Pipette = host.Pipette;
+		Wurzel.Eingabe.ZiehenHinaus = host.ZiehenHinaus;
+		Wurzel.Beobachter = host.Automation;
 		_takt = new Bildtakt(Wurzel, () => Groesse, (bild, schmutz) =>
 		{
 			LetztesBild = bild;
@@ -199,6 +213,7 @@ public sealed class HeadlessFenster : IFensterVerbindung
 	public void Zeige()
 	{
 		Offen = true;
+		AutomationBeobachtung.Zaehle(1);
 		GroesseGeaendert?.Invoke(Groesse);
 		_host.Zeige(this);
 	}
@@ -216,6 +231,7 @@ public sealed class HeadlessFenster : IFensterVerbindung
 		if (!Offen)
 			return;
 		Offen = false;
+		AutomationBeobachtung.Zaehle(-1);
 		_takt.Beende();
 		_host.Entferne(this);
 		Geschlossen?.Invoke();

@@ -1,7 +1,9 @@
 using System.Globalization;
 using Wellavik.UI.App;
+using Wellavik.UI.Automation;
 using Wellavik.UI.Controls;
 using Wellavik.UI.Dienste;
+using Wellavik.UI.Eingabe;
 using Wellavik.UI.Headless;
 using Wellavik.UI.Media;
 using Xunit;
@@ -148,13 +150,83 @@ public sealed class HostDiensteTests
 	// 05.13 -----------------------------------------------------------------------------------------
 
 	[Fact]
+	public void ColorView_nimmt_mit_dem_Pipettenknopf_die_Farbe_vom_Bildschirm()
+	{
+		using KopflosesFenster k = new();
+		ColorView farbe = new();
+		k.Zeige(new Window { Width = 600, Height = 500, Content = farbe });
+		Button knopf = farbe.PipettenKnopf!;
+		Assert.Equal(Visibility.Visible, knopf.Visibility);
+
+		Point mitte = knopf.LokalZuWurzel.Transform(new Point(knopf.Bounds.Width / 2, knopf.Bounds.Height / 2));
+		k.Zeile("pipette #FF8000", $"druecke {Z(mitte.X)} {Z(mitte.Y)}", $"lasse {Z(mitte.X)} {Z(mitte.Y)}");
+
+		Assert.Equal("", k.Fehler);
+		Assert.Equal(Color.FromRgb(0xFF, 0x80, 0x00), farbe.Color);
+	}
+
+	[Fact]
 	public void ColorView_verbirgt_den_Pipettenknopf_ohne_Pipette_des_Host()
 	{
 		using KopflosesFenster k = new();
 		ColorView farbe = new();
-		HeadlessFenster f = k.Zeige(new Window { Width = 600, Height = 500, Content = farbe });
+		HeadlessFenster f = k.Zeige(new Window { Width = 600, Height = 500 });
+		f.Wurzel.Eingabe.Pipette = null!;
+		f.Fenster.Content = farbe;
+		k.Arbeite();
 
-		Assert.Null(f.Wurzel.Eingabe.Pipette);
 		Assert.Equal(Visibility.Collapsed, farbe.PipettenKnopf!.Visibility);
+	}
+
+	// 04.7 ------------------------------------------------------------------------------------------
+
+	[Fact]
+	public void Hinausgezogener_Text_geht_an_den_Host_und_endet_mit_dessen_Wirkung()
+	{
+		using KopflosesFenster k = new();
+		Border quelle = new() { Background = new SolidColorBrush(Color.FromRgb(255, 0, 0)) };
+		DataObject daten = new();
+		ZiehVorgang? zug = null;
+		quelle.PointerPressed += (_, _) => zug = DragDrop.DoDragDrop(quelle, daten, DragDropEffects.Copy | DragDropEffects.Move);
+		k.Zeige(new Window { Width = 200, Height = 200, Content = quelle });
+
+		// Ohne Systemformat bleibt der Zug im Fenster, und der Host sieht nichts.
+		daten.SetData("Wellavik.Eigen", 1);
+		k.Zeile("druecke 100 100", "zeiger 250 100", "lasse 250 100");
+		Assert.Empty(k.Host.ZiehenHinaus.Formate);
+		Assert.Equal(DragDropEffects.None, zug!.Ergebnis);
+
+		daten.SetText("Hallo");
+		k.Zeile("hinaus move", "druecke 100 100", "zeiger 250 100");
+
+		Assert.Equal("", k.Fehler);
+		Assert.True(zug!.Draussen);
+		Assert.Equal(["Wellavik.Eigen", "Text"], Assert.Single(k.Host.ZiehenHinaus.Formate));
+		Assert.Equal(DragDropEffects.Move, zug.Ergebnis);
+	}
+
+	// 04.11 -----------------------------------------------------------------------------------------
+
+	[Fact]
+	public void Die_Hilfstechnik_des_Host_hoert_Ansagen_und_Aenderungen_des_Fensters()
+	{
+		using KopflosesFenster k = new();
+		Button knopf = new() { Content = "Speichern" };
+		knopf.Click += (_, _) =>
+		{
+			knopf.Automation.Melde("Gespeichert", AutomationLiveSetting.Assertive);
+			knopf.Automation.Melde("Stumm", AutomationLiveSetting.Off);
+			knopf.IsEnabled = false;
+		};
+		k.Zeige(new Window { Width = 200, Height = 200, Content = knopf });
+
+		k.Zeile("druecke 100 100", "lasse 100 100");
+
+		Assert.Equal("", k.Fehler);
+		(UIElement element, string text, AutomationLiveSetting dringlichkeit) = Assert.Single(k.Host.Automation.Meldungen);
+		Assert.Same(knopf, element);
+		Assert.Equal("Gespeichert", text);
+		Assert.Equal(AutomationLiveSetting.Assertive, dringlichkeit);
+		Assert.Contains(knopf, k.Host.Automation.Geaenderte);
 	}
 }
