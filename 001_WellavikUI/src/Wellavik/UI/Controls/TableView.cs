@@ -320,7 +320,7 @@ public sealed class TableViewRow : ContentControl
         Automation.Rolle = AutomationRolle.Listeneintrag;
         HorizontalContentAlignment = HorizontalAlignment.Stretch;
         VerticalContentAlignment = zelle is ViewCell ? VerticalAlignment.Stretch : VerticalAlignment.Center;
-        SetValue(BackgroundProperty, ListBoxItem.Durchsichtig, Vorrang.Geerbt);
+        SetValue(BackgroundProperty, ListBoxItem.Durchsichtig, Vorrang.Vorgabe);
     }
 
     internal TableView Besitzer { get; }
