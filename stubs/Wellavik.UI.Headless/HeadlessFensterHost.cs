@@ -41,6 +41,9 @@ public sealed class HeadlessFensterHost : IFensterHost
 	/// <summary>Wohin unverständliche Eingabezeilen gemeldet werden.</summary>
 	public TextWriter Fehler { get; set; } = Console.Error;
 
+	/// <summary>Wohin die Stand-ins melden, was geschehen ist (eine Zeile je Meldung).</summary>
+	public TextWriter Bericht { get; set; } = Console.Out;
+
 	/// <summary>Die offenen Fenster, in der Reihenfolge des Zeigens.</summary>
 	public IReadOnlyList<HeadlessFenster> Fenster => _offen;
 

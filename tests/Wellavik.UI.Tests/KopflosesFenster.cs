@@ -35,10 +35,13 @@ public sealed class KopflosesFenster : IDisposable
 	public Handuhr Uhr { get; } = new();
 
 	/// <summary>Der Host; unverständliche Zeilen landen in <see cref="Fehler"/>.</summary>
-	public HeadlessFensterHost Host { get; } = new() { Fehler = new StringWriter() };
+	public HeadlessFensterHost Host { get; } = new() { Fehler = new StringWriter(), Bericht = new StringWriter() };
 
 	/// <summary>Was der Host über unverständliche Zeilen gemeldet hat.</summary>
 	public string Fehler => Host.Fehler.ToString()!;
+
+	/// <summary>Was die Stand-ins des Host berichtet haben.</summary>
+	public string Bericht => Host.Bericht.ToString()!;
 
 	/// <summary>Zeigt das Fenster am Host, zeichnet sein erstes Bild und liefert seine Verbindung.</summary>
 	public HeadlessFenster Zeige(Window fenster)
