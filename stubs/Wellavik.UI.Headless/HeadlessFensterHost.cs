@@ -29,6 +29,9 @@ public sealed class HeadlessFensterHost : IFensterHost
 	/// <summary>Die Pipette aller Fenster des Host.</summary>
 	public SkriptPipette Pipette { get; } = new();
 
+	/// <summary>Die eingebetteten Web- und Medienansichten aller Fenster des Host; sie melden an <see cref="Bericht"/>.</summary>
+	public BerichtendeSystemansichten Systemansichten => field ??= new(this);
+
 	/// <summary>Das Hinausziehen aus allen Fenstern des Host.</summary>
 	public AufzeichnendesHinausziehen ZiehenHinaus { get; } = new();
 
@@ -126,6 +129,7 @@ public sealed class HeadlessFenster : IFensterVerbindung
 		Wurzel.Eingabe.Dateiauswahl = host.Dateiauswahl;
 		Wurzel.Eingabe.Druckdienst = host.Druckdienst;
 		Wurzel.Eingabe.Pipette = host.Pipette;
+		Wurzel.Eingabe.Systemansichten = host.Systemansichten;
 		Wurzel.Eingabe.ZiehenHinaus = host.ZiehenHinaus;
 		Wurzel.Beobachter = host.Automation;
 		_takt = new Bildtakt(Wurzel, () => Groesse, (bild, schmutz) =>

@@ -656,4 +656,65 @@ public class DialogeDockingTests
 		Assert.Equal(2, vorschau.AktuelleSeite);
 		Assert.True(vorschau.Seitenblatt!.Width > breiteA4);
 	}
+
+	// ---- Web- und Medienansichten ----
+
+	[Fact]
+	public void WebView_geht_zu_zwei_Seiten_und_zurueck()
+	{
+		using KopflosesFenster k = new();
+		var web = new WebView();
+		var fertig = new List<string>();
+		web.NavigationCompleted += (_, e) => fertig.Add($"{e.Uri} {e.IsSuccess}");
+		Hauptfenster(k, web);
+		web.Source = new Uri("https://a.example/");
+		k.Arbeite();
+		web.NavigateToString("<html><head><title>Zweite</title></head></html>");
+		k.Arbeite();
+		Assert.Equal("Zweite", web.DocumentTitle);
+		Assert.True(web.CanGoBack);
+
+		web.GoBack();
+		k.Arbeite();
+		Assert.Equal(new Uri("https://a.example/"), web.Source);
+		Assert.True(web.CanGoForward);
+		Assert.Equal(["https://a.example/ True", "about:blank True", "https://a.example/ True"], fertig);
+	}
+
+	[Fact]
+	public void MediaElement_spielt_eine_Datei_bis_zum_Ende()
+	{
+		using KopflosesFenster k = new();
+		var datei = Path.GetTempFileName();
+		try
+		{
+			var medien = new MediaElement { Source = new Uri(datei) };
+			var ende = 0;
+			medien.MediaEnded += (_, _) => ende++;
+			Hauptfenster(k, medien);
+			Assert.Equal(MediaElementState.Playing, medien.CurrentState);
+			k.Vor(400);
+			Assert.Equal(TimeSpan.FromMilliseconds(400), medien.Position);
+			k.Vor(700);
+			Assert.Equal(1, ende);
+			Assert.Equal(MediaElementState.Stopped, medien.CurrentState);
+			Assert.Contains("Medien: Ende bei 1000 ms", k.Bericht);
+		}
+		finally
+		{
+			File.Delete(datei);
+		}
+	}
+
+	[Fact]
+	public void MediaElement_fehlende_Datei_meldet_MediaFailed()
+	{
+		using KopflosesFenster k = new();
+		var medien = new MediaElement { Source = new Uri(Path.Combine(Path.GetTempPath(), "fehlt-" + Guid.NewGuid() + ".mp4")) };
+		string? meldung = null;
+		medien.MediaFailed += (_, m) => meldung = m;
+		Hauptfenster(k, medien);
+		Assert.Contains("fehlt", meldung);
+		Assert.Equal(MediaElementState.Failed, medien.CurrentState);
+	}
 }
