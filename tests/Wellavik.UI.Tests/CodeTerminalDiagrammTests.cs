@@ -565,4 +565,29 @@ public class CodeTerminalDiagrammTests
 				Assert.True(r.Right <= s.X || s.Right <= r.X || r.Bottom <= s.Y || s.Bottom <= r.Y, $"{r} {s}");
 			}
 	}
+
+	[Fact]
+	public void Zwei_Knoten_nacheinander_gezogen_folgen_dem_Zeiger_und_melden_je_einmal_den_wahren_Weg()
+	{
+		using KopflosesFenster k = new();
+		DiagramSurface flaeche = new();
+		DiagramNode a = Knoten(0, 0), b = Knoten(200, 0);
+		flaeche.Nodes.Add(a);
+		flaeche.Nodes.Add(b);
+		flaeche.Edges.Add(new DiagramEdge { Source = a, Target = b });
+		List<DiagramNodesMovedEventArgs> verschoben = [];
+		flaeche.NodesMoved += (_, e) => verschoben.Add(e);
+		Zeige(k, flaeche);
+
+		foreach (DiagramNode knoten in new[] { a, b })
+		{
+			Point p = knoten.LokalZuWurzel.Transform(new Point(30, 20));
+			k.Zeile($"druecke {p.X} {p.Y}", $"zeiger {p.X + 10} {p.Y + 5}", $"zeiger {p.X + 20} {p.Y + 10}");
+			Assert.Equal(new Point(p.X + 20, p.Y + 10), knoten.LokalZuWurzel.Transform(new Point(30, 20)));
+			k.Zeile($"lasse {p.X + 20} {p.Y + 10}");
+		}
+
+		Assert.Equal((20.0, 10.0, 220.0, 10.0), (a.X, a.Y, b.X, b.Y));
+		Assert.Equal([(a, new Point(0, 0)), (b, new Point(200, 0))], verschoben.Select(e => Assert.Single(e.OldPositions)));
+	}
 }

@@ -135,6 +135,9 @@ public class DiagramSurface : Control
         return new Rect(links, oben, rechts - links, unten - oben);
     }
 
+    /// <summary>Ob gerade Knoten gezogen werden; solange bleibt der Ursprung der Fläche stehen.</summary>
+    internal bool Zieht => _ziehen is not null;
+
     /// <summary>Ob beide Enden der Kante in diesem Diagramm stehen.</summary>
     internal bool Zeichenbar(DiagramEdge kante) => kante.Source?.Surface == this && kante.Target?.Surface == this;
 
@@ -241,6 +244,7 @@ public class DiagramSurface : Control
         ReleasePointerCapture(e.ZeigerId);
         var verschoben = _ziehen?.Where(p => p.Node.X != p.Old.X || p.Node.Y != p.Old.Y).ToList();
         _ziehen = null;
+        LageGeaendert();
         if (verschoben is { Count: > 0 }) NodesMoved?.Invoke(this, new DiagramNodesMovedEventArgs(verschoben));
     }
 }

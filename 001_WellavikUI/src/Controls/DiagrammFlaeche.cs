@@ -23,7 +23,7 @@ internal sealed class DiagrammFlaeche : FrameworkElement, IScrollInhalt
     private readonly Dictionary<DiagramEdge, KantenHinweis> _hinweise = [];
     private Point _offset;
 
-    /// <summary>Die Hülle aller Knoten in Weltkoordinaten, beim letzten Messen ermittelt.</summary>
+    /// <summary>Die Hülle aller Knoten in Weltkoordinaten, beim letzten Messen außerhalb eines Ziehens ermittelt.</summary>
     public Rect Huelle { get; private set; } = new(0, 0, 0, 0);
 
     /// <summary>Das Schild der Kante, sonst <c>null</c>.</summary>
@@ -166,7 +166,7 @@ internal sealed class DiagrammFlaeche : FrameworkElement, IScrollInhalt
     protected override Size MeasureOverride(Size verfuegbar)
     {
         _ebene.Measure(Size.Unendlich);
-        Huelle = _diagramm.Huelle();
+        if (!_diagramm.Zieht) Huelle = _diagramm.Huelle();
         var breite = !double.IsFinite(verfuegbar.Width) ? 0 : verfuegbar.Width;
         var hoehe = !double.IsFinite(verfuegbar.Height) ? 0 : verfuegbar.Height;
         return new Size(breite, hoehe);
