@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using Wellavik.UI.Bindung;
 using Wellavik.UI.Controls;
+using Wellavik.UI.Layout;
 using Wellavik.UI.Media;
 using Wellavik.UI.Reaktiv;
 using Wellavik.UI.Themes;
@@ -327,5 +328,26 @@ public class BindungThemeTests
 		knopf.Theme = Fluent.Dunkel;
 		Assert.True(Fluent.Dunkel.Ressourcen.TryGet(Fluent.Farben.Flaeche, out var dunkel));
 		Assert.Same(dunkel, knopf.Background);
+	}
+
+	[Fact]
+	public void Hoher_Kontrast_zeigt_die_Eingaben_mit_Rand_in_den_Systemfarben()
+	{
+		using KopflosesFenster k = new();
+		Systemfarben farben = Systemfarben.SchwarzerKontrast;
+		TextBox feld = new() { Text = "Eingabe" };
+		ToggleSwitch schalter = new() { Content = "Schalter" };
+		ProgressBar balken = new() { Value = 60 };
+		k.Zeige(new Window
+		{
+			Width = 400, Height = 300, Theme = HoherKontrast.Erzeuge(farben),
+			Content = new StackPanel { Children = { feld, schalter, new Slider(), balken, new NumericUpDown() } }
+		});
+
+		Assert.NotNull(feld.Vorlagenteil("PART_Fokuslinie"));
+		Border pille = Assert.IsType<Border>(schalter.Vorlagenteil("PART_Pille"));
+		Assert.Equal(farben.FensterText, Assert.IsType<SolidColorBrush>(pille.BorderBrush).Color);
+		Border anzeiger = Assert.IsType<Border>(balken.Vorlagenteil("PART_Indicator"));
+		Assert.Equal(farben.Hervorhebung, Assert.IsType<SolidColorBrush>(anzeiger.Background).Color);
 	}
 }

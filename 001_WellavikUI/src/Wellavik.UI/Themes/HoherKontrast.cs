@@ -52,6 +52,7 @@ public static class HoherKontrast
             Gestalt.TrageText(theme.Ressourcen, familie, Gestalt.Merkmale(Designsprache.HoherKontrast).Genauigkeit);
             FluentVorlagen.Trage(theme);
             Gestalt.TrageFamilien(theme, farben);
+            FluentEingabe.Trage(theme);
             theme.Einfrieren();
             return theme;
         });
