@@ -43,6 +43,10 @@ public class ListBox : Selector
         EventManager.RegisterClassHandler<KeyEventArgs>(
             typeof(ListBox), UIElement.KeyDownEvent,
             static (s, e) => ((ListBox)s).TasteRunter(e));
+        // Die Einträge liegen im Rollkasten der Vorlage: die Liste nimmt ihre Tasten, bevor er sie zum Rollen nimmt.
+        EventManager.RegisterClassHandler<KeyEventArgs>(
+            typeof(ListBoxItem), UIElement.KeyDownEvent,
+            static (s, e) => (ItemsControl.ItemsControlFromItemContainer((ListBoxItem)s) as ListBox)?.TasteRunter(e));
 
         RegistriereZiehen();
 

@@ -273,7 +273,7 @@ internal sealed class ListViewPanel : VirtualizingPanel, IScrollInhalt
         _offY = Math.Clamp(_offY, 0, Math.Max(_gesamtH - _vpH, 0));
         _offX = Math.Clamp(_offX, 0, Math.Max(_inhaltB - _vpB, 0));
 
-        Realisiere(raster, zelleB, zelleH);
+        Realisiere(raster, zelleB, zeilenH);
 
         // Der Vorrat freier Container wird auf einige Zeilen begrenzt.
         BeschneideVorrat(6 * _spalten);
