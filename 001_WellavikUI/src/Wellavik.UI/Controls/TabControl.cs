@@ -43,7 +43,7 @@ public class TabControl : Selector
 	/// <summary>Der Reiter, der zuletzt den Fokus bekommen hat.</summary>
 	private TabItem? _fokusReiter;
 
-	private static readonly ItemsPanelTemplate Leiste = new(() => new StackPanel { Orientation = Orientation.Horizontal });
+	private static readonly ItemsPanelTemplate Leiste = new(() => new StackPanel());
 
 	private static readonly ControlTemplate Standard = ControlTemplate.Fuer<TabControl>((_, k) => Aufbau(k));
 

@@ -944,7 +944,7 @@ public partial class TreeView
             }
             foreach (var gesperrtesElternteil in _gesperrteEltern)
             {
-                Wachen(gesperrtesElternteil, wennAusdruecklich: false);
+                Wachen(gesperrtesElternteil, wennAusdruecklich: true);
             }
             if (gesetzt != null)
             {
