@@ -190,6 +190,8 @@ internal static partial class FluentVorlagen
         theme.SetzeStil(typeof(Chip), ChipStil);
         theme.SetzeStil(typeof(ChipGroup), ChipGruppenStil);
         theme.SetzeStil(typeof(Schliessknopf), SchliessStil);
+        // Leerer Stil: die Karte behält ihre eigene Vorlage statt der Knopfvorlage von ButtonBase.
+        theme.SetzeStil(typeof(SelectorBarItem), new Style(typeof(SelectorBarItem), null));
     }
 
     private static void TrageDrehknopfStile(Theme theme)
