@@ -635,4 +635,108 @@ public class ItemsTests
 		Assert.False(w.B.Haken);
 		Assert.False(w.A1.Haken);
 	}
+
+	// ---- Listen und Reiter durch das Fenster (issue 27) ----
+
+	/// <summary>Die Texte aller <see cref="TextBlock"/>s unter einem Element, in Baumreihenfolge.</summary>
+	private static List<string> Texte(Visual wurzel)
+	{
+		var texte = new List<string>();
+		if (wurzel is TextBlock block)
+			texte.Add(block.Text);
+		for (int i = 0; i < wurzel.VisualChildrenCount; i++)
+			texte.AddRange(Texte(wurzel.GetVisualChild(i)));
+		return texte;
+	}
+
+	[Fact]
+	public void ListBox_erweitert_waehlt_mit_Umschalt_Pfeil_auch_in_einer_rollbaren_Liste()
+	{
+		var liste = new ListBox { SelectionMode = SelectionMode.Extended, ItemsSource = Enumerable.Range(0, 20).Select(i => $"{(char)('A' + i)}").ToList() };
+		using var f = new Fenster(liste, hoehe: 200);
+
+		f.Klicke(Container(liste, 0));
+		for (int i = 0; i < 3; i++)
+			f.Taste(Key.Down, ModifierKeys.Shift);
+
+		Assert.Equal(["A", "B", "C", "D"], liste.SelectedItems);
+	}
+
+	[Fact]
+	public void ListView_Details_stellt_die_Zeilen_einer_Gruppe_untereinander()
+	{
+		var name = new GridViewColumn { Header = "Name", Width = 120, DisplayMemberBinding = o => o };
+		var liste = new ListView { View = new GridView { Columns = { name } }, ItemsSource = new[] { "Anna", "Bert", "Arne" }, GroupBy = o => ((string)o)[0] };
+		using var f = new Fenster(liste);
+
+		f.Klicke(Container(liste, 0));
+		f.Taste(Key.Down);
+
+		Assert.Equal("Arne", liste.SelectedItem);
+		Assert.True(Fenster.Mitte(Container(liste, 1)).Y > Fenster.Mitte(Container(liste, 0)).Y);
+	}
+
+	[Fact]
+	public void TreeView_Klick_auf_den_Elternknoten_eines_gesperrten_Kindes_macht_ihn_grau()
+	{
+		var w = new Wald();
+		w.B.Sperre = "fest";
+		w.W.Offen = true;
+		using var f = new Fenster(w.Baum);
+
+		f.Klicke(((TreeViewItem)Container(w.Baum, 0)).Vorlagenteil("PART_Kaestchen")!);
+
+		Assert.Equal([true, true, true, true], new[] { w.A.Haken, w.A1.Haken, w.A2.Haken, w.A3.Haken });
+		Assert.False(w.B.Haken);
+		Assert.Null(w.W.Haken);
+
+		// Die Leertaste an der gesperrten Zeile ändert nichts.
+		f.Klicke(Container(w.Baum, 2));
+		f.Taste(Key.Space);
+		Assert.False(w.B.Haken);
+		Assert.Null(w.W.Haken);
+	}
+
+	[Fact]
+	public void TabControl_links_stapelt_die_Reiter_untereinander()
+	{
+		var zweiter = new TabItem { Header = "Zwei", Content = "Inhalt 2" };
+		var reiter = new TabControl { TabStripPlacement = TabStripPlacement.Left, Items = { new TabItem { Header = "Eins", Content = "Inhalt 1" }, zweiter, new TabItem { Header = "Drei", Content = "Inhalt 3" } } };
+		using var f = new Fenster(reiter);
+
+		f.Klicke(zweiter);
+		f.Taste(Key.Down);
+
+		Assert.Equal("Inhalt 3", reiter.SelectedContent);
+		Point erster = Fenster.Mitte(Container(reiter, 0)), dritter = Fenster.Mitte(Container(reiter, 2));
+		Assert.Equal(erster.X, dritter.X);
+		Assert.True(dritter.Y > erster.Y);
+	}
+
+	[Fact]
+	public void SelectorBar_zeigt_die_Texte_ihrer_Eintraege()
+	{
+		var leiste = new SelectorBar { Items = { new SelectorBarItem { Text = "Alpha" }, new SelectorBarItem { Text = "Beta" } } };
+		using var f = new Fenster(leiste);
+
+		f.Klicke(leiste.Items[0]);
+		f.Taste(Key.Right);
+
+		Assert.Same(leiste.Items[1], leiste.SelectedItem);
+		Assert.Equal(["Alpha", "Beta"], Texte(leiste));
+	}
+
+	[Fact]
+	public void TabbedPage_zeigt_die_Titel_ihrer_Seiten_als_Reiter()
+	{
+		var start = new ContentPage { Title = "Start", Content = "Seite Start" };
+		var seiten = new TabbedPage { Children = { start, new ContentPage { Title = "Profil", Content = "Seite Profil" } } };
+		using var f = new Fenster(seiten, breite: 700);
+
+		f.Klicke(seiten.TabBar.Items[1]);
+		f.Taste(Key.Left);
+
+		Assert.Same(start, seiten.CurrentPage);
+		Assert.Equal(["Start", "Profil"], Texte(seiten.TabBar));
+	}
 }
