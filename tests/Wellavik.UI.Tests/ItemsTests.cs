@@ -663,6 +663,19 @@ public class ItemsTests
 	}
 
 	[Fact]
+	public void TreeView_Pfeil_runter_waehlt_auch_in_einem_rollbaren_Baum()
+	{
+		var baum = new TreeView { Baum = Daten(mitHaken: false), ItemsSource = Enumerable.Range(0, 20).Select(i => new Knoten($"K{i}")).ToList() };
+		using var f = new Fenster(baum, hoehe: 200);
+
+		f.Klicke(Container(baum, 0));
+		for (int i = 0; i < 3; i++)
+			f.Taste(Key.Down);
+
+		Assert.Equal("K3", baum.SelectedItem?.ToString());
+	}
+
+	[Fact]
 	public void ListView_Details_stellt_die_Zeilen_einer_Gruppe_untereinander()
 	{
 		var name = new GridViewColumn { Header = "Name", Width = 120, DisplayMemberBinding = o => o };

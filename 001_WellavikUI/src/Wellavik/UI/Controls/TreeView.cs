@@ -62,6 +62,8 @@ public partial class TreeView : ItemsControl
     static TreeView()
     {
         EventManager.RegisterClassHandler<Eingabe.KeyEventArgs>(typeof(TreeView), UIElement.KeyDownEvent, (s, e) => ((TreeView)s).TasteRunter(e), false);
+        // Die Zeilen liegen im Rollkasten der Vorlage: der Baum nimmt ihre Tasten, bevor er sie zum Rollen nimmt.
+        EventManager.RegisterClassHandler<Eingabe.KeyEventArgs>(typeof(TreeViewItem), UIElement.KeyDownEvent, (s, e) => ((TreeViewItem)s).Besitzer?.TasteRunter(e), false);
         RegistriereZiehen();
         EventManager.RegisterClassHandler<RoutedEventArgs>(typeof(TreeView), UIElement.GotFocusEvent, (s, e) =>
         {
