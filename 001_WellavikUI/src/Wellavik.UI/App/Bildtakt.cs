@@ -20,6 +20,7 @@ public sealed class Bildtakt
 	private readonly Dispatcher _dispatcher;
 	private readonly DispatcherTimer _zeitgeber;
 	private bool _angefordert;
+	private bool _zeichnet;
 	private bool _beendet;
 
 	/// <summary>Beginnt den Takt der Wurzel <paramref name="wurzel"/> am Dispatcher dieses Threads.</summary>
@@ -42,11 +43,16 @@ public sealed class Bildtakt
 		Fordere();
 	}
 
-	/// <summary>Reiht ein Bild ein, wenn noch keines eingereiht ist.</summary>
+	/// <summary>Reiht ein Bild ein, wenn noch keines eingereiht ist; eine Bitte während eines Bildes wartet auf den Takt.</summary>
 	public void Fordere()
 	{
 		if (_angefordert || _beendet)
 			return;
+		if (_zeichnet)
+		{
+			_zeitgeber.Start();
+			return;
+		}
 		_angefordert = true;
 		_dispatcher.Post(DispatcherPrioritaet.Rendern, Zeichne);
 	}
@@ -58,9 +64,17 @@ public sealed class Bildtakt
 			return;
 		_angefordert = false;
 		_zeitgeber.Stop();
-		var (bild, schmutz) = _wurzel.Bild(_dispatcher.Uhr.Jetzt, _groesse());
-		_zeige(bild, schmutz);
-		_wurzel.Eingabe.FuehreSystemansichtenNach();
+		_zeichnet = true;
+		try
+		{
+			var (bild, schmutz) = _wurzel.Bild(_dispatcher.Uhr.Jetzt, _groesse());
+			_zeige(bild, schmutz);
+			_wurzel.Eingabe.FuehreSystemansichtenNach();
+		}
+		finally
+		{
+			_zeichnet = false;
+		}
 		if (_wurzel.Eingabe.BrauchtTakt)
 			_zeitgeber.Start();
 	}
