@@ -2,6 +2,7 @@ using Wellavik.UI.App;
 using Wellavik.UI.Controls;
 using Wellavik.UI.Eingabe;
 using Wellavik.UI.Headless;
+using Wellavik.UI.Layout;
 using Xunit;
 
 namespace Wellavik.UI.Tests;
@@ -126,5 +127,27 @@ public sealed class StartTests
 			ende.Set();
 			Anwendung.AdresseGeoeffnet -= empfang;
 		}
+	}
+
+	[Fact]
+	public void Ein_laufender_ProgressRing_laesst_die_Eingaben_durch_und_das_Fenster_schliesst()
+	{
+		int klicks = 0, code = -1;
+		HeadlessPlattform plattform = new(new StringReader("druecke 50 55\nlasse 50 55\nschliesse\n"));
+		TestApp app = new(() =>
+		{
+			Button knopf = new() { Content = "OK", Width = 100, Height = 30, HorizontalAlignment = HorizontalAlignment.Left };
+			knopf.Click += (_, _) => klicks++;
+			return new Window { Content = new StackPanel { Children = { new ProgressRing { Width = 40, Height = 40 }, knopf } } };
+		});
+		// Ein Hänger soll den Test scheitern lassen, nicht aufhalten.
+		Thread faden = new(() => code = WellavikApp.Starte(app, plattform)) { IsBackground = true };
+
+		faden.Start();
+
+		Assert.True(faden.Join(10_000));
+		Assert.Equal(0, code);
+		Assert.Equal(1, klicks);
+		Assert.False(app.Fenster!.IstOffen);
 	}
 }
