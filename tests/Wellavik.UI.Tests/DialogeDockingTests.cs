@@ -717,4 +717,18 @@ public class DialogeDockingTests
 		Assert.Contains("fehlt", meldung);
 		Assert.Equal(MediaElementState.Failed, medien.CurrentState);
 	}
+
+	[Fact]
+	public void Schliessen_des_Fensters_gibt_seine_Webansicht_frei()
+	{
+		using KopflosesFenster k = new();
+		var web = new WebView();
+		var w = Hauptfenster(k, web);
+		web.Source = new Uri("https://a.example/");
+		k.Arbeite();
+
+		w.Close();
+		k.Arbeite();
+		Assert.Contains("Web: geschlossen", k.Bericht);
+	}
 }

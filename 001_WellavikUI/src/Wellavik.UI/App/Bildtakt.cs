@@ -79,12 +79,13 @@ public sealed class Bildtakt
 			_zeitgeber.Start();
 	}
 
-	/// <summary>Beendet den Takt, wenn das Fenster schließt.</summary>
+	/// <summary>Beendet den Takt, wenn das Fenster schließt, und trennt seine Systemansichten.</summary>
 	public void Beende()
 	{
 		_wurzel.BildAngefordert -= Fordere;
 		_wurzel.Eingabe.TaktAngefordert -= Fordere;
 		_zeitgeber.Stop();
+		_wurzel.Eingabe.TrenneSystemansichten();
 		_beendet = true;
 	}
 }
