@@ -323,4 +323,25 @@ public class EingabeTests
 		Assert.Equal([AutomationAktionen.Ausloesen], aktionen);
 		Assert.Equal(AutomationZustand.Fokussierbar, peer.GetZustand());
 	}
+
+	[Fact]
+	public void Flyout_ohne_Fokussierbares_schliesst_auf_Escape_vor_dem_Abbruchknopf()
+	{
+		using KopflosesFenster k = new();
+		var flyout = new Flyout { Content = new TextBlock { Text = "Hinweis" } };
+		var mehr = new Button { Content = "Mehr", Flyout = flyout };
+		var abbrechen = new Button { Content = "Abbrechen", IsCancel = true };
+		int abgebrochen = 0;
+		abbrechen.Click += (_, _) => abgebrochen++;
+		k.Zeige(new Window { Width = 400, Height = 300, Content = new StackPanel { Children = { mehr, abbrechen } } });
+		Point m = Mitte(mehr);
+
+		k.Zeile($"druecke {m.X} {m.Y}", $"lasse {m.X} {m.Y}");
+		Assert.True(flyout.IsOpen);
+		k.Zeile("taste Escape");
+		Assert.False(flyout.IsOpen);
+		Assert.Equal(0, abgebrochen);
+		k.Zeile("taste Escape");
+		Assert.Equal(1, abgebrochen);
+	}
 }

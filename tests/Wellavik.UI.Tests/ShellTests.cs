@@ -672,4 +672,21 @@ public class ShellTests
 		Assert.False(wizard.CanGoBack);
 		Assert.False(wizard.GoBack());
 	}
+
+	[Fact]
+	public void Hauptmenue_NachKlickDaneben_OeffnetDieKlappeWieder()
+	{
+		using KopflosesFenster k = new();
+		int ausgefuehrt = 0;
+		var oeffnen = new MenuItem { Header = "_Öffnen", Command = new RelayCommand(() => ausgefuehrt++) };
+		var datei = new MenuItem { Header = "_Datei", Items = { new MenuItem { Header = "_Neu" }, oeffnen } };
+		k.Zeige(Fenster(new DockPanel { LastChildFill = false, Children = { new Menu { IsMainMenu = true, Items = { datei } } } }));
+
+		Klicke(k, datei);
+		k.Zeile("druecke 500 300", "lasse 500 300");
+		Assert.False(datei.IsSubmenuOpen);
+		Klicke(k, datei);
+		Klicke(k, oeffnen);
+		Assert.Equal(1, ausgefuehrt);
+	}
 }

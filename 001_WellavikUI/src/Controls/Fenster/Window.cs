@@ -708,6 +708,15 @@ public partial class Window : ContentControl {
         if (e.Handled || e.Modifikatoren != ModifierKeys.None || e.Key is not (Key.Enter or Key.Escape)) {
             return false;
         }
+        // Escape schließt zuerst den obersten leicht schließbaren Eintrag, wo immer der Fokus steht.
+        OverlayEbene? ebene = e.Key is Key.Escape ? OverlayEbene.Von(this) : null;
+        for (int i = (ebene?.Anzahl ?? 0) - 1; i >= 0; i--) {
+            if (ebene!.GetVisualChild(i) is OverlayEintrag { LeichtSchliessbar: true } oben) {
+                e.Handled = true;
+                oben.VerlangeSchliessen();
+                return true;
+            }
+        }
         Button? knopf = Suche(e.Key is Key.Escape);
         if (knopf is null) {
             return false;

@@ -635,7 +635,7 @@ public class MenuItem : HeaderedItemsControl
             // Eine noch offene Klappe wird geschlossen.
             if (_popup is { IsOpen: true })
             {
-                _popup.IsOpen = false;
+                _popup.SetValue(Popup.IsOpenProperty, false, Vorrang.Vorlage);
             }
 
             Wurzel()?.PruefeAnmeldung();
