@@ -689,4 +689,21 @@ public class ShellTests
 		Klicke(k, oeffnen);
 		Assert.Equal(1, ausgefuehrt);
 	}
+
+	[Fact]
+	public void TeachingTip_Geschlossen_LaesstDenKlickDurch()
+	{
+		using KopflosesFenster k = new();
+		int geklickt = 0;
+		var weiter = new Button { Content = "Weiter", HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top };
+		weiter.Click += (_, _) => geklickt++;
+		var tipp = new TeachingTip { Title = "Neu", Target = weiter, CloseButtonContent = "OK" };
+		k.Zeige(Fenster(new Grid { Children = { weiter, tipp } }));
+
+		tipp.IsOpen = true;
+		tipp.IsOpen = false;
+		Klicke(k, weiter);
+		Klicke(k, weiter);
+		Assert.Equal(2, geklickt);
+	}
 }

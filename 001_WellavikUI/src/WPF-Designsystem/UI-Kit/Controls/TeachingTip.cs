@@ -141,6 +141,9 @@ public class TeachingTip : ContentControl
     protected override Size MeasureOverride(Size verfuegbar) => default;
     protected override Size ArrangeOverride(Size endgroesse) => endgroesse;
 
+    /// <summary>Die Zelle selbst nimmt keinen Zeiger; getroffen wird nur die offene Karte im Overlay.</summary>
+    protected override bool HitTestCore(Point lokal) => false;
+
     private bool _schliesstSelbst;
 
     private void OffenGeaendert(bool offen)
