@@ -344,4 +344,20 @@ public class EingabeTests
 		k.Zeile("taste Escape");
 		Assert.Equal(1, abgebrochen);
 	}
+
+	[Fact]
+	public void Pfeiltasten_im_Rechts_nach_links_Feld_gehen_gespiegelt()
+	{
+		using KopflosesFenster k = new();
+		Feld a = new("a"), b = new("b"), c = new("c");
+		var leiste = new StackPanel { Orientation = Orientation.Horizontal, FlowDirection = FlowDirection.RightToLeft, Children = { a, b, c } };
+		KeyboardNavigation.SetDirectionalNavigation(leiste, KeyboardNavigationMode.Continue);
+		k.Zeige(new Window { Width = 400, Height = 300, Content = leiste });
+		b.Focus();
+
+		k.Zeile("taste Left");
+		Assert.True(c.IsFocused);
+		k.Zeile("taste Right", "taste Right");
+		Assert.True(a.IsFocused);
+	}
 }

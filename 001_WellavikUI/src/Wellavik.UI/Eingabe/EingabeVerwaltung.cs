@@ -538,7 +538,7 @@ namespace Wellavik.UI.Eingabe
             if (!gehoert && runter && e.Modifikatoren == ModifierKeys.None
                 && e.Key is Key.Up or Key.Down or Key.Left or Key.Right)
             {
-                bool vor = e.Key is Key.Right or Key.Down;
+                bool vor = (ziel is FrameworkElement fe ? Schreibrichtung.Waagrecht(fe, e.Key) : e.Key) is Key.Right or Key.Down;
                 gehoert = BewegeFokusRichtung(vor);
             }
             return gehoert;
