@@ -461,4 +461,22 @@ public class LayoutTests
 			}
 		}
 	}
+
+	[Fact]
+	public void Kopfloses_Fenster_schrumpft_mit_Notch_und_Tastatur_und_waechst_ohne_wieder()
+	{
+		using KopflosesFenster k = new();
+		var fenster = new Window { Width = 1000, Height = 700, Content = Kasten(100, 100) };
+		HeadlessFenster f = k.Zeige(fenster);
+
+		f.Wurzel.SichereZone = new Thickness(0, 44, 0, 0);
+		f.Wurzel.Tastatur = new Thickness(0, 0, 0, 300);
+		k.Bild();
+		Assert.Equal(new Rect(0, 44, 1000, 356), fenster.Bounds);
+
+		f.Wurzel.SichereZone = default;
+		f.Wurzel.Tastatur = default;
+		k.Bild();
+		Assert.Equal(new Rect(0, 0, 1000, 700), fenster.Bounds);
+	}
 }
