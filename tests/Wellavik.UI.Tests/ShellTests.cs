@@ -672,4 +672,38 @@ public class ShellTests
 		Assert.False(wizard.CanGoBack);
 		Assert.False(wizard.GoBack());
 	}
+
+	[Fact]
+	public void Hauptmenue_NachKlickDaneben_OeffnetDieKlappeWieder()
+	{
+		using KopflosesFenster k = new();
+		int ausgefuehrt = 0;
+		var oeffnen = new MenuItem { Header = "_Öffnen", Command = new RelayCommand(() => ausgefuehrt++) };
+		var datei = new MenuItem { Header = "_Datei", Items = { new MenuItem { Header = "_Neu" }, oeffnen } };
+		k.Zeige(Fenster(new DockPanel { LastChildFill = false, Children = { new Menu { IsMainMenu = true, Items = { datei } } } }));
+
+		Klicke(k, datei);
+		k.Zeile("druecke 500 300", "lasse 500 300");
+		Assert.False(datei.IsSubmenuOpen);
+		Klicke(k, datei);
+		Klicke(k, oeffnen);
+		Assert.Equal(1, ausgefuehrt);
+	}
+
+	[Fact]
+	public void TeachingTip_Geschlossen_LaesstDenKlickDurch()
+	{
+		using KopflosesFenster k = new();
+		int geklickt = 0;
+		var weiter = new Button { Content = "Weiter", HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top };
+		weiter.Click += (_, _) => geklickt++;
+		var tipp = new TeachingTip { Title = "Neu", Target = weiter, CloseButtonContent = "OK" };
+		k.Zeige(Fenster(new Grid { Children = { weiter, tipp } }));
+
+		tipp.IsOpen = true;
+		tipp.IsOpen = false;
+		Klicke(k, weiter);
+		Klicke(k, weiter);
+		Assert.Equal(2, geklickt);
+	}
 }

@@ -373,6 +373,9 @@ public partial class Window : ContentControl {
         }
     }
 
+    /// <summary>Breite und Höhe sind die Größe am Host; den Platz des Inhalts gibt die Fensterwurzel, ohne Einzüge und Tastatur.</summary>
+    private protected override (double Breite, double Hoehe) Masse => (double.NaN, double.NaN);
+
     /// <summary>Die gewünschte Größe: <see cref="FrameworkElement.Width"/> und <see cref="FrameworkElement.Height"/>, wo gesetzt, sonst die <see cref="StandardGroesse"/>.</summary>
     internal Size Wunschgroesse => new(
         double.IsNaN(Width) ? StandardGroesse.Width : Width,
@@ -707,6 +710,15 @@ public partial class Window : ContentControl {
     internal bool StandardTaste(KeyEventArgs e) {
         if (e.Handled || e.Modifikatoren != ModifierKeys.None || e.Key is not (Key.Enter or Key.Escape)) {
             return false;
+        }
+        // Escape schließt zuerst den obersten leicht schließbaren Eintrag, wo immer der Fokus steht.
+        OverlayEbene? ebene = e.Key is Key.Escape ? OverlayEbene.Von(this) : null;
+        for (int i = (ebene?.Anzahl ?? 0) - 1; i >= 0; i--) {
+            if (ebene!.GetVisualChild(i) is OverlayEintrag { LeichtSchliessbar: true } oben) {
+                e.Handled = true;
+                oben.VerlangeSchliessen();
+                return true;
+            }
         }
         Button? knopf = Suche(e.Key is Key.Escape);
         if (knopf is null) {
