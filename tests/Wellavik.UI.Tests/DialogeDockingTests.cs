@@ -692,6 +692,7 @@ public class DialogeDockingTests
 			var ende = 0;
 			medien.MediaEnded += (_, _) => ende++;
 			Hauptfenster(k, medien);
+			k.Vor(16); // das Bild, in dem die Ansicht sich öffnet, folgt einen Takt später
 			Assert.Equal(MediaElementState.Playing, medien.CurrentState);
 			k.Vor(400);
 			Assert.Equal(TimeSpan.FromMilliseconds(400), medien.Position);
@@ -714,6 +715,7 @@ public class DialogeDockingTests
 		string? meldung = null;
 		medien.MediaFailed += (_, m) => meldung = m;
 		Hauptfenster(k, medien);
+		k.Vor(16);
 		Assert.Contains("fehlt", meldung);
 		Assert.Equal(MediaElementState.Failed, medien.CurrentState);
 	}
