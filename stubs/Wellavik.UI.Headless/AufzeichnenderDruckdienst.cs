@@ -1,12 +1,13 @@
 // Stand-in für den Drucker des Betriebssystems: jede Seite eines Druckauftrags wird gebaut, auf das
-// Blatt ihrer Seiteneinrichtung gelegt und als DrawingList aufgezeichnet; Papier gibt es keines.
+// Blatt ihrer Seiteneinrichtung gelegt, als DrawingList aufgezeichnet und wie ein Bild als seite-N.svg
+// (+ .txt) geschrieben; Papier gibt es keines. Ausgeschaltet (Eingabezeile `drucker aus`) druckt er nicht.
 using Wellavik.UI.Dienste;
 using Wellavik.UI.Media;
 
 namespace Wellavik.UI.Headless;
 
 /// <summary>Der Druckdienst, der jede gedruckte Seite aufzeichnet.</summary>
-public sealed class AufzeichnenderDruckdienst : IDruckdienst
+public sealed class AufzeichnenderDruckdienst(Action<string> melde) : IDruckdienst
 {
 	private readonly List<DrawingList> _seiten = [];
 
@@ -14,11 +15,13 @@ public sealed class AufzeichnenderDruckdienst : IDruckdienst
 	public IReadOnlyList<DrawingList> Seiten => _seiten;
 
 	/// <inheritdoc/>
-	public bool KannDrucken => true;
+	public bool KannDrucken { get; set; } = true;
 
 	/// <inheritdoc/>
 	public Task<bool> DruckeAsync(Druckauftrag auftrag, CancellationToken abbruch = default)
 	{
+		if (!KannDrucken)
+			return Task.FromResult(false);
 		for (int i = 0; i < auftrag.Seitenzahl; i++)
 		{
 			abbruch.ThrowIfCancellationRequested();
@@ -30,6 +33,9 @@ public sealed class AufzeichnenderDruckdienst : IDruckdienst
 			dc.Open(DrawingList.CreateReusable());
 			seite.Zeichne(dc);
 			_seiten.Add(dc.Close());
+			string datei = $"seite-{_seiten.Count}.svg";
+			SvgSchreiber.Schreibe(_seiten[^1], blatt, datei);
+			melde("gedruckt " + datei);
 		}
 		return Task.FromResult(true);
 	}

@@ -1,12 +1,12 @@
 // Stand-in für die Hilfstechnik des Betriebssystems (ein Bildschirmleser am Barrierebaum des Fensters,
-// Fensterwurzel.Beobachter): die geänderten Elemente und die Ansagen werden nur aufgeschrieben; gelesen
-// und gesprochen wird nichts.
+// Fensterwurzel.Beobachter): die geänderten Elemente und die Ansagen werden nur aufgeschrieben und
+// gemeldet; gelesen und gesprochen wird nichts.
 using Wellavik.UI.Automation;
 
 namespace Wellavik.UI.Headless;
 
 /// <summary>Schreibt die Änderungen am Barrierebaum und die Ansagen der Fenster auf.</summary>
-public sealed class AutomationsProtokoll : IAutomationsBeobachter
+public sealed class AutomationsProtokoll(Action<string> melde) : IAutomationsBeobachter
 {
 	private readonly List<Visual> _geaendert = [];
 	private readonly List<(UIElement Element, string Text, AutomationLiveSetting Dringlichkeit)> _meldungen = [];
@@ -18,8 +18,16 @@ public sealed class AutomationsProtokoll : IAutomationsBeobachter
 	public IReadOnlyList<(UIElement Element, string Text, AutomationLiveSetting Dringlichkeit)> Meldungen => _meldungen;
 
 	/// <inheritdoc/>
-	public void Geaendert(Visual element) => _geaendert.Add(element);
+	public void Geaendert(Visual element)
+	{
+		_geaendert.Add(element);
+		melde("automation geaendert " + element.GetType().Name);
+	}
 
 	/// <inheritdoc/>
-	public void Meldung(UIElement element, string text, AutomationLiveSetting dringlichkeit) => _meldungen.Add((element, text, dringlichkeit));
+	public void Meldung(UIElement element, string text, AutomationLiveSetting dringlichkeit)
+	{
+		_meldungen.Add((element, text, dringlichkeit));
+		melde($"automation ansage {dringlichkeit} {text}");
+	}
 }

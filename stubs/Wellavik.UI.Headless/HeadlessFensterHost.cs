@@ -1,7 +1,8 @@
 // Stand-in für das Fenstersystem des Betriebssystems: die Fenster stehen nur im Speicher (Titel,
 // Größe, Zustand, Besitzer, Sperre, aktiv, offen); ihre Eingaben kommen als Zeilen (Eingabezeile),
 // ihre Bilder gehen als Dateien hinaus (SvgSchreiber). Ein Bildschirm wird nicht gebraucht. Solange ein
-// Fenster offen ist, hängt an seinem Barrierebaum die Hilfstechnik (AutomationsProtokoll).
+// Fenster offen ist, hängt an seinem Barrierebaum die Hilfstechnik (AutomationsProtokoll). Was die
+// Stand-ins tun und welchen Mauszeiger ein Fenster verlangt, meldet der Host zeilenweise an Bericht.
 using System.ComponentModel;
 using Wellavik.UI.App;
 using Wellavik.UI.Automation;
@@ -17,6 +18,17 @@ public sealed class HeadlessFensterHost : IFensterHost
 	private readonly List<HeadlessFenster> _offen = [];
 	private HeadlessFenster? _erstes;
 
+	/// <summary>Legt die Dienste des Host an; sie melden an <see cref="Bericht"/>.</summary>
+	public HeadlessFensterHost()
+	{
+		Action<string> melde = zeile => Bericht.WriteLine(zeile);
+		Druckdienst = new(melde);
+		ZiehenHinaus = new(melde);
+		Automation = new(melde);
+		Verweise = new(melde);
+		Taskleiste = new(melde);
+	}
+
 	/// <summary>Die Zwischenablage aller Fenster des Host.</summary>
 	public SpeicherZwischenablage Zwischenablage { get; } = new();
 
@@ -24,16 +36,22 @@ public sealed class HeadlessFensterHost : IFensterHost
 	public SkriptDateiauswahl Dateiauswahl { get; } = new();
 
 	/// <summary>Der Druckdienst aller Fenster des Host.</summary>
-	public AufzeichnenderDruckdienst Druckdienst { get; } = new();
+	public AufzeichnenderDruckdienst Druckdienst { get; }
 
 	/// <summary>Die Pipette aller Fenster des Host.</summary>
 	public SkriptPipette Pipette { get; } = new();
 
 	/// <summary>Das Hinausziehen aus allen Fenstern des Host.</summary>
-	public AufzeichnendesHinausziehen ZiehenHinaus { get; } = new();
+	public AufzeichnendesHinausziehen ZiehenHinaus { get; }
 
 	/// <summary>Die Hilfstechnik am Barrierebaum aller Fenster des Host.</summary>
-	public AutomationsProtokoll Automation { get; } = new();
+	public AutomationsProtokoll Automation { get; }
+
+	/// <summary>Die Adressen, die die Anwendung öffnen wollte (<see cref="Anwendung.VerweisOeffner"/>).</summary>
+	public VerweisProtokoll Verweise { get; }
+
+	/// <summary>Die Symbole der Taskleiste (<see cref="Dienste.TrayIcon.Dienst"/>).</summary>
+	public SpeicherTaskleiste Taskleiste { get; }
 
 	/// <summary>Die Datei, in die das letzte Bild des ersten Fensters beim Schließen geht; ohne sie keine.</summary>
 	public string? LetztesBildDatei { get; init; }
@@ -128,6 +146,7 @@ public sealed class HeadlessFenster : IFensterVerbindung
 		Wurzel.Eingabe.Pipette = host.Pipette;
 		Wurzel.Eingabe.ZiehenHinaus = host.ZiehenHinaus;
 		Wurzel.Beobachter = host.Automation;
+		Wurzel.Eingabe.CursorGeaendert += cursor => host.Bericht.WriteLine("cursor " + cursor);
 		_takt = new Bildtakt(Wurzel, () => Groesse, (bild, schmutz) =>
 		{
 			LetztesBild = bild;

@@ -35,10 +35,10 @@ public sealed class HeadlessPlattform : IWellavikPlattform
 	public IFensterHost Fensterhost => Host;
 
 	/// <summary>Die Adressen, die die Anwendung öffnen wollte (<see cref="Anwendung.VerweisOeffner"/>).</summary>
-	public VerweisProtokoll Verweise { get; } = new();
+	public VerweisProtokoll Verweise => Host.Verweise;
 
 	/// <summary>Die Symbole der Taskleiste (<see cref="TrayIcon.Dienst"/>).</summary>
-	public SpeicherTaskleiste Taskleiste { get; } = new();
+	public SpeicherTaskleiste Taskleiste => Host.Taskleiste;
 
 	/// <inheritdoc/>
 	public void Laufe(Dispatcher dispatcher)

@@ -1,11 +1,11 @@
 // Stand-in für den Infobereich der Taskleiste des Betriebssystems: die gezeigten Symbole stehen nur
-// in einer Liste im Speicher.
+// in einer Liste im Speicher; gezeigt und entfernt wird gemeldet, mit den Einträgen des Menüs.
 using Wellavik.UI.Dienste;
 
 namespace Wellavik.UI.Headless;
 
 /// <summary>Der Taskleistendienst, der seine Symbole im Speicher hält.</summary>
-public sealed class SpeicherTaskleiste : ITaskleistendienst
+public sealed class SpeicherTaskleiste(Action<string> melde) : ITaskleistendienst
 {
 	private readonly List<TrayIcon> _symbole = [];
 
@@ -20,8 +20,13 @@ public sealed class SpeicherTaskleiste : ITaskleistendienst
 	{
 		if (!_symbole.Contains(symbol))
 			_symbole.Add(symbol);
+		melde($"taskleiste zeige {symbol.ToolTipText}: {string.Join(" | ", NativesMenue.Aus(symbol.Menu).Select(e => e.IstTrenner ? "-" : e.Text))}");
 	}
 
 	/// <inheritdoc/>
-	public void Entferne(TrayIcon symbol) => _symbole.Remove(symbol);
+	public void Entferne(TrayIcon symbol)
+	{
+		if (_symbole.Remove(symbol))
+			melde("taskleiste entferne " + symbol.ToolTipText);
+	}
 }

@@ -1,9 +1,9 @@
 // Stand-in für den Browser und das Mailprogramm des Betriebssystems hinter Anwendung.VerweisOeffner:
-// jede Adresse, die geöffnet werden soll, wird nur aufgeschrieben; geöffnet wird nichts.
+// jede Adresse, die geöffnet werden soll, wird nur aufgeschrieben und gemeldet; geöffnet wird nichts.
 namespace Wellavik.UI.Headless;
 
 /// <summary>Schreibt die Adressen auf, die die Anwendung öffnen will.</summary>
-public sealed class VerweisProtokoll
+public sealed class VerweisProtokoll(Action<string> melde)
 {
 	private readonly List<Uri> _geoeffnet = [];
 
@@ -14,6 +14,7 @@ public sealed class VerweisProtokoll
 	public bool Oeffne(Uri adresse)
 	{
 		_geoeffnet.Add(adresse);
+		melde("verweis " + adresse.OriginalString);
 		return true;
 	}
 }
