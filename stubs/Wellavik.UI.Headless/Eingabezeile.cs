@@ -52,7 +52,7 @@ internal static class Eingabezeile
 				f.Zeigerlage = p;
 				f.Sende(EingabeEreignis.Zeiger(EingabeArt.ZeigerBewegt, Maus, ZeigerArt.Maus, p, f.Zeigertasten, modifikatoren: mods, zeit: zeit));
 				return true;
-			case "druecke" or "lasse" when Punkt(worte, out Point p) && Zeigertaste(worte, out ZeigerTasten taste, out int weiter)
+			case "druecke" or "lasse" when Punkt(worte, out Point p) && Zeigertaste(worte, out int weiter) is var taste
 				&& Modifikatoren(worte, weiter, out ModifierKeys mods):
 				bool gedrueckt = teile[0] == "druecke";
 				f.Zeigerlage = p;
@@ -69,14 +69,15 @@ internal static class Eingabezeile
 				f.Sende(EingabeEreignis.Zeiger(art, Finger + finger, ZeigerArt.Touch, p, art == EingabeArt.ZeigerLosgelassen ? ZeigerTasten.Keine : ZeigerTasten.Links,
 					art == EingabeArt.ZeigerBewegt ? ZeigerTasten.Keine : ZeigerTasten.Links, zeit: zeit));
 				return true;
-			case "komposition" when worte.Length > 0 && Enum.TryParse(worte[0], true, out KompositionsZeile phase) && !int.TryParse(worte[0], out _):
+			case "komposition" when worte.Length > 0 && worte[0] switch
+			{
+				"beginn" => EingabeArt.KompositionBeginn,
+				"aenderung" => EingabeArt.KompositionAenderung,
+				"ende" => EingabeArt.KompositionEnde,
+				_ => (EingabeArt?)null,
+			} is { } phase:
 				string[] k = rest.Split(' ', 2);
-				f.Sende(EingabeEreignis.Komposition(phase switch
-				{
-					KompositionsZeile.Beginn => EingabeArt.KompositionBeginn,
-					KompositionsZeile.Aenderung => EingabeArt.KompositionAenderung,
-					_ => EingabeArt.KompositionEnde,
-				}, k.Length > 1 ? k[1] : "", zeit: zeit));
+				f.Sende(EingabeEreignis.Komposition(phase, k.Length > 1 ? k[1] : "", zeit: zeit));
 				return true;
 			case "sicher" when worte.Length == 4 && Punkt(worte, out Point lo) && Punkt(worte[2..], out Point ru):
 				f.Wurzel.SichereZone = new Thickness(lo.X, lo.Y, ru.X, ru.Y);
@@ -150,9 +151,9 @@ internal static class Eingabezeile
 	}
 
 	/// <summary>Das dritte Wort als Zeigertaste; ist es keine, die linke. <paramref name="weiter"/> ist das Wort danach.</summary>
-	private static bool Zeigertaste(string[] worte, out ZeigerTasten taste, out int weiter)
+	private static ZeigerTasten Zeigertaste(string[] worte, out int weiter)
 	{
-		taste = worte.Length < 3 ? ZeigerTasten.Keine : worte[2] switch
+		ZeigerTasten taste = worte.Length < 3 ? ZeigerTasten.Keine : worte[2] switch
 		{
 			"links" => ZeigerTasten.Links,
 			"rechts" => ZeigerTasten.Rechts,
@@ -160,9 +161,7 @@ internal static class Eingabezeile
 			_ => ZeigerTasten.Keine,
 		};
 		weiter = taste == ZeigerTasten.Keine ? 2 : 3;
-		if (taste == ZeigerTasten.Keine)
-			taste = ZeigerTasten.Links;
-		return true;
+		return taste == ZeigerTasten.Keine ? ZeigerTasten.Links : taste;
 	}
 
 	/// <summary>Die Worte ab <paramref name="ab"/> als Zusatztasten.</summary>
@@ -198,7 +197,4 @@ internal static class Eingabezeile
 		}
 		return null;
 	}
-
-	/// <summary>Die Phasen der Zeile <c>komposition</c>.</summary>
-	private enum KompositionsZeile { Beginn, Aenderung, Ende }
 }

@@ -5,6 +5,7 @@ using Wellavik.UI.Controls;
 using Wellavik.UI.Dienste;
 using Wellavik.UI.Eingabe;
 using Wellavik.UI.Headless;
+using Wellavik.UI.Layout;
 using Wellavik.UI.Media;
 using Xunit;
 
@@ -228,5 +229,167 @@ public sealed class HostDiensteTests
 		Assert.Equal("Gespeichert", text);
 		Assert.Equal(AutomationLiveSetting.Assertive, dringlichkeit);
 		Assert.Contains(knopf, k.Host.Automation.Geaenderte);
+	}
+
+	// Eingabezeilen und Berichte des Host (#25) ----------------------------------------------------
+
+	private static Point Mitte(UIElement element) => element.LokalZuWurzel.Transform(new Point(element.Bounds.Width / 2, element.Bounds.Height / 2));
+
+	[Fact]
+	public void Umschalt_Klick_als_Zeile_waehlt_in_der_ListBox_einen_Bereich()
+	{
+		using KopflosesFenster k = new();
+		ListBox liste = new() { SelectionMode = SelectionMode.Extended };
+		foreach (string s in new[] { "A", "B", "C", "D", "E" })
+			liste.Items.Add(new ListBoxItem { Content = s, Height = 30 });
+		k.Zeige(new Window { Width = 300, Height = 300, Content = liste });
+
+		k.Zeile("druecke 50 15", "lasse 50 15", "druecke 50 105 umschalt", "lasse 50 105 umschalt");
+
+		Assert.Equal("", k.Fehler);
+		Assert.Equal(["A", "B", "C", "D"], liste.SelectedItems.Select(i => ((ListBoxItem)i!).Content));
+	}
+
+	[Fact]
+	public void Strg_Rad_als_Zeile_zoomt_die_DiagramSurface()
+	{
+		using KopflosesFenster k = new();
+		DiagramSurface flaeche = new();
+		flaeche.Nodes.Add(new DiagramNode { Content = "A" });
+		k.Zeige(new Window { Width = 300, Height = 300, Content = flaeche });
+
+		k.Zeile("zeiger 150 150", "rad 0 1", "rad 0 1 strg");
+
+		Assert.Equal("", k.Fehler);
+		Assert.Equal(1.1, flaeche.Zoom, 6);
+	}
+
+	[Fact]
+	public void Zwei_Finger_als_Zeilen_spreizen_eine_Manipulation()
+	{
+		using KopflosesFenster k = new();
+		Border flaeche = new() { Background = new SolidColorBrush(Color.FromRgb(0, 0, 255)), ManipulationMode = ManipulationModes.All };
+		double skala = 1;
+		flaeche.ManipulationDelta += (_, e) => skala *= e.Delta.Scale;
+		k.Zeige(new Window { Width = 400, Height = 400, Content = flaeche });
+
+		k.Zeile("finger 1 druecke 150 200", "finger 2 druecke 250 200", "finger 1 ziehe 100 200", "finger 2 ziehe 300 200",
+			"finger 1 lasse 100 200", "finger 2 lasse 300 200");
+
+		Assert.Equal("", k.Fehler);
+		Assert.Equal(2, skala, 3);
+	}
+
+	[Fact]
+	public void Komposition_als_Zeilen_fuegt_den_fertigen_Text_einmal_ein()
+	{
+		using KopflosesFenster k = new();
+		TextBox feld = new();
+		k.Zeige(new Window { Width = 300, Height = 200, Content = feld });
+		feld.Focus();
+
+		k.Zeile("komposition beginn", "komposition aenderung にほ", "komposition ende にほん");
+
+		Assert.Equal("", k.Fehler);
+		Assert.Equal("にほん", feld.Text);
+	}
+
+	[Fact]
+	public void Sicherer_Bereich_und_Bildschirmtastatur_als_Zeilen_ruecken_den_Inhalt()
+	{
+		using KopflosesFenster k = new();
+		Border inhalt = new() { Background = new SolidColorBrush(Color.FromRgb(255, 0, 0)) };
+		Window w = new() { Width = 400, Height = 400, Content = inhalt };
+		SichererBereich.SetTastaturAnpassung(w, TastaturAnpassung.Verschieben);
+		k.Zeige(w);
+
+		k.Zeile("sicher 0 44 0 34");
+		k.Bild();
+		Assert.Equal(new Point(0, 44), inhalt.LokalZuWurzel.Transform(default));
+		k.Zeile("tastatur 134");
+		k.Bild();
+
+		Assert.Equal("", k.Fehler);
+		Assert.Equal(new Point(0, -56), inhalt.LokalZuWurzel.Transform(default));
+	}
+
+	[Fact]
+	public void Dateiantwort_als_Zeile_erreicht_den_Oeffnen_Knopf_gefiltert_und_leer_abgebrochen()
+	{
+		using KopflosesFenster k = new();
+		string ordner = Directory.CreateTempSubdirectory("wellavik-dateien").FullName;
+		List<string> geoeffnet = [];
+		Button knopf = new() { Content = "Öffnen" };
+		Window w = new() { Width = 200, Height = 200, Content = knopf };
+		knopf.Click += async (_, _) => geoeffnet.Add(string.Join(",",
+			(await w.Dateiauswahl!.OeffneAsync(new DateiOeffnenOptionen { Mehrfach = true, Dateitypen = [Dateityp.Bilder] })).Select(d => d.Name)));
+		k.Zeige(w);
+
+		k.Zeile($"datei {ordner}/bild.png {ordner}/notiz.txt {ordner}/liste.csv", "druecke 100 100", "lasse 100 100", "datei", "druecke 100 100", "lasse 100 100");
+
+		Assert.Equal("", k.Fehler);
+		Assert.Equal(["bild.png", ""], geoeffnet);
+	}
+
+	[Fact]
+	public void Ohne_Drucker_druckt_die_Vorschau_nicht_mit_Drucker_meldet_der_Host_die_Seiten()
+	{
+		using KopflosesFenster k = new();
+		PrintPreview vorschau = new() { Auftrag = new Druckauftrag(2, i => new TextBlock { Text = "Seite " + (i + 1) }) };
+		List<bool> gedruckt = [];
+		vorschau.Gedruckt += (_, ergebnis) => gedruckt.Add(ergebnis);
+		k.Zeige(new Window { Width = 900, Height = 700, Content = vorschau });
+		Point mitte = Mitte(Finde<Button>(vorschau, b => Equals(b.Content, Standardtexte.Text(Standardtext.Drucken))));
+
+		k.Zeile("drucker aus", $"druecke {Z(mitte.X)} {Z(mitte.Y)}", $"lasse {Z(mitte.X)} {Z(mitte.Y)}");
+		Assert.Empty(gedruckt);
+		k.Zeile("drucker an", $"druecke {Z(mitte.X)} {Z(mitte.Y)}", $"lasse {Z(mitte.X)} {Z(mitte.Y)}");
+
+		Assert.Equal("", k.Fehler);
+		Assert.Equal([true], gedruckt);
+		Assert.Contains("gedruckt seite-2.svg", k.Bericht);
+		Assert.StartsWith("<svg", File.ReadAllText("seite-2.svg"));
+	}
+
+	[Fact]
+	public void Taskleiste_als_Zeilen_klickt_das_Symbol_und_waehlt_im_Menue()
+	{
+		using KopflosesFenster k = new();
+		k.Zeige(new Window());
+		List<string> geschehen = [];
+		MenuItem oeffnen = new() { Header = "Öffnen" }, beenden = new() { Header = "Beenden" };
+		oeffnen.Click += (_, _) => geschehen.Add("Öffnen");
+		beenden.Click += (_, _) => geschehen.Add("Beenden");
+		ContextMenu menue = new();
+		menue.Items.Add(oeffnen);
+		menue.Items.Add(beenden);
+		using TrayIcon symbol = new() { ToolTipText = "Wellavik", Menu = menue };
+		symbol.Clicked += (_, _) => geschehen.Add("Klick");
+		try
+		{
+			TrayIcon.Dienst = k.Host.Taskleiste;
+			symbol.IsVisible = true;
+			k.Zeile("taskleiste klicke", "taskleiste waehle Beenden", "taskleiste waehle Drucken");
+
+			Assert.Equal(["Klick", "Beenden"], geschehen);
+			Assert.Contains("taskleiste zeige Wellavik: Öffnen | Beenden", k.Bericht);
+			Assert.Contains("Drucken", k.Fehler);
+		}
+		finally
+		{
+			TrayIcon.Dienst = null;
+		}
+	}
+
+	[Fact]
+	public void Der_Host_meldet_den_verlangten_Mauszeiger()
+	{
+		using KopflosesFenster k = new();
+		Button knopf = new() { Content = "Hand", Cursor = Cursors.Hand, Height = 50, VerticalAlignment = VerticalAlignment.Top };
+		k.Zeige(new Window { Width = 200, Height = 200, Content = knopf });
+
+		k.Zeile("zeiger 100 25", "zeiger 100 150");
+
+		Assert.Equal(["cursor Hand", "cursor Arrow"], k.Bericht.Split(Environment.NewLine).Where(z => z.StartsWith("cursor")));
 	}
 }
