@@ -392,4 +392,27 @@ public sealed class HostDiensteTests
 
 		Assert.Equal(["cursor Hand", "cursor Arrow"], k.Bericht.Split(Environment.NewLine).Where(z => z.StartsWith("cursor")));
 	}
+
+	[Fact]
+	public void Der_Host_meldet_geoeffnete_Verweise_und_Ansagen()
+	{
+		Func<Uri, bool>? oeffner = Anwendung.VerweisOeffner;
+		try
+		{
+			using KopflosesFenster k = new();
+			Anwendung.VerweisOeffner = k.Host.Verweise.Oeffne;
+			HyperlinkButton verweis = new() { Content = "Handbuch", NavigateUri = new Uri("https://example.org/handbuch") };
+			verweis.Click += (_, _) => verweis.Automation.Melde("Geöffnet", AutomationLiveSetting.Polite);
+			k.Zeige(new Window { Width = 200, Height = 200, Content = verweis });
+
+			k.Zeile("druecke 100 100", "lasse 100 100");
+
+			Assert.Contains("verweis https://example.org/handbuch", k.Bericht);
+			Assert.Contains("automation ansage Polite Geöffnet", k.Bericht);
+		}
+		finally
+		{
+			Anwendung.VerweisOeffner = oeffner;
+		}
+	}
 }
