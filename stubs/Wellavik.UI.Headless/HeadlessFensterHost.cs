@@ -146,12 +146,12 @@ public sealed class HeadlessFenster : IFensterVerbindung
 		Wurzel.Eingabe.Pipette = host.Pipette;
 		Wurzel.Eingabe.ZiehenHinaus = host.ZiehenHinaus;
 		Wurzel.Beobachter = host.Automation;
-		Wurzel.Eingabe.CursorGeaendert += cursor => host.Bericht.WriteLine("cursor " + cursor);
 		_takt = new Bildtakt(Wurzel, () => Groesse, (bild, schmutz) =>
 		{
 			LetztesBild = bild;
 			Schmutz = schmutz;
 		});
+		Wurzel.Eingabe.CursorGeaendert += cursor => host.Bericht.WriteLine("cursor " + cursor);
 	}
 
 	/// <summary>Das gezeigte Fenster.</summary>
