@@ -27,6 +27,7 @@ public sealed class HeadlessFensterHost : IFensterHost
 		Automation = new(melde);
 		Verweise = new(melde);
 		Taskleiste = new(melde);
+		Systemansichten = new(this);
 	}
 
 	/// <summary>Die Zwischenablage aller Fenster des Host.</summary>
@@ -42,7 +43,7 @@ public sealed class HeadlessFensterHost : IFensterHost
 	public SkriptPipette Pipette { get; } = new();
 
 	/// <summary>Die eingebetteten Web- und Medienansichten aller Fenster des Host; sie melden an <see cref="Bericht"/>.</summary>
-	public BerichtendeSystemansichten Systemansichten => field ??= new(this);
+	public BerichtendeSystemansichten Systemansichten { get; }
 
 	/// <summary>Das Hinausziehen aus allen Fenstern des Host.</summary>
 	public AufzeichnendesHinausziehen ZiehenHinaus { get; }
