@@ -175,7 +175,7 @@ public class FrameworkElement : UIElement
 	}
 
 	/// <summary>Breite und Höhe, die das Layout als festes Maß nimmt; ein Fenster übergeht sie, sie sind seine Größe am Host.</summary>
-	private protected virtual (double Breite, double Hoehe) Masse => (Width, Height);
+	private protected virtual (double Breite, double Hoehe) FestesMass => (Width, Height);
 
 	private protected override Size MeasureCore(Size verfuegbar)
 	{
@@ -183,8 +183,9 @@ public class FrameworkElement : UIElement
 			WendeThemeStilAn();
 		VorDemMessen();
 		var rand = Margin;
-		var (minBreite, maxBreite) = Grenzen(Masse.Breite, MinWidth, MaxWidth);
-		var (minHoehe, maxHoehe) = Grenzen(Masse.Hoehe, MinHeight, MaxHeight);
+		var (festeBreite, festeHoehe) = FestesMass;
+		var (minBreite, maxBreite) = Grenzen(festeBreite, MinWidth, MaxWidth);
+		var (minHoehe, maxHoehe) = Grenzen(festeHoehe, MinHeight, MaxHeight);
 		var innen = new Size(
 			Math.Clamp(Math.Max(0, verfuegbar.Width - rand.Waagrecht), minBreite, maxBreite),
 			Math.Clamp(Math.Max(0, verfuegbar.Height - rand.Senkrecht), minHoehe, maxHoehe));
@@ -199,8 +200,9 @@ public class FrameworkElement : UIElement
 	{
 		var rand = Margin;
 		var platz = new Size(Math.Max(0, lage.Width - rand.Waagrecht), Math.Max(0, lage.Height - rand.Senkrecht));
-		var (_, maxBreite) = Grenzen(Masse.Breite, MinWidth, MaxWidth);
-		var (_, maxHoehe) = Grenzen(Masse.Hoehe, MinHeight, MaxHeight);
+		var (festeBreite, festeHoehe) = FestesMass;
+		var (_, maxBreite) = Grenzen(festeBreite, MinWidth, MaxWidth);
+		var (_, maxHoehe) = Grenzen(festeHoehe, MinHeight, MaxHeight);
 		var waagrecht = HorizontalAlignment;
 		var senkrecht = VerticalAlignment;
 		// Nicht gestreckt nimmt das Element nur, was es wünschte; nie mehr als seine Höchstmaße.

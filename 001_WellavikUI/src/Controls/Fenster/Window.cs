@@ -374,7 +374,7 @@ public partial class Window : ContentControl {
     }
 
     /// <summary>Breite und Höhe sind die Größe am Host; den Platz des Inhalts gibt die Fensterwurzel, ohne Einzüge und Tastatur.</summary>
-    private protected override (double Breite, double Hoehe) Masse => (double.NaN, double.NaN);
+    private protected override (double Breite, double Hoehe) FestesMass => (double.NaN, double.NaN);
 
     /// <summary>Die gewünschte Größe: <see cref="FrameworkElement.Width"/> und <see cref="FrameworkElement.Height"/>, wo gesetzt, sonst die <see cref="StandardGroesse"/>.</summary>
     internal Size Wunschgroesse => new(
