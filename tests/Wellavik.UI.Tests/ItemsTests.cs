@@ -3,104 +3,32 @@ using Wellavik.UI.Automation.Peers;
 using Wellavik.UI.Bindung;
 using Wellavik.UI.Controls;
 using Wellavik.UI.Eingabe;
-using Wellavik.UI.Headless;
 using Wellavik.UI.Layout;
 using Wellavik.UI.Media;
-using Wellavik.UI.Threading;
 using Xunit;
+using static Wellavik.UI.Tests.KopflosesFenster;
 
 namespace Wellavik.UI.Tests;
 
 /// <summary>Listen, Auswahl, Bäume, Wiederholer und Reiter: je Aufgabe ein Gang durch ein Fenster, dann die Regeln darunter.</summary>
 public class ItemsTests
 {
-	/// <summary>
-	/// Ein Fenster des kopflosen Host mit einem Inhalt und einem Dispatcher; Zeiger und Tasten gehen wie vom Nutzer an
-	/// das Fenster, nach jeder Eingabe entsteht ein Bild.
-	/// </summary>
-	private sealed class Fenster : IDisposable
+	/// <summary>Ein kopfloses Fenster von <paramref name="breite"/> × <paramref name="hoehe"/> mit dem Inhalt.</summary>
+	private static KopflosesFenster Fenster(UIElement inhalt, double breite = 400, double hoehe = 300)
 	{
-		private readonly Dispatcher? _eigener = Dispatcher.Aktuell is null ? Dispatcher.Erzeuge() : null;
-		public readonly HeadlessFensterHost Host = new() { Fehler = TextWriter.Null };
-		public readonly Window Window;
-		private long _zeit = 10_000;
+		KopflosesFenster k = new();
+		k.Zeige(inhalt, breite, hoehe);
+		return k;
+	}
 
-		public Fenster(UIElement inhalt, double breite = 400, double hoehe = 300)
-		{
-			Window = new Window { Width = breite, Height = hoehe, Content = inhalt };
-			Window.Show(Host);
-			Bild();
-		}
-
-		public HeadlessFenster Aktiv => Host.Aktiv!;
-
-		public void Bild()
-		{
-			Dispatcher.Aktuell!.Abarbeiten();
-			Aktiv.Zeichne();
-		}
-
-		public static Point Mitte(UIElement element)
-			=> element.LokalZuWurzel.Transform(new Point(element.Bounds.Width / 2, element.Bounds.Height / 2));
-
-		public void Druecke(Point lage, ModifierKeys mods = ModifierKeys.None)
-		{
-			_zeit += 1000;
-			Aktiv.Sende(EingabeEreignis.Zeiger(EingabeArt.ZeigerGedrueckt, 1, ZeigerArt.Maus, lage, ZeigerTasten.Links, ZeigerTasten.Links, mods, _zeit));
-		}
-
-		public void Lasse(Point lage, ModifierKeys mods = ModifierKeys.None)
-		{
-			_zeit += 50;
-			Aktiv.Sende(EingabeEreignis.Zeiger(EingabeArt.ZeigerLosgelassen, 1, ZeigerArt.Maus, lage, ZeigerTasten.Keine, ZeigerTasten.Links, mods, _zeit));
-			Bild();
-		}
-
-		public void Klicke(UIElement element, ModifierKeys mods = ModifierKeys.None)
-		{
-			Druecke(Mitte(element), mods);
-			Lasse(Mitte(element), mods);
-		}
-
-		/// <summary>Zieht mit gedrückter linker Taste von der Mitte eines Elements zur Mitte eines anderen.</summary>
-		public void Ziehe(UIElement von, UIElement nach)
-		{
-			Point start = Mitte(von), ziel = Mitte(nach);
-			Druecke(start);
-			for (int schritt = 1; schritt <= 4; schritt++)
-			{
-				_zeit += 16;
-				var lage = new Point(start.X + (ziel.X - start.X) * schritt / 4, start.Y + (ziel.Y - start.Y) * schritt / 4);
-				Aktiv.Sende(EingabeEreignis.Zeiger(EingabeArt.ZeigerBewegt, 1, ZeigerArt.Maus, lage, ZeigerTasten.Links, zeit: _zeit));
-			}
-			Lasse(ziel);
-		}
-
-		/// <summary>Eine Taste als Eingabezeile des Host, etwa <c>taste Down umschalt</c>.</summary>
-		public void Taste(Key taste, ModifierKeys mods = ModifierKeys.None)
-		{
-			var zeile = "taste " + taste
-				+ ((mods & ModifierKeys.Control) != 0 ? " strg" : "")
-				+ ((mods & ModifierKeys.Shift) != 0 ? " umschalt" : "");
-			Assert.True(Host.Fuehre(zeile), zeile);
-			Bild();
-		}
-
-		/// <summary>Tippt Zeichen für Zeichen, mit einem Bild dazwischen.</summary>
-		public void Tippe(string text)
-		{
-			foreach (var zeichen in text.EnumerateRunes())
-			{
-				Aktiv.Sende(EingabeEreignis.Text(zeichen));
-				Bild();
-			}
-		}
-
-		public void Dispose()
-		{
-			Window.Close();
-			_eigener?.Dispose();
-		}
+	/// <summary>Zieht mit gedrückter linker Taste in vier Schritten von der Mitte eines Elements zur Mitte eines anderen.</summary>
+	private static void Ziehe(KopflosesFenster k, UIElement von, UIElement nach)
+	{
+		Point start = Mitte(von), ziel = Mitte(nach);
+		k.Druecke(start);
+		for (int schritt = 1; schritt <= 4; schritt++)
+			k.Bewege(new Point(start.X + (ziel.X - start.X) * schritt / 4, start.Y + (ziel.Y - start.Y) * schritt / 4));
+		k.Lasse(ziel);
 	}
 
 	private static UIElement Container(ItemsControl liste, int index)
@@ -156,10 +84,10 @@ public class ItemsTests
 	{
 		var daten = new ObservableCollection<string> { "eins", "drei" };
 		var liste = new ItemsControl { ItemsSource = daten, ItemTemplate = new DataTemplate(d => new TextBlock { Text = (string)d! }) };
-		using var f = new Fenster(liste);
+		using var f = Fenster(liste);
 
 		daten.Insert(1, "zwei");
-		f.Bild();
+		f.Arbeite();
 
 		Assert.Equal(3, liste.Items.Count);
 		var neu = Assert.IsType<ContentPresenter>(Container(liste, 1));
@@ -170,7 +98,7 @@ public class ItemsTests
 	public void ListBox_erweitert_waehlt_mit_Umschalt_einen_Bereich_und_Strg_A_alles()
 	{
 		var liste = new ListBox { SelectionMode = SelectionMode.Extended, ItemsSource = new[] { "A", "B", "C", "D", "E" } };
-		using var f = new Fenster(liste);
+		using var f = Fenster(liste);
 
 		f.Klicke(Container(liste, 0));
 		f.Klicke(Container(liste, 3), ModifierKeys.Shift);
@@ -191,9 +119,9 @@ public class ItemsTests
 	{
 		var daten = new ObservableCollection<string> { "A", "B", "C" };
 		var liste = new ListBox { ItemsSource = daten, CanReorderItems = true };
-		using var f = new Fenster(liste);
+		using var f = Fenster(liste);
 
-		f.Ziehe(Container(liste, 0), Container(liste, 2));
+		Ziehe(f, Container(liste, 0), Container(liste, 2));
 
 		Assert.Equal(["B", "C", "A"], daten);
 	}
@@ -204,7 +132,7 @@ public class ItemsTests
 		var liste = new CheckedListBox { ItemsSource = new[] { "Rot", "Grün" } };
 		var gemeldet = new List<(CheckState Alt, CheckState Neu, bool SchonAn)>();
 		liste.ItemCheck += (_, e) => gemeldet.Add((e.CurrentValue, e.NewValue, liste.GetItemChecked(e.Index)));
-		using var f = new Fenster(liste);
+		using var f = Fenster(liste);
 
 		f.Klicke(Container(liste, 1));
 		f.Taste(Key.Space);
@@ -218,7 +146,7 @@ public class ItemsTests
 	public void TreeView_klappt_mit_den_Pfeiltasten_auf_zu_und_springt_zum_Elternknoten()
 	{
 		var w = new Wald(mitHaken: false);
-		using var f = new Fenster(w.Baum);
+		using var f = Fenster(w.Baum);
 
 		f.Klicke(Container(w.Baum, 0));
 		Assert.Same(w.W, w.Baum.SelectedItem);
@@ -251,7 +179,7 @@ public class ItemsTests
 	{
 		var w = new Wald();
 		w.W.Offen = w.A.Offen = true;
-		using var f = new Fenster(w.Baum);
+		using var f = Fenster(w.Baum);
 		var zeileA = Assert.IsType<TreeViewItem>(Container(w.Baum, 1));
 		Assert.True(zeileA.HatHaken);
 
@@ -273,16 +201,16 @@ public class ItemsTests
 		var w = new Wald(mitHaken: false);
 		w.W.Offen = w.A.Offen = true;
 		w.Baum.CanReorderItems = true;
-		using var f = new Fenster(w.Baum);
+		using var f = Fenster(w.Baum);
 		Assert.Same(w.B, ((TreeViewItem)Container(w.Baum, 5)).Knoten);
 
 		// B in die Mitte der Zeile a1: B wird Kind von a1.
-		f.Ziehe(Container(w.Baum, 5), Container(w.Baum, 2));
+		Ziehe(f, Container(w.Baum, 5), Container(w.Baum, 2));
 		Assert.Equal([w.A], w.W.Kinder);
 		Assert.Equal([w.B], w.A1.Kinder);
 
 		// A auf sein eigenes Kind a2: abgewiesen, nichts bewegt sich.
-		f.Ziehe(Container(w.Baum, w.Baum.IndexVon(w.A)), Container(w.Baum, w.Baum.IndexVon(w.A2)));
+		Ziehe(f, Container(w.Baum, w.Baum.IndexVon(w.A)), Container(w.Baum, w.Baum.IndexVon(w.A2)));
 		Assert.Equal([w.A], w.W.Kinder);
 		Assert.Empty(w.A2.Kinder);
 	}
@@ -298,14 +226,14 @@ public class ItemsTests
 			Layout = new StackLayout(),
 		};
 		wiederholer.ElementPrepared += (_, _) => vorbereitet++;
-		using var f = new Fenster(new ScrollViewer { Content = wiederholer });
+		using var f = Fenster(new ScrollViewer { Content = wiederholer });
 
 		Assert.InRange(wiederholer.RealisierteElemente, 15, 200);
 		Assert.InRange(vorbereitet, 15, 200);
 		Assert.Null(wiederholer.TryGetElement(9_999));
 
 		wiederholer.BringIndexIntoView(5_000);
-		f.Bild();
+		f.Arbeite();
 		var element = wiederholer.TryGetElement(5_000);
 		Assert.NotNull(element);
 		Assert.Equal(5_000, wiederholer.GetElementIndex(element!));
@@ -317,7 +245,7 @@ public class ItemsTests
 	{
 		var zweiter = new TabItem { Header = "Zwei", Content = "Inhalt 2" };
 		var reiter = new TabControl { Items = { new TabItem { Header = "Eins", Content = "Inhalt 1" }, zweiter } };
-		using var f = new Fenster(reiter);
+		using var f = Fenster(reiter);
 		Assert.Equal("Inhalt 1", reiter.SelectedContent);
 
 		f.Klicke(zweiter);
@@ -330,7 +258,7 @@ public class ItemsTests
 	public void ComboBox_sucht_beim_Tippen_und_klappt_mit_F4_auf()
 	{
 		var klapp = new ComboBox { ItemsSource = new[] { "Mainz", "Berlin", "München" } };
-		using var f = new Fenster(klapp);
+		using var f = Fenster(klapp);
 		klapp.Focus();
 
 		f.Tippe("Mü");
@@ -344,7 +272,7 @@ public class ItemsTests
 		// Editierbar: ein unbekannter Text bleibt stehen, ausgewählt ist nichts.
 		klapp.IsEditable = true;
 		klapp.Text = "Paris";
-		f.Bild();
+		f.Arbeite();
 		Assert.Null(klapp.SelectedItem);
 		Assert.Equal("Paris", klapp.Text);
 	}
@@ -357,7 +285,7 @@ public class ItemsTests
 		var liste = new ListView { View = ansicht, ItemsSource = new[] { "Anna", "Bert" } };
 		GridViewColumn? geklickt = null;
 		liste.ColumnHeaderClick += (_, e) => geklickt = e.Column;
-		using var f = new Fenster(liste);
+		using var f = Fenster(liste);
 
 		var kopf = Assert.IsType<GridViewHeaderRowPresenter>(liste.Vorlagenteil("PART_Kopf"));
 		f.Klicke(kopf.Koepfe[0]);
@@ -379,18 +307,18 @@ public class ItemsTests
 		};
 		var erreicht = 0;
 		ansicht.RemainingItemsThresholdReached += (_, _) => erreicht++;
-		using var f = new Fenster(ansicht);
+		using var f = Fenster(ansicht);
 		var leer = (UIElement)ansicht.EmptyViewElement!.VisualParent!;
 		Assert.Equal(Visibility.Visible, leer.Visibility);
 
 		foreach (var i in Enumerable.Range(0, 40))
 			daten.Add(i);
-		f.Bild();
+		f.Arbeite();
 		Assert.Equal(Visibility.Collapsed, leer.Visibility);
 		Assert.Equal(0, erreicht);
 
 		ansicht.ScrollTo(39);
-		f.Bild();
+		f.Arbeite();
 		Assert.True(erreicht > 0);
 		Assert.ThrowsAny<ArgumentException>(() => new GridItemsLayout(0));
 	}
@@ -400,7 +328,7 @@ public class ItemsTests
 	{
 		var leiste = new TabStrip { Items = { new TabStripItem { Content = "Eins", IsClosable = true }, new TabStripItem { Content = "Zwei", IsClosable = true } } };
 		leiste.TabCloseRequested += (_, e) => leiste.Items.Remove(e.Item);
-		using var f = new Fenster(leiste);
+		using var f = Fenster(leiste);
 		var zweiter = (TabStripItem)Container(leiste, 1);
 
 		f.Klicke(zweiter);
@@ -414,7 +342,7 @@ public class ItemsTests
 	public void SegmentedControl_einzeln_waehlt_das_geklickte_Segment_allein()
 	{
 		var segmente = new SegmentedControl { ItemsSource = new[] { "A", "B", "C" }, SelectedIndex = 0 };
-		using var f = new Fenster(segmente);
+		using var f = Fenster(segmente);
 
 		f.Klicke(Container(segmente, 1));
 
@@ -429,7 +357,7 @@ public class ItemsTests
 		var leiste = new SelectorBar { Items = { a, b } };
 		var wechsel = 0;
 		leiste.SelectionChanged += (_, _) => wechsel++;
-		using var f = new Fenster(leiste);
+		using var f = Fenster(leiste);
 
 		f.Klicke(a);
 		f.Klicke(b);
@@ -653,7 +581,7 @@ public class ItemsTests
 	public void ListBox_erweitert_waehlt_mit_Umschalt_Pfeil_auch_in_einer_rollbaren_Liste()
 	{
 		var liste = new ListBox { SelectionMode = SelectionMode.Extended, ItemsSource = Enumerable.Range(0, 20).Select(i => $"{(char)('A' + i)}").ToList() };
-		using var f = new Fenster(liste, hoehe: 200);
+		using var f = Fenster(liste, hoehe: 200);
 
 		f.Klicke(Container(liste, 0));
 		for (int i = 0; i < 3; i++)
@@ -666,7 +594,7 @@ public class ItemsTests
 	public void TreeView_Pfeil_runter_waehlt_auch_in_einem_rollbaren_Baum()
 	{
 		var baum = new TreeView { Baum = Daten(mitHaken: false), ItemsSource = Enumerable.Range(0, 20).Select(i => new Knoten($"K{i}")).ToList() };
-		using var f = new Fenster(baum, hoehe: 200);
+		using var f = Fenster(baum, hoehe: 200);
 
 		f.Klicke(Container(baum, 0));
 		for (int i = 0; i < 3; i++)
@@ -680,13 +608,13 @@ public class ItemsTests
 	{
 		var name = new GridViewColumn { Header = "Name", Width = 120, DisplayMemberBinding = o => o };
 		var liste = new ListView { View = new GridView { Columns = { name } }, ItemsSource = new[] { "Anna", "Bert", "Arne" }, GroupBy = o => ((string)o)[0] };
-		using var f = new Fenster(liste);
+		using var f = Fenster(liste);
 
 		f.Klicke(Container(liste, 0));
 		f.Taste(Key.Down);
 
 		Assert.Equal("Arne", liste.SelectedItem);
-		Assert.True(Fenster.Mitte(Container(liste, 1)).Y > Fenster.Mitte(Container(liste, 0)).Y);
+		Assert.True(Mitte(Container(liste, 1)).Y > Mitte(Container(liste, 0)).Y);
 	}
 
 	[Fact]
@@ -695,7 +623,7 @@ public class ItemsTests
 		var w = new Wald();
 		w.B.Sperre = "fest";
 		w.W.Offen = true;
-		using var f = new Fenster(w.Baum);
+		using var f = Fenster(w.Baum);
 
 		f.Klicke(((TreeViewItem)Container(w.Baum, 0)).Vorlagenteil("PART_Kaestchen")!);
 
@@ -715,13 +643,13 @@ public class ItemsTests
 	{
 		var zweiter = new TabItem { Header = "Zwei", Content = "Inhalt 2" };
 		var reiter = new TabControl { TabStripPlacement = TabStripPlacement.Left, Items = { new TabItem { Header = "Eins", Content = "Inhalt 1" }, zweiter, new TabItem { Header = "Drei", Content = "Inhalt 3" } } };
-		using var f = new Fenster(reiter);
+		using var f = Fenster(reiter);
 
 		f.Klicke(zweiter);
 		f.Taste(Key.Down);
 
 		Assert.Equal("Inhalt 3", reiter.SelectedContent);
-		Point erster = Fenster.Mitte(Container(reiter, 0)), dritter = Fenster.Mitte(Container(reiter, 2));
+		Point erster = Mitte(Container(reiter, 0)), dritter = Mitte(Container(reiter, 2));
 		Assert.Equal(erster.X, dritter.X);
 		Assert.True(dritter.Y > erster.Y);
 	}
@@ -730,7 +658,7 @@ public class ItemsTests
 	public void SelectorBar_zeigt_die_Texte_ihrer_Eintraege()
 	{
 		var leiste = new SelectorBar { Items = { new SelectorBarItem { Text = "Alpha" }, new SelectorBarItem { Text = "Beta" } } };
-		using var f = new Fenster(leiste);
+		using var f = Fenster(leiste);
 
 		f.Klicke(leiste.Items[0]);
 		f.Taste(Key.Right);
@@ -744,7 +672,7 @@ public class ItemsTests
 	{
 		var start = new ContentPage { Title = "Start", Content = "Seite Start" };
 		var seiten = new TabbedPage { Children = { start, new ContentPage { Title = "Profil", Content = "Seite Profil" } } };
-		using var f = new Fenster(seiten, breite: 700);
+		using var f = Fenster(seiten, breite: 700);
 
 		f.Klicke(seiten.TabBar.Items[1]);
 		f.Taste(Key.Left);
