@@ -1,15 +1,13 @@
 using System.Collections;
 using System.ComponentModel;
 using System.Globalization;
-using System.Text;
 using Wellavik.UI.Bindung;
 using Wellavik.UI.Controls;
 using Wellavik.UI.Eingabe;
-using Wellavik.UI.Headless;
 using Wellavik.UI.Layout;
 using Wellavik.UI.Media;
-using Wellavik.UI.Threading;
 using Xunit;
+using static Wellavik.UI.Tests.KopflosesFenster;
 
 namespace Wellavik.UI.Tests;
 
@@ -34,104 +32,16 @@ public class DataGridTests
 		new("Carl", 33, "Berlin", false),
 	];
 
-	/// <summary>
-	/// Ein Fenster des kopflosen Host mit einem Inhalt und einem Dispatcher; Zeiger, Tasten und Text gehen wie vom
-	/// Nutzer an das Fenster, nach jeder Eingabe entsteht ein Bild.
-	/// </summary>
-	private sealed class Fenster : IDisposable
-	{
-		private readonly Dispatcher? _eigener = Dispatcher.Aktuell is null ? Dispatcher.Erzeuge() : null;
-		public readonly HeadlessFensterHost Host = new() { Fehler = TextWriter.Null };
-		public readonly Window Window;
-		private long _zeit = 10_000;
-
-		public Fenster(UIElement inhalt, double breite = 600, double hoehe = 400)
-		{
-			Window = new Window { Width = breite, Height = hoehe, Content = inhalt };
-			Window.Show(Host);
-			Bild();
-		}
-
-		public HeadlessFenster Aktiv => Host.Aktiv!;
-
-		public void Bild()
-		{
-			Dispatcher.Aktuell!.Abarbeiten();
-			Aktiv.Zeichne();
-		}
-
-		public void Groesse(double breite, double hoehe)
-		{
-			Aktiv.AendereGroesse(new Size(breite, hoehe));
-			Bild();
-		}
-
-		public static Point Mitte(UIElement element)
-			=> element.LokalZuWurzel.Transform(new Point(element.Bounds.Width / 2, element.Bounds.Height / 2));
-
-		public void Druecke(Point lage, ModifierKeys mods = ModifierKeys.None)
-		{
-			_zeit += 1000;
-			Aktiv.Sende(EingabeEreignis.Zeiger(EingabeArt.ZeigerGedrueckt, 1, ZeigerArt.Maus, lage, ZeigerTasten.Links, ZeigerTasten.Links, mods, _zeit));
-		}
-
-		public void Bewege(Point lage)
-		{
-			_zeit += 16;
-			Aktiv.Sende(EingabeEreignis.Zeiger(EingabeArt.ZeigerBewegt, 1, ZeigerArt.Maus, lage, ZeigerTasten.Links, zeit: _zeit));
-		}
-
-		public void Lasse(Point lage, ModifierKeys mods = ModifierKeys.None)
-		{
-			_zeit += 50;
-			Aktiv.Sende(EingabeEreignis.Zeiger(EingabeArt.ZeigerLosgelassen, 1, ZeigerArt.Maus, lage, ZeigerTasten.Keine, ZeigerTasten.Links, mods, _zeit));
-			Bild();
-		}
-
-		public void Klicke(Point lage, ModifierKeys mods = ModifierKeys.None)
-		{
-			Druecke(lage, mods);
-			Lasse(lage, mods);
-		}
-
-		/// <summary>Eine Taste als Eingabezeile des Host, etwa <c>taste Down umschalt</c>.</summary>
-		public void Taste(Key taste, ModifierKeys mods = ModifierKeys.None)
-		{
-			var zeile = "taste " + taste
-				+ ((mods & ModifierKeys.Control) != 0 ? " strg" : "")
-				+ ((mods & ModifierKeys.Shift) != 0 ? " umschalt" : "");
-			Assert.True(Host.Fuehre(zeile), zeile);
-			Bild();
-		}
-
-		/// <summary>Tippt Zeichen für Zeichen, mit einem Bild dazwischen wie beim Menschen.</summary>
-		public void Tippe(string text)
-		{
-			foreach (Rune zeichen in text.EnumerateRunes())
-			{
-				Aktiv.Sende(EingabeEreignis.Text(zeichen));
-				Bild();
-			}
-		}
-
-		public void Dispose()
-		{
-			Window.Close();
-			_eigener?.Dispose();
-		}
-	}
-
-	/// <summary>Ein Gitter mit vier Spalten fester Breite in einem Fenster, mit einem ersten Bild.</summary>
-	private sealed class Tafel : IDisposable
+	/// <summary>Ein Gitter mit vier Spalten fester Breite, gezeigt in einem Fenster von 600 × 400 eines <see cref="KopflosesFenster"/>.</summary>
+	private sealed class Tafel
 	{
 		public readonly DataGrid Grid = new() { AutoGenerateColumns = false, RowHeight = 24 };
 		public readonly DataGridTextColumn Name = new() { Header = "Name", Width = GridLength.Pixel(100), Binding = Bindung("Name", p => p.Name, (p, v) => p.Name = v) };
 		public readonly DataGridTextColumn Alter = new() { Header = "Alter", Width = GridLength.Pixel(80), Binding = Bindung("Alter", p => p.Alter, (p, v) => p.Alter = v) };
 		public readonly DataGridTextColumn Stadt = new() { Header = "Stadt", Width = GridLength.Pixel(100), Binding = Bindung("Stadt", p => p.Stadt) };
 		public readonly DataGridCheckBoxColumn Aktiv = new() { Header = "Aktiv", Width = GridLength.Pixel(60), Binding = Bindung("Aktiv", p => p.Aktiv, (p, v) => p.Aktiv = v) };
-		public readonly Fenster Fenster;
 
-		public Tafel(IList? zeilen, Action<DataGrid>? vorher = null)
+		public Tafel(KopflosesFenster k, IList? zeilen, Action<DataGrid>? vorher = null)
 		{
 			Grid.Columns.Add(Name);
 			Grid.Columns.Add(Alter);
@@ -140,21 +50,8 @@ public class DataGridTests
 			vorher?.Invoke(Grid);
 			if (zeilen is not null)
 				Grid.ItemsSource = zeilen;
-			Fenster = new Fenster(Grid);
+			k.Zeige(Grid, 600, 400);
 		}
-
-		public SpeicherZwischenablage Zwischenablage => Fenster.Host.Zwischenablage;
-		public static Point Mitte(UIElement element) => Fenster.Mitte(element);
-		public void Bild() => Fenster.Bild();
-		public void Groesse(double breite, double hoehe) => Fenster.Groesse(breite, hoehe);
-		public void Druecke(Point lage, ModifierKeys mods = ModifierKeys.None) => Fenster.Druecke(lage, mods);
-		public void Bewege(Point lage) => Fenster.Bewege(lage);
-		public void Lasse(Point lage, ModifierKeys mods = ModifierKeys.None) => Fenster.Lasse(lage, mods);
-		public void Klicke(Point lage, ModifierKeys mods = ModifierKeys.None) => Fenster.Klicke(lage, mods);
-		public void Taste(Key taste, ModifierKeys mods = ModifierKeys.None) => Fenster.Taste(taste, mods);
-		public void Tippe(string text) => Fenster.Tippe(text);
-		public void Dispose() => Fenster.Dispose();
-
 
 		public DataGridCell Zelle(int zeile, DataGridColumn spalte)
 			=> Grid.Zeilenbereich.ZelleBei(zeile, spalte) ?? throw new InvalidOperationException("Die Zelle ist nicht gebildet.");
@@ -181,7 +78,8 @@ public class DataGridTests
 	public void Zeilen_stehen_in_typisierten_Spalten_und_nur_sichtbare_Zeilen_werden_gebildet()
 	{
 		var viele = Enumerable.Range(0, 10_000).Select(i => new Person("P" + i, i % 90, "X", i % 2 == 0)).ToList();
-		using var t = new Tafel(viele);
+		using KopflosesFenster k = new();
+		var t = new Tafel(k, viele);
 
 		Assert.Equal(10_000, t.Grid.ZeilenAnzahl);
 		Assert.InRange(t.Grid.Zeilenbereich.Zeilen.Count, 1, 40);
@@ -189,8 +87,8 @@ public class DataGridTests
 		Assert.Equal("0", Text(t.Zelle(0, t.Alter)));
 		Assert.IsType<DataGridKaestchen>(t.Zelle(0, t.Aktiv).Inhalt);
 
-		t.Klicke(Tafel.Mitte(t.Zelle(0, t.Name)));
-		t.Taste(Key.End, ModifierKeys.Control);
+		k.Klicke(Mitte(t.Zelle(0, t.Name)));
+		k.Taste(Key.End, ModifierKeys.Control);
 
 		Assert.Equal(9_999, t.Grid.CurrentCell.Zeile);
 		Assert.Equal("P9999", Text(t.Zelle(9_999, t.Name)));
@@ -200,17 +98,18 @@ public class DataGridTests
 	[Fact]
 	public void Klick_in_den_Kopf_sortiert_auf_und_ab_und_ein_behandeltes_Sorting_laesst_die_Reihenfolge()
 	{
-		using var t = new Tafel(Drei());
+		using KopflosesFenster k = new();
+		var t = new Tafel(k, Drei());
 
-		t.Klicke(t.Kopf(t.Alter));
+		k.Klicke(t.Kopf(t.Alter));
 		Assert.Equal(["Bert", "Carl", "Anna"], t.Namen());
 		Assert.Equal(ListSortDirection.Ascending, t.Alter.Kopf!.SortDirection);
 
-		t.Klicke(t.Kopf(t.Alter));
+		k.Klicke(t.Kopf(t.Alter));
 		Assert.Equal(["Anna", "Carl", "Bert"], t.Namen());
 
 		t.Grid.Sorting += (_, e) => e.Handled = true;
-		t.Klicke(t.Kopf(t.Name));
+		k.Klicke(t.Kopf(t.Name));
 		Assert.Equal(["Anna", "Carl", "Bert"], t.Namen());
 		Assert.Null(t.Name.SortDirection);
 	}
@@ -218,17 +117,18 @@ public class DataGridTests
 	[Fact]
 	public void Filterfeld_laesst_nur_passende_Zeilen_stehen_und_leer_wieder_alle()
 	{
-		using var t = new Tafel(Drei(), g => g.ShowFilterRow = true);
+		using KopflosesFenster k = new();
+		var t = new Tafel(k, Drei(), g => g.ShowFilterRow = true);
 		var kopf = (DataGridKopfzeile)t.Grid.Vorlagenteil("PART_Kopf")!;
 		var feld = kopf.Filterfelder[t.Alter];
 
-		t.Klicke(Tafel.Mitte(feld));
-		t.Tippe(">= 30");
+		k.Klicke(Mitte(feld));
+		k.Tippe(">= 30");
 		Assert.Equal(">= 30", t.Alter.FilterText);
 		Assert.Equal(["Anna", "Carl"], t.Namen());
 
-		t.Taste(Key.A, ModifierKeys.Control);
-		t.Taste(Key.Back);
+		k.Taste(Key.A, ModifierKeys.Control);
+		k.Taste(Key.Back);
 		Assert.Equal(3, t.Grid.ZeilenAnzahl);
 	}
 
@@ -236,34 +136,35 @@ public class DataGridTests
 	public void Zelle_bearbeiten_Enter_uebernimmt_Escape_verwirft_und_Unlesbares_bleibt_mit_Meldung_stehen()
 	{
 		var zeilen = Drei();
-		using var t = new Tafel(zeilen);
+		using KopflosesFenster k = new();
+		var t = new Tafel(k, zeilen);
 
-		t.Klicke(Tafel.Mitte(t.Zelle(0, t.Alter)));
-		t.Taste(Key.F2);
+		k.Klicke(Mitte(t.Zelle(0, t.Alter)));
+		k.Taste(Key.F2);
 		Assert.True(t.Grid.IsEditing);
 		Assert.Equal("41", t.Grid.TextEditor.Text);
-		t.Tippe("52");
-		t.Taste(Key.Enter);
+		k.Tippe("52");
+		k.Taste(Key.Enter);
 		Assert.False(t.Grid.IsEditing);
 		Assert.Equal(52, zeilen[0].Alter);
 		Assert.Equal(1, t.Grid.CurrentCell.Zeile);
 
-		t.Tippe("99");
+		k.Tippe("99");
 		Assert.True(t.Grid.IsEditing);
-		t.Taste(Key.Escape);
+		k.Taste(Key.Escape);
 		Assert.False(t.Grid.IsEditing);
 		Assert.Equal(25, zeilen[1].Alter);
 
-		t.Tippe("abc");
-		t.Taste(Key.Enter);
+		k.Tippe("abc");
+		k.Taste(Key.Enter);
 		Assert.True(t.Grid.IsEditing);
 		Assert.StartsWith("„abc“ ist keine ganze Zahl", t.Grid.BearbeitungsFehler);
 		Assert.Equal(25, zeilen[1].Alter);
-		t.Taste(Key.Escape);
+		k.Taste(Key.Escape);
 
-		t.Taste(Key.Tab);
+		k.Taste(Key.Tab);
 		Assert.Same(t.Stadt, t.Grid.CurrentCell.Spalte);
-		t.Taste(Key.F2);
+		k.Taste(Key.F2);
 		Assert.False(t.Grid.IsEditing);
 		Assert.Equal("Die Zelle ist schreibgeschützt.", t.Grid.BearbeitungsFehler);
 	}
@@ -272,21 +173,22 @@ public class DataGridTests
 	public void Umschalt_Pfeil_waehlt_einen_Bereich_und_Strg_Klick_nimmt_eine_Zeile_heraus()
 	{
 		var viele = Enumerable.Range(0, 100).Select(i => new Person("P" + i, i, "X", false)).ToList();
-		using var t = new Tafel(viele);
+		using KopflosesFenster k = new();
+		var t = new Tafel(k, viele);
 		var gemeldet = new List<(int, int)>();
 		t.Grid.SelectionChanged += (_, e) => gemeldet.Add((e.Hinzugekommen, e.Weggefallen));
 
-		t.Klicke(Tafel.Mitte(t.Zelle(0, t.Name)));
+		k.Klicke(Mitte(t.Zelle(0, t.Name)));
 		for (int i = 0; i < 3; i++)
-			t.Taste(Key.Down, ModifierKeys.Shift);
+			k.Taste(Key.Down, ModifierKeys.Shift);
 		Assert.Equal(4, t.Grid.Auswahl.Anzahl);
 
-		t.Klicke(Tafel.Mitte(t.Zelle(1, t.Name)), ModifierKeys.Control);
+		k.Klicke(Mitte(t.Zelle(1, t.Name)), ModifierKeys.Control);
 		Assert.Equal(3, t.Grid.Auswahl.Anzahl);
 		Assert.False(t.Grid.Auswahl.IstAusgewaehlt(1));
 		Assert.Equal((0, 1), gemeldet[^1]);
 
-		t.Taste(Key.PageDown);
+		k.Taste(Key.PageDown);
 		Assert.True(t.Grid.CurrentCell.Zeile > 2);
 		Assert.Equal(1, t.Grid.Auswahl.Anzahl);
 	}
@@ -294,25 +196,26 @@ public class DataGridTests
 	[Fact]
 	public void Kopf_ziehen_stellt_die_Spalte_um_und_Kante_ziehen_aendert_die_Breite()
 	{
-		using var t = new Tafel(Drei());
+		using KopflosesFenster k = new();
+		var t = new Tafel(k, Drei());
 		DataGridColumn? umgestellt = null;
 		t.Grid.ColumnReordered += (_, e) => umgestellt = e.Column;
 
 		var start = t.Kopf(t.Name);
-		t.Druecke(start);
-		t.Bewege(new Point(start.X + 100, start.Y));
-		t.Bewege(new Point(start.X + 330, start.Y));
-		t.Lasse(new Point(start.X + 330, start.Y));
+		k.Druecke(start);
+		k.Bewege(new Point(start.X + 100, start.Y));
+		k.Bewege(new Point(start.X + 330, start.Y));
+		k.Lasse(new Point(start.X + 330, start.Y));
 
 		Assert.Same(t.Name, umgestellt);
 		Assert.Equal(0, t.Grid.SpalteAnStelle(3));
 		Assert.Equal(0d, t.Grid.SpaltenLage(1));
 
 		var kante = t.Alter.Kopf!.LokalZuWurzel.Transform(new Point(t.Alter.Kopf.Bounds.Width - 1, t.Alter.Kopf.Bounds.Height / 2));
-		t.Druecke(kante);
-		t.Bewege(new Point(kante.X + 20, kante.Y));
-		t.Bewege(new Point(kante.X + 40, kante.Y));
-		t.Lasse(new Point(kante.X + 40, kante.Y));
+		k.Druecke(kante);
+		k.Bewege(new Point(kante.X + 20, kante.Y));
+		k.Bewege(new Point(kante.X + 40, kante.Y));
+		k.Lasse(new Point(kante.X + 40, kante.Y));
 
 		Assert.Equal(GridLength.Pixel(120), t.Alter.Width);
 		Assert.Equal(120d, t.Grid.SpaltenBreite(1));
@@ -321,17 +224,18 @@ public class DataGridTests
 	[Fact]
 	public void Gruppen_zeigen_ihren_Kopf_und_ein_Klick_klappt_die_Gruppe_zu()
 	{
-		using var t = new Tafel(Drei());
+		using KopflosesFenster k = new();
+		var t = new Tafel(k, Drei());
 
 		t.Grid.GruppiereNach(t.Stadt);
-		t.Bild();
+		k.Arbeite();
 
 		Assert.Equal(["Anna", "Carl", "Bert"], t.Namen());
 		var zeile = t.Grid.Zeilenbereich.Zeilen.First(z => z.Index == 0);
 		var kopf = Enumerable.Range(0, zeile.VisualChildrenCount).Select(zeile.GetVisualChild).OfType<DataGridGroupHeader>().First();
 		Assert.Equal("Stadt: Berlin (2)", kopf.Text);
 
-		t.Klicke(Tafel.Mitte(kopf));
+		k.Klicke(Mitte(kopf));
 
 		Assert.True(kopf.IsCollapsed);
 		Assert.False(t.Grid.ZeigtZellen(1));
@@ -341,9 +245,10 @@ public class DataGridTests
 	[Fact]
 	public void Details_erscheinen_unter_der_gewaehlten_Zeile()
 	{
-		using var t = new Tafel(Drei(), g => g.RowDetailsTemplate = new DataTemplate(z => new TextBlock { Text = ((Person)z!).Stadt }));
+		using KopflosesFenster k = new();
+		var t = new Tafel(k, Drei(), g => g.RowDetailsTemplate = new DataTemplate(z => new TextBlock { Text = ((Person)z!).Stadt }));
 
-		t.Klicke(Tafel.Mitte(t.Zelle(1, t.Name)));
+		k.Klicke(Mitte(t.Zelle(1, t.Name)));
 
 		var zeilen = t.Grid.Zeilenbereich.Zeilen;
 		Assert.True(zeilen.First(z => z.Index == 1).ZeigtDetails);
@@ -353,15 +258,16 @@ public class DataGridTests
 	[Fact]
 	public void Strg_C_kopiert_die_Auswahl_und_der_Export_schreibt_die_Zeilen_wie_gezeigt()
 	{
-		using var t = new Tafel(Drei());
+		using KopflosesFenster k = new();
+		var t = new Tafel(k, Drei());
 
-		t.Klicke(Tafel.Mitte(t.Zelle(0, t.Name)));
-		t.Klicke(Tafel.Mitte(t.Zelle(1, t.Name)), ModifierKeys.Shift);
-		t.Taste(Key.C, ModifierKeys.Control);
-		Assert.Equal("Anna\t41\tBerlin\tTrue\r\nBert\t25\tHamburg\tFalse", t.Zwischenablage.LeseText());
+		k.Klicke(Mitte(t.Zelle(0, t.Name)));
+		k.Klicke(Mitte(t.Zelle(1, t.Name)), ModifierKeys.Shift);
+		k.Taste(Key.C, ModifierKeys.Control);
+		Assert.Equal("Anna\t41\tBerlin\tTrue\r\nBert\t25\tHamburg\tFalse", k.Host.Zwischenablage.LeseText());
 
 		t.Alter.FilterText = "> 30";
-		t.Klicke(t.Kopf(t.Alter));
+		k.Klicke(t.Kopf(t.Alter));
 		var csv = new StringWriter();
 		int zeilen = DataGridExport.Schreibe(t.Grid, csv, DataGridExportFormat.Csv, kultur: CultureInfo.InvariantCulture);
 
@@ -392,8 +298,9 @@ public class DataGridTests
 	public void Seitenquelle_laedt_nur_angeforderte_Seiten_zeigt_Fehlerzeilen_und_ein_Klick_laedt_neu()
 	{
 		var fern = new Fernquelle();
-		using var t = new Tafel(null, g => g.Zeilenquelle = Zeilenquelle.Aus(fern, 100));
-		t.Bild();
+		using KopflosesFenster k = new();
+		var t = new Tafel(k, null, g => g.Zeilenquelle = Zeilenquelle.Aus(fern, 100));
+		k.Arbeite();
 
 		Assert.Equal(1_000_000, t.Grid.ZeilenAnzahl);
 		Assert.InRange(fern.Anfragen.Count, 1, 2);
@@ -401,8 +308,8 @@ public class DataGridTests
 		Assert.Equal(ZeilenZustand.Fehler, t.Grid.Zeilenbereich.Zeilen.First(z => z.Index == 0).Zustand);
 
 		fern.Scheitert = false;
-		t.Klicke(Tafel.Mitte(t.Zelle(0, t.Name)));
-		t.Bild();
+		k.Klicke(Mitte(t.Zelle(0, t.Name)));
+		k.Arbeite();
 
 		Assert.Equal("P0", Text(t.Zelle(0, t.Name)));
 	}
@@ -426,8 +333,9 @@ public class DataGridTests
 		};
 		baum.Columns.Add(new DataGridExpanderColumn(name) { Width = GridLength.Pixel(200) });
 		baum.Roots = new[] { a, b };
-		using var fenster = new Fenster(baum, 400, 300);
-		fenster.Klicke(Fenster.Mitte(baum.Zeilenbereich.ZelleBei(0, baum.Columns[0])!));
+		using KopflosesFenster fenster = new();
+		fenster.Zeige(baum, 400, 300);
+		fenster.Klicke(Mitte(baum.Zeilenbereich.ZelleBei(0, baum.Columns[0])!));
 
 		fenster.Taste(Key.Right);
 
@@ -455,11 +363,12 @@ public class DataGridTests
 		var raster = new PropertyGrid { SelectedObject = quelle };
 		var geaendert = new List<PropertyGridValueChangedEventArgs>();
 		raster.PropertyValueChanged += (_, e) => geaendert.Add(e);
-		using var fenster = new Fenster(raster, 400, 300);
+		using KopflosesFenster fenster = new();
+		fenster.Zeige(raster, 400, 300);
 		var zeile = raster.Rows.Single();
 		var feld = Assert.IsType<TextBox>(zeile.Editor);
 
-		fenster.Klicke(Fenster.Mitte(feld));
+		fenster.Klicke(Mitte(feld));
 		fenster.Taste(Key.A, ModifierKeys.Control);
 		fenster.Tippe("120");
 		fenster.Taste(Key.Enter);
@@ -480,7 +389,8 @@ public class DataGridTests
 	[Fact]
 	public void Sortieren_ist_stabil_gleiche_Werte_behalten_die_Reihenfolge_der_Quelle_auch_absteigend()
 	{
-		using var t = new Tafel(new List<Person> { new("A", 30, "", false), new("B", 20, "", false), new("C", 30, "", false), new("D", 20, "", false) });
+		using KopflosesFenster k = new();
+		var t = new Tafel(k, new List<Person> { new("A", 30, "", false), new("B", 20, "", false), new("C", 30, "", false), new("D", 20, "", false) });
 
 		t.Grid.KopfGeklickt(t.Alter, false);
 		Assert.Equal(["B", "D", "A", "C"], t.Namen());
@@ -492,7 +402,8 @@ public class DataGridTests
 	[Fact]
 	public void Mit_Umschalt_kommt_eine_zweite_Sortierstufe_hinzu_ohne_sie_ersetzt_die_Spalte_die_Stufen()
 	{
-		using var t = new Tafel(new List<Person> { new("B", 30, "", false), new("A", 30, "", false), new("C", 20, "", false) });
+		using KopflosesFenster k = new();
+		var t = new Tafel(k, new List<Person> { new("B", 30, "", false), new("A", 30, "", false), new("C", 20, "", false) });
 
 		t.Grid.KopfGeklickt(t.Alter, false);
 		t.Grid.KopfGeklickt(t.Name, true);
@@ -509,7 +420,8 @@ public class DataGridTests
 	public void Unvergleichbare_Werte_brechen_das_Sortieren_ab_die_Reihenfolge_bleibt_und_der_Fehler_wird_gemeldet()
 	{
 		var zeilen = new List<Person> { new("B", 1, "", false), new("A", 2, "", false), new("C", 3, "", false) };
-		using var t = new Tafel(zeilen);
+		using KopflosesFenster k = new();
+		var t = new Tafel(k, zeilen);
 		var gemischt = new DataGridTextColumn { Header = "Wert", Binding = Zellbindung.Aus(BindingPath.Stufe<Person, object>("Wert", p => p.Name == "A" ? (object)5 : p.Name)) };
 		t.Grid.Columns.Add(gemischt);
 		int vorher = Anwendung.Meldungen;
@@ -523,7 +435,8 @@ public class DataGridTests
 	[Fact]
 	public void Die_Auswahl_folgt_ihren_Zeilen_durch_das_Sortieren()
 	{
-		using var t = new Tafel(Drei());
+		using KopflosesFenster k = new();
+		var t = new Tafel(k, Drei());
 		t.Grid.WaehleZeile(0);
 
 		t.Grid.KopfGeklickt(t.Alter, false);
@@ -539,7 +452,8 @@ public class DataGridTests
 	public void Abgebrochenes_BeginningEdit_oeffnet_keinen_Editor_und_ein_abgebrochenes_Uebernehmen_laesst_ihn_offen()
 	{
 		var zeilen = Drei();
-		using var t = new Tafel(zeilen);
+		using KopflosesFenster k = new();
+		var t = new Tafel(k, zeilen);
 		bool abbrechen = true;
 		t.Grid.BeginningEdit += (_, e) => e.Cancel = abbrechen;
 		t.Grid.CellEditEnding += (_, e) => e.Cancel = e.EditAction == DataGridEditAction.Commit;
@@ -561,7 +475,8 @@ public class DataGridTests
 	public void Ein_schreibgeschuetztes_Gitter_laesst_weder_bearbeiten_noch_schalten()
 	{
 		var zeilen = Drei();
-		using var t = new Tafel(zeilen, g => g.IsReadOnly = true);
+		using KopflosesFenster k = new();
+		var t = new Tafel(k, zeilen, g => g.IsReadOnly = true);
 
 		Assert.False(t.Grid.BeginneBearbeitung(0, t.Name));
 		Assert.Equal("Das Gitter ist schreibgeschützt.", t.Grid.BearbeitungsFehler);
@@ -573,9 +488,10 @@ public class DataGridTests
 	public void Ein_Klick_auf_ein_Kaestchen_schaltet_den_Wert_sofort()
 	{
 		var zeilen = Drei();
-		using var t = new Tafel(zeilen);
+		using KopflosesFenster k = new();
+		var t = new Tafel(k, zeilen);
 
-		t.Klicke(Tafel.Mitte(t.Zelle(1, t.Aktiv)));
+		k.Klicke(Mitte(t.Zelle(1, t.Aktiv)));
 
 		Assert.True(zeilen[1].Aktiv);
 		Assert.False(t.Grid.IsEditing);
@@ -636,7 +552,8 @@ public class DataGridTests
 	[Fact]
 	public void Eine_fremde_Zeile_laesst_ihre_Zellen_leer_und_nimmt_keinen_Text_an()
 	{
-		using var t = new Tafel(new List<object> { new Knoten("k"), new Person("Anna", 41, "Berlin", true) });
+		using KopflosesFenster k = new();
+		var t = new Tafel(k, new List<object> { new Knoten("k"), new Person("Anna", 41, "Berlin", true) });
 
 		Assert.Equal("", Text(t.Zelle(0, t.Name)));
 		Assert.Equal("Anna", Text(t.Zelle(1, t.Name)));
@@ -647,7 +564,8 @@ public class DataGridTests
 	[Fact]
 	public void Die_Auswahl_gehoert_dem_Thread_des_Gitters()
 	{
-		using var t = new Tafel(Drei());
+		using KopflosesFenster k = new();
+		var t = new Tafel(k, Drei());
 		Exception? fehler = null;
 
 		var fremd = new Thread(() => fehler = Record.Exception(() => t.Grid.Auswahl.Waehle(0)));
@@ -672,7 +590,8 @@ public class DataGridTests
 	public void Leerer_Filtertext_filtert_nicht_und_Woerter_passen_ohne_Ruecksicht_auf_Grossschreibung()
 	{
 		Assert.Null(Spaltenfilter.Zerlege("   "));
-		using var t = new Tafel(Drei());
+		using KopflosesFenster k = new();
+		var t = new Tafel(k, Drei());
 
 		t.Stadt.FilterText = "berl";
 		Assert.Equal(["Anna", "Carl"], t.Namen());
@@ -685,13 +604,14 @@ public class DataGridTests
 	[Fact]
 	public void Strg_Klick_in_ein_gewaehltes_Rechteck_nimmt_nur_diese_Zelle_heraus()
 	{
-		using var t = new Tafel(Drei(), g => g.SelectionUnit = DataGridSelectionUnit.Cell);
+		using KopflosesFenster k = new();
+		var t = new Tafel(k, Drei(), g => g.SelectionUnit = DataGridSelectionUnit.Cell);
 
-		t.Klicke(Tafel.Mitte(t.Zelle(0, t.Name)));
-		t.Klicke(Tafel.Mitte(t.Zelle(2, t.Stadt)), ModifierKeys.Shift);
+		k.Klicke(Mitte(t.Zelle(0, t.Name)));
+		k.Klicke(Mitte(t.Zelle(2, t.Stadt)), ModifierKeys.Shift);
 		Assert.True(t.Grid.IstZelleGewaehlt(1, 1));
 
-		t.Klicke(Tafel.Mitte(t.Zelle(1, t.Alter)), ModifierKeys.Control);
+		k.Klicke(Mitte(t.Zelle(1, t.Alter)), ModifierKeys.Control);
 
 		Assert.False(t.Grid.IstZelleGewaehlt(1, 1));
 		Assert.True(t.Grid.IstZelleGewaehlt(1, 0));
@@ -703,7 +623,8 @@ public class DataGridTests
 	[Fact]
 	public void Export_schreibt_Zahlen_in_Json_als_Zahlen_grenzt_Felder_in_Csv_ein_und_lehnt_Anfuehrungszeichen_ab()
 	{
-		using var t = new Tafel(new List<Person> { new("Anna \"A\"", 41, "Berlin, Mitte", true) });
+		using KopflosesFenster k = new();
+		var t = new Tafel(k, new List<Person> { new("Anna \"A\"", 41, "Berlin, Mitte", true) });
 
 		var json = new StringWriter();
 		DataGridExport.Schreibe(t.Grid, json, DataGridExportFormat.Json, kultur: CultureInfo.InvariantCulture);
@@ -719,15 +640,16 @@ public class DataGridTests
 	[Fact]
 	public void Eingefrorene_Spalten_bleiben_beim_waagrechten_Rollen_stehen()
 	{
-		using var t = new Tafel(Drei(), g => g.FrozenColumnCount = 1);
-		t.Groesse(200, 300);
-		double nameVorher = Tafel.Mitte(t.Zelle(0, t.Name)).X;
+		using KopflosesFenster k = new();
+		var t = new Tafel(k, Drei(), g => g.FrozenColumnCount = 1);
+		k.Eingabe("groesse 200 300");
+		double nameVorher = Mitte(t.Zelle(0, t.Name)).X;
 
 		t.Grid.ScrollIntoView(0, t.Aktiv);
-		t.Bild();
+		k.Arbeite();
 
 		Assert.True(t.Grid.Zeilenbereich.Offset.X > 0);
-		Assert.Equal(nameVorher, Tafel.Mitte(t.Zelle(0, t.Name)).X);
+		Assert.Equal(nameVorher, Mitte(t.Zelle(0, t.Name)).X);
 		Assert.Equal(100d, t.Grid.FrostBreite);
 	}
 }
