@@ -1,93 +1,24 @@
 using System.Globalization;
 using Wellavik.UI.Controls;
 using Wellavik.UI.Eingabe;
-using Wellavik.UI.Headless;
 using Wellavik.UI.Layout;
 using Wellavik.UI.Media;
-using Wellavik.UI.Threading;
 using Xunit;
+using static Wellavik.UI.Tests.KopflosesFenster;
 
 namespace Wellavik.UI.Tests;
 
 public class BasisControlsTests
 {
-	/// <summary>Ein Fenster des kopflosen Host mit einem Inhalt oben links, ein Dispatcher mit Handuhr und die Eingabe als Zeilen, wie sie ein Nutzer gibt.</summary>
-	private sealed class Fenster : IDisposable
+	/// <summary>Ein kopfloses Fenster von 500 × 400 mit den Elementen oben links untereinander; nach jeder Eingabe vergehen 16 ms, ein Bild.</summary>
+	private static KopflosesFenster Fenster(params UIElement[] inhalt)
 	{
-		private readonly Dispatcher? _eigener;
-		private readonly Uhr _vorher;
-		public readonly Handuhr Uhr = new();
-		public readonly HeadlessFensterHost Host = new() { Fehler = TextWriter.Null };
-		public readonly Window Window;
-
-		public Fenster(params UIElement[] inhalt)
-		{
-			_eigener = Dispatcher.Aktuell is null ? Dispatcher.Erzeuge() : null;
-			_vorher = Dispatcher.Aktuell!.Uhr;
-			Dispatcher.Aktuell.Uhr = Uhr;
-			var stapel = new StackPanel { HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top };
-			foreach (UIElement element in inhalt)
-				stapel.Children.Add(element);
-			Window = new Window { Width = 500, Height = 400, Content = stapel };
-			Window.Show(Host);
-			Bild();
-		}
-
-		/// <summary>Lässt <paramref name="ms"/> Millisekunden vergehen, arbeitet ab und zeichnet.</summary>
-		public void Bild(long ms = 16)
-		{
-			Uhr.Vor(ms);
-			Dispatcher.Aktuell!.Abarbeiten();
-			Host.Aktiv!.Zeichne();
-		}
-
-		/// <summary>Gibt die Zeilen ein und zeichnet danach.</summary>
-		public void Eingabe(params string[] zeilen)
-		{
-			foreach (string zeile in zeilen)
-			{
-				Assert.True(Host.Fuehre(zeile), zeile);
-				Bild();
-			}
-		}
-
-		/// <summary>Klickt auf das Element bei den Anteilen <paramref name="x"/>/<paramref name="y"/> seiner Größe.</summary>
-		public void Klicke(UIElement element, double x = 0.5, double y = 0.5)
-		{
-			string stelle = Stelle(element, x, y);
-			Eingabe("druecke " + stelle, "lasse " + stelle);
-		}
-
-		public void Dispose()
-		{
-			Window.Close();
-			if (Dispatcher.Aktuell is { } d)
-				d.Uhr = _vorher;
-			_eigener?.Dispose();
-		}
-	}
-
-	/// <summary>Die Stelle im Fenster bei den Anteilen <paramref name="x"/>/<paramref name="y"/> des Elements, als Worte einer Eingabezeile.</summary>
-	private static string Stelle(UIElement element, double x = 0.5, double y = 0.5)
-	{
-		Point p = element.LokalZuWurzel.Transform(new Point(element.Bounds.Width * x, element.Bounds.Height * y));
-		return string.Create(CultureInfo.InvariantCulture, $"{p.X} {p.Y}");
-	}
-
-	/// <summary>Das erste Element vom Typ <typeparamref name="T"/> unter <paramref name="wurzel"/>.</summary>
-	private static T Finde<T>(Visual wurzel, Func<T, bool>? passt = null) where T : Visual
-	{
-		var offen = new Stack<Visual>();
-		offen.Push(wurzel);
-		while (offen.Count > 0)
-		{
-			Visual v = offen.Pop();
-			if (v is T treffer && (passt is null || passt(treffer)))
-				return treffer;
-			for (int i = v.VisualChildrenCount - 1; i >= 0; i--)
-				offen.Push(v.GetVisualChild(i));
-		}
-		throw new InvalidOperationException($"Kein {typeof(T).Name} unter {wurzel}.");
+		KopflosesFenster k = new() { Takt = 16 };
+		var stapel = new StackPanel { HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top };
+		foreach (UIElement element in inhalt)
+			stapel.Children.Add(element);
+		k.Zeige(stapel, 500, 400);
+		return k;
 	}
 
 	// ---- 05.1 Schaltflächen ----
@@ -98,7 +29,7 @@ public class BasisControlsTests
 		var knopf = new Button { Content = "OK", Width = 80, Height = 30 };
 		int klicks = 0;
 		knopf.Click += (_, _) => klicks++;
-		using var f = new Fenster(knopf);
+		using var f = Fenster(knopf);
 
 		f.Klicke(knopf);
 		Assert.True(knopf.Focus());
@@ -116,12 +47,12 @@ public class BasisControlsTests
 		var knopf = new RepeatButton { Content = "+", Width = 40, Height = 30, Delay = 200, Interval = 100 };
 		int klicks = 0;
 		knopf.Click += (_, _) => klicks++;
-		using var f = new Fenster(knopf);
+		using var f = Fenster(knopf);
 
-		f.Eingabe("druecke " + Stelle(knopf));
+		f.Druecke(Mitte(knopf));
 		for (int i = 0; i < 60; i++)
-			f.Bild();
-		f.Eingabe("lasse " + Stelle(knopf));
+			f.Vor(16);
+		f.Lasse(Mitte(knopf));
 
 		Assert.InRange(klicks, 8, 10);
 	}
@@ -134,7 +65,7 @@ public class BasisControlsTests
 		var verweis = new HyperlinkButton { Content = "Wellavik", NavigateUri = new Uri("https://example.org/") };
 		Uri? angefragt = null;
 		verweis.RequestNavigate += (_, e) => { angefragt = e.Uri; e.Handled = true; };
-		using var f = new Fenster(verweis);
+		using var f = Fenster(verweis);
 
 		f.Klicke(verweis);
 
@@ -150,7 +81,7 @@ public class BasisControlsTests
 		var knopf = new Button { Content = "Mehr", Width = 80, Height = 30 };
 		var flyout = new Flyout { Content = new Button { Content = "Innen" } };
 		knopf.Flyout = flyout;
-		using var f = new Fenster(knopf);
+		using var f = Fenster(knopf);
 
 		f.Klicke(knopf);
 		Assert.True(flyout.IsOpen);
@@ -171,7 +102,7 @@ public class BasisControlsTests
 		var b = new RadioButton { Content = "B", GroupName = "g" };
 		var c = new RadioButton { Content = "C" };
 		var d = new RadioButton { Content = "D" };
-		using var f = new Fenster(new StackPanel { Children = { a, c, d } }, new Border { Child = b });
+		using var f = Fenster(new StackPanel { Children = { a, c, d } }, new Border { Child = b });
 		a.IsChecked = true;
 		c.IsChecked = true;
 
@@ -186,7 +117,7 @@ public class BasisControlsTests
 	public void CheckBox_dreistufig_geht_wahr_unbestimmt_falsch()
 	{
 		var kasten = new CheckBox { Content = "Drei", IsThreeState = true, IsChecked = false };
-		using var f = new Fenster(kasten);
+		using var f = Fenster(kasten);
 		var stand = new List<bool?>();
 		for (int i = 0; i < 3; i++)
 		{
@@ -202,7 +133,7 @@ public class BasisControlsTests
 	public void Slider_rastet_ein_und_folgt_der_Pfeiltaste()
 	{
 		var regler = new Slider { Minimum = 0, Maximum = 10, TickFrequency = 2, IsSnapToTickEnabled = true, SmallChange = 1, Width = 200 };
-		using var f = new Fenster(regler);
+		using var f = Fenster(regler);
 
 		Assert.Equal(4, regler.Eingerastet(3.1));
 		regler.Value = 4;
@@ -253,7 +184,7 @@ public class BasisControlsTests
 	{
 		var drehfeld = new NumericUpDown { Width = 120 };
 		var zahl = new NumberBox { AcceptsExpression = true, Width = 120 };
-		using var f = new Fenster(drehfeld, zahl);
+		using var f = Fenster(drehfeld, zahl);
 
 		f.Klicke(Finde<TextBox>(drehfeld));
 		f.Eingabe("taste A strg", "text 150", "taste Enter");
@@ -274,7 +205,7 @@ public class BasisControlsTests
 		var wahl = new ColorView { Layout = ColorViewLayout.Stacked, Width = 360 };
 		var meldungen = new List<(Color Alt, Color Neu)>();
 		wahl.ColorChanged += (_, e) => meldungen.Add((e.OldColor, e.NewColor));
-		using var f = new Fenster(wahl);
+		using var f = Fenster(wahl);
 		Color vorher = wahl.Color;
 		var hex = Finde<TextBox>(wahl, t => t.Automation.Name == Standardtexte.Text(Standardtext.Hexwert));
 
@@ -310,16 +241,16 @@ public class BasisControlsTests
 	public void RatingBar_halber_Stern_per_Klick_erneuter_Klick_loescht()
 	{
 		var sterne = new RatingBar { StepSize = 0.5, IsClearEnabled = true };
-		using var f = new Fenster(sterne);
+		using var f = Fenster(sterne);
 		double x = 2.25 / 5; // die linke Hälfte des dritten von fünf Sternen
 
-		f.Klicke(sterne, x);
+		f.Klicke(Stelle(sterne, x, 0.5));
 		Assert.Equal(2.5, sterne.Rating);
-		f.Klicke(sterne, x);
+		f.Klicke(Stelle(sterne, x, 0.5));
 		Assert.Equal(0, sterne.Rating);
 
 		sterne.IsIndicator = true;
-		f.Klicke(sterne, x);
+		f.Klicke(Stelle(sterne, x, 0.5));
 		Assert.Equal(0, sterne.Rating);
 	}
 
@@ -329,7 +260,7 @@ public class BasisControlsTests
 	public void Expander_klappt_mit_Enter_InfoBadge_kappt_PersonPicture_kuerzt()
 	{
 		var klappe = new Expander { Header = "Kopf", Content = "Inhalt" };
-		using var f = new Fenster(klappe);
+		using var f = Fenster(klappe);
 		Assert.True(klappe.Focus());
 		f.Eingabe("taste Enter");
 		Assert.True(klappe.IsExpanded);
@@ -346,7 +277,7 @@ public class BasisControlsTests
 		var gruppe = new ChipGroup { IsSelectionRequired = true };
 		gruppe.Items.Add(eins);
 		gruppe.Items.Add(zwei);
-		using var f = new Fenster(gruppe);
+		using var f = Fenster(gruppe);
 
 		f.Klicke(eins);
 		f.Klicke(zwei);
