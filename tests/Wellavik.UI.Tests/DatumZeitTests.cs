@@ -1,9 +1,8 @@
 using System.Globalization;
 using Wellavik.UI.Controls;
-using Wellavik.UI.Headless;
 using Wellavik.UI.Media;
-using Wellavik.UI.Threading;
 using Xunit;
+using static Wellavik.UI.Tests.KopflosesFenster;
 using Calendar = Wellavik.UI.Controls.Calendar;
 
 namespace Wellavik.UI.Tests;
@@ -23,73 +22,13 @@ public class DatumZeitTests
 		public override TimeZoneInfo LocalTimeZone => TimeZoneInfo.Utc;
 	}
 
-	/// <summary>
-	/// Ein Fenster des kopflosen Host mit einem Inhalt, ein Dispatcher mit Handuhr und die
-	/// Eingabe als Zeilen, wie sie ein Nutzer gibt.
-	/// </summary>
-	private sealed class Fenster : IDisposable
+	/// <summary>Ein kopfloses Fenster von 700 × 600 mit dem Inhalt; nach jeder Eingabe vergehen 16 ms, ein Bild.</summary>
+	private static KopflosesFenster Fenster(UIElement inhalt)
 	{
-		private readonly Dispatcher? _eigener;
-		private readonly Uhr _vorher;
-		public readonly Handuhr Uhr = new();
-		public readonly HeadlessFensterHost Host = new() { Fehler = TextWriter.Null };
-		public readonly Window Window;
-
-		public Fenster(UIElement inhalt)
-		{
-			_eigener = Dispatcher.Aktuell is null ? Dispatcher.Erzeuge() : null;
-			_vorher = Dispatcher.Aktuell!.Uhr;
-			Dispatcher.Aktuell.Uhr = Uhr;
-			Window = new Window { Width = 700, Height = 600, Content = inhalt };
-			Window.Show(Host);
-			Bild();
-		}
-
-		public HeadlessFenster Aktiv => Host.Aktiv!;
-
-		/// <summary>Lässt 16 ms vergehen, arbeitet ab und zeichnet.</summary>
-		public void Bild()
-		{
-			Uhr.Vor(16);
-			Dispatcher.Aktuell!.Abarbeiten();
-			Aktiv.Zeichne();
-		}
-
-		/// <summary>Gibt die Zeilen ein und zeichnet danach.</summary>
-		public void Eingabe(params string[] zeilen)
-		{
-			foreach (string zeile in zeilen)
-			{
-				Assert.True(Host.Fuehre(zeile), zeile);
-				Bild();
-			}
-		}
-
-		public void Klicke(UIElement element) => Klicke(Mitte(element));
-
-		public void Klicke(Point p) => Eingabe($"druecke {Z(p.X)} {Z(p.Y)}", $"lasse {Z(p.X)} {Z(p.Y)}");
-
-		public void Dispose()
-		{
-			Window.Close();
-			if (Dispatcher.Aktuell is { } d)
-				d.Uhr = _vorher;
-			_eigener?.Dispose();
-		}
+		KopflosesFenster k = new() { Takt = 16 };
+		k.Zeige(inhalt, 700, 600);
+		return k;
 	}
-
-	/// <summary>Ein Dispatcher für Tests ohne Fenster.</summary>
-	private sealed class Faden : IDisposable
-	{
-		private readonly Dispatcher? _eigener = Dispatcher.Aktuell is null ? Dispatcher.Erzeuge() : null;
-		public void Dispose() => _eigener?.Dispose();
-	}
-
-	private static string Z(double wert) => wert.ToString(CultureInfo.InvariantCulture);
-
-	/// <summary>Die Mitte des Elements im Fenster.</summary>
-	private static Point Mitte(UIElement element)
-		=> element.LokalZuWurzel.Transform(new Point(element.Bounds.Width / 2, element.Bounds.Height / 2));
 
 	/// <summary>Der Knopf eines Tages im ersten Monat des Kalenders.</summary>
 	private static CalendarDayButton Tag(Calendar kalender, int tag, int block = 0)
@@ -100,22 +39,6 @@ public class DatumZeitTests
 		throw new InvalidOperationException($"Kein Knopf für den {tag}.");
 	}
 
-	/// <summary>Das erste Element vom Typ <typeparamref name="T"/> unter <paramref name="wurzel"/>, das <paramref name="passt"/>.</summary>
-	private static T Finde<T>(Visual wurzel, Func<T, bool>? passt = null) where T : Visual
-	{
-		var offen = new Stack<Visual>();
-		offen.Push(wurzel);
-		while (offen.Count > 0)
-		{
-			Visual v = offen.Pop();
-			if (v is T t && (passt is null || passt(t)))
-				return t;
-			for (int i = v.VisualChildrenCount - 1; i >= 0; i--)
-				offen.Push(v.GetVisualChild(i));
-		}
-		throw new InvalidOperationException($"Kein {typeof(T).Name} gefunden.");
-	}
-
 	private static DateTime D(int jahr, int monat, int tag) => new(jahr, monat, tag);
 
 	// ---- 09.1 Calendar ----
@@ -124,7 +47,7 @@ public class DatumZeitTests
 	public void Kalender_Klick_waehlt_Umschalt_Pfeil_dehnt_Bild_ab_blaettert_Titel_zeigt_das_Jahr()
 	{
 		var kalender = new Calendar { SelectionMode = CalendarSelectionMode.SingleRange, DisplayDate = D(2025, 3, 1) };
-		using var fenster = new Fenster(kalender);
+		using var fenster = Fenster(kalender);
 
 		fenster.Klicke(Tag(kalender, 15));
 		Assert.Equal(D(2025, 3, 15), kalender.SelectedDate);
@@ -151,7 +74,7 @@ public class DatumZeitTests
 		var kalender = new MonthCalendar { MaxSelectionCount = 7 };
 		kalender.AddAnnuallyBoldedDate(D(2000, 12, 24));
 		kalender.SetDate(D(2025, 12, 3));
-		using var fenster = new Fenster(kalender);
+		using var fenster = Fenster(kalender);
 
 		fenster.Klicke(Tag(kalender, 3));
 		for (int i = 0; i < 9; i++)
@@ -171,7 +94,7 @@ public class DatumZeitTests
 		var feld = new DatePicker { Kalenderformat = Kalenderformat.Fuer("de-DE") };
 		var fehler = new List<string>();
 		feld.DateValidationError += (_, e) => fehler.Add(e.Text);
-		using var fenster = new Fenster(feld);
+		using var fenster = Fenster(feld);
 
 		fenster.Klicke(feld.Textfeld!);
 		fenster.Eingabe("text 3.4.2025", "taste Enter");
@@ -195,7 +118,7 @@ public class DatumZeitTests
 	public void Zeitfeld_nimmt_getippte_Zeit_und_Pfeil_auf_der_Stunde_zaehlt_weiter()
 	{
 		var feld = new TimePicker { ClockIdentifier = TimePicker.Vierundzwanzigstunden };
-		using var fenster = new Fenster(feld);
+		using var fenster = Fenster(feld);
 
 		fenster.Klicke(feld.Segmente!.Zelle(0)!);
 		fenster.Eingabe("text 1437");
@@ -225,7 +148,7 @@ public class DatumZeitTests
 			CustomFormat = "dd.MM.yyyy HH:mm",
 			Value = new DateTime(2025, 1, 31, 10, 5, 0),
 		};
-		using var fenster = new Fenster(feld);
+		using var fenster = Fenster(feld);
 		Assert.Equal("31.01.2025 10:05", feld.Text);
 
 		fenster.Klicke(feld.Segmente.Zelle(0)!);
@@ -241,18 +164,20 @@ public class DatumZeitTests
 	public void Walze_folgt_dem_Ziehen_zeilenweise_und_rollt_nach_dem_letzten_zum_ersten()
 	{
 		var walze = new Walze(24, endlos: true) { VerticalAlignment = VerticalAlignment.Top, HorizontalAlignment = HorizontalAlignment.Left };
-		using var fenster = new Fenster(walze);
+		using var fenster = Fenster(walze);
 		Point mitte = Mitte(walze);
 		double h = walze.ZeilenHoehe;
 
-		fenster.Eingabe($"druecke {Z(mitte.X)} {Z(mitte.Y)}", $"zeiger {Z(mitte.X)} {Z(mitte.Y - 2 * h - 1)}", $"lasse {Z(mitte.X)} {Z(mitte.Y - 2 * h - 1)}");
+		fenster.Druecke(mitte);
+		fenster.Bewege(new Point(mitte.X, mitte.Y - 2 * h - 1));
+		fenster.Lasse(new Point(mitte.X, mitte.Y - 2 * h - 1));
 		Assert.Equal(2, walze.Gewaehlt);
 		fenster.Uhr.Vor(200);
-		fenster.Bild();
+		fenster.Vor(16);
 		Assert.Equal(0d, walze.GetValue(Walze.VersatzProperty));
 
 		walze.Gewaehlt = 23;
-		fenster.Bild();
+		fenster.Vor(16);
 		fenster.Eingabe("taste Down");
 		Assert.Equal(0, walze.Gewaehlt);
 		Assert.Equal("00", walze.TextVon(walze.Gewaehlt));
@@ -281,12 +206,12 @@ public class DatumZeitTests
 		try
 		{
 			var kalender = new Calendar { DisplayDate = D(2025, 3, 1) };
-			using var fenster = new Fenster(kalender);
+			using var fenster = Fenster(kalender);
 			Assert.True(Tag(kalender, 10).IsToday);
 
 			zeit.Jetzt = new DateTime(2025, 3, 11, 0, 0, 30);
 			fenster.Uhr.Vor(61_000);
-			fenster.Bild();
+			fenster.Vor(16);
 
 			Assert.True(Tag(kalender, 11).IsToday);
 			Assert.False(Tag(kalender, 10).IsToday);
@@ -317,7 +242,7 @@ public class DatumZeitTests
 	[Fact]
 	public void Kalender_ordnet_die_Spalten_nach_dem_ersten_Wochentag_des_Formats()
 	{
-		using var faden = new Faden();
+		using KopflosesFenster faden = new();
 		var kalender = new Calendar { DisplayDate = D(2025, 6, 1), Kalenderformat = Kalenderformat.Fuer("en-US") };
 		Assert.Equal(DayOfWeek.Sunday, kalender.FirstDayOfWeek);
 		kalender.Kalenderformat = Kalenderformat.Fuer("de-CH");
@@ -406,7 +331,7 @@ public class DatumZeitTests
 	[Fact]
 	public void Anzeige_bleibt_zwischen_Anfang_und_Ende_und_der_Anfang_nicht_nach_dem_ersten_gewaehlten_Tag()
 	{
-		using var faden = new Faden();
+		using KopflosesFenster faden = new();
 		var kalender = new Calendar { DisplayDate = D(2025, 3, 1) };
 		kalender.SelectedDate = D(2025, 3, 10);
 
@@ -423,7 +348,7 @@ public class DatumZeitTests
 	[Fact]
 	public void Monatskalender_kappt_einen_zu_langen_Bereich_und_lehnt_Tage_ausserhalb_ab()
 	{
-		using var faden = new Faden();
+		using KopflosesFenster faden = new();
 		var kalender = new MonthCalendar { MaxSelectionCount = 5, MinDate = D(2025, 1, 1), MaxDate = D(2025, 12, 31) };
 
 		kalender.SetSelectionRange(D(2025, 3, 1), D(2025, 3, 20));
@@ -446,7 +371,7 @@ public class DatumZeitTests
 		var kalender = new Calendar { DisplayDate = D(2025, 3, 1) };
 		kalender.BlackoutDates.Add(new CalendarDateRange(D(2025, 3, 10), D(2025, 3, 12)));
 		kalender.IstGesperrt = tag => tag.DayOfWeek == DayOfWeek.Sunday;
-		using var fenster = new Fenster(kalender);
+		using var fenster = Fenster(kalender);
 
 		Assert.Throws<ArgumentOutOfRangeException>(() => kalender.SelectedDate = D(2025, 3, 11));
 		Assert.True(Tag(kalender, 11).IsBlackedOut);
@@ -462,7 +387,7 @@ public class DatumZeitTests
 	[Fact]
 	public void Sammlungen_weisen_zu_grosse_gesperrte_und_unerlaubte_Bereiche_ab()
 	{
-		using var faden = new Faden();
+		using KopflosesFenster faden = new();
 		var kalender = new Calendar { SelectionMode = CalendarSelectionMode.MultipleRange, DisplayDate = D(2025, 3, 1) };
 		kalender.SelectedDates.AddRange(D(2025, 3, 3), D(2025, 3, 5));
 		kalender.BlackoutDates.Add(new CalendarDateRange(D(2025, 3, 20), D(2025, 3, 21)));
@@ -483,7 +408,7 @@ public class DatumZeitTests
 		try
 		{
 			Kalenderdienst.Zeit = new Stellzeit(new DateTime(2025, 3, 10, 8, 0, 0));
-			using var faden = new Faden();
+			using KopflosesFenster faden = new();
 			var kalender = new Calendar();
 			kalender.BlackoutDates.AddDatesInPast();
 
@@ -499,7 +424,7 @@ public class DatumZeitTests
 	[Fact]
 	public void Gesperrter_oder_unlesbarer_Text_laesst_den_alten_Wert_stehen()
 	{
-		using var faden = new Faden();
+		using KopflosesFenster faden = new();
 		var feld = new DatePicker { Kalenderformat = Kalenderformat.Fuer("de-DE"), SelectedDate = D(2025, 3, 1) };
 		feld.BlackoutDates.Add(new CalendarDateRange(D(2025, 3, 11)));
 		var fehler = new List<string>();
@@ -519,7 +444,7 @@ public class DatumZeitTests
 	[Fact]
 	public void Ungueltige_Einstellungen_der_Felder_und_Formate_werfen()
 	{
-		using var faden = new Faden();
+		using KopflosesFenster faden = new();
 		Assert.Throws<ArgumentException>(() => new TimePicker { ClockIdentifier = "36HourClock" });
 		Assert.Throws<ArgumentException>(() => new DateTimePicker { CustomFormat = new string('d', 129) });
 		var de = Kalenderformat.Fuer("de-DE");
