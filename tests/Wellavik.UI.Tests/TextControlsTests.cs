@@ -3,11 +3,10 @@ using System.Globalization;
 using Wellavik.UI.Controls;
 using Wellavik.UI.Controls.Text;
 using Wellavik.UI.Eingabe;
-using Wellavik.UI.Headless;
 using Wellavik.UI.Layout;
 using Wellavik.UI.Media;
-using Wellavik.UI.Threading;
 using Xunit;
+using static Wellavik.UI.Tests.KopflosesFenster;
 
 namespace Wellavik.UI.Tests;
 
@@ -18,71 +17,15 @@ namespace Wellavik.UI.Tests;
 /// </summary>
 public class TextControlsTests
 {
-	/// <summary>Ein Fenster des kopflosen Host mit einem Inhalt, ein Dispatcher mit Handuhr und die Eingabe als Zeilen.</summary>
-	private sealed class Fenster : IDisposable
+	/// <summary>Ein kopfloses Fenster von 500 × 400 mit dem Inhalt in einem Stapel; nach jeder Eingabe vergehen 16 ms, ein Bild.</summary>
+	private static KopflosesFenster Fenster(UIElement inhalt)
 	{
-		private readonly Dispatcher? _eigener;
-		private readonly Uhr _vorher;
-		public readonly Handuhr Uhr = new();
-		public readonly HeadlessFensterHost Host = new() { Fehler = TextWriter.Null };
-		public readonly Window Window;
-
-		public Fenster(UIElement inhalt)
-		{
-			_eigener = Dispatcher.Aktuell is null ? Dispatcher.Erzeuge() : null;
-			_vorher = Dispatcher.Aktuell!.Uhr;
-			Dispatcher.Aktuell.Uhr = Uhr;
-			var tafel = new StackPanel();
-			tafel.Children.Add(inhalt);
-			Window = new Window { Width = 500, Height = 400, Content = tafel };
-			Window.Show(Host);
-			Bild();
-		}
-
-		public SpeicherZwischenablage Zwischenablage => Host.Zwischenablage;
-
-		/// <summary>Lässt <paramref name="ms"/> Millisekunden vergehen, arbeitet ab und zeichnet.</summary>
-		public void Bild(long ms = 16)
-		{
-			Uhr.Vor(ms);
-			Dispatcher.Aktuell!.Abarbeiten();
-			Host.Aktiv!.Zeichne();
-		}
-
-		/// <summary>Gibt die Zeilen ein, mit einem Bild nach jeder.</summary>
-		public void Eingabe(params string[] zeilen)
-		{
-			foreach (string zeile in zeilen)
-			{
-				Assert.True(Host.Fuehre(zeile), zeile);
-				Bild();
-			}
-		}
-
-		public void Klicke(Point p) => Eingabe($"druecke {Z(p.X)} {Z(p.Y)}", $"lasse {Z(p.X)} {Z(p.Y)}");
-
-		public void Klicke(UIElement element) => Klicke(Mitte(element));
-
-		/// <summary>Tippt Zeichen für Zeichen.</summary>
-		public void Tippe(string text)
-		{
-			foreach (char c in text)
-				Eingabe("text " + c);
-		}
-
-		public void Dispose()
-		{
-			Window.Close();
-			if (Dispatcher.Aktuell is { } d)
-				d.Uhr = _vorher;
-			_eigener?.Dispose();
-		}
+		KopflosesFenster k = new() { Takt = 16 };
+		var tafel = new StackPanel();
+		tafel.Children.Add(inhalt);
+		k.Zeige(tafel, 500, 400);
+		return k;
 	}
-
-	private static string Z(double wert) => wert.ToString(CultureInfo.InvariantCulture);
-
-	private static Point Mitte(UIElement element)
-		=> element.LokalZuWurzel.Transform(new Point(element.Bounds.Width / 2, element.Bounds.Height / 2));
 
 	/// <summary>Der Punkt im Fenster vor dem Zeichen <paramref name="index"/> eines TextBlock, halb in dessen Höhe.</summary>
 	private static Point Bei(TextBlock block, int index)
@@ -103,19 +46,19 @@ public class TextControlsTests
 		block.Inlines.Add(new Bold(new Run("fette")));
 		block.Inlines.Add(new LineBreak());
 		block.Inlines.Add(new Italic(new Run("Welt")));
-		using var f = new Fenster(block);
+		using var f = Fenster(block);
 		Assert.Equal("Hallo fette\nWelt", block.AngezeigterText.Replace("\r\n", "\n").Replace('\u2028', '\n'));
 		double zwei = block.Bounds.Height;
 
 		block.Inlines.Clear();
 		block.Text = "Ein recht langer Satz, der nicht in hundert Pixel passt";
 		block.TextTrimming = TextTrimming.CharacterEllipsis;
-		f.Bild();
+		f.Vor(16);
 		Assert.EndsWith("…", block.AngezeigterText);
 
 		block.TextTrimming = TextTrimming.None;
 		block.TextWrapping = TextWrapping.Wrap;
-		f.Bild();
+		f.Vor(16);
 		Assert.True(block.Bounds.Height > zwei, $"{block.Bounds.Height} <= {zwei}");
 	}
 
@@ -143,7 +86,7 @@ public class TextControlsTests
 			var link = new Hyperlink(new Run("Handbuch")) { NavigateUri = new Uri("https://example.org/handbuch") };
 			var block = new TextBlock();
 			block.Inlines.Add(link);
-			using var f = new Fenster(block);
+			using var f = Fenster(block);
 			int klicks = 0;
 			link.Click += (_, _) => klicks++;
 
@@ -173,7 +116,7 @@ public class TextControlsTests
 	public void SelectableTextBlock_waehlt_ein_Wort_per_Doppelklick_und_kopiert_es()
 	{
 		var block = new SelectableTextBlock { Text = "Hallo schöne Welt" };
-		using var f = new Fenster(block);
+		using var f = Fenster(block);
 		Point p = Bei(block, 8);
 
 		f.Klicke(p);
@@ -181,7 +124,7 @@ public class TextControlsTests
 		Assert.Equal("schöne", block.SelectedText);
 
 		f.Eingabe("taste C strg");
-		Assert.Equal("schöne", f.Zwischenablage.LeseText());
+		Assert.Equal("schöne", f.Host.Zwischenablage.LeseText());
 
 		block.Select(10, -4);
 		Assert.True(block.SelectionStart <= block.SelectionEnd);
@@ -195,7 +138,7 @@ public class TextControlsTests
 	public void TextBox_nimmt_Tippen_an_und_nimmt_es_zurueck_und_wiederholt_es()
 	{
 		var box = new TextBox { Width = 300 };
-		using var f = new Fenster(box);
+		using var f = Fenster(box);
 		f.Klicke(box);
 		f.Tippe("abc");
 		Assert.Equal("abc", box.Text);
@@ -211,7 +154,7 @@ public class TextControlsTests
 	public void TextBox_springt_wortweise_waehlt_bis_zum_Zeilenende_kopiert_schneidet_aus_und_fuegt_ein()
 	{
 		var box = new TextBox { Width = 300, Text = "eins zwei drei" };
-		using var f = new Fenster(box);
+		using var f = Fenster(box);
 		f.Klicke(box);
 		f.Eingabe("taste Home", "taste Right strg");
 		Assert.Equal(5, box.CaretIndex);
@@ -220,12 +163,12 @@ public class TextControlsTests
 		Assert.Equal("zwei drei", box.SelectedText);
 
 		f.Eingabe("taste C strg");
-		Assert.Equal("zwei drei", f.Zwischenablage.LeseText());
-		f.Zwischenablage.SchreibeText("");
+		Assert.Equal("zwei drei", f.Host.Zwischenablage.LeseText());
+		f.Host.Zwischenablage.SchreibeText("");
 
 		f.Eingabe("taste X strg");
 		Assert.Equal("eins ", box.Text);
-		Assert.Equal("zwei drei", f.Zwischenablage.LeseText());
+		Assert.Equal("zwei drei", f.Host.Zwischenablage.LeseText());
 
 		f.Eingabe("taste Home", "taste V strg");
 		Assert.Equal("zwei dreieins ", box.Text);
@@ -235,12 +178,12 @@ public class TextControlsTests
 	public void TextBox_schneidet_ueber_MaxLength_ab_und_verweigert_Eingaben_wenn_schreibgeschuetzt()
 	{
 		var box = new TextBox { Width = 300, MaxLength = 4 };
-		using var f = new Fenster(box);
+		using var f = Fenster(box);
 		f.Klicke(box);
 		f.Tippe("abcdef");
 		Assert.Equal("abcd", box.Text);
 
-		f.Zwischenablage.SchreibeText("xyz");
+		f.Host.Zwischenablage.SchreibeText("xyz");
 		box.IsReadOnly = true;
 		f.Tippe("g");
 		f.Eingabe("taste V strg", "taste Back");
@@ -254,7 +197,7 @@ public class TextControlsTests
 	public void PasswordBox_zeigt_Punkte_haelt_das_Kennwort_und_gibt_es_nicht_an_die_Zwischenablage()
 	{
 		var box = new PasswordBox { Width = 200 };
-		using var f = new Fenster(box);
+		using var f = Fenster(box);
 		int meldungen = 0;
 		box.PasswordChanged += (_, _) => meldungen++;
 		f.Klicke(box);
@@ -263,9 +206,9 @@ public class TextControlsTests
 		Assert.Equal(6, meldungen);
 		Assert.Equal(new string(box.PasswordChar, 6), box.AnzeigeText());
 
-		f.Zwischenablage.SchreibeText("vorher");
+		f.Host.Zwischenablage.SchreibeText("vorher");
 		f.Eingabe("taste A strg", "taste C strg", "taste X strg");
-		Assert.Equal("vorher", f.Zwischenablage.LeseText());
+		Assert.Equal("vorher", f.Host.Zwischenablage.LeseText());
 		Assert.Equal("geheim", box.Password);
 	}
 
@@ -275,7 +218,7 @@ public class TextControlsTests
 	public void MaskedTextBox_nimmt_Ziffern_an_und_weist_einen_Buchstaben_mit_Lage_und_Grund_ab()
 	{
 		var box = new MaskedTextBox { Width = 200, Mask = "00/00/0000" };
-		using var f = new Fenster(box);
+		using var f = Fenster(box);
 		var abgewiesen = new List<MaskInputRejectedEventArgs>();
 		box.MaskInputRejected += (_, e) => abgewiesen.Add(e);
 		f.Klicke(box);
@@ -295,10 +238,10 @@ public class TextControlsTests
 	public void AutoCompleteBox_schlaegt_nach_Filter_vor_und_uebernimmt_die_Wahl_mit_Enter()
 	{
 		var box = new AutoCompleteBox { Width = 200, ItemsSource = new[] { "Berlin", "Bern", "Bonn" }, MinimumPrefixLength = 1 };
-		using var f = new Fenster(box);
+		using var f = Fenster(box);
 		f.Klicke(box);
 		f.Tippe("Be");
-		f.Bild(100);
+		f.Vor(100);
 		Assert.Equal(["Berlin", "Bern"], box.Vorschlaege);
 		Assert.True(box.IsDropDownOpen);
 
@@ -310,7 +253,7 @@ public class TextControlsTests
 		box.FilterMode = AutoCompleteFilterMode.Contains;
 		box.Text = "";
 		f.Tippe("nn");
-		f.Bild(100);
+		f.Vor(100);
 		Assert.Equal(["Bonn"], box.Vorschlaege);
 	}
 
@@ -318,14 +261,14 @@ public class TextControlsTests
 	public void AutoCompleteBox_oeffnet_unter_der_Mindestlaenge_nichts_und_Esc_stellt_den_getippten_Text_her()
 	{
 		var box = new AutoCompleteBox { Width = 200, ItemsSource = new[] { "Berlin", "Bern", "Bonn" }, MinimumPrefixLength = 2 };
-		using var f = new Fenster(box);
+		using var f = Fenster(box);
 		f.Klicke(box);
 		f.Tippe("B");
-		f.Bild(100);
+		f.Vor(100);
 		Assert.False(box.IsDropDownOpen);
 
 		f.Tippe("o");
-		f.Bild(100);
+		f.Vor(100);
 		Assert.True(box.IsDropDownOpen);
 		f.Eingabe("taste Down", "taste Escape");
 		Assert.Equal("Bo", box.Text);
@@ -339,7 +282,7 @@ public class TextControlsTests
 	public void SearchBox_meldet_nach_der_Verzoegerung_einmal_sendet_mit_Enter_und_leert_mit_dem_Knopf()
 	{
 		var box = new SearchBox { Width = 200, SearchDelay = 300 };
-		using var f = new Fenster(box);
+		using var f = Fenster(box);
 		int geaendert = 0, geleert = 0;
 		var gesendet = new List<string>();
 		box.SearchChanged += (_, _) => geaendert++;
@@ -348,7 +291,7 @@ public class TextControlsTests
 		f.Klicke(box);
 		f.Tippe("abc");
 		Assert.Equal(0, geaendert);
-		f.Bild(400);
+		f.Vor(400);
 		Assert.Equal(1, geaendert);
 
 		f.Eingabe("taste Enter");
@@ -365,7 +308,7 @@ public class TextControlsTests
 	public void LinkLabel_meldet_nur_den_Klick_auf_den_Verweisbereich()
 	{
 		var etikett = new LinkLabel { Text = "Siehe Handbuch", LinkArea = new LinkArea(6, 8), HorizontalAlignment = HorizontalAlignment.Left };
-		using var f = new Fenster(etikett);
+		using var f = Fenster(etikett);
 		var geklickt = new List<LinkLabel.Link>();
 		etikett.LinkClicked += (_, e) => geklickt.Add(e.Link);
 
@@ -425,25 +368,25 @@ public class TextControlsTests
 	public void SelectableTextBlock_laesst_das_Kopieren_im_Ereignis_abbrechen()
 	{
 		var block = new SelectableTextBlock { Text = "Hallo Welt" };
-		using var f = new Fenster(block);
-		f.Zwischenablage.SchreibeText("vorher");
+		using var f = Fenster(block);
+		f.Host.Zwischenablage.SchreibeText("vorher");
 		block.CopyingToClipboard += (_, e) => e.Handled = true;
 		block.SelectAll();
 		Assert.False(block.Copy());
-		Assert.Equal("vorher", f.Zwischenablage.LeseText());
+		Assert.Equal("vorher", f.Host.Zwischenablage.LeseText());
 	}
 
 	[Fact]
 	public void AutoCompleteBox_filtert_nach_Gross_und_Kleinschreibung_Gleichheit_eigenem_Filter_und_gar_nicht()
 	{
 		var box = new AutoCompleteBox { Width = 200, ItemsSource = new[] { "Berlin", "Bern", "Bonn", "bern" }, MinimumPrefixLength = 1 };
-		using var f = new Fenster(box);
+		using var f = Fenster(box);
 		f.Klicke(box);
 		IReadOnlyList<object> Vorschlaege(string text)
 		{
 			box.Text = "";
 			f.Tippe(text);
-			f.Bild(100);
+			f.Vor(100);
 			return box.Vorschlaege;
 		}
 
