@@ -5,12 +5,11 @@ using Wellavik.UI.Controls;
 using Wellavik.UI.Controls.Charts;
 using Wellavik.UI.Controls.Dokumente;
 using Wellavik.UI.Controls.Ink;
-using Wellavik.UI.Dienste;
 using Wellavik.UI.Eingabe;
-using Wellavik.UI.Headless;
 using Wellavik.UI.Layout;
 using Wellavik.UI.Media;
 using Xunit;
+using static Wellavik.UI.Tests.KopflosesFenster;
 using List = Wellavik.UI.Controls.Dokumente.List;
 
 namespace Wellavik.UI.Tests;
@@ -21,35 +20,11 @@ namespace Wellavik.UI.Tests;
 /// </summary>
 public class DokumenteChartsTests
 {
-	/// <summary>Ein Druckdienst, der die Seiten jedes Auftrags zählt.</summary>
-	private sealed class Drucker : IDruckdienst
-	{
-		public readonly List<int> Seiten = [];
-		public bool KannDrucken => true;
-
-		public Task<bool> DruckeAsync(Druckauftrag auftrag, CancellationToken abbruch = default)
-		{
-			Seiten.Add(auftrag.Seitenzahl);
-			return Task.FromResult(true);
-		}
-	}
-
-	private static string Z(double v) => v.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
-
-	private static Point Mitte(UIElement element)
-		=> element.LokalZuWurzel.Transform(new Point(element.Bounds.Width / 2, element.Bounds.Height / 2));
-
 	private static Point Wurzel(UIElement element, Point p) => element.LokalZuWurzel.Transform(p);
-
-	private static void Klicke(KopflosesFenster k, Point p)
-		=> k.Zeile($"druecke {Z(p.X)} {Z(p.Y)}", $"lasse {Z(p.X)} {Z(p.Y)}");
 
 	private static Point Mittelpunkt(Rect r) => new(r.X + r.Width / 2, r.Y + r.Height / 2);
 
 	private static Paragraph Absatz(string text) => new(new Run(text));
-
-	private static HeadlessFenster Zeige(KopflosesFenster k, UIElement inhalt, double breite = 700, double hoehe = 500)
-		=> k.Zeige(new Window { Width = breite, Height = hoehe, Content = inhalt });
 
 	// ------------------------------------------------------------------ 12.1 Flussdokument
 
@@ -74,7 +49,7 @@ public class DokumenteChartsTests
 		}
 		tabelle.RowGroups.Add(gruppe);
 		DokumentAnsicht ansicht = new() { Document = new FlowDocument(titel, liste, tabelle) };
-		Zeige(k, ansicht);
+		k.Zeige(ansicht, 700, 500);
 
 		Rect t = ansicht.AbsatzRechteck(titel);
 		Rect marke = ansicht.MarkeRechteck(zwei)!.Value;
@@ -110,7 +85,7 @@ public class DokumenteChartsTests
 		FlowDocumentPageViewer viewer = new() { Document = dok };
 		int gewechselt = 0;
 		viewer.SeiteGewechselt += (_, _) => gewechselt++;
-		Zeige(k, viewer);
+		k.Zeige(viewer, 700, 500);
 
 		Assert.True(viewer.PageCount > 1);
 		Assert.Equal(1, viewer.MasterPageNumber);
@@ -131,7 +106,7 @@ public class DokumenteChartsTests
 		for (int i = 0; i < 20; i++)
 			dok.Blocks.Add(i == 15 ? ziel : Absatz($"Absatz {i} mit etwas Text."));
 		FlowDocumentReader leser = new() { Document = dok, ViewingMode = FlowDocumentReaderViewingMode.Page };
-		Zeige(k, leser);
+		k.Zeige(leser, 700, 500);
 
 		Assert.True(leser.Find("wort"));
 		k.Arbeite();
@@ -160,7 +135,7 @@ public class DokumenteChartsTests
 		for (int i = 0; i < 3; i++)
 			dok.Pages.Add(new PageContent(() => new FixedPage()));
 		DocumentViewer viewer = new() { Document = dok };
-		HeadlessFenster f = Zeige(k, viewer, 600, 400);
+		k.Zeige(viewer, 600, 400);
 
 		Assert.Equal(3, viewer.PageCount);
 		Assert.Equal(1, viewer.MasterPageNumber);
@@ -176,10 +151,8 @@ public class DokumenteChartsTests
 		k.Arbeite();
 		Assert.Equal((viewer.Rollbereich!.ViewportWidth - 2 * DocumentViewer.Abstand) / 400, viewer.Zoom, 6);
 
-		Drucker drucker = new();
-		f.Wurzel.Eingabe.Druckdienst = drucker;
 		Assert.True(viewer.PrintAsync().Result);
-		Assert.Equal([3], drucker.Seiten);
+		Assert.Equal(3, k.Host.Druckdienst.Seiten.Count);
 	}
 
 	[Fact]
@@ -199,8 +172,8 @@ public class DokumenteChartsTests
 	{
 		using KopflosesFenster k = new();
 		RichTextBox box = new();
-		Zeige(k, box);
-		Klicke(k, Mitte(box));
+		k.Zeige(box, 700, 500);
+		k.Klicke(Mitte(box));
 		k.Zeile("text Hallo");
 		Assert.Equal("Hallo", box.Klartext.TrimEnd('\r', '\n'));
 
@@ -222,8 +195,8 @@ public class DokumenteChartsTests
 	{
 		using KopflosesFenster k = new();
 		RichTextBox box = new() { Document = new FlowDocument(Absatz("fest")), IsReadOnly = true };
-		Zeige(k, box);
-		Klicke(k, Mitte(box));
+		k.Zeige(box, 700, 500);
+		k.Klicke(Mitte(box));
 		k.Zeile("text x", "taste Back");
 		box.InsertText("y");
 		Assert.Equal("fest", box.Klartext);
@@ -234,7 +207,7 @@ public class DokumenteChartsTests
 	{
 		using KopflosesFenster k = new();
 		RichTextBox box = new() { Document = new FlowDocument(Absatz("a"), Absatz("b")) };
-		Zeige(k, box);
+		k.Zeige(box, 700, 500);
 		box.SelectAll();
 		box.ToggleListe(TextMarkerStyle.Disc);
 		Assert.All(box.Modell.Absaetze, a => Assert.Equal(TextMarkerStyle.Disc, a.Liste));
@@ -292,7 +265,7 @@ public class DokumenteChartsTests
 			dok.Blocks.Add(Absatz($"Absatz {i} mit so viel Text, dass er bei dieser Breite über mehrere Zeilen umbricht."));
 		dok.Blocks.Add(new Paragraph(new Run("Neue Seite")) { BreakPageBefore = true });
 		DokumentAnsicht wirt = new() { Document = dok };
-		Zeige(k, wirt);
+		k.Zeige(wirt, 700, 500);
 
 		DokumentSatz satz = DokumentSatz.Setze(wirt, dok, 200);
 		List<DokumentSeite> seiten = FlowDocumentPaginator.Seiten(satz, 100);
@@ -317,12 +290,9 @@ public class DokumenteChartsTests
 		for (int i = 0; i < 150; i++)
 			dok.Blocks.Add(Absatz($"Absatz {i}"));
 		FlowDocumentPageViewer viewer = new() { Document = dok };
-		HeadlessFenster f = Zeige(k, viewer);
-		Drucker drucker = new();
-		f.Wurzel.Eingabe.Druckdienst = drucker;
+		k.Zeige(viewer, 700, 500);
 		Assert.True(viewer.PrintAsync().Result);
-		Assert.Single(drucker.Seiten);
-		Assert.True(drucker.Seiten[0] > 1);
+		Assert.True(k.Host.Druckdienst.Seiten.Count > 1);
 	}
 
 	// ------------------------------------------------------------------ 12.6 Zugänglicher Dokumenttext
@@ -332,7 +302,7 @@ public class DokumenteChartsTests
 	{
 		using KopflosesFenster k = new();
 		RichTextBox box = new() { Document = DokumentMarkdown.Lies("ein **fettes** Wort") };
-		Zeige(k, box);
+		k.Zeige(box, 700, 500);
 		RichTextBoxAutomationPeer peer = Assert.IsType<RichTextBoxAutomationPeer>(UIElementAutomationPeer.CreatePeerForElement(box));
 		Assert.StartsWith("ein fettes Wort", peer.GetText(0, peer.TextLength));
 		TextAttribute fett = peer.GetAttributes(5, out int von, out int bis);
@@ -355,17 +325,22 @@ public class DokumenteChartsTests
 	{
 		using KopflosesFenster k = new();
 		InkCanvas ink = new();
-		Zeige(k, ink, 400, 300);
+		k.Zeige(ink, 400, 300);
 		int gesammelt = 0;
 		ink.StrokeCollected += (_, _) => gesammelt++;
 		Point a = Wurzel(ink, new Point(50, 50)), b = Wurzel(ink, new Point(150, 60)), c = Wurzel(ink, new Point(250, 80));
-		k.Zeile($"druecke {Z(a.X)} {Z(a.Y)}", $"zeiger {Z(b.X)} {Z(b.Y)}", $"zeiger {Z(c.X)} {Z(c.Y)}", $"lasse {Z(c.X)} {Z(c.Y)}");
+		k.Druecke(a);
+		k.Bewege(b);
+		k.Bewege(c);
+		k.Lasse(c);
 		Assert.Equal(1, gesammelt);
 		Assert.Single(ink.Strokes);
 
 		ink.EditingMode = InkCanvasEditingMode.EraseByStroke;
 		Point o = Wurzel(ink, new Point(150, 20)), u = Wurzel(ink, new Point(150, 120));
-		k.Zeile($"druecke {Z(o.X)} {Z(o.Y)}", $"zeiger {Z(u.X)} {Z(u.Y)}", $"lasse {Z(u.X)} {Z(u.Y)}");
+		k.Druecke(o);
+		k.Bewege(u);
+		k.Lasse(u);
 		Assert.Empty(ink.Strokes);
 
 		Assert.True(ink.Undo());
@@ -408,19 +383,20 @@ public class DokumenteChartsTests
 		chart.Series.Add(linie);
 		chart.Series.Add(saeulen);
 		chart.Series.Add(flaeche);
-		Zeige(k, chart, 600, 400);
+		k.Zeige(chart, 600, 400);
 
 		Assert.Equal(5, linie.GezeichnetePunkte);
 		Assert.Equal(3, chart.Legende.Count);
 		Assert.True(chart.YAxis.ActualMaximum >= 5);
 		Assert.NotEmpty(chart.YAxis.Ticks);
 
-		Klicke(k, Wurzel(chart, Mittelpunkt(chart.Legende[0].Feld)));
+		k.Klicke(Wurzel(chart, Mittelpunkt(chart.Legende[0].Feld)));
 		Assert.False(linie.IsVisible);
 
 		(double min, double max) = (chart.XAxis.ActualMinimum, chart.XAxis.ActualMaximum);
 		Point mitte = Wurzel(chart, Mittelpunkt(chart.PlotArea));
-		k.Zeile($"zeiger {Z(mitte.X)} {Z(mitte.Y)}", "rad 0 1");
+		k.Bewege(mitte);
+		k.Zeile("rad 0 1");
 		Assert.True(chart.XAxis.ActualMaximum - chart.XAxis.ActualMinimum < max - min);
 		chart.ResetZoom();
 		k.Arbeite();
@@ -437,7 +413,7 @@ public class DokumenteChartsTests
 		CartesianChart chart = new();
 		chart.Series.Add(unten);
 		chart.Series.Add(oben);
-		Zeige(k, chart, 600, 400);
+		k.Zeige(chart, 600, 400);
 		Assert.Equal(3, oben.Rechtecke.Count);
 		for (int i = 0; i < 3; i++)
 		{
@@ -500,7 +476,7 @@ public class DokumenteChartsTests
 		torte.Slices.Add(a);
 		torte.Slices.Add(b);
 		torte.Slices.Add(c);
-		Zeige(k, torte, 500, 400);
+		k.Zeige(torte, 500, 400);
 
 		(Point m, double r) = torte.Kreis;
 		Assert.True(r > 0);
@@ -539,7 +515,7 @@ public class DokumenteChartsTests
 		using KopflosesFenster k = new();
 		PieChart torte = new() { IsAnimated = true };
 		Wellavik.UI.Animation.Bewegung.SetReduziert(torte, reduziert);
-		Zeige(k, torte, 500, 400);
+		k.Zeige(torte, 500, 400);
 		torte.Slices.Add(new PieSlice("A", 1));
 		PieSlice b = new("B", 1);
 		torte.Slices.Add(b);
@@ -568,7 +544,7 @@ public class DokumenteChartsTests
 		PieChart torte = new() { Title = "Umsatz" };
 		torte.Slices.Add(new PieSlice("Nord", 3));
 		torte.Slices.Add(new PieSlice("Süd", 1));
-		Zeige(k, torte, 400, 300);
+		k.Zeige(torte, 400, 300);
 		AutomationPeer peer = UIElementAutomationPeer.CreatePeerForElement(torte);
 		Assert.Equal("Umsatz", peer.GetName());
 		Assert.Contains("Nord", peer.GetHelpText());
