@@ -54,7 +54,7 @@ public sealed class KopflosesFenster : IDisposable
 	/// <summary>Was die Stand-ins des Host berichtet haben.</summary>
 	public string Bericht => Host.Bericht.ToString()!;
 
-	/// <summary>Zeigt das Fenster am Host, zeichnet sein erstes Bild und liefert seine Verbindung.</summary>
+	/// <summary>Zeigt das Fenster am Host, lässt den <see cref="Takt"/> vergehen, zeichnet sein erstes Bild und liefert seine Verbindung.</summary>
 	public HeadlessFenster Zeige(Window fenster)
 	{
 		fenster.Show(Host);
@@ -66,7 +66,7 @@ public sealed class KopflosesFenster : IDisposable
 	public HeadlessFenster Zeige(UIElement inhalt, double breite, double hoehe)
 		=> Zeige(new Window { Width = breite, Height = hoehe, Content = inhalt });
 
-	/// <summary>Führt Eingabezeilen am aktiven Fenster aus (Format im README) und arbeitet danach ab.</summary>
+	/// <summary>Führt Eingabezeilen am aktiven Fenster aus (Format im README); nach jeder vergeht der <see cref="Takt"/>, und es wird abgearbeitet.</summary>
 	public void Zeile(params string[] zeilen)
 	{
 		foreach (string zeile in zeilen)
