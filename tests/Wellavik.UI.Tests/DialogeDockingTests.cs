@@ -5,37 +5,13 @@ using Wellavik.UI.Headless;
 using Wellavik.UI.Layout;
 using Wellavik.UI.Media;
 using Xunit;
+using static Wellavik.UI.Tests.KopflosesFenster;
 
 namespace Wellavik.UI.Tests;
 
 /// <summary>Teil P11: Andocken, MDI, Teiler, Dialoge, Benachrichtigungen und Dienst-Steuerelemente durch den kopflosen Host.</summary>
 public class DialogeDockingTests
 {
-	private static Point Mitte(UIElement element)
-		=> element.LokalZuWurzel.Transform(new Point(element.Bounds.Width / 2, element.Bounds.Height / 2));
-
-	private static T Erstes<T>(Visual wurzel) where T : Visual
-	{
-		var offen = new Stack<Visual>([wurzel]);
-		while (offen.TryPop(out var v))
-		{
-			if (v is T gefunden) return gefunden;
-			for (var i = v.VisualChildrenCount - 1; i >= 0; i--) offen.Push(v.GetVisualChild(i));
-		}
-		throw new InvalidOperationException(typeof(T).Name + " fehlt.");
-	}
-
-	private static T Benannt<T>(Visual wurzel, string name) where T : FrameworkElement
-	{
-		var offen = new Stack<Visual>([wurzel]);
-		while (offen.TryPop(out var v))
-		{
-			if (v is T { } gefunden && gefunden.Name == name) return gefunden;
-			for (var i = v.VisualChildrenCount - 1; i >= 0; i--) offen.Push(v.GetVisualChild(i));
-		}
-		throw new InvalidOperationException(name + " fehlt.");
-	}
-
 	// ---- Andocken ----
 
 	/// <summary>Ein Andock-Bereich mit einem Dokumentbereich (zwei Dokumente) und links einem Werkzeug.</summary>
@@ -83,7 +59,7 @@ public class DialogeDockingTests
 		Assert.False(b.Liste.Close());
 		Assert.Contains(b.Liste, b.Manager.Contents);
 
-		var kopf = Erstes<DockTabHeader>(b.Brief.Group!);
+		var kopf = Finde<DockTabHeader>(b.Brief.Group!);
 		Assert.Same(b.Brief, kopf.Inhalt);
 		k.Zeile($"druecke {Mitte(kopf).X} {Mitte(kopf).Y} mitte", $"lasse {Mitte(kopf).X} {Mitte(kopf).Y} mitte");
 		Assert.DoesNotContain(b.Brief, b.Manager.Contents);
@@ -371,7 +347,7 @@ public class DialogeDockingTests
 		k.Arbeite();
 		Assert.Equal(drei, dienst.Offene);
 		Assert.All(drei, b => Assert.NotNull(b.Karte));
-		var zu = Erstes<Button>(drei[1].Karte!);
+		var zu = Finde<Button>(drei[1].Karte!);
 		k.Zeile($"druecke {Mitte(zu).X} {Mitte(zu).Y}", $"lasse {Mitte(zu).X} {Mitte(zu).Y}");
 		Assert.Equal([drei[0], drei[2]], dienst.Offene);
 
@@ -411,7 +387,7 @@ public class DialogeDockingTests
 		var leiste = dienst.Snackbar!;
 		Assert.Equal("Gelöscht", leiste.Message);
 
-		var aktion = Erstes<Button>(leiste);
+		var aktion = Finde<Button>(leiste);
 		k.Zeile($"druecke {Mitte(aktion).X} {Mitte(aktion).Y}", $"lasse {Mitte(aktion).X} {Mitte(aktion).Y}");
 		Assert.Equal(1, gerufen);
 		Assert.Null(dienst.Snackbar);
@@ -452,7 +428,7 @@ public class DialogeDockingTests
 		InfoBarCloseReason? grund = null;
 		leiste.Closing += (_, e) => e.Cancel = halten;
 		leiste.Closed += (_, e) => grund = e.Reason;
-		var knopf = Erstes<Button>(leiste);
+		var knopf = Finde<Button>(leiste);
 
 		k.Zeile($"druecke {Mitte(knopf).X} {Mitte(knopf).Y}", $"lasse {Mitte(knopf).X} {Mitte(knopf).Y}");
 		Assert.True(leiste.IsOpen);
@@ -514,7 +490,7 @@ public class DialogeDockingTests
 	{
 		using KopflosesFenster k = new();
 		var b = new Bereich(k);
-		var kopf = Erstes<DockTabHeader>(b.Werkzeug.Group!);
+		var kopf = Finde<DockTabHeader>(b.Werkzeug.Group!);
 		var p = Mitte(kopf);
 		var ziel = b.Manager.LokalZuWurzel.Transform(new Point(b.Manager.Bounds.Width - 8 - 16, b.Manager.Bounds.Height / 2));
 
@@ -553,7 +529,7 @@ public class DialogeDockingTests
 		using KopflosesFenster k = new();
 		var teilung = new SplitContainer { Orientation = Orientation.Vertical, SplitterDistance = 200, Panel1MinSize = 100, Panel1 = new Border(), Panel2 = new Border() };
 		Hauptfenster(k, teilung);
-		var teiler = Erstes<GridSplitter>(teilung);
+		var teiler = Finde<GridSplitter>(teilung);
 		var p = Mitte(teiler);
 		var bewegt = 0;
 		teilung.SplitterMoved += (_, _) => bewegt++;
@@ -601,15 +577,15 @@ public class DialogeDockingTests
 		var ergebnis = dialog.ShowDialogAsync(w);
 		k.Arbeite();
 		Assert.Throws<InvalidOperationException>(() => { _ = dialog.ShowDialogAsync(w); });
-		Benannt<ListBox>(dialog.DialogWindow!, "Schnitte").SelectedIndex = 2;
-		var ok = Benannt<Button>(dialog.DialogWindow!, "Ok");
+		Finde<ListBox>(dialog.DialogWindow!, e => e.Name == "Schnitte").SelectedIndex = 2;
+		var ok = Finde<Button>(dialog.DialogWindow!, e => e.Name == "Ok");
 		k.Zeile($"druecke {Mitte(ok).X} {Mitte(ok).Y}", $"lasse {Mitte(ok).X} {Mitte(ok).Y}");
 		Assert.True(ergebnis.Result);
 		Assert.True(dialog.FontWeight >= 600);
 
 		var zweites = dialog.ShowDialogAsync(w);
 		k.Arbeite();
-		Benannt<ListBox>(dialog.DialogWindow!, "Schnitte").SelectedIndex = 0;
+		Finde<ListBox>(dialog.DialogWindow!, e => e.Name == "Schnitte").SelectedIndex = 0;
 		k.Zeile("taste Escape");
 		Assert.False(zweites.Result);
 		Assert.True(dialog.FontWeight >= 600);

@@ -8,6 +8,7 @@ using Wellavik.UI.Headless;
 using Wellavik.UI.Layout;
 using Wellavik.UI.Media;
 using Xunit;
+using static Wellavik.UI.Tests.KopflosesFenster;
 
 namespace Wellavik.UI.Tests;
 
@@ -27,21 +28,6 @@ public sealed class HostDiensteTests
 	}
 
 	private static string Z(double wert) => wert.ToString(CultureInfo.InvariantCulture);
-
-	private static T Finde<T>(Visual wurzel, Func<T, bool> passt) where T : Visual
-	{
-		Stack<Visual> offen = new();
-		offen.Push(wurzel);
-		while (offen.Count > 0)
-		{
-			Visual v = offen.Pop();
-			if (v is T t && passt(t))
-				return t;
-			for (int i = v.VisualChildrenCount - 1; i >= 0; i--)
-				offen.Push(v.GetVisualChild(i));
-		}
-		throw new InvalidOperationException($"Kein {typeof(T).Name} gefunden.");
-	}
 
 	private static bool ZeichnetText(DrawingList bild)
 		=> bild.Befehle.Any(b => b is GlyphenBefehl || b is ZeichnungBefehl z && ZeichnetText(z.Zeichnung));
@@ -232,8 +218,6 @@ public sealed class HostDiensteTests
 	}
 
 	// Eingabezeilen und Berichte des Host (#25) ----------------------------------------------------
-
-	private static Point Mitte(UIElement element) => element.LokalZuWurzel.Transform(new Point(element.Bounds.Width / 2, element.Bounds.Height / 2));
 
 	[Fact]
 	public void Umschalt_Klick_als_Zeile_waehlt_in_der_ListBox_einen_Bereich()
