@@ -706,4 +706,23 @@ public class ShellTests
 		Klicke(k, weiter);
 		Assert.Equal(2, geklickt);
 	}
+
+	[Fact]
+	public void ToolBarTray_MittlereLeisteInsObereBandGezogen_LaesstIhrBandGanz()
+	{
+		using KopflosesFenster k = new();
+		ToolBar Leiste(int band, int index) => new() { Band = band, BandIndex = index, Items = { new Button { Content = "K", Width = 60 } } };
+		var oben = Leiste(0, 0);
+		var links = Leiste(1, 0);
+		var mitte = Leiste(1, 1);
+		var rechts = Leiste(1, 2);
+		var ablage = new ToolBarTray { ToolBars = { oben, links, mitte, rechts } };
+		k.Zeige(Fenster(new DockPanel { LastChildFill = false, Children = { ablage } }));
+
+		var griff = mitte.Griff!.LokalZuWurzel.Transform(new Point(mitte.Griff.Bounds.Width / 2, mitte.Griff.Bounds.Height / 2));
+		var ziel = oben.LokalZuWurzel.Transform(new Point(oben.Bounds.Width + 20, oben.Bounds.Height / 2));
+		k.Zeile($"druecke {griff.X} {griff.Y}", $"zeiger {ziel.X} {ziel.Y}", $"lasse {ziel.X} {ziel.Y}");
+		Assert.Equal(oben.Band, mitte.Band);
+		Assert.Equal(links.Band, rechts.Band);
+	}
 }

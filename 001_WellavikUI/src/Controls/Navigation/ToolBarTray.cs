@@ -304,6 +304,8 @@ public class ToolBarTray : Panel
         int band = 0;
         int zaehler = 0;
         bool gesetzt = false;
+        int neuBand = 0;
+        int neuIndex = 0;
 
         for (int i = 0; i < _anzahl;)
         {
@@ -319,8 +321,8 @@ public class ToolBarTray : Panel
 
                 if (zaehler == zielBand && stell == stelle)
                 {
-                    leiste.Band = band;
-                    leiste.BandIndex = stell++;
+                    neuBand = band;
+                    neuIndex = stell++;
                     gesetzt = true;
                 }
                 andere.Band = band;
@@ -330,8 +332,8 @@ public class ToolBarTray : Panel
 
             if (zaehler == zielBand && !gesetzt)
             {
-                leiste.Band = band;
-                leiste.BandIndex = stell;
+                neuBand = band;
+                neuIndex = stell;
                 gesetzt = true;
                 geleert = false;
             }
@@ -345,9 +347,11 @@ public class ToolBarTray : Panel
 
         if (!gesetzt)
         {
-            leiste.Band = band;
-            leiste.BandIndex = 0;
+            neuBand = band;
+            neuIndex = 0;
         }
+        leiste.Band = neuBand;
+        leiste.BandIndex = neuIndex;
 
         InvalidateMeasure();
     }
