@@ -328,7 +328,7 @@ public class GridSplitter : Thumb
             Modus.Sterne => (-Math.Min(lenA - minA, maxB - lenB), Math.Min(maxA - lenA, lenB - minB), double.PositiveInfinity),
 
             // Ist die zweite ein Sternmaß, begrenzt ihr freier Platz die erste.
-            Modus.Erste => (minA - lenA, maxA - lenA, sterneB ? lenA + Math.Max(0, lenB - minB) : double.PositiveInfinity),
+            Modus.Erste => (minA - lenA, sterneB ? Math.Min(maxA - lenA, lenB - minB) : maxA - lenA, sterneB ? lenA + Math.Max(0, lenB - minB) : double.PositiveInfinity),
             _ => (lenB - maxB, lenB - minB, double.PositiveInfinity),
         };
 
