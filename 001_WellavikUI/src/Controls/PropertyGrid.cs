@@ -391,7 +391,7 @@ public class PropertyGrid : Control
         {
             // Eigene Optionen gehen vor; sonst fällt ein Aufzählungstyp auf seine Werte zurück.
             var liste = new ComboBox { ItemsSource = eigenschaft.Options ?? Werte(t), HorizontalAlignment = HorizontalAlignment.Stretch };
-            liste.SelectionChanged += (_, _) => Uebernimm(zeile, liste.SelectedItem);
+            liste.SelectionChanged += (_, _) => { if (!_schreibtSelbst) Uebernimm(zeile, liste.SelectedItem); };
             editor = liste;
         }
         else
