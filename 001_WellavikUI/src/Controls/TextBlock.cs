@@ -121,7 +121,7 @@ public class TextBlock : FrameworkElement
     /// <summary>Das <see cref="Inline"/> unter einem Punkt, sonst <c>null</c>.</summary>
     public Inline InlineBei(Point lokal)
     {
-        if (_layout is null || Inlines.Count == 0) return null;
+        if (_layout is null || Inlines.Count == 0 || _stuecke.Count == 0) return null;
         int zeichen = _layout.ZeichenBei(lokal);
         if (zeichen < 0) return null;
         int von = 0, bis = _stuecke.Count - 1;
