@@ -709,4 +709,21 @@ public class DialogeDockingTests
 		k.Arbeite();
 		Assert.Contains("Web: geschlossen", k.Bericht);
 	}
+
+	[Fact]
+	public void Dock_MoveTo_an_die_Seite_einer_schwebenden_Gruppe_laesst_den_Baum_stehen()
+	{
+		using KopflosesFenster k = new();
+		var b = new Bereich(k);
+		var eigenschaften = new DockPane { Id = "eigenschaften", Title = "Eigenschaften" };
+		b.Manager.Show(eigenschaften, Dock.Right);
+		b.Manager.Float(b.Werkzeug);
+		k.Arbeite();
+
+		b.Manager.MoveTo(eigenschaften, b.Werkzeug.Group, Dock.Right);
+		k.Arbeite();
+		Assert.Contains(b.Brief.Group!, b.Manager.Groups);
+		Assert.True(b.Werkzeug.Group!.IsFloating);
+		Assert.Contains(eigenschaften, b.Manager.Contents);
+	}
 }

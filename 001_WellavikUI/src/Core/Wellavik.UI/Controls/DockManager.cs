@@ -154,7 +154,8 @@ public class DockManager : Control
         _schwebeEbene?.Children.Clear();
         _schwebeEbene = GetTemplateChild<DockSchwebeEbene>("PART_Schwebeebene");
         if (_schwebeEbene is not null)
-            foreach (var fenster in _fenster) _schwebeEbene.Children.Add(fenster);
+            foreach (var fenster in _fenster)
+                if (fenster.Nativ is null) _schwebeEbene.Children.Add(fenster);
         RandTeileHolen();
     }
 
@@ -246,6 +247,12 @@ public class DockManager : Control
         var richtung = seite is Dock.Left or Dock.Right ? Orientation.Horizontal : Orientation.Vertical;
         var davor = seite is Dock.Left or Dock.Top;
         var eltern = ElternVon(gruppe);
+        if (eltern is null && !ReferenceEquals(Root, gruppe))
+        {
+            DockSplitPanel.SetLength(element, GridLength.Pixel(richtung == Orientation.Horizontal ? SeitenBreite : SeitenHoehe));
+            AnDieSeite(element, seite);
+            return;
+        }
         if (eltern is not null && eltern.Orientation == richtung)
         {
             var laenge = DockSplitPanel.GetLength(gruppe);
