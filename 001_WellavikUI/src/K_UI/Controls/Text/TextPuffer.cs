@@ -168,7 +168,11 @@ public sealed class TextPuffer
 		var platz = (MaxLength > 0 ? MaxLength : MaxLaenge) - (Laenge - (bis - von));
 		if (neu.Length > platz)
 			neu = neu[..Gekuerzt(neu, Math.Max(0, platz))];
-		Tausche(von, bis, neu);
+		// Liegt der Ersatztext im eigenen Feld, wird er vorher kopiert.
+		char[]? staub = null;
+		if (neu.Overlaps(_text)) neu = staub = neu.ToArray();
+		try { Tausche(von, bis, neu); }
+		finally { if (staub is not null) Array.Clear(staub); }
 		Anker = Caret = von + neu.Length;
 		_offen = false;
 		return neu.Length;
