@@ -383,9 +383,13 @@ public class TableLayoutPanel : Panel
                     break;   // volles Raster (das Kind bleibt ohne Zelle)
                 }
                 if ((prioritaetSpalten && wzeile >= 0 && z > wzeile) ||
-                    (!prioritaetSpalten && wspalte >= 0 && s > wspalte))
+                    (!prioritaetSpalten && wspalte >= 0 && s > wspalte) ||
+                    (prioritaetSpalten && wspalte >= 0 &&
+                        (wspalte >= spalten || (wspalte > 0 && wspalte + bs > spalten))) ||
+                    (!prioritaetSpalten && wzeile >= 0 &&
+                        (wzeile >= zeilen || (wzeile > 0 && wzeile + bz > zeilen))))
                 {
-                    // hinter der verlangten Spalte oder Zeile: ohne Wunsch von vorn suchen
+                    // hinter oder außerhalb der verlangten Spalte oder Zeile: ohne Wunsch von vorn suchen
                     stelle = geweck - 1;
                     wzeile = wspalte = -1;
                     continue;
