@@ -300,6 +300,10 @@ public class TextControlsTests
 		f.Klicke(box.Loeschknopf!);
 		Assert.Equal("", box.Text);
 		Assert.Equal(1, geleert);
+
+		f.Tippe("xy");
+		f.Eingabe("taste A strg", "taste Back");
+		Assert.Equal(2, geleert);
 	}
 
 	// 06.9 ------------------------------------------------------------------------------------------

@@ -52,6 +52,8 @@ public class SearchBox : AutoCompleteBox
 
     private Button? _loeschknopf;
 
+    private bool _leert;
+
     static SearchBox()
     {
         EventManager.RegisterClassHandler<RoutedEventArgs>(typeof(SearchBox), UIElement.GotFocusEvent,
@@ -264,7 +266,9 @@ public class SearchBox : AutoCompleteBox
     private void Leere()
     {
         _timer?.Stop();
+        _leert = true;
         Text = "";
+        _leert = false;
         _timer?.Stop();
         SearchCleared?.Invoke(this, System.EventArgs.Empty);
         SearchChanged?.Invoke(this, System.EventArgs.Empty);
@@ -277,6 +281,12 @@ public class SearchBox : AutoCompleteBox
             : Automation.Zustand & ~(AutomationZustand.EinblendMoeglich | AutomationZustand.Gespannt);
         if (Text.Length == 0)
         {
+            if (!_leert)
+            {
+                _timer?.Stop();
+                SearchCleared?.Invoke(this, System.EventArgs.Empty);
+                SearchChanged?.Invoke(this, System.EventArgs.Empty);
+            }
             return;
         }
         // Ohne Verzögerung oder ohne Dispatcher sofort suchen.
