@@ -525,6 +525,7 @@ public class ShellTests
 		Assert.Equal(2, karussell.SelectedIndex);
 		Assert.False(karussell.Next());
 		karussell.IsLooping = true;
+		Assert.Equal(3, karussell.RealisierteSeiten);
 		Assert.True(karussell.Next());
 		Bilder(k);
 		Assert.Equal(0, karussell.SelectedIndex);

@@ -39,7 +39,15 @@ public class Carousel : Selector, ITaktTeilnehmer
     /// Abhängigkeitseigenschaft — IsLooping. Am Ende beginnt die Reihenfolge von vorn.
     /// </summary>
     public static readonly WellavikProperty<bool> IsLoopingProperty = WellavikProperty.Register<Carousel, bool>(
-        nameof(IsLooping));
+        nameof(IsLooping), new PropertyMetadata<bool>(false)
+        {
+            Geaendert = (o, _, _) =>
+            {
+                var c = (Carousel)o;
+                c._gezeigt = -1;
+                c.Realisiere();
+            },
+        });
 
     private Seiten? _seiten;
     private int _gezeigt = -1;
