@@ -179,8 +179,8 @@ public sealed class StrokeCollection : Collection<Stroke>
     public System.Collections.Generic.List<Stroke> HitTest(Point punkt, double radius = 0.5)
     {
         System.Collections.Generic.List<Stroke> ergebnis = [];
-        foreach (Stroke a in this)
-            if (a.HitTest(punkt, radius)) ergebnis.Add(a);
+        for (int i = Count - 1; i >= 0; i--)
+            if (this[i].HitTest(punkt, radius)) ergebnis.Add(this[i]);
         return ergebnis;
     }
 
