@@ -242,6 +242,17 @@ public class DokumenteChartsTests
 
 		FlowDocument fremd = DokumentRtf.Lies(@"{\rtf1\ansi{\*\unbekannt weg}\quatsch7 da\par}");
 		Assert.Equal("da", RichTextModell.Aus(fremd).GanzerText);
+
+		static Table Tabelle(params TableCell[] zellen)
+		{
+			TableRow zeile = new();
+			foreach (TableCell zelle in zellen) zeile.Cells.Add(zelle);
+			return new Table { RowGroups = { new TableRowGroup { Rows = { zeile } } } };
+		}
+		FlowDocument folge = DokumentRtf.Lies(DokumentRtf.Schreibe(new FlowDocument(
+			Tabelle(new TableCell(Absatz("a")), new TableCell(), new TableCell(Absatz("c"))), new List { ListItems = { new ListItem(Absatz("l")) } }, Tabelle(new TableCell(Absatz("d"))))));
+		Assert.Equal([typeof(Table), typeof(List), typeof(Table)], folge.Blocks.Select(b => b.GetType()));
+		Assert.Equal(3, ((Table)folge.Blocks.First()).RowGroups[0].Rows[0].Cells.Count);
 	}
 
 	[Fact]

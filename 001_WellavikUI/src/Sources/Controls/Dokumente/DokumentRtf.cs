@@ -65,6 +65,7 @@ public static class DokumentRtf
         private int _ueberspringeZeichen;
         private int _ueberlauf;
         private bool _offeneTabelleBeendet;
+        private char? _hoheHaelfte;
         public Leser(string rtf)
         {
             fzl = rtf;
@@ -236,8 +237,15 @@ public static class DokumentRtf
                 {
                     // Negative Zahlen sind vorzeichenbehaftete 16-Bit-Werte.
                     if (u < 0) u += 65536;
-                    bool ok = u is >= 0 and <= 0x10FFFF && !(u is >= 0xD800 and <= 0xDFFF);
-                    Text(char.ConvertFromUtf32(ok ? u : 0xFFFD));
+                    char? hoch = _hoheHaelfte;
+                    _hoheHaelfte = null;
+                    if (u is >= 0xD800 and <= 0xDBFF) _hoheHaelfte = (char)u;
+                    else if (hoch is char h && u is >= 0xDC00 and <= 0xDFFF) Text(new string(new[] { h, (char)u }));
+                    else
+                    {
+                        bool ok = u is >= 0 and <= 0x10FFFF && !(u is >= 0xD800 and <= 0xDFFF);
+                        Text(char.ConvertFromUtf32(ok ? u : 0xFFFD));
+                    }
                     _ueberspringeZeichen = z.UnicodeErsatz;
                     break;
                 }
@@ -246,6 +254,7 @@ public static class DokumentRtf
                 // kein neuer Block des Dokuments.
                 case "sect" or "page" or "par": Absatz(); break;
                 case "pard":
+                    if (_inTabelle) _offeneTabelleBeendet = true;
                     _ausrichtung = null; _liste = false; _inTabelle = false;
                     break;
                 case "ql": _ausrichtung = TextAusrichtung.Links; break;
@@ -277,8 +286,8 @@ public static class DokumentRtf
                     }
                     _zeile = null;
                     break;
-                case "intbl": _inTabelle = true; break;
-                case "cell": AbsatzFertig(); _zelle = null; break;
+                case "intbl": _inTabelle = true; _offeneTabelleBeendet = false; break;
+                case "cell": ZielBloecke(); AbsatzFertig(); _zelle = null; break;
                 case "row":  AbsatzFertig(); _zeile = null; _zelle = null; break;
             }
         }
@@ -357,6 +366,7 @@ public static class DokumentRtf
                     Dokument.Blocks.Add(_offeneListe);
                 }
                 a.Margin = new Thickness(0, 0, 0, 4);
+                _offeneTabelleBeendet = true;
                 _offeneListe.ListItems.Add(new ListItem(a));
                 return a;
             }
