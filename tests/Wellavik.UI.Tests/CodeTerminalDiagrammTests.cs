@@ -590,4 +590,26 @@ public class CodeTerminalDiagrammTests
 		Assert.Equal((20.0, 10.0, 220.0, 10.0), (a.X, a.Y, b.X, b.Y));
 		Assert.Equal([(a, new Point(0, 0)), (b, new Point(200, 0))], verschoben.Select(e => Assert.Single(e.OldPositions)));
 	}
+
+	[Fact]
+	public void Aenderung_vor_dem_ersten_Zerlegen_der_spaeteren_Zeilen_laesst_den_Blockkommentar_stehen()
+	{
+		CodeEditor editor = new() { Text = "int a;\nint b;\nint c;\n/* x\ny */ int d;" };
+		editor.Language = CSharpSprache.CSharp;
+		editor.GetLineTokens(1);
+
+		editor.Select(0, 3);
+		editor.ReplaceSelection("var");
+		Assert.Equal(CodeArt.Kommentar, editor.GetLineTokens(4)[0].Art);
+
+		// Nach dem geöffneten Kommentar ist nur Zeile 2 neu zerlegt, dann kommt eine Änderung darüber.
+		editor = new() { Language = CSharpSprache.CSharp, Text = "int a;\nint b;\nint c;\nint d;\nint e;" };
+		editor.GetLineTokens(4);
+		editor.Select(editor.Document.ZeilenAnfang(1), 0);
+		editor.ReplaceSelection("/*");
+		editor.GetLineTokens(2);
+		editor.Select(0, 3);
+		editor.ReplaceSelection("var");
+		Assert.Equal(CodeArt.Kommentar, editor.GetLineTokens(4)[0].Art);
+	}
 }

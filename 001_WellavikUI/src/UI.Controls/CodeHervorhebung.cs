@@ -29,7 +29,8 @@ internal sealed class CodeHervorhebung
 
 		int[] alt = _zustaende.ToArray();
 		bool keinePruefung = _gueltig >= alt.Length;
-		int pruefAb = _pruefAb == int.MaxValue ? 0 : _pruefAb > erste ? _pruefAb + a.ZeilenDelta : _pruefAb;
+		int ab = Math.Max(_pruefAb, _gueltig);
+		int pruefAb = ab == int.MaxValue ? int.MaxValue : ab > erste ? ab + a.ZeilenDelta : ab;
 
 		_zustaende.Clear();
 		for (int i = 0; i < d.ZeilenAnzahl; i++)
