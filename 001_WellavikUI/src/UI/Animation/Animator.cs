@@ -482,6 +482,10 @@ namespace Wellavik.UI.Animation
                     _von = (T)(object?)_puffer.FestAnfang((Brush)(object?)_von);
                     _bis = (T)(object?)_puffer.FestZiel((Brush)(object?)_bis);
                 }
+                else
+                {
+                    _puffer = null;
+                }
             }
 
             protected override bool Schritt(long vergangen)
