@@ -282,6 +282,9 @@ public class RibbonGroup : Control
 
         if (Stufe == RibbonGroupStufe.Zugeklappt)
         {
+            foreach (var e in Items)
+                if (_kinder.Contains(e))
+                    e.Arrange(new Rect(0, 0, 0, 0));
             _zugeklappt.Arrange(new Rect(4, 0, endgroesse.Width - 8, Hoehe));
             return endgroesse;
         }
