@@ -217,6 +217,25 @@ public class ShellTests
 	}
 
 	[Fact]
+	public void RibbonToggleButton_NeueBeschriftung_BehaeltDasSymbol()
+	{
+		using KopflosesFenster k = new();
+		var symbol = new Border { Width = 12, Height = 12 };
+		var kachel = new RibbonToggleButton { Icon = symbol, Label = "Fett" };
+		k.Zeige(Fenster(new StackPanel { Children = { kachel } }));
+		bool ImBild() { for (Visual? v = symbol; v != null; v = v.VisualParent) if (v == kachel) return true; return false; }
+
+		kachel.Label = "Kursiv";
+		k.Bild();
+		Assert.True(ImBild());
+		kachel.ActualSize = RibbonItemSize.Small;
+		k.Bild();
+		kachel.Label = "Unterstrichen";
+		k.Bild();
+		Assert.True(ImBild());
+	}
+
+	[Fact]
 	public void Ribbon_AltUndKeyTip_WaehltDenReiter()
 	{
 		using KopflosesFenster k = new();

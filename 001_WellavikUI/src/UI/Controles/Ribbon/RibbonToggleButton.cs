@@ -68,6 +68,15 @@ public class RibbonToggleButton : ToggleButton, IRibbonEintrag
 
     internal void Baue()
     {
+        if (Content is StackPanel alt)
+            alt.Children.Clear();
+        else if (Content is UIElement { VisualParent: ContentPresenter darsteller })
+        {
+            // Das Symbol steht selbst im Darsteller: sofort frei geben, die Vorlage liefert den Inhalt weiter.
+            darsteller.LeereSofort();
+            darsteller.ClearValue(ContentPresenter.ContentProperty);
+        }
+        Content = null;
         Content = RibbonInhalt.Baue(Icon, Label, _groesse, this);
     }
 }
