@@ -468,6 +468,10 @@ public class DokumenteChartsTests
 		zahl.Berechne(7, 7, aufrunden: false, hoechstens: 5);
 		Assert.True(zahl.ActualMinimum < 7 && zahl.ActualMaximum > 7);
 
+		zahl.Berechne(0, 10, aufrunden: true, hoechstens: 4);
+		Assert.Equal([0, 2.5, 5, 7.5, 10], zahl.Ticks);
+		Assert.Equal(7.5.ToString("N1"), zahl.Beschriftung(7.5));
+
 		LogarithmicAxis log = new();
 		log.Berechne(3, 900, aufrunden: true, hoechstens: 5);
 		Assert.Equal([1, 10, 100, 1000], log.Ticks);

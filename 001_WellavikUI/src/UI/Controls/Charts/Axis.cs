@@ -272,6 +272,9 @@ public abstract class Axis : WellavikObject
 		int n = schritt > 0 && double.IsFinite(schritt)
 			? Math.Clamp(-(int)Math.Floor(Math.Log10(schritt) + 1e-9), 0, 12)
 			: 0;
+		double s = schritt * Math.Pow(10, n);
+		if (n < 12 && Math.Abs(s - Math.Round(s)) > Math.Abs(s) * 1e-9)
+			n++;
 		return Math.Abs(wert) >= 1e15 || wert != 0 && Math.Abs(wert) < 1e-12
 			? wert.ToString("G4", CultureInfo.CurrentCulture)
 			: wert.ToString("N" + n.ToString(CultureInfo.InvariantCulture), CultureInfo.CurrentCulture);
