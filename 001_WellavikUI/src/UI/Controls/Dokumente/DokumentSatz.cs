@@ -240,6 +240,7 @@ internal sealed class DokumentSatz
         var zeilenoben = new double[zeilen.Count + 1];
         var zeiley = y + abstand;
         var hoehen = new Dictionary<TableCell, double>(ReferenceEqualityComparer.Instance);
+        var zellindizes = new Dictionary<TableCell, int>(ReferenceEqualityComparer.Instance);
         // Zellflächen zuerst, damit die Ränder und Hintergründe unter dem Inhalt liegen.
         var flaecheBeginn = Flaechen.Count;
         for (var zi = 0; zi < zeilen.Count; zi++)
@@ -253,6 +254,7 @@ internal sealed class DokumentSatz
                 var rand = zelle.BorderThickness;
                 var polster = zelle.Padding;
                 var index = Flaechen.Count;
+                zellindizes[zelle] = index;
                 Flaechen.Add(((new Rect()), zelle.Background ?? zeilen[zi].Background, zelle.BorderBrush, rand));
                 var hoehe = zeiley + rand.Top + polster.Top;
                 SetzeBloecke(zelle.Blocks, ränder[spalte] + rand.Left + polster.Left, ref hoehe, Math.Max(0, breitezelle - rand.Left - rand.Right - polster.Left - polster.Right), tiefe + 1);
@@ -274,7 +276,7 @@ internal sealed class DokumentSatz
             foreach (var (zelle, quellzeile, spalte) in lagen)
             {
                 if (quellzeile != zi) continue;
-                while (index2 < Flaechen.Count && Flaechen[index2].Flaeche.Y != zeilenoben[zi]) index2++;
+                index2 = zellindizes[zelle];
                 if (index2 >= Flaechen.Count) break;
                 var unten = Math.Min(zi + zelle.RowSpan, zeilen.Count);
                 var flaeche = Flaechen[index2].Flaeche;
@@ -323,6 +325,8 @@ internal sealed class DokumentSatz
         double breit = 0;
         foreach (var absatz in unbegrenzt.Absaetze)
             breit = Math.Max(breit, absatz.Ursprung.X + absatz.Layout.Breite);
+        foreach (var (element, bereich) in unbegrenzt.Elemente)
+            breit = Math.Max(breit, bereich.X + element.DesiredSize.Width);
         var rand = zelle.BorderThickness;
         var polster = zelle.Padding;
         return breit + rand.Left + rand.Right + polster.Left + polster.Right;
