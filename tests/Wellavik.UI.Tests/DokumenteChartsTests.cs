@@ -356,6 +356,10 @@ public class DokumenteChartsTests
 
 		Assert.True(ink.Undo());
 		Assert.Single(ink.Strokes);
+
+		ink.Strokes = new StrokeCollection { new Stroke(new StylusPointCollection([new(1, 2, 0f), new(10, 20, 1f)])) };
+		Assert.False(ink.Undo());
+		Assert.Single(ink.Strokes);
 	}
 
 	[Fact]

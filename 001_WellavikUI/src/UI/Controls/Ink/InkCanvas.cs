@@ -89,6 +89,9 @@ public class InkCanvas : Control
             if (ReferenceEquals(value, _striche)) return;
             Melde(_striche, value);
             _striche = value;
+            _rueckgaengig.Clear();
+            _wiederholen.Clear();
+            _auswahl.Clear();
             InvalidateVisual();
         }
     }
