@@ -147,7 +147,7 @@ namespace Wellavik.UI.Controls
             for (int j = i; j < z.Length; j++)
             {
                 char c = z[j];
-                if (c == '#' && j > i && z[j - 1] == ' ')
+                if (c == '#' && (j == i || z[j - 1] == ' '))
                 {
                     break;
                 }
