@@ -475,4 +475,20 @@ public class DatumZeitTests
 			Kalenderdienst.Zeit = vorher;
 		}
 	}
+
+	[Fact]
+	public void Monatskalender_Heute_Knopf_aus_eigener_Vorlage_waehlt_heute()
+	{
+		var heute = new Button();
+		var kalender = new MonthCalendar
+		{
+			TodayDate = D(2025, 3, 10),
+			Template = ControlTemplate.Fuer<MonthCalendar>((_, k) => new Layout.StackPanel { Children = { k.Teil("PART_Heute", heute) } }),
+		};
+		kalender.SetDate(D(2025, 3, 1));
+		using var fenster = Fenster(kalender);
+
+		fenster.Klicke(heute);
+		Assert.Equal(D(2025, 3, 10), kalender.SelectionStart);
+	}
 }

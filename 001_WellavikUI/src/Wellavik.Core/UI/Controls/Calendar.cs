@@ -732,6 +732,7 @@ namespace Wellavik.UI.Controls
                 Knopfart.Zurueck => ReferenceEquals(sender, erster.Zurueck),
                 Knopfart.Vor => ReferenceEquals(sender, erster.Vor),
                 Knopfart.Titel => ReferenceEquals(sender, erster.TitelKnopf),
+                Knopfart.Heute => ReferenceEquals(sender, _heuteKnopf),
                 _ => false,
             };
         }
