@@ -263,6 +263,7 @@ public class DokumenteChartsTests
 		Assert.Equal("ein fettes Wort", m.GanzerText);
 		Assert.True(m.FormatBei(5).Fett);
 		Assert.Contains("<b>fettes</b>", DokumentHtml.Schreibe(dok), StringComparison.OrdinalIgnoreCase);
+		Assert.EndsWith("b", RichTextModell.Aus(DokumentHtml.Lies("<p>a</p><embed src=x.swf><p>b</p>")).GanzerText);
 	}
 
 	// ------------------------------------------------------------------ 12.5 Seiten und Druck

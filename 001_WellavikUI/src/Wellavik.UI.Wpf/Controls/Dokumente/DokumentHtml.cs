@@ -420,6 +420,11 @@ continue;
 
 if (!schliesst && Weg.Contains(name))
 {
+if (name == "embed" || marke.EndsWith('/'))
+{
+continue;
+}
+
 // Inhalt bis zur schliessenden Marke ueberspringen.
 Int32 ende = html.IndexOf("</" + name, i, StringComparison.OrdinalIgnoreCase);
 i = ende < 0 ? html.Length : Math.Max(i, html.IndexOf('>', ende) + 1);
@@ -532,6 +537,21 @@ private Stil Aktuell => _offen.Count > 0 ? _offen[^1].Stil : new Stil();
 
 private void Oeffne(String name, Dictionary<String, String> attr, Boolean selbstschliessend)
 {
+switch (name)
+{
+case "li":
+SchliesseGeschwister(n => n == "li", n => n is "ul" or "ol");
+break;
+
+case "tr":
+SchliesseGeschwister(n => n == "tr", n => n == "table");
+break;
+
+case "td" or "th":
+SchliesseGeschwister(n => n is "td" or "th", n => n is "tr" or "table");
+break;
+}
+
 Stil s = MitStilattribut(Aktuell, attr);
 switch (name)
 {
@@ -800,6 +820,16 @@ _bloecke.RemoveAt(_bloecke.Count - 1);
 
 _offen.RemoveAt(i);
 _tiefe--;
+}
+}
+
+/// <summary>Schliesst das letzte offene Element der Art, wenn danach kein umschliessendes Element geoeffnet wurde.</summary>
+private void SchliesseGeschwister(Func<String, Boolean> art, Func<String, Boolean> grenze)
+{
+Int32 index = _offen.FindLastIndex(o => art(o.Name));
+if (index >= 0 && index > _offen.FindLastIndex(o => grenze(o.Name)))
+{
+Schliesse(_offen[index].Name);
 }
 }
 
