@@ -45,7 +45,7 @@ public class LineSeries : ChartSeries
         foreach (var s in segmente) Pfad(b, s, true);
         _linie = b.Build(FillRule.EvenOdd);
         _marken = null;
-        if (MarkerSize > 0 && !ausgeduennt)
+        if (MarkerSize > 0 && (!ausgeduennt || StrokeThickness <= 0))
         {
             var m = new PathBuilder();
             foreach (var s in segmente)
