@@ -612,4 +612,13 @@ public class CodeTerminalDiagrammTests
 		editor.ReplaceSelection("var");
 		Assert.Equal(CodeArt.Kommentar, editor.GetLineTokens(4)[0].Art);
 	}
+
+	[Fact]
+	public void CSharp_interpolierte_rohe_Zeichenkette_ueber_drei_Zeilen_bleibt_Zeichenkette()
+	{
+		CodeEditor editor = new() { Language = CSharpSprache.CSharp, Text = "var s = $\"\"\"\n  a \"b\" {x}\n  \"\"\"; return;" };
+
+		Assert.Equal(CodeArt.Zeichenkette, Assert.Single(editor.GetLineTokens(1)).Art);
+		Assert.Contains(editor.GetLineTokens(2), t => t.Art == CodeArt.Schluesselwort && t.Anfang == 7);
+	}
 }

@@ -113,12 +113,13 @@ public sealed class CSharpSprache : ICodeSprache, ICodeVorschlaege
                 continue;
             }
 
-            // Eine rohe Zeichenkette (mit drei oder mehr Anführungszeichen) und ihre Schließmarke.
-            if (a == '"' && b == '"' && i + 2 < z.Length && z[i + 2] == '"')
+            // Eine rohe Zeichenkette (mit drei oder mehr Anführungszeichen, auch interpoliert) und ihre Schließmarke.
+            var roh = a == '$' ? i + 1 : i;
+            if (roh + 2 < z.Length && z[roh] == '"' && z[roh + 1] == '"' && z[roh + 2] == '"')
             {
                 var n = 0;
-                while (i + n < z.Length && z[i + n] == '"') n++;
-                var ende = RohEnde(z, i + n, n, out var zu);
+                while (roh + n < z.Length && z[roh + n] == '"') n++;
+                var ende = RohEnde(z, roh + n, n, out var zu);
                 abschnitte.Add(new CodeAbschnitt(anf, ende - anf, CodeArt.Zeichenkette));
                 i = ende;
                 if (!zu) return Roh | (n << 8);
