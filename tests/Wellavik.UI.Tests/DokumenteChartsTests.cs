@@ -578,4 +578,22 @@ public class DokumenteChartsTests
 		Assert.Contains("Temperatur", linie.GetHelpText());
 		Assert.Contains("15", linie.GetHelpText());
 	}
+
+	[Fact]
+	public void Tracker_ueber_geschrumpften_Daten_zeichnet_ohne_Ausnahme()
+	{
+		using KopflosesFenster k = new();
+		LineSeries linie = new() { Values = [1, 3, 2, 5, 4] };
+		CartesianChart chart = new();
+		chart.Series.Add(linie);
+		k.Zeige(chart, 600, 400);
+		chart.Focus();
+		k.Taste(Key.End);
+		Assert.Equal(4, chart.TrackerIndex);
+
+		linie.Values = [1, 2];
+		k.Arbeite();
+		k.Bild();
+		Assert.Equal(2, linie.GezeichnetePunkte);
+	}
 }

@@ -467,6 +467,7 @@ public class CartesianChart : Control
     private void ZeichneTracker(DrawingContext dc, Brush vordergrund)
     {
         if (_trackerIndex < 0 || _trackerText is null) return;
+        if (!Series.Any(r => r.IsVisible && r.Count > _trackerIndex)) return;
         var waagrecht = Series.Any(static r => r.IsVisible && r.Waagrecht);
         var farbe = vordergrund is SolidColorBrush b ? b.Color : Color.FromRgb(0, 0, 0);
         var hilfslinie = new Pen(new SolidColorBrush(Color.FromArgb(0x80, farbe.R, farbe.G, farbe.B)));
