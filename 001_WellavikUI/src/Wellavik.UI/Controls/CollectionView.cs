@@ -355,8 +355,8 @@ public class CollectionView : Control
 		}
 		e.Handled = true;
 		wo = Math.Clamp(wo, 0, _daten.Count - 1);
-		// Gruppenteile werden übersprungen: bei Home und abwärts nach hinten, sonst nach vorn.
-		var richtung = taste == Key.Home || wo > von ? 1 : -1;
+		// Gruppenteile werden übersprungen: bei Home und abwärts nach hinten, bei End und sonst nach vorn.
+		var richtung = taste == Key.Home || (taste != Key.End && wo > von) ? 1 : -1;
 		while (wo >= 0 && wo < _daten.Count && _daten[wo] is Gruppenteil)
 		{
 			wo += richtung;
