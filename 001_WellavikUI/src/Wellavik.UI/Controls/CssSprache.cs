@@ -195,7 +195,7 @@ public sealed class CssSprache : ICodeSprache, ICodeVorschlaege
             }
 
             // Ein Klassenname nach `.`.
-            if (a == '.' && WortCss(b))
+            if (a == '.' && WortCss(b) && !char.IsAsciiDigit(b))
             {
                 i++;
                 while (i < z.Length && WortCss(z[i])) i++;
