@@ -618,6 +618,13 @@ public class DataGridTests
 		Assert.True(t.Grid.IstZelleGewaehlt(1, 2));
 		Assert.True(t.Grid.IstZelleGewaehlt(0, 1));
 		Assert.True(t.Grid.IstZelleGewaehlt(2, 1));
+
+		// Ein Klick auf eine andere einzelne Zelle meldet eine neue und eine weggefallene.
+		var gemeldet = new List<(int, int)>();
+		t.Grid.SelectionChanged += (_, e) => gemeldet.Add((e.Hinzugekommen, e.Weggefallen));
+		k.Klicke(Mitte(t.Zelle(0, t.Name)));
+		k.Klicke(Mitte(t.Zelle(2, t.Name)));
+		Assert.Equal([(0, 7), (1, 1)], gemeldet);
 	}
 
 	[Fact]

@@ -120,15 +120,49 @@ public partial class DataGrid
     private void ZellenAendern(Action aendern)
     {
         var vorher = _zellen.ToArray();
-        long alt = 0;
-        foreach (var b in vorher) alt += b.Anzahl;
         aendern();
-        long neu = 0;
-        foreach (var b in _zellen) neu += b.Anzahl;
         Zeilenbereich.AktualisiereAuswahl();
-        if (vorher.AsSpan().SequenceEqual(_zellen.ToArray())) return;
+        var jetzt = _zellen.ToArray();
+        if (vorher.AsSpan().SequenceEqual(jetzt)) return;
         if (KannDetails) DetailsNeu();
-        RaiseEvent(new DataGridSelectionChangedEventArgs((int)Math.Clamp(neu - alt, 0, int.MaxValue), (int)Math.Clamp(alt - neu, 0, int.MaxValue)));
+        RaiseEvent(new DataGridSelectionChangedEventArgs((int)Math.Min(ZellenOhne(jetzt, vorher), int.MaxValue), (int)Math.Min(ZellenOhne(vorher, jetzt), int.MaxValue)));
+    }
+
+    /// <summary>Zählt die Zellen in <paramref name="von"/>, die in keinem Rechteck von <paramref name="ohne"/> liegen;
+    /// jede Zelle einmal. Die Ränder aller Rechtecke teilen das Gitter in Felder, die ganz drin oder ganz draußen
+    /// liegen – so zählt sie Felder, nicht Zellen (alle Zellen einer großen Quelle wären zu viele).</summary>
+    private static long ZellenOhne(Zellbereich[] von, Zellbereich[] ohne)
+    {
+        var zeilen = new SortedSet<int>();
+        var stellen = new SortedSet<int>();
+        foreach (var liste in new[] { von, ohne })
+            foreach (var b in liste)
+            {
+                zeilen.Add(b.VonZeile); zeilen.Add(b.BisZeile);
+                stellen.Add(b.VonStelle); stellen.Add(b.BisStelle);
+            }
+        var z = zeilen.ToArray();
+        var s = stellen.ToArray();
+        var drin = new int[s.Length];
+        var weg = new int[s.Length];
+        long anzahl = 0;
+        for (var i = 0; i + 1 < z.Length; i++)
+        {
+            Array.Clear(drin);
+            Array.Clear(weg);
+            foreach (var b in von)
+                if (b.VonZeile <= z[i] && z[i] < b.BisZeile) { drin[Array.BinarySearch(s, b.VonStelle)]++; drin[Array.BinarySearch(s, b.BisStelle)]--; }
+            foreach (var b in ohne)
+                if (b.VonZeile <= z[i] && z[i] < b.BisZeile) { weg[Array.BinarySearch(s, b.VonStelle)]++; weg[Array.BinarySearch(s, b.BisStelle)]--; }
+            int d = 0, w = 0;
+            for (var k = 0; k + 1 < s.Length; k++)
+            {
+                d += drin[k];
+                w += weg[k];
+                if (d > 0 && w == 0) anzahl += (long)(z[i + 1] - z[i]) * (s[k + 1] - s[k]);
+            }
+        }
+        return anzahl;
     }
 
     /// <summary>Wählt im Zellmodus eine Zelle oder, mit <paramref name="ganzeZeile"/>, die Zeile: allein, mit Umschalt
