@@ -659,4 +659,21 @@ public class DataGridTests
 		Assert.Equal(nameVorher, Mitte(t.Zelle(0, t.Name)).X);
 		Assert.Equal(100d, t.Grid.FrostBreite);
 	}
+
+	[Fact]
+	public void Eine_neue_Zeilenquelle_laesst_die_bisherige_des_Aufrufers_weiter_melden()
+	{
+		var liste = new System.Collections.ObjectModel.ObservableCollection<Person>(Drei());
+		var eigene = Zeilenquelle.Aus(liste);
+		using KopflosesFenster k = new();
+		var t = new Tafel(k, null, g => g.Zeilenquelle = eigene);
+		var gemeldet = 0;
+		eigene.Geaendert += _ => gemeldet++;
+
+		t.Grid.Zeilenquelle = null;
+		liste.Add(new Person("Dora", 30, "Bonn", false));
+		k.Arbeite();
+
+		Assert.Equal(1, gemeldet);
+	}
 }

@@ -548,6 +548,11 @@ public partial class DataGrid : Control
         var alt = _basis;
         if (ReferenceEquals(alt, basis)) return;
         if (alt is not null && _eigeneBasis) alt.Trenne();
+        if (alt is not null && ReferenceEquals(_sicht, alt))
+        {
+            alt.Geaendert -= _sichtGeaendert;
+            _sicht = null;
+        }
         _basis = basis;
         _eigeneBasis = eigen && basis is not null;
         Zugeklappt.Clear();
