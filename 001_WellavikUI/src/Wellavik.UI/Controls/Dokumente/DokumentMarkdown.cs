@@ -129,7 +129,14 @@ public static class DokumentMarkdown
 					listen.Clear();
 
 					// Abschließende Rauten gehören nicht zum Text, wie bei GitHub.
-					Paragraph kopf = Absatz(eingezogen[ebenen..].Trim().TrimEnd('#').TrimEnd());
+					string titel = eingezogen[ebenen..].Trim();
+					string ohneRauten = titel.TrimEnd('#');
+					if (ohneRauten.Length == 0 || ohneRauten.EndsWith(' '))
+					{
+						titel = ohneRauten.TrimEnd();
+					}
+
+					Paragraph kopf = Absatz(titel);
 					kopf.FontWeight = 700;
 					kopf.FontSize = ebenen switch { 1 => 32, 2 => 24, 3 => 19, 4 => 16, 5 => 13, _ => 11 };
 					dokument.Blocks.Add(kopf);
@@ -623,6 +630,7 @@ public static class DokumentMarkdown
 					>= 19 => "### ",
 					>= 16 => "#### ",
 					>= 13 => "##### ",
+					>= 11 => "###### ",
 					_ => "",
 				};
 
