@@ -394,6 +394,8 @@ public sealed class Kalenderformat
             if (ziel.TryGetTarget(out _))
                 feld[index++] = ziel;
         }
+        if (index < feld.Length)
+            Array.Resize(ref feld, index);
         _ziele = feld;
     }
 
