@@ -745,4 +745,19 @@ public class ShellTests
 		Assert.Equal(oben.Band, mitte.Band);
 		Assert.Equal(links.Band, rechts.Band);
 	}
+
+	[Fact]
+	public void NavigationView_EintragVornEingefuegt_StehtVornInDerLeiste()
+	{
+		using KopflosesFenster k = new();
+		var start = new NavigationViewItem { Content = "Start" };
+		var nav = new NavigationView { MenuItems = { start }, PaneDisplayMode = NavigationViewPaneDisplayMode.Left, IsPaneOpen = true };
+		k.Zeige(Fenster(nav));
+
+		var neu = new NavigationViewItem { Content = "Neu" };
+		nav.MenuItems.Insert(0, neu);
+		k.Arbeite();
+		Point Ort(UIElement e) => e.LokalZuWurzel.Transform(new Point(0, 0));
+		Assert.True(Ort(neu).Y < Ort(start).Y);
+	}
 }

@@ -438,8 +438,42 @@ public class NavigationView : Control
             }
         }
 
+        if (e.Action is System.Collections.Specialized.NotifyCollectionChangedAction.Add
+            or System.Collections.Specialized.NotifyCollectionChangedAction.Move
+            or System.Collections.Specialized.NotifyCollectionChangedAction.Replace)
+        {
+            // Stelle fügt die Einträge danach in der Reihenfolge der Sammlung wieder an.
+            foreach (var eintrag in MenuItems)
+            {
+                (eintrag.VisualParent as Panel)?.Children.Remove(eintrag);
+            }
+        }
+
+        if (e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Reset
+            && SelectedItem is not null && !MenuItems.Contains(SelectedItem))
+        {
+            SelectedItem.Besitzer = null;
+            SelectedItem = null;
+        }
+
         if (e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Reset && _eintraege is not null)
         {
+            foreach (var bereich in new Panel?[] { _eintraege, _oben, _unten })
+            {
+                if (bereich is null)
+                {
+                    continue;
+                }
+
+                foreach (var kind in bereich.Children)
+                {
+                    if (kind is NavigationViewItem alterEintrag && !MenuItems.Contains(alterEintrag))
+                    {
+                        alterEintrag.Besitzer = null;
+                    }
+                }
+            }
+
             _eintraege.Children.Clear();
             _oben?.Children.Clear();
             _oben?.Children.Add(_umschalterOben!);
