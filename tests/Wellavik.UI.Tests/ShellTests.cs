@@ -760,4 +760,25 @@ public class ShellTests
 		Point Ort(UIElement e) => e.LokalZuWurzel.Transform(new Point(0, 0));
 		Assert.True(Ort(neu).Y < Ort(start).Y);
 	}
+
+	[Fact]
+	public void Ribbon_KeyTipAusZweiZeichen_KlicktDenZehntenSchalter()
+	{
+		using KopflosesFenster k = new();
+		int geklickt = 0;
+		var gruppe = new RibbonGroup { Header = "Viele" };
+		for (int i = 1; i <= 10; i++)
+		{
+			var schalter = new RibbonButton { Label = $"S{i}" };
+			if (i == 10) schalter.Click += (_, _) => geklickt++;
+			gruppe.Items.Add(schalter);
+		}
+		var ribbon = new Ribbon();
+		ribbon.Tabs.Add(new RibbonTab { Header = "Start", KeyTip = "S", Groups = { gruppe } });
+		k.Zeige(Fenster(new DockPanel { LastChildFill = false, Children = { ribbon } }));
+		ribbon.Focus();
+
+		k.Zeile("taste LeftAlt", "taste S", "taste D1", "taste D0");
+		Assert.Equal(1, geklickt);
+	}
 }

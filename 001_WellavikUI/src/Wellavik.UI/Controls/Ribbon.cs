@@ -241,6 +241,7 @@ public class Ribbon : Control
 
     /// <summary>Stufe −1 ruhend, 0 die Reiter, 1 die Schalter des gewählten Reiters.</summary>
     private int _keyTipStufe = -1;
+    private string _keyTipEingabe = "";
     private readonly List<(string Tip, UIElement Ziel)> _keyTips = new();
     private RibbonApplicationMenu? _menue;
     private Button? _anwendungsknopf;
@@ -343,6 +344,13 @@ public class Ribbon : Control
         if (e.Key is Key.Escape) { ZeigeKeyTips(_keyTipStufe == 1 ? 0 : -1); e.Handled = true; return; }
         string name = e.Key.ToString();
         if (name.StartsWith('D') && name.Length == 2) name = name.Substring(1);
+        string vorher = _keyTipEingabe;
+        string eingabe = vorher + name;
+        _keyTipEingabe = "";
+        if (vorher.Length > 0 && !_keyTips.Any(k => k.Tip.StartsWith(eingabe, StringComparison.OrdinalIgnoreCase))) eingabe = vorher;
+        if (eingabe.Length > vorher.Length && _keyTips.Any(k => k.Tip.Length > eingabe.Length && k.Tip.StartsWith(eingabe, StringComparison.OrdinalIgnoreCase)))
+        { _keyTipEingabe = eingabe; e.Handled = true; return; }
+        name = eingabe;
         foreach ((string tip, UIElement ziel) in _keyTips)
         {
             if (!string.Equals(tip, name, StringComparison.OrdinalIgnoreCase)) continue;
@@ -365,6 +373,7 @@ public class Ribbon : Control
     private void ZeigeKeyTips(int stufe)
     {
         _keyTipStufe = stufe;
+        _keyTipEingabe = "";
         _keyTips.Clear();
         if (stufe == 0)
         {
