@@ -360,4 +360,23 @@ public class EingabeTests
 		k.Zeile("taste Right", "taste Right");
 		Assert.True(a.IsFocused);
 	}
+
+	[Fact]
+	public void Ziehen_mit_immer_neuen_Fingern_belegt_keine_Zeiger_auf_Dauer()
+	{
+		var quelle = new Feld("quelle");
+		var ziel = new Feld("ziel") { AllowDrop = true };
+		var wurzel = Fenster(quelle, ziel);
+		int gezogen = 0;
+		quelle.PointerPressed += (_, _) => { if (DragDrop.DoDragDrop(quelle, new DataObject(), DragDropEffects.Copy) != null) gezogen++; };
+
+		for (uint finger = 1; finger <= EingabeVerwaltung.MaxZeiger + 1; finger++)
+		{
+			wurzel.Eingabe.Verarbeite(EingabeEreignis.Zeiger(EingabeArt.ZeigerGedrueckt, finger, ZeigerArt.Touch, Mitte(quelle), ZeigerTasten.Links, ZeigerTasten.Links));
+			wurzel.Eingabe.Verarbeite(EingabeEreignis.Zeiger(EingabeArt.ZeigerBewegt, finger, ZeigerArt.Touch, Mitte(ziel), ZeigerTasten.Links));
+			wurzel.Eingabe.Verarbeite(EingabeEreignis.Zeiger(EingabeArt.ZeigerLosgelassen, finger, ZeigerArt.Touch, Mitte(ziel), ZeigerTasten.Keine, ZeigerTasten.Links));
+		}
+
+		Assert.Equal(EingabeVerwaltung.MaxZeiger + 1, gezogen);
+	}
 }

@@ -1246,8 +1246,11 @@ namespace Wellavik.UI.Eingabe
                     if (Finde(e.ZeigerId) is { } losIndex)
                     {
                         var fehler = new Fehler();
-                        WechsleUeber(losIndex, Hover(losIndex,
+                        bool beruehrt = e.ZeigerArt != ZeigerArt.Maus;
+                        WechsleUeber(losIndex, beruehrt ? null : Hover(losIndex,
                             TrefferSicher(e.Position, ref fehler)), ref fehler);
+                        if (beruehrt && Gehoert(losIndex, e.ZeigerId) && _zeiger[losIndex].Fang == null)
+                            _zeiger[losIndex] = default;
                         fehler.Wirf();
                     }
                     break;
