@@ -479,4 +479,18 @@ public class LayoutTests
 		k.Bild();
 		Assert.Equal(new Rect(0, 0, 1000, 700), fenster.Bounds);
 	}
+
+	[Fact]
+	public void ScrollViewer_rollt_mit_dem_naechsten_Finger_nach_einem_daneben_abgehobenen()
+	{
+		using KopflosesFenster k = new();
+		var bereich = new ScrollViewer { Width = 200, Content = new Border { Height = 2000, Background = new SolidColorBrush(Color.FromRgb(255, 0, 0)) }, VerticalScrollBarVisibility = ScrollBarVisibility.Hidden };
+		var daneben = new Border { Background = new SolidColorBrush(Color.FromRgb(0, 0, 255)) };
+		k.Zeige(new Window { Width = 400, Height = 400, Content = new DockPanel { Children = { bereich, daneben } } });
+
+		k.Zeile("finger 1 druecke 100 100", "finger 1 ziehe 300 100", "finger 1 lasse 300 100",
+			"finger 2 druecke 100 300", "finger 2 ziehe 100 290", "finger 2 ziehe 100 90", "finger 2 lasse 100 90");
+
+		Assert.Equal(200, bereich.VerticalOffset, 3);
+	}
 }

@@ -406,7 +406,7 @@ public class ScrollViewer : FrameworkElement
 
 	private void Gedrueckt(PointerEventArgs e)
 	{
-		if (e.ZeigerArt != ZeigerArt.Touch || _fingerDa) return;
+		if (e.ZeigerArt != ZeigerArt.Touch || _schiebt) return;
 		_fingerDa = true;
 		_schiebt = false;
 		_finger = e.ZeigerId;
