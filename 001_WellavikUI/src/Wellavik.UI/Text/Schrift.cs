@@ -28,6 +28,7 @@ public sealed class Schrift
 	private readonly int _glyphenZahl;
 	private readonly (string Kennung, double Min, double Vorgabe, double Max)[] _achsen;
 	private Dictionary<string, Schrift>? _instanzen;
+	private Schrift? _grund;
 
 	/// <summary>
 	/// Liest den Schnitt, dessen Tabellenverzeichnis bei <paramref name="kopf"/> beginnt. Mit einem
@@ -209,7 +210,8 @@ public sealed class Schrift
 	public Schrift Instanz(Schriftvariationen variationen)
 	{
 		ArgumentNullException.ThrowIfNull(variationen);
-		if (!IstVariabel || Variationen is not null) return this;
+		if (!IstVariabel) return this;
+		if (_grund is not null) return _grund.Instanz(variationen);
 		var werte = new List<(string Achse, double Wert)>();
 		foreach (var (achse, wert) in variationen.Werte)
 		{
@@ -225,6 +227,7 @@ public sealed class Schrift
 			if (_instanzen.TryGetValue(schluessel, out var fertig)) return fertig;
 			var instanz = (Schrift)MemberwiseClone();
 			instanz._instanzen = null;
+			instanz._grund = this;
 			instanz.Variationen = gebunden;
 			foreach (var (achse, wert) in werte)
 			{
