@@ -389,13 +389,14 @@ public abstract partial class Shape : FrameworkElement, IWertelistenBeobachter
     {
         var a = new Size(Math.Max(platz.Width - d, 0d), Math.Max(platz.Height - d, 0d));
         bool schmalX = !(eng.Width > 0d), schmalY = !(eng.Height > 0d);
+        bool offenX = double.IsPositiveInfinity(a.Width), offenY = double.IsPositiveInfinity(a.Height);
         double fx = schmalX || double.IsPositiveInfinity(a.Width) ? 1d : a.Width / eng.Width;
         double fy = schmalY || double.IsPositiveInfinity(a.Height) ? 1d : a.Height / eng.Height;
         if (Stretch != Stretch.Fill)
         {
-            if (schmalX && schmalY) fx = fy = 1d;
-            else if (schmalX) fx = fy;
-            else if (schmalY) fy = fx;
+            if ((schmalX || offenX) && (schmalY || offenY)) fx = fy = 1d;
+            else if (schmalX || offenX) fx = fy;
+            else if (schmalY || offenY) fy = fx;
             else
             {
                 double f = Stretch == Stretch.Uniform ? Math.Min(fx, fy) : Math.Max(fx, fy);
