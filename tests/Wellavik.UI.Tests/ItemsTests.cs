@@ -680,4 +680,27 @@ public class ItemsTests
 		Assert.Same(start, seiten.CurrentPage);
 		Assert.Equal(["Start", "Profil"], Texte(seiten.TabBar));
 	}
+
+	[Fact]
+	public void TreeView_zeigt_die_Kinder_die_ein_leer_aufgeklappter_Knoten_spaeter_bekommt()
+	{
+		var kinder = new ObservableCollection<Knoten>();
+		var a = new Knoten("A") { Offen = true };
+		var w = new Knoten("W", a) { Offen = true };
+		var baum = new TreeView
+		{
+			Baum = new Baumdaten<Knoten>(k => ReferenceEquals(k, a) ? kinder : k.Kinder)
+			{
+				Aufgeklappt = BindingPath.Stufe<Knoten, bool>("Offen", k => k.Offen, (k, v) => k.Offen = v),
+			},
+			ItemsSource = new[] { w },
+		};
+		using var f = Fenster(baum);
+
+		var a1 = new Knoten("a1");
+		kinder.Add(a1);
+		f.Arbeite();
+
+		Assert.Same(a1, ((TreeViewItem)Container(baum, 2)).Knoten);
+	}
 }

@@ -604,6 +604,7 @@ public partial class TreeView : ItemsControl
                     ziel.Add(new(kind, eltern, t + 1));
                     if (t + 1 < maxTiefe && IstAufgeklappt(kind))
                     {
+                        Beobachte(kind);
                         int nk = Anzahl(kind);
                         if (nk > 0)
                         {
