@@ -360,6 +360,12 @@ public class CodeTerminalDiagrammTests
 		terminal.WaehleAlles();
 		Assert.True(terminal.Kopiere());
 		Assert.StartsWith("Hallo", k.Host.Zwischenablage.LeseText());
+
+		terminal.HebeAuswahlAuf();
+		terminal.Puffer.MausModus = TerminalMausModus.Alle;
+		Point p = terminal.LokalZuWurzel.Transform(new Point(1, 8));
+		k.Zeile($"druecke {p.X} {p.Y} umschalt", $"zeiger {p.X + 24} {p.Y} umschalt", $"lasse {p.X + 24} {p.Y} umschalt");
+		Assert.Equal("Hal", terminal.Auswahltext);
 	}
 
 	[Fact]

@@ -1058,8 +1058,9 @@ public class TerminalView : Control
     private void Bewegt(object sender, PointerEventArgs e)
     {
         var lage = e.PositionIn(this);
-        if (_puffer.MausModus == TerminalMausModus.Alle
+        if ((_puffer.MausModus == TerminalMausModus.Alle
             || (_puffer.MausModus == TerminalMausModus.Ziehen && _mausKnopf != KeinKnopf))
+            && (MausGemeldet(e.Modifikatoren) || _mausKnopf != KeinKnopf))
         {
             if (!MausGemeldet(e.Modifikatoren) && _mausKnopf == KeinKnopf) return;
             var (zelle, bildzeile) = ZelleBei(lage);
