@@ -255,6 +255,10 @@ public class TextControlsTests
 		f.Tippe("nn");
 		f.Vor(100);
 		Assert.Equal(["Bonn"], box.Vorschlaege);
+
+		box.ItemsSource = Enumerable.Range(0, 300).Select(i => "Bonn" + i).ToArray();
+		box.ItemsSource = new[] { "Bonn" };
+		Assert.Equal(["Bonn"], box.Vorschlaege);
 	}
 
 	[Fact]

@@ -419,7 +419,7 @@ public class AutoCompleteBox : Control
         {
             int kapazitaet = quelle is ICollection k0 ? Math.Min(k0.Count, MaxDurchsuchte) : 16;
             if (_elemente.Length < kapazitaet || _elemente.Length > Math.Max(64, kapazitaet * 4))
-            { _elemente = new object[kapazitaet]; _texte = new string[kapazitaet]; }
+            { _elemente = new object[kapazitaet]; _texte = new string[kapazitaet]; _anzahl = 0; }
             try
             {
                 foreach (var e in quelle)
