@@ -346,7 +346,7 @@ public class DockTabGroup : Control
         if (SelectedContent is not { } inhalt || _titelleiste is null) return;
 
         // Nur aus der Titelleiste lässt sich die Gruppe greifen.
-        if (!Innerhalb(e.Source, _titelleiste) || Innerhalb(e.Source, _titelZu)) return;
+        if (!Innerhalb(e.Source, _titelleiste) || Innerhalb(e.Source, _titelZu) || Innerhalb(e.Source, _pin)) return;
 
         e.Handled = true;
         var verwaltung = DockManager.Von(this);
