@@ -210,6 +210,31 @@ public class KxamlGeneratorTests
 		AssertMeldung(meldungen, "Farbe.kxaml", "KX0300", 2, 26);
 	}
 
+	[Fact]
+	public void Ein_einziger_Eintrag_kommt_in_eine_setzbare_Sammlung()
+	{
+		const string liste = """
+			namespace Demo
+			{
+				public class Liste : Wellavik.UI.FrameworkElement
+				{
+					public System.Collections.Generic.List<Wellavik.UI.Layout.ColumnDefinition> Spalten { get; set; } = new();
+				}
+			}
+			""";
+		const string seite = """
+			<UserControl x:Class="Demo.HauptSeite" xmlns="https://ui.wellavik.org/kxaml" xmlns:x="https://ui.wellavik.org/kxaml/x" xmlns:d="using:Demo">
+			  <d:Liste><d:Liste.Spalten><ColumnDefinition Width="2*" /></d:Liste.Spalten></d:Liste>
+			</UserControl>
+			""";
+
+		var (ergebnis, meldungen, baum) = Lauf(OutputKind.DynamicallyLinkedLibrary, [Rahmenwerk, CodeBehind, liste], ("HauptSeite.kxaml", seite));
+
+		Assert.Empty(meldungen);
+		Assert.Empty(ergebnis.GetDiagnostics().Where(d => d.Severity == DiagnosticSeverity.Error));
+		Assert.Contains(".Spalten.Add(", Assert.Single(baum, t => t.FilePath.EndsWith(".g.cs") && t.FilePath.Contains("HauptSeite.kxaml")).ToString());
+	}
+
 	private static void AssertMeldung(ImmutableArray<Diagnostic> meldungen, string datei, string id, int zeile, int spalte)
 	{
 		Diagnostic meldung = Assert.Single(meldungen, m => m.Location.GetLineSpan().Path.EndsWith(datei));

@@ -178,6 +178,8 @@ namespace Wellavik.UI.Kxaml
                 {
                     if (Passt(wert.Typ, ziel.Typ))
                         Zuweisen(obj, ziel, new Wert(wert.Ausdruck, wert.Typ), einzig.Ort, einzig.Name.Length);
+                    else if (ziel.Hinzu != null && Passt(wert.Typ, ziel.Hinzu.Parameters[0].Type))
+                        _s.Zeile($"{obj.Ausdruck}.{ziel.Name}.Add({wert.Ausdruck});", einzig.Ort, einzig.Name.Length);
                     else
                         Melde("KX0201", einzig.Ort, einzig.Name.Length,
                             $"{wert.Typ.Name} passt nicht zu „{ziel.Name}“ ({ziel.Typ.ToDisplayString()}).");
@@ -320,6 +322,12 @@ namespace Wellavik.UI.Kxaml
                     if (m is IMethodSymbol me && !m.IsStatic && m.DeclaredAccessibility == Accessibility.Public
                         && me.Parameters.Length == 1)
                         return me;
+            if (typ.TypeKind == TypeKind.Interface)
+                foreach (INamedTypeSymbol i in typ.AllInterfaces)
+                    foreach (ISymbol m in i.GetMembers("Add"))
+                        if (m is IMethodSymbol me && !m.IsStatic && m.DeclaredAccessibility == Accessibility.Public
+                            && me.Parameters.Length == 1)
+                            return me;
             return null;
         }
 
