@@ -59,7 +59,18 @@ public class RibbonButton : Button, IRibbonEintrag
         set { if (_groesse == value) return; _groesse = value; Baue(); }
     }
 
-    internal void Baue() => Content = RibbonInhalt.Baue(Icon, Label, _groesse, this);
+    internal void Baue()
+    {
+        // Ein gesetztes Symbol steht noch im alten Inhalt: erst frei geben, sonst fehlt es in der neuen Kachel.
+        if (Content is Wellavik.UI.Layout.StackPanel alt)
+            alt.Children.Clear();
+        else if (Content is UIElement { VisualParent: ContentPresenter darsteller })
+        {
+            darsteller.LeereSofort();
+            darsteller.ClearValue(ContentPresenter.ContentProperty);
+        }
+        Content = RibbonInhalt.Baue(Icon, Label, _groesse, this);
+    }
 
     public static readonly WellavikProperty<string?> LabelProperty = WellavikProperty.Register<RibbonButton, string?>(nameof(Label), new PropertyMetadata<string?>(null) { Geaendert = (o, _, _) => ((RibbonButton)o).Baue() });
     public static readonly WellavikProperty<object?> IconProperty = WellavikProperty.Register<RibbonButton, object?>(nameof(Icon), new PropertyMetadata<object?>(null) { Geaendert = (o, _, _) => ((RibbonButton)o).Baue() });
