@@ -21,7 +21,7 @@ public class BasisControlsTests
 		return k;
 	}
 
-	// ---- 05.1 Schaltflächen ----
+	// ---- Schaltflächen ----
 
 	[Fact]
 	public void Button_klickt_mit_Zeiger_und_Leertaste_gesperrt_nicht()
@@ -57,7 +57,7 @@ public class BasisControlsTests
 		Assert.InRange(klicks, 8, 10);
 	}
 
-	// ---- 05.2 Verweisknopf ----
+	// ---- Verweisknopf ----
 
 	[Fact]
 	public void HyperlinkButton_fragt_an_und_gilt_als_besucht()
@@ -73,7 +73,7 @@ public class BasisControlsTests
 		Assert.True(verweis.IsVisited);
 	}
 
-	// ---- 05.4 / 05.5 Klappknöpfe und Flyouts ----
+	// ---- Klappknöpfe und Flyouts ----
 
 	[Fact]
 	public void Flyout_oeffnet_am_Knopf_und_schliesst_beim_Druck_daneben_ein_Teil_haengt_nur_an_einem_Knopf()
@@ -93,7 +93,7 @@ public class BasisControlsTests
 		Assert.Throws<InvalidOperationException>(() => new DropDownButton { Flyout = teil });
 	}
 
-	// ---- 05.3 Umschalter und Optionen ----
+	// ---- Umschalter und Optionen ----
 
 	[Fact]
 	public void RadioButton_schaltet_die_Gruppe_ueber_Container_hinweg_aus()
@@ -127,7 +127,7 @@ public class BasisControlsTests
 		Assert.Equal([true, null, false], stand);
 	}
 
-	// ---- 05.6 Schieberegler ----
+	// ---- Schieberegler ----
 
 	[Fact]
 	public void Slider_rastet_ein_und_folgt_der_Pfeiltaste()
@@ -151,7 +151,7 @@ public class BasisControlsTests
 		Assert.Equal((20d, 20d), (regler.Maximum, regler.Value));
 	}
 
-	// ---- 05.7 Bereichsregler ----
+	// ---- Bereichsregler ----
 
 	[Fact]
 	public void RangeSlider_haelt_den_Abstand_und_meldet_jede_Aenderung()
@@ -166,7 +166,7 @@ public class BasisControlsTests
 		Assert.Equal(1, meldungen);
 	}
 
-	// ---- 05.9 Zahleneingabe ----
+	// ---- Zahleneingabe ----
 
 	[Fact]
 	public void NumberBox_Rechne_rechnet_und_weist_Unsinn_ab()
@@ -219,7 +219,7 @@ public class BasisControlsTests
 		Assert.Equal(Color.FromRgb(255, 128, 0), wahl.Color);
 	}
 
-	// ---- 05.10 DomainUpDown ----
+	// ---- DomainUpDown ----
 
 	[Fact]
 	public void DomainUpDown_springt_mit_Wrap_vom_ersten_zum_letzten()
@@ -235,7 +235,7 @@ public class BasisControlsTests
 		Assert.Equal(0, auswahl.SelectedIndex);
 	}
 
-	// ---- 05.11 Bewertung ----
+	// ---- Bewertung ----
 
 	[Fact]
 	public void RatingBar_halber_Stern_per_Klick_erneuter_Klick_loescht()
@@ -254,7 +254,7 @@ public class BasisControlsTests
 		Assert.Equal(0, sterne.Rating);
 	}
 
-	// ---- 05.12 Behälter, Chips, Abzeichen ----
+	// ---- Behälter, Chips, Abzeichen ----
 
 	[Fact]
 	public void Expander_klappt_mit_Enter_InfoBadge_kappt_PersonPicture_kuerzt()
@@ -288,7 +288,7 @@ public class BasisControlsTests
 		Assert.True(zwei.IsChecked);
 	}
 
-	// ---- 05.13 Farbwahl: die Rechnung darunter ----
+	// ---- Farbwahl: die Rechnung darunter ----
 
 	[Fact]
 	public void HSV_und_RGB_gehen_hin_und_zurueck()

@@ -40,7 +40,7 @@ public class CodeTerminalDiagrammTests
 		_ => 0
 	});
 
-	// ---- 13.1 Bearbeiten ----------------------------------------------------------------------
+	// ---- Bearbeiten ----------------------------------------------------------------------
 
 	[Fact]
 	public void Editor_rueckt_mit_Leerzeichen_ein_kopiert_die_ganze_Zeile_und_verweigert_schreibgeschuetzt()
@@ -91,7 +91,7 @@ public class CodeTerminalDiagrammTests
 		Assert.Equal("axd\nexh\nixl", editor.Text);
 	}
 
-	// ---- 13.2 Hervorhebung ----------------------------------------------------------------------
+	// ---- Hervorhebung ----------------------------------------------------------------------
 
 	[Fact]
 	public void Sprache_folgt_der_Dateiendung()
@@ -166,7 +166,7 @@ public class CodeTerminalDiagrammTests
 		Assert.Contains(t, a => a.Anfang == 12 && a.Art == CodeArt.Zeichenkette);
 	}
 
-	// ---- 13.3 Suchen und Ersetzen ----------------------------------------------------------------
+	// ---- Suchen und Ersetzen ----------------------------------------------------------------
 
 	[Fact]
 	public void ReplaceAll_ersetzt_drei_und_Undo_stellt_alle_wieder_her()
@@ -218,7 +218,7 @@ public class CodeTerminalDiagrammTests
 		Assert.False(editor.IsFindBarOpen);
 	}
 
-	// ---- 13.4 Gehe zu Zeile ----------------------------------------------------------------------
+	// ---- Gehe zu Zeile ----------------------------------------------------------------------
 
 	[Fact]
 	public void GoToLine_setzt_den_Cursor_auf_die_Zeile_und_bringt_sie_ins_Bild()
@@ -248,7 +248,7 @@ public class CodeTerminalDiagrammTests
 		Assert.Equal(49, editor.CaretLine);
 	}
 
-	// ---- 13.5 Falten -------------------------------------------------------------------------------
+	// ---- Falten -------------------------------------------------------------------------------
 
 	[Fact]
 	public void Sql_BEGIN_END_faltet_und_entfaltet()
@@ -277,7 +277,7 @@ public class CodeTerminalDiagrammTests
 		Assert.Contains(new CodeFaltbereich(0, 2), bereiche);
 	}
 
-	// ---- 13.6 Vorschläge und Parameterhilfe -----------------------------------------------------
+	// ---- Vorschläge und Parameterhilfe -----------------------------------------------------
 
 	[Fact]
 	public void Sql_SEL_schlaegt_SELECT_vor_und_COALESCE_zeigt_die_Parameter()
@@ -303,7 +303,7 @@ public class CodeTerminalDiagrammTests
 		Assert.Equal(0, editor.CurrentParameter);
 	}
 
-	// ---- 13.7 Diagnosen ----------------------------------------------------------------------------
+	// ---- Diagnosen ----------------------------------------------------------------------------
 
 	[Fact]
 	public void F8_springt_zur_naechsten_Diagnose()
@@ -323,7 +323,7 @@ public class CodeTerminalDiagrammTests
 		Assert.Empty(editor.GetDiagnosticsAt(0));
 	}
 
-	// ---- 13.8 Kommentieren mit Akkorden -----------------------------------------------------------
+	// ---- Kommentieren mit Akkorden -----------------------------------------------------------
 
 	[Fact]
 	public void Strg_K_Strg_C_setzt_vor_drei_Sql_Zeilen_den_Zeilenkommentar_und_Strg_K_Strg_U_nimmt_es_zurueck()
@@ -339,7 +339,7 @@ public class CodeTerminalDiagrammTests
 		Assert.Equal("SELECT 1\nSELECT 2\nSELECT 3", editor.Text);
 	}
 
-	// ---- 13.9 Terminalansicht ---------------------------------------------------------------------
+	// ---- Terminalansicht ---------------------------------------------------------------------
 
 	[Fact]
 	public void Terminal_sendet_Pfeiltaste_als_Folge_und_kopiert_die_Auswahl()
@@ -392,7 +392,7 @@ public class CodeTerminalDiagrammTests
 		Assert.Equal("\x1b[3~", TerminalView.Tastenfolge(Key.Delete, ModifierKeys.None));
 	}
 
-	// ---- 13.10 Terminalpuffer -----------------------------------------------------------------------
+	// ---- Terminalpuffer -----------------------------------------------------------------------
 
 	[Fact]
 	public void Dreissig_Zeilen_in_24_lassen_sechs_im_Rueckblick_und_der_zweite_Bildschirm_laesst_ihn_stehen()
@@ -443,7 +443,7 @@ public class CodeTerminalDiagrammTests
 	private static string ZeilenText(TerminalZeile zeile)
 		=> string.Concat(zeile.Zellen.Select(z => z.Zeichen == 0 ? " " : char.ConvertFromUtf32(z.Zeichen)));
 
-	// ---- 13.11 Diagrammfläche -----------------------------------------------------------------------
+	// ---- Diagrammfläche -----------------------------------------------------------------------
 
 	private static DiagramNode Knoten(double x, double y)
 		=> new() { X = x, Y = y, Content = new Border { Width = 60, Height = 40, Background = new SolidColorBrush(Color.FromRgb(0xD0, 0xD0, 0xD0)) } };
@@ -521,7 +521,7 @@ public class CodeTerminalDiagrammTests
 		Assert.Empty(punkte);
 	}
 
-	// ---- 13.12 Automatische Anordnung ---------------------------------------------------------------
+	// ---- Automatische Anordnung ---------------------------------------------------------------
 
 	[Fact]
 	public void Layered_legt_A_B_C_in_drei_Schichten_in_Flussrichtung()

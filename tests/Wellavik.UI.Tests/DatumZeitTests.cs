@@ -41,7 +41,7 @@ public class DatumZeitTests
 
 	private static DateTime D(int jahr, int monat, int tag) => new(jahr, monat, tag);
 
-	// ---- 09.1 Calendar ----
+	// ---- Calendar ----
 
 	[Fact]
 	public void Kalender_Klick_waehlt_Umschalt_Pfeil_dehnt_Bild_ab_blaettert_Titel_zeigt_das_Jahr()
@@ -66,7 +66,7 @@ public class DatumZeitTests
 		Assert.Equal(CalendarMode.Year, kalender.DisplayMode);
 	}
 
-	// ---- 09.2 MonthCalendar ----
+	// ---- MonthCalendar ----
 
 	[Fact]
 	public void Monatskalender_kappt_die_Auswahl_bei_MaxSelectionCount_und_hebt_jaehrliche_Tage_fett_hervor()
@@ -86,7 +86,7 @@ public class DatumZeitTests
 		Assert.False(Tag(kalender, 23).IsBolded);
 	}
 
-	// ---- 09.3 DatePicker ----
+	// ---- DatePicker ----
 
 	[Fact]
 	public void Datumsfeld_liest_getippten_Text_meldet_Unlesbares_und_uebernimmt_den_Tag_aus_der_Klappe()
@@ -112,7 +112,7 @@ public class DatumZeitTests
 		Assert.False(feld.IsDropDownOpen);
 	}
 
-	// ---- 09.4 TimePicker ----
+	// ---- TimePicker ----
 
 	[Fact]
 	public void Zeitfeld_nimmt_getippte_Zeit_und_Pfeil_auf_der_Stunde_zaehlt_weiter()
@@ -137,7 +137,7 @@ public class DatumZeitTests
 		Assert.False(feld.IsDropDownOpen);
 	}
 
-	// ---- 09.5 DateTimePicker ----
+	// ---- DateTimePicker ----
 
 	[Fact]
 	public void Datumszeitfeld_dreht_das_Tagessegment_im_Monat_im_Kreis()
@@ -158,7 +158,7 @@ public class DatumZeitTests
 		Assert.Equal("01.01.2025 10:05", feld.Text);
 	}
 
-	// ---- 09.6 Walze ----
+	// ---- Walze ----
 
 	[Fact]
 	public void Walze_folgt_dem_Ziehen_zeilenweise_und_rollt_nach_dem_letzten_zum_ersten()
@@ -183,7 +183,7 @@ public class DatumZeitTests
 		Assert.Equal("00", walze.TextVon(walze.Gewaehlt));
 	}
 
-	// ---- 09.7 Kalenderformat ----
+	// ---- Kalenderformat ----
 
 	[Fact]
 	public void Kalenderformat_schreibt_deutsches_langes_Datum_und_zaehlt_die_ISO_Woche()
@@ -195,7 +195,7 @@ public class DatumZeitTests
 		Assert.Equal("KW", de.WocheKurz);
 	}
 
-	// ---- 09.8 Tageswechsel ----
+	// ---- Tageswechsel ----
 
 	[Fact]
 	public void Heute_rueckt_nach_Mitternacht_im_offenen_Kalender_weiter()

@@ -26,7 +26,7 @@ public class DokumenteChartsTests
 
 	private static Paragraph Absatz(string text) => new(new Run(text));
 
-	// ------------------------------------------------------------------ 12.1 Flussdokument
+	// ------------------------------------------------------------------ Flussdokument
 
 	[Fact]
 	public void Flussdokument_mit_Ueberschrift_Liste_und_Tabelle_wird_gesetzt()
@@ -73,7 +73,7 @@ public class DokumenteChartsTests
 		Assert.Throws<InvalidOperationException>(() => innen.Blocks.Add(aussen));
 	}
 
-	// ------------------------------------------------------------------ 12.2 Lesen: Seiten und Zoom
+	// ------------------------------------------------------------------ Lesen: Seiten und Zoom
 
 	[Fact]
 	public void Seitenansicht_blaettert_durch_die_Seiten()
@@ -165,7 +165,7 @@ public class DokumenteChartsTests
 		Assert.Throws<InvalidOperationException>(() => new PageContent(() => eine).GetPageRoot());
 	}
 
-	// ------------------------------------------------------------------ 12.3 Rich Text bearbeiten
+	// ------------------------------------------------------------------ Rich Text bearbeiten
 
 	[Fact]
 	public void RichTextBox_tippen_fett_rueckgaengig_und_kopieren()
@@ -217,7 +217,7 @@ public class DokumenteChartsTests
 		Assert.Contains(box.Document.Blocks, b => b is List);
 	}
 
-	// ------------------------------------------------------------------ 12.4 Einlesen und Schreiben
+	// ------------------------------------------------------------------ Einlesen und Schreiben
 
 	[Fact]
 	public void Markdown_Rundreise_Ueberschrift_und_Liste_mit_Fett()
@@ -266,7 +266,7 @@ public class DokumenteChartsTests
 		Assert.EndsWith("b", RichTextModell.Aus(DokumentHtml.Lies("<p>a</p><embed src=x.swf><p>b</p>")).GanzerText);
 	}
 
-	// ------------------------------------------------------------------ 12.5 Seiten und Druck
+	// ------------------------------------------------------------------ Seiten und Druck
 
 	[Fact]
 	public void Seitenumbruch_davor_beginnt_eine_neue_Seite_und_keine_Zeile_wird_geteilt()
@@ -307,7 +307,7 @@ public class DokumenteChartsTests
 		Assert.True(k.Host.Druckdienst.Seiten.Count > 1);
 	}
 
-	// ------------------------------------------------------------------ 12.6 Zugänglicher Dokumenttext
+	// ------------------------------------------------------------------ Zugänglicher Dokumenttext
 
 	[Fact]
 	public void Dokumenttext_ist_fuer_Vorleser_lesbar_mit_Fett_an_der_Stelle()
@@ -330,7 +330,7 @@ public class DokumenteChartsTests
 		Assert.True(text.IndexOf("Zweiter Absatz", StringComparison.Ordinal) > text.IndexOf("Erster", StringComparison.Ordinal));
 	}
 
-	// ------------------------------------------------------------------ 12.7/12.8 Tinte
+	// ------------------------------------------------------------------ Tinte
 
 	[Fact]
 	public void Tinte_zeichnen_radieren_und_rueckgaengig()
@@ -386,7 +386,7 @@ public class DokumenteChartsTests
 		Assert.Throws<ArgumentException>(() => new Stroke(new StylusPointCollection()));
 	}
 
-	// ------------------------------------------------------------------ 12.9 Kartesische Diagramme
+	// ------------------------------------------------------------------ Kartesische Diagramme
 
 	[Fact]
 	public void Liniendiagramm_Legende_blendet_aus_Rad_zoomt_Ruecksetzen()
@@ -485,7 +485,7 @@ public class DokumenteChartsTests
 		Assert.Equal(10, log.ActualMaximum);
 	}
 
-	// ------------------------------------------------------------------ 12.10 Kreisdiagramme
+	// ------------------------------------------------------------------ Kreisdiagramme
 
 	[Fact]
 	public void Kreisdiagramm_Anteile_Treffer_und_Tastatur()
@@ -525,7 +525,7 @@ public class DokumenteChartsTests
 		Assert.Throws<InvalidOperationException>(() => new PieChart().Slices.Add(s));
 	}
 
-	// ------------------------------------------------------------------ 12.12 Bewegte Aktualisierung
+	// ------------------------------------------------------------------ Bewegte Aktualisierung
 
 	[Theory]
 	[InlineData(false)]
@@ -555,7 +555,7 @@ public class DokumenteChartsTests
 		}
 	}
 
-	// ------------------------------------------------------------------ 12.11 Zugängliche Diagramme
+	// ------------------------------------------------------------------ Zugängliche Diagramme
 
 	[Fact]
 	public void Diagramme_nennen_Titel_und_Daten_dem_Vorleser()

@@ -32,7 +32,7 @@ public sealed class HostDiensteTests
 	private static bool ZeichnetText(DrawingList bild)
 		=> bild.Befehle.Any(b => b is GlyphenBefehl || b is ZeichnungBefehl z && ZeichnetText(z.Zeichnung));
 
-	// 11.11 -----------------------------------------------------------------------------------------
+	// Dateidialoge ----------------------------------------------------------------------------------
 
 	[Fact]
 	public async Task Dateidialoge_des_Fensters_liefern_die_vorbereitete_Wahl_gefiltert_und_ohne_Antwort_nichts()
@@ -70,7 +70,7 @@ public sealed class HostDiensteTests
 		await Assert.ThrowsAsync<ArgumentException>(() => w.Dateiauswahl!.SpeichereAsync(new DateiSpeichernOptionen { Standardendung = "a/b" }));
 	}
 
-	// 11.12 -----------------------------------------------------------------------------------------
+	// Drucken ---------------------------------------------------------------------------------------
 
 	[Fact]
 	public async Task Drucken_zeichnet_jede_Seite_auf_auch_aus_der_Druckvorschau()
@@ -94,7 +94,7 @@ public sealed class HostDiensteTests
 		Assert.Equal(4, k.Host.Druckdienst.Seiten.Count);
 	}
 
-	// 11.17, 05.2 -----------------------------------------------------------------------------------
+	// Taskleiste und Verweise -----------------------------------------------------------------------
 
 	[Fact]
 	public void Die_Plattform_zeigt_und_entfernt_Taskleistensymbole_und_schreibt_Verweise_nur_auf()
@@ -134,7 +134,7 @@ public sealed class HostDiensteTests
 		}
 	}
 
-	// 05.13 -----------------------------------------------------------------------------------------
+	// Pipette ---------------------------------------------------------------------------------------
 
 	[Fact]
 	public void ColorView_nimmt_mit_dem_Pipettenknopf_die_Farbe_vom_Bildschirm()
@@ -165,7 +165,7 @@ public sealed class HostDiensteTests
 		Assert.Equal(Visibility.Collapsed, farbe.PipettenKnopf!.Visibility);
 	}
 
-	// 04.7 ------------------------------------------------------------------------------------------
+	// Hinausziehen ----------------------------------------------------------------------------------
 
 	[Fact]
 	public void Hinausgezogener_Text_geht_an_den_Host_und_endet_mit_dessen_Wirkung()
@@ -192,7 +192,7 @@ public sealed class HostDiensteTests
 		Assert.Equal(DragDropEffects.Move, zug.Ergebnis);
 	}
 
-	// 04.11 -----------------------------------------------------------------------------------------
+	// Hilfstechnik ----------------------------------------------------------------------------------
 
 	[Fact]
 	public void Die_Hilfstechnik_des_Host_hoert_Ansagen_und_Aenderungen_des_Fensters()
@@ -217,7 +217,7 @@ public sealed class HostDiensteTests
 		Assert.Contains(knopf, k.Host.Automation.Geaenderte);
 	}
 
-	// Eingabezeilen und Berichte des Host (#25) ----------------------------------------------------
+	// Eingabezeilen und Berichte des Host -----------------------------------------------------------
 
 	[Fact]
 	public void Umschalt_Klick_als_Zeile_waehlt_in_der_ListBox_einen_Bereich()

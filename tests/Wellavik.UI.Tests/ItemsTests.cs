@@ -564,7 +564,7 @@ public class ItemsTests
 		Assert.False(w.A1.Haken);
 	}
 
-	// ---- Listen und Reiter durch das Fenster (issue 27) ----
+	// ---- Listen und Reiter durch das Fenster ----
 
 	/// <summary>Die Texte aller <see cref="TextBlock"/>s unter einem Element, in Baumreihenfolge.</summary>
 	private static List<string> Texte(Visual wurzel)

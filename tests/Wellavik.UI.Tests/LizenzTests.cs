@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Wellavik.UI.Tests;
 
-/// <summary>Die Lizenzprüfung (JOBS 14.9). Die Tests signieren mit einem eigenen Schlüsselpaar und geben dessen
+/// <summary>Die Lizenzprüfung. Die Tests signieren mit einem eigenen Schlüsselpaar und geben dessen
 /// öffentliche Hälfte nur über <see cref="WellavikLizenz.Setze"/> weiter.</summary>
 public class LizenzTests
 {

@@ -36,7 +36,7 @@ public class TextControlsTests
 		throw new InvalidOperationException($"Kein Punkt für Zeichen {index}.");
 	}
 
-	// 06.1 ------------------------------------------------------------------------------------------
+	// TextBlock -------------------------------------------------------------------------------------
 
 	[Fact]
 	public void TextBlock_setzt_Inlines_zusammen_bricht_um_und_kuerzt_mit_Auslassung()
@@ -73,7 +73,7 @@ public class TextControlsTests
 		Assert.Throws<InvalidOperationException>(() => span.Inlines.Add(span));
 	}
 
-	// 06.2 ------------------------------------------------------------------------------------------
+	// Hyperlink -------------------------------------------------------------------------------------
 
 	[Fact]
 	public void Hyperlink_oeffnet_https_ueber_den_Verweisoeffner_aber_kein_javascript_und_nicht_behandelt()
@@ -110,7 +110,7 @@ public class TextControlsTests
 		}
 	}
 
-	// 06.3 ------------------------------------------------------------------------------------------
+	// SelectableTextBlock ---------------------------------------------------------------------------
 
 	[Fact]
 	public void SelectableTextBlock_waehlt_ein_Wort_per_Doppelklick_und_kopiert_es()
@@ -132,7 +132,7 @@ public class TextControlsTests
 		Assert.False(block.Copy());
 	}
 
-	// 06.4 ------------------------------------------------------------------------------------------
+	// TextBox ---------------------------------------------------------------------------------------
 
 	[Fact]
 	public void TextBox_nimmt_Tippen_an_und_nimmt_es_zurueck_und_wiederholt_es()
@@ -191,7 +191,7 @@ public class TextControlsTests
 		Assert.False(box.Paste());
 	}
 
-	// 06.5 ------------------------------------------------------------------------------------------
+	// PasswordBox -----------------------------------------------------------------------------------
 
 	[Fact]
 	public void PasswordBox_zeigt_Punkte_haelt_das_Kennwort_und_gibt_es_nicht_an_die_Zwischenablage()
@@ -212,7 +212,7 @@ public class TextControlsTests
 		Assert.Equal("geheim", box.Password);
 	}
 
-	// 06.6 ------------------------------------------------------------------------------------------
+	// MaskedTextBox ---------------------------------------------------------------------------------
 
 	[Fact]
 	public void MaskedTextBox_nimmt_Ziffern_an_und_weist_einen_Buchstaben_mit_Lage_und_Grund_ab()
@@ -232,7 +232,7 @@ public class TextControlsTests
 		Assert.Equal(MaskedTextResultHint.DigitExpected, fehler.RejectionHint);
 	}
 
-	// 06.7 ------------------------------------------------------------------------------------------
+	// AutoCompleteBox -------------------------------------------------------------------------------
 
 	[Fact]
 	public void AutoCompleteBox_schlaegt_nach_Filter_vor_und_uebernimmt_die_Wahl_mit_Enter()
@@ -280,7 +280,7 @@ public class TextControlsTests
 		Assert.False(box.IsDropDownOpen);
 	}
 
-	// 06.8 ------------------------------------------------------------------------------------------
+	// SearchBox -------------------------------------------------------------------------------------
 
 	[Fact]
 	public void SearchBox_meldet_nach_der_Verzoegerung_einmal_sendet_mit_Enter_und_leert_mit_dem_Knopf()
@@ -310,7 +310,7 @@ public class TextControlsTests
 		Assert.Equal(2, geleert);
 	}
 
-	// 06.9 ------------------------------------------------------------------------------------------
+	// LinkLabel -------------------------------------------------------------------------------------
 
 	[Fact]
 	public void LinkLabel_meldet_nur_den_Klick_auf_den_Verweisbereich()
