@@ -4,7 +4,7 @@ using Wellavik.UI.Media;
 namespace Wellavik.UI.Controls;
 
 /// <summary>
-/// Schwebende Aktion — die runde Hauptschaltfläche des Inhalts ([SP2.10]).
+/// Schwebende Aktion — die runde Hauptschaltfläche des Inhalts.
 /// Als Zielfläche dient die angehängte <see cref="ScrollZiel"/>: ihr Rollen
 /// rollt die Schaltfläche ein und wieder aus.
 /// </summary>
@@ -14,7 +14,7 @@ public class FloatingActionButton : Button
     public const int Erhebung = 3;
 
     /// <summary>Die Rollfläche, die die Bewegung treibt — meist eine
-    /// <see cref="ScrollViewer"/> ([SP2.10]); env.</summary>
+    /// <see cref="ScrollViewer"/>; env.</summary>
     private ScrollViewer? _ziel;
     private ContentPresenter? _text;
 
@@ -24,7 +24,7 @@ public class FloatingActionButton : Button
     private static readonly SolidColorBrush Schatten
         = new(Color.FromArgb(42, 0, 0, 0)); // gedeckte abgesetzte Schwärze
 
-    /// <summary>Anzeige: eine Grafik auf der Kreisfläche ([SP2.4]), env.</summary>
+    /// <summary>Anzeige: eine Grafik auf der Kreisfläche, env.</summary>
     public static readonly WellavikProperty<object?> IconProperty =
         WellavikProperty.Register<FloatingActionButton, object?>(nameof(Icon), null);
 
@@ -38,7 +38,7 @@ public class FloatingActionButton : Button
                 Geaendert = (o, _, _) => ((FloatingActionButton)o).Masse(),
             });
 
-    /// <summary>Ausgerollt = <see langword="true"/> ([SP2.10]); die Zielfläche schaltet den Wert beim Rollen.</summary>
+    /// <summary>Ausgerollt = <see langword="true"/>; die Zielfläche schaltet den Wert beim Rollen.</summary>
     public static readonly WellavikProperty<bool> IsExtendedProperty =
         WellavikProperty.Register<FloatingActionButton, bool>(
             nameof(IsExtended),
@@ -53,7 +53,7 @@ public class FloatingActionButton : Button
     }
 
     /// <summary>
-    /// Icon — die Grafik auf der Kreisfläche — vorlagengebundenes env-Merkmal ([SP2.4]).
+    /// Icon — die Grafik auf der Kreisfläche — vorlagengebundenes env-Merkmal.
     /// </summary>
     public object? Icon
     {
@@ -71,7 +71,7 @@ public class FloatingActionButton : Button
     /// <summary>
     /// Eingerollt (<see langword="false"/>) zeigt die schwebende Schaltfläche nur ihr Icon (Kreis),
     /// ausgerollt (<see langword="true"/>) auch den Text (Pille) — mit ihr entscheidet
-    /// <see cref="ZeigtText"/> über die Beschriftung ({1C} env, [SP2.10]).
+    /// <see cref="ZeigtText"/> über die Beschriftung.
     /// </summary>
     public bool IsExtended
     {
@@ -94,8 +94,7 @@ public class FloatingActionButton : Button
     };
 
     /// <summary>
-    /// Die Rollfläche, die die Bewegung treibt — meist eine <see cref="ScrollViewer"/>
-    /// ([SP2.10]); env.
+    /// Die Rollfläche, die die Bewegung treibt — meist eine <see cref="ScrollViewer"/>; env.
     /// </summary>
     public ScrollViewer? ScrollZiel
     {
@@ -114,7 +113,7 @@ public class FloatingActionButton : Button
     /// <summary>Die Standardvorlage der schwebenden Aktion.</summary>
     protected override ControlTemplate StandardVorlage => Standard;
 
-    /// <summary>Inhaltswechsel: der Inhalt hält die Beschriftung, IsExtended entscheidet die Anzeige ({1C}).</summary>
+    /// <summary>Inhaltswechsel: der Inhalt hält die Beschriftung, IsExtended entscheidet die Anzeige.</summary>
     protected override void OnContentChanged(object? neu)
     {
         base.OnContentChanged(neu);
@@ -123,7 +122,7 @@ public class FloatingActionButton : Button
 
     private UIElement Aufbau(VorlagenKontext k)
     {
-        // Grafik links vor dem Text ({1C}) — horizontale Zeile ([SP2.10]).
+        // Grafik links vor dem Text — horizontale Zeile.
         ContentPresenter icon = new() { VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center };
         k.Binde(icon, ContentPresenter.ContentProperty, IconProperty);
         _text = new ContentPresenter { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 4, 0) };

@@ -6,12 +6,11 @@ namespace Wellavik.UI.Controls;
 
 /// <summary>
 /// Anschauung für einen Navigationsverlauf zwischen <see cref="Page"/>-Seiten
-/// mit Rückwärts- und Vorwärts-Verlauf und übergehendem Seitenwechsel
-/// ([SP2.17]).
+/// mit Rückwärts- und Vorwärts-Verlauf und übergehendem Seitenwechsel.
 /// </summary>
 public class Frame : TransitioningContentControl
 {
-    /// <summary>Höchstzahl der Einträge je Verlauf; darüber fällt der älteste Eintrag weg ([§2]).</summary>
+    /// <summary>Höchstzahl der Einträge je Verlauf; darüber fällt der älteste Eintrag weg.</summary>
     public const int MaxVerlauf = 100;
 
     private static readonly WellavikPropertyKey<bool> CanGoBackPropertyKey =
@@ -33,13 +32,13 @@ public class Frame : TransitioningContentControl
 
     static Frame()
     {
-        // Der Seitenwechsel läuft als Übergang mit geteilter Achse ([SP2.14], [SP2.17]).
+        // Der Seitenwechsel läuft als Übergang mit geteilter Achse.
         TransitioningContentControl.UebergangProperty.OverrideMetadata(
             typeof(Frame), UebergangsArt.GeteilteAchse);
         Control.HorizontalContentAlignmentProperty.OverrideMetadata(typeof(Frame), HorizontalAlignment.Stretch);
         Control.VerticalContentAlignmentProperty.OverrideMetadata(typeof(Frame), VerticalAlignment.Stretch);
         // Der Rahmen selbst nimmt keinen Fokus; das Zurück-Ereignis führt
-        // einen Schritt zurück, wenn der Verlauf es erlaubt ([SP2.17]).
+        // einen Schritt zurück, wenn der Verlauf es erlaubt.
         Wellavik.UI.UIElement.FocusableProperty.OverrideMetadata(typeof(Frame), false);
         EventManager.RegisterClassHandler<RoutedEventArgs>(
             typeof(Frame), UIElement.ZurueckEvent, (s, e) =>
@@ -131,7 +130,7 @@ public class Frame : TransitioningContentControl
     }
 
     /// <summary>
-    /// Die aktuelle Seite neu aufziehen — ohne Änderung am Verlauf ([SP2.17]).
+    /// Die aktuelle Seite neu aufziehen — ohne Änderung am Verlauf.
     /// </summary>
     /// <returns><see langword="false"/>, wenn das Verweigern-Vorspiel oder ein Fabrikfehler den Wechsel verhindern.</returns>
     public bool Refresh() => _aktuell != null && Gehe(_aktuell, NavigationMode.Refresh);
@@ -183,7 +182,7 @@ public class Frame : TransitioningContentControl
 
             // Die Versetzung gilt nur erfolgreich gewechselten Seiten.
             // Neue Fahrt versetzt den eben verlassenen Eintrag in den
-            // Rückwärts-Verlauf, der Vorwärts-Verlauf entfällt ([SP2.17]).
+            // Rückwärts-Verlauf, der Vorwärts-Verlauf entfällt.
             PageStackEntry? verlassen = _aktuell;
             object? vorher = Content;
             switch (modus)
@@ -206,8 +205,8 @@ public class Frame : TransitioningContentControl
             }
             _aktuell = ziel;
             // Seitenfabrik ohne Haltung: kein Ablegen — die nächste Fahrt
-            // durch den Eintrag fabriziert die Seite neu (Cache-Sache,
-            // [SP2.17]). Direktinhalt: der Eintrag behält ihn stets.
+            // durch den Eintrag fabriziert die Seite neu (Cache-Sache).
+            // Direktinhalt: der Eintrag behält ihn stets.
             if (ziel.Fabrik != null && (inhalt is not Page p || p.NavigationCacheMode == NavigationCacheMode.Disabled))
             {
                 ziel.Inhalt = null;
@@ -226,8 +225,7 @@ public class Frame : TransitioningContentControl
             {
                 neuePage.Frame = this;
             }
-            // Die Übergangsbewegung mit Richtung — rückwärts läuft sie umgekehrt
-            // ([SP2.14], [SP2.17.B]).
+            // Die Übergangsbewegung mit Richtung — rückwärts läuft sie umgekehrt.
             IsTransitionReversed = modus == NavigationMode.Back;
             Content = inhalt;
             Zustand();
@@ -251,7 +249,7 @@ public class Frame : TransitioningContentControl
             : inhalt;
         verlauf.Add(eintrag);
         // Der Verlauf ist begrenzt: über MaxVerlauf hinaus fällt der
-        // älteste Eintrag stumm weg ([§2], [SP2.17]).
+        // älteste Eintrag stumm weg.
         if (verlauf.Count > MaxVerlauf)
         {
             verlauf.RemoveAt(0);

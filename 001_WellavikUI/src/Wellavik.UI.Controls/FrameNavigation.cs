@@ -1,8 +1,7 @@
 namespace Wellavik.UI.Controls;
 
 /// <summary>
-/// Arbeitsdaten einer Navigation für <see cref="Page"/> und <see cref="Frame"/>
-/// ([SP2.17]).
+/// Arbeitsdaten einer Navigation für <see cref="Page"/> und <see cref="Frame"/>.
 /// </summary>
 public sealed class NavigationEventArgs : EventArgs
 {
@@ -26,7 +25,7 @@ public sealed class NavigationEventArgs : EventArgs
 
 /// <summary>
 /// Arbeitsdaten vor dem Seitenwechsel — wer den Wechsel verweigern will,
-/// setzt <see cref="Cancel"/> auf <see langword="true"/> ([SP2.17]).
+/// setzt <see cref="Cancel"/> auf <see langword="true"/>.
 /// </summary>
 public sealed class NavigatingCancelEventArgs : EventArgs
 {
@@ -50,7 +49,7 @@ public sealed class NavigatingCancelEventArgs : EventArgs
 /// <summary>
 /// Arbeitsdaten bei einem Navigationsausfall — wird <see cref="Handled"/>
 /// nicht gesetzt und meldet die Anwendung die Ausnahme nicht, wirft der
-/// <see cref="Frame"/> sie weiter ([SP2.17]).
+/// <see cref="Frame"/> sie weiter.
 /// </summary>
 public sealed class NavigationFailedEventArgs : EventArgs
 {
@@ -72,7 +71,7 @@ public sealed class NavigationFailedEventArgs : EventArgs
 
 /// <summary>
 /// Ein Eintrag im Navigationsverlauf: Seitenfabrik, Parameter und
-/// festgehaltener Inhalt ([SP2.17]).
+/// festgehaltener Inhalt.
 /// </summary>
 public sealed class PageStackEntry
 {
@@ -99,7 +98,7 @@ public sealed class PageStackEntry
 
 /// <summary>
 /// Die Seite eines <see cref="Frame"/>: erhält Parameter und Lebensdauer-Aufrufe
-/// und wird vom Seitenstapel gehalten ([SP2.17]).
+/// und wird vom Seitenstapel gehalten.
 /// </summary>
 public class Page : UserControl
 {
@@ -114,7 +113,7 @@ public class Page : UserControl
             nameof(NavigationCacheMode),
             new PropertyMetadata<NavigationCacheMode>(NavigationCacheMode.Disabled) { Validierung = m => m is >= NavigationCacheMode.Disabled and <= NavigationCacheMode.Enabled });
 
-    /// <summary>Neue Seite mit der Automatisierungsrolle Gruppe ([SP2.9]).</summary>
+    /// <summary>Neue Seite mit der Automatisierungsrolle Gruppe.</summary>
     public Page()
     {
         Automation.Rolle = Wellavik.UI.Automation.AutomationRolle.Gruppe;

@@ -3,7 +3,7 @@ using Wellavik.UI.Eingabe;
 
 namespace Wellavik.UI.Controls;
 
-/// <summary>Das Systemmenü des Fensters (SPEC §13.68).</summary>
+/// <summary>Das Systemmenü des Fensters.</summary>
 public partial class Window {
 
     private System.Collections.ObjectModel.ObservableCollection<object>? _systemEintraege;
@@ -19,7 +19,7 @@ public partial class Window {
         _systemEintraege ??= [];
 
     /// <summary>
-    /// Meldet die Taste für das Systemmenü an (SPEC §13.68).
+    /// Meldet die Taste für das Systemmenü an.
     /// </summary>
     private static void RegistriereSystemmenue() {
         EventManager.RegisterClassHandler(typeof(Window), KeyDownEvent,

@@ -84,7 +84,7 @@ public partial class Window : ContentControl {
     private IFensterVerbindung? _verbindung;
     private bool _geschlossen;
     private bool _schliesst;
-    // Schreibt der Host (Übernahme), klingelt das Fenster nicht zurück (SPEC §9.4, Schluss 5).
+    // Schreibt der Host (Übernahme), klingelt das Fenster nicht zurück.
     private bool _vomHost;
 
     // Besitzer, besessene Fenster und der laufende Dialog.
@@ -121,52 +121,50 @@ public partial class Window : ContentControl {
         set => SetValue(WindowStateProperty, value);
     }
 
-    /// <summary>Ob das Fenster den Eingabefokus der Anwendung hat — meldet der Host (SPEC §12.4).</summary>
+    /// <summary>Ob das Fenster den Eingabefokus der Anwendung hat — meldet der Host.</summary>
     public bool IsActive => GetValue(IsActiveProperty);
 
     /// <inheritdoc/>
     protected override ControlTemplate? StandardVorlage => Standard;
 
-    /// <summary>Ob das Fenster gezeigt wird — ob es am Host steht (SPEC §12.1).</summary>
+    /// <summary>Ob das Fenster gezeigt wird — ob es am Host steht.</summary>
     public bool IstOffen => _verbindung is not null;
 
     /// <summary>Der Host, in dem das Fenster gezeigt wird, oder <c>null</c>, solange es nicht offen ist.</summary>
     public IFensterHost? Host => _host;
 
-    /// <summary>Die Verbindung des Fensters mit dem Host, solange es gezeigt wird, sonst <c>null</c>
-    /// (SPEC §12.5).</summary>
+    /// <summary>Die Verbindung des Fensters mit dem Host, solange es gezeigt wird, sonst <c>null</c>.</summary>
     public IFensterVerbindung? Verbindung => _verbindung;
 
     /// <summary>Der Dateidialog aus der Eingabeverwaltung des Fensters, solange es offen ist,
-    /// sonst <c>null</c> (SPEC §13.6).</summary>
+    /// sonst <c>null</c>.</summary>
     public IDateiauswahl? Dateiauswahl =>
         _verbindung is null ? null : EingabeVerwaltung.Von(this)?.Dateiauswahl;
 
     /// <summary>Der Druckdienst aus der Eingabeverwaltung des Fensters, solange es offen ist,
-    /// sonst <c>null</c> (SPEC §5.9).</summary>
+    /// sonst <c>null</c>.</summary>
     public IDruckdienst? Druckdienst =>
         _verbindung is null ? null : EingabeVerwaltung.Von(this)?.Druckdienst;
 
-    /// <summary>Die Benachrichtigungen des Fensters, solange es offen ist, sonst <c>null</c>
-    /// (SPEC §13.18).</summary>
+    /// <summary>Die Benachrichtigungen des Fensters, solange es offen ist, sonst <c>null</c>.</summary>
     public Benachrichtigungen? Benachrichtigungen =>
         _verbindung is null ? null : Controls.Benachrichtigungen.Von(this);
 
     /// <summary>Die Pipette aus der Eingabeverwaltung des Fensters, solange es offen ist,
-    /// sonst <c>null</c> (SPEC §5.8).</summary>
+    /// sonst <c>null</c>.</summary>
     public IPipette? Pipette =>
         _verbindung is null ? null : EingabeVerwaltung.Von(this)?.Pipette;
 
     /// <summary>Nach der Bitte, das Fenster zu schließen, und vor dem Ereignis
-    /// <see cref="Closed"/> (SPEC §2.2). Setzt ein Handler <see cref="CancelEventArgs.Cancel"/>,
+    /// <see cref="Closed"/>. Setzt ein Handler <see cref="CancelEventArgs.Cancel"/>,
     /// bleibt das Fenster offen.</summary>
     public event EventHandler<CancelEventArgs>? Closing;
 
-    /// <summary>Nachdem das Fenster geschlossen ist (SPEC §2.2), einmal für alle Zeiten.</summary>
+    /// <summary>Nachdem das Fenster geschlossen ist, einmal für alle Zeiten.</summary>
     public event EventHandler? Closed;
 
     /// <summary>
-    /// Zeigt das Fenster am Host. Ist das Fenster schon offen, wird es aktiviert (§9.4, Schluss 8);
+    /// Zeigt das Fenster am Host. Ist das Fenster schon offen, wird es aktiviert;
     /// ein geschlossenes Fenster lässt sich nicht wieder zeigen.
     /// </summary>
     public void Show(IFensterHost host) {
@@ -212,7 +210,7 @@ public partial class Window : ContentControl {
     }
 
     /// <summary>
-    /// Zeigt das Fenster an dem Host, den sein Owner sieht (SPEC §9.4, Schluss 6) —
+    /// Zeigt das Fenster an dem Host, den sein Owner sieht —
     /// ohne Owner misslingt der Aufruf, weil der Host ungenannt bleibt.
     /// </summary>
     public void Show() {
@@ -224,7 +222,7 @@ public partial class Window : ContentControl {
         Show(host);
     }
 
-    /// <summary>Bringt das Fenster nach vorn und setzt den Fokus hinein — über den Host (SPEC §9.5).</summary>
+    /// <summary>Bringt das Fenster nach vorn und setzt den Fokus hinein — über den Host.</summary>
     public void Activate() {
         PruefeZugriff();
         _verbindung?.Aktiviere();
@@ -232,7 +230,7 @@ public partial class Window : ContentControl {
 
     /// <summary>
     /// Bittet das Fenster zu schließen; <see cref="Closing"/> und die offenen besessenen Fenster
-    /// können es abbrechen (SPEC §9.4).
+    /// können es abbrechen.
     /// </summary>
     /// <returns><c>true</c>, wenn das Fenster geschlossen wird; <c>false</c>,
     /// wenn das Schließen abgebrochen wurde oder schon eine Bitte läuft.</returns>
@@ -268,8 +266,8 @@ public partial class Window : ContentControl {
     }
 
     /// <summary>
-    /// Fragt <see cref="Closing"/> und die offenen besessenen Fenster um Freigabe (SPEC §12.4).
-    /// Eine Ausnahme im Handler wird gemeldet und bricht das Schließen ab (SPEC §9.2).
+    /// Fragt <see cref="Closing"/> und die offenen besessenen Fenster um Freigabe.
+    /// Eine Ausnahme im Handler wird gemeldet und bricht das Schließen ab.
     /// </summary>
     private bool FrageSchliessen() {
         CancelEventArgs e = new();
@@ -299,7 +297,7 @@ public partial class Window : ContentControl {
 
     /// <summary>
     /// Das Schließen des Hosts am Kreuz: das Fenster fragt <see cref="Closing"/>. Bricht es ab,
-    /// bleibt das Fenster offen (SPEC §2.2).
+    /// bleibt das Fenster offen.
     /// </summary>
     private void VomHostSchliessen(CancelEventArgs e) {
         // Läuft schon eine Bitte, bleibt das Fenster offen.
@@ -311,14 +309,14 @@ public partial class Window : ContentControl {
     }
 
     /// <summary>
-    /// Der Host hat das Fenster geschlossen: die Verbindung erlischt (SPEC §9.4).
+    /// Der Host hat das Fenster geschlossen: die Verbindung erlischt.
     /// </summary>
     private void VomHostGeschlossen() {
         Beende();
     }
 
     /// <summary>
-    /// Erlischt die Verbindung (SPEC §9.4): trennt, schließt die besessenen Fenster, meldet
+    /// Erlischt die Verbindung: trennt, schließt die besessenen Fenster, meldet
     /// <see cref="Closed"/> und beendet einen laufenden Dialog, einmal für alle Wege.
     /// </summary>
     private void Beende() {
@@ -347,7 +345,7 @@ public partial class Window : ContentControl {
                 OnClosed(EventArgs.Empty);
             }
             catch (Exception ex) when (Anwendung.MeldeAusnahme(ex)) {
-                // Meldung gemacht, weitergelaufen (SPEC §9.2).
+                // Meldung gemacht, weitergelaufen.
             }
             finally {
                 BeendeDialog();
@@ -356,8 +354,7 @@ public partial class Window : ContentControl {
     }
 
     /// <summary>
-    /// Gibt den Titel an die Automation und, falls das Fenster offen ist, an den Host weiter
-    /// (SPEC §9.5, Schluss 11).
+    /// Gibt den Titel an die Automation und, falls das Fenster offen ist, an den Host weiter.
     /// </summary>
     private void TitelGeaendert(string titel) {
         Automation.Name = titel;
@@ -365,7 +362,7 @@ public partial class Window : ContentControl {
     }
 
     /// <summary>
-    /// Gibt den Zustand an den Host weiter, außer bei der Übernahme vom Host (SPEC §9.5, Schluss 12).
+    /// Gibt den Zustand an den Host weiter, außer bei der Übernahme vom Host.
     /// </summary>
     private void ZustandGesetzt(WindowState zustand) {
         if (!_vomHost) {
@@ -382,7 +379,7 @@ public partial class Window : ContentControl {
         double.IsNaN(Height) ? StandardGroesse.Height : Height);
 
     /// <summary>
-    /// Gibt die Größe an den Host weiter, außer bei der Übernahme vom Host (SPEC §9.5, Schluss 11).
+    /// Gibt die Größe an den Host weiter, außer bei der Übernahme vom Host.
     /// </summary>
     private void GroesseGesetzt() {
         if (!_vomHost) {
@@ -391,7 +388,7 @@ public partial class Window : ContentControl {
     }
 
     /// <summary>
-    /// Der Host hat die Größe gesetzt — das Fenster übernimmt sie als Breite und Höhe (SPEC §12.1a).
+    /// Der Host hat die Größe gesetzt — das Fenster übernimmt sie als Breite und Höhe.
     /// </summary>
     private void VomHostGroesse(Size groesse) {
         VomHost(() => {
@@ -400,18 +397,18 @@ public partial class Window : ContentControl {
         });
     }
 
-    /// <summary>Der Host hat den Zustand geändert — das Fenster übernimmt ihn (SPEC §9.4).</summary>
+    /// <summary>Der Host hat den Zustand geändert — das Fenster übernimmt ihn.</summary>
     private void VomHostZustand(WindowState zustand) {
         VomHost(() => WindowState = zustand);
     }
 
-    /// <summary>Der Host meldet, ob das Fenster aktiv ist (SPEC §12.4).</summary>
+    /// <summary>Der Host meldet, ob das Fenster aktiv ist.</summary>
     private void VomHostAktiv(bool aktiv) {
         SetValue(IsActivePropertyKey, aktiv);
     }
 
     /// <summary>
-    /// Übernahme vom Host — ohne die Werte an den Host zurückzugeben (SPEC §9.5).
+    /// Übernahme vom Host — ohne die Werte an den Host zurückzugeben.
     /// </summary>
     private void VomHost(Action uebernimm) {
         bool fruher = _vomHost;
@@ -425,7 +422,7 @@ public partial class Window : ContentControl {
     }
 
     /// <summary>
-    /// Der Besitzer des Fensters (SPEC §12.4). Die Besitzerkette darf keinen Kreis bilden;
+    /// Der Besitzer des Fensters. Die Besitzerkette darf keinen Kreis bilden;
     /// während eines Dialogs bleibt der Besitzer unverändert.
     /// </summary>
     public Window? Owner {
@@ -462,7 +459,7 @@ public partial class Window : ContentControl {
     }
 
     /// <summary>
-    /// Die Fenster, die diesem gehören (SPEC §12.4).
+    /// Die Fenster, die diesem gehören.
     /// </summary>
     public IReadOnlyList<Window> OwnedWindows => _besessene is { Count: > 0 } b
         ? new System.Collections.ObjectModel.ReadOnlyCollection<Window>(b.ToArray())
@@ -473,12 +470,12 @@ public partial class Window : ContentControl {
 
     internal bool IstMeldung { get; set; }
 
-    /// <summary>Ob das Fenster als Dialog gezeigt wird (SPEC §2.6) — offen mit <see cref="ZeigeDialogAsync(IFensterHost)"/>, erlöscht mit dem Schließen.</summary>
+    /// <summary>Ob das Fenster als Dialog gezeigt wird — offen mit <see cref="ZeigeDialogAsync(IFensterHost)"/>, erlöscht mit dem Schließen.</summary>
     public bool IstDialog => _dialog is not null;
 
     /// <summary>
     /// Das Ergebnis des Dialogs. Ein gesetzter Wert schließt das Fenster; bricht das Schließen ab,
-    /// wird das Ergebnis wieder <c>null</c> (SPEC §2.6).
+    /// wird das Ergebnis wieder <c>null</c>.
     /// </summary>
     public bool? DialogResult {
         get => _dialogErgebnis;
@@ -496,7 +493,7 @@ public partial class Window : ContentControl {
     }
 
     /// <summary>
-    /// Zeigt das Fenster als Dialog an dem Host, den sein Owner sieht (SPEC §2.6) —
+    /// Zeigt das Fenster als Dialog an dem Host, den sein Owner sieht —
     /// ohne Owner misslingt der Aufruf, weil der Host ungenannt bleibt.
     /// </summary>
     public Task<bool?> ZeigeDialogAsync() {
@@ -509,8 +506,8 @@ public partial class Window : ContentControl {
     }
 
     /// <summary>
-    /// Zeigt das Fenster als Dialog: sein <see cref="Owner"/> bleibt gesperrt, bis das Fenster schließt
-    /// (SPEC §9.4). Liefert <see cref="DialogResult"/>; ohne gesetztes Ergebnis <c>false</c>.
+    /// Zeigt das Fenster als Dialog: sein <see cref="Owner"/> bleibt gesperrt, bis das Fenster schließt.
+    /// Liefert <see cref="DialogResult"/>; ohne gesetztes Ergebnis <c>false</c>.
     /// </summary>
     public Task<bool?> ZeigeDialogAsync(IFensterHost host) {
         ArgumentNullException.ThrowIfNull(host);
@@ -535,7 +532,7 @@ public partial class Window : ContentControl {
     }
 
     /// <summary>
-    /// Fragt jedes offene besessene Fenster um Freigabe (SPEC §12.4): gibt eines nicht frei,
+    /// Fragt jedes offene besessene Fenster um Freigabe: gibt eines nicht frei,
     /// bricht das Schließen ab.
     /// </summary>
     private bool BesesseneBrechenAb() {
@@ -551,8 +548,8 @@ public partial class Window : ContentControl {
     }
 
     /// <summary>
-    /// Schließt beim Schließen auch die besessenen Fenster (SPEC §12.4). Scheitert eines, laufen die
-    /// übrigen weiter; die erste nicht gemeldete Ausnahme wird danach geworfen (SPEC §13.65).
+    /// Schließt beim Schließen auch die besessenen Fenster. Scheitert eines, laufen die
+    /// übrigen weiter; die erste nicht gemeldete Ausnahme wird danach geworfen.
     /// </summary>
     private void BeendeBesessene() {
         if (_besessene is not { Count: > 0 } besessene) {
@@ -617,7 +614,7 @@ public partial class Window : ContentControl {
     }
 
     /// <summary>
-    /// Linke Kante des Fensters auf dem Hostbildschirm in DIP (SPEC §12.3) — <c>NaN</c>, bis der
+    /// Linke Kante des Fensters auf dem Hostbildschirm in DIP — <c>NaN</c>, bis der
     /// Anwender oder der Host eine Lage liefert.
     /// </summary>
     public double Left {
@@ -625,30 +622,30 @@ public partial class Window : ContentControl {
         set => SetValue(LeftProperty, value);
     }
 
-    /// <summary>Oberkante des Fensters auf dem Hostbildschirm in DIP (SPEC §12.3).</summary>
+    /// <summary>Oberkante des Fensters auf dem Hostbildschirm in DIP.</summary>
     public double Top {
         get => GetValue(TopProperty);
         set => SetValue(TopProperty, value);
     }
 
-    /// <summary>Ob das Fenster eine Aufgabenleiste-Zeile des Betriebssystems haben soll (SPEC §12.3).</summary>
+    /// <summary>Ob das Fenster eine Aufgabenleiste-Zeile des Betriebssystems haben soll.</summary>
     public bool ShowInTaskbar {
         get => GetValue(ShowInTaskbarProperty);
         set => SetValue(ShowInTaskbarProperty, value);
     }
 
-    /// <summary>Wenn der Host eine geänderte Lage meldet (SPEC §13.42).</summary>
+    /// <summary>Wenn der Host eine geänderte Lage meldet.</summary>
     public event EventHandler? LocationChanged;
 
     /// <summary>Ob das Fenster eine Lage auf dem Hostbildschirm hat: <see cref="Left"/> und <see cref="Top"/> sind gesetzt.</summary>
     internal bool HatLage => !double.IsNaN(Left) && !double.IsNaN(Top);
 
-    /// <summary>Gültig sind <c>NaN</c> und endliche Werte bis <c>±1.000.000</c> DIP (SPEC §12.3).</summary>
+    /// <summary>Gültig sind <c>NaN</c> und endliche Werte bis <c>±1.000.000</c> DIP.</summary>
     private static bool GueltigeLage(double wert) =>
         double.IsNaN(wert) || (double.IsFinite(wert) && Math.Abs(wert) <= MaxLage);
 
     /// <summary>Gibt die gesetzte Lage an den Host weiter, falls das Fenster offen ist, außer bei der
-    /// Übernahme vom Host (SPEC §9.5, Schluss 11; §12.2).</summary>
+    /// Übernahme vom Host.</summary>
     private void LageGesetzt() {
         if (_vomHost) {
             return;
@@ -659,7 +656,7 @@ public partial class Window : ContentControl {
     }
 
     /// <summary>Gibt eine gesetzte Lage <c>Left</c>/<c>Top</c> vor dem Zeigen an den Host, damit das
-    /// Fenster gleich dort erscheint. Ohne festgelegte Lage (NaN) wählt der Host sie (SPEC §12.3).</summary>
+    /// Fenster gleich dort erscheint. Ohne festgelegte Lage (NaN) wählt der Host sie.</summary>
     private void LageVorDemZeigen(IFensterVerbindung verbindung) {
         if (!double.IsNaN(Left) && !double.IsNaN(Top)) {
             verbindung.SetzeLage(new Point(Left, Top));
@@ -692,7 +689,7 @@ public partial class Window : ContentControl {
             static (object s, RoutedEventArgs _) => ((Window)s).KeinStandardWirksam());
     }
 
-    /// <summary>Das nächste Fenster in der Ahnenkette des Elements, oder <c>null</c> (SPEC §12.1).</summary>
+    /// <summary>Das nächste Fenster in der Ahnenkette des Elements, oder <c>null</c>.</summary>
     internal static Window? FensterVon(Visual element) {
         int tiefe = 0;
         for (Visual? v = element; v is not null && tiefe < MaxBaumTiefe; v = v.VisualParent, tiefe++) {
@@ -704,8 +701,7 @@ public partial class Window : ContentControl {
     }
 
     /// <summary>
-    /// Enter bzw. Escape ohne Modifikatoren klickt den Standard- bzw. Abbruchknopf des Fensters
-    /// (SPEC §12.1).
+    /// Enter bzw. Escape ohne Modifikatoren klickt den Standard- bzw. Abbruchknopf des Fensters.
     /// </summary>
     internal bool StandardTaste(KeyEventArgs e) {
         if (e.Handled || e.Modifikatoren != ModifierKeys.None || e.Key is not (Key.Enter or Key.Escape)) {
@@ -730,7 +726,7 @@ public partial class Window : ContentControl {
     }
 
     /// <summary>
-    /// Bestimmt den wirksamen Standardknopf (SPEC §12.1): er wirkt, wenn er selbst den Fokus hat
+    /// Bestimmt den wirksamen Standardknopf: er wirkt, wenn er selbst den Fokus hat
     /// oder das fokussierte Element Enter nicht selbst verarbeitet.
     /// </summary>
     internal void AktualisiereStandard() {
@@ -775,7 +771,7 @@ public partial class Window : ContentControl {
 
     /// <summary>
     /// Markiert im Baum den wirksamen Standardknopf und nimmt allen anderen Standardknöpfen die
-    /// Markierung (SPEC §12.1).
+    /// Markierung.
     /// </summary>
     private static void SetzeWirksam(Visual v, Button? standard, bool frei, ref int rest, int tiefe) {
         if (v is Button knopf && (knopf.IsDefaulted || knopf.IsDefault)) {

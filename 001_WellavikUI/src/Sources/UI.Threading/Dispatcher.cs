@@ -5,7 +5,7 @@ using Reaktiv = Wellavik.UI.Reaktiv;
 
 namespace Wellavik.UI.Threading;
 
-/// <summary>Abarbeitungsschleife, die auf einen Aufwecker wartet statt Bildern nachzujagen (§6.2).</summary>
+/// <summary>Abarbeitungsschleife, die auf einen Aufwecker wartet statt Bildern nachzujagen.</summary>
 /// <remarks>
 /// Ein Dispatcher gehört dem Thread, auf dem er entsteht, und nur diesem: beantragen darf ihn
 /// jeder Thread, abarbeiten und auflösen dagegen niemand sonst.
@@ -16,7 +16,7 @@ namespace Wellavik.UI.Threading;
 /// </remarks>
 public sealed class Dispatcher : IDisposable
 {
-    /// <summary>Obergrenze der eingereihten Arbeiten über alle Vorränge (§6.1.3), in diesem Aufbau beliebig festegelegt.</summary>
+    /// <summary>Obergrenze der eingereihten Arbeiten über alle Vorränge, in diesem Aufbau beliebig festegelegt.</summary>
     public const int MaxEingereiht = 1_048_576;
 
     /// <summary>Anzahl der Vorränge.</summary>
@@ -74,13 +74,13 @@ public sealed class Dispatcher : IDisposable
     /// <remarks>0 oder 1; gestellt wird unter der Sperre, gerufen danach.</remarks>
     private int _hakenAusstehend;
 
-    /// <summary>Die Arbeitsgrenze des Dispatchers (§6.1.3).</summary>
+    /// <summary>Die Arbeitsgrenze des Dispatchers.</summary>
     private readonly int _deckel;
 
-    /// <summary>Die Grenze der gleichzeitig laufenden Zeitgeber (§6.1.4): der nächste Start wird außerhalb von ihr abgewiesen.</summary>
+    /// <summary>Die Grenze der gleichzeitig laufenden Zeitgeber: der nächste Start wird außerhalb von ihr abgewiesen.</summary>
     public const int MaxZeitgeber = 100_000;
 
-    /// <summary>Die Grenze der gleichzeitig laufenden Zeitgeber (§6.1.4), lebendig an einem Dispatcher.</summary>
+    /// <summary>Die Grenze der gleichzeitig laufenden Zeitgeber, lebendig an einem Dispatcher.</summary>
     private readonly int _zeitgeberDeckel;
 
     private int _heapAnzahl;
