@@ -13,7 +13,7 @@ namespace Wellavik.UI.Controls;
 /// </summary>
 public class Ribbon : Control
 {
-    /// <summary>Der gewählte Reiter ist bindbar (s031).</summary>
+    /// <summary>Der gewählte Reiter ist bindbar.</summary>
     public static readonly WellavikProperty<int> SelectedIndexProperty = WellavikProperty.Register<Ribbon, int>(nameof(SelectedIndex), new PropertyMetadata<int>(0)
     {
         Begrenzung = (o, t) => Math.Clamp(t, 0, Math.Max(0, ((Ribbon)o).Tabs.Count - 1)),
@@ -27,13 +27,13 @@ public class Ribbon : Control
             (s, e) => ((Ribbon)s).Taste(e));
     }
 
-    /// <summary>Ist die Gruppenleiste eingeklappt, bleibt nur die Kopfzeile (s032).</summary>
+    /// <summary>Ist die Gruppenleiste eingeklappt, bleibt nur die Kopfzeile.</summary>
     public static readonly WellavikProperty<bool> IsMinimizedProperty = WellavikProperty.Register<Ribbon, bool>(nameof(IsMinimized), new PropertyMetadata<bool>(false)
     {
         Geaendert = (o, _, _) => ((Ribbon)o).ReiterGeaendert()
     });
 
-    /// <summary>Die Darstellungsdichte der Gruppen (s042).</summary>
+    /// <summary>Die Darstellungsdichte der Gruppen.</summary>
     public static readonly WellavikProperty<RibbonDarstellung> DarstellungProperty = WellavikProperty.Register<Ribbon, RibbonDarstellung>(nameof(Darstellung), new PropertyMetadata<RibbonDarstellung>(RibbonDarstellung.Klassisch)
     {
         Geaendert = (o, _, _) => ((Ribbon)o).ReiterGeaendert()
@@ -46,7 +46,7 @@ public class Ribbon : Control
     private Wellavik.UI.Layout.StackPanel? _koepfe;
     private Gruppenleiste? _gruppen;
 
-    /// <summary>Die zeichnet sich <b>über</b> dem Inhalt — nach den Gruppen, vor der Klappe des Menüs (s071).</summary>
+    /// <summary>Die zeichnet sich <b>über</b> dem Inhalt — nach den Gruppen, vor der Klappe des Menüs.</summary>
     private sealed class KeyTipEbene : FrameworkElement
     {
         private readonly Ribbon _ribbon;
@@ -79,7 +79,7 @@ public class Ribbon : Control
     /// </summary>
     private sealed class Gruppenleiste : Panel
     {
-        /// <summary>Die Breite, die die Gruppen zuletzt wirklich brauchten (s049, Paragraf 4).</summary>
+        /// <summary>Die Breite, die die Gruppen zuletzt wirklich brauchten.</summary>
         public double Belegt { get; private set; }
 
         protected override Wellavik.UI.Media.Size MeasureOverride(Wellavik.UI.Media.Size verfuegbar)
@@ -138,7 +138,7 @@ public class Ribbon : Control
         }
     }
 
-    /// <summary>Die Reiter (IMG-1, s062). Reihenfolge = Reihenfolge der Kopfzeile.</summary>
+    /// <summary>Die Reiter. Reihenfolge = Reihenfolge der Kopfzeile.</summary>
     public Ribbon()
     {
         Automation.Rolle = AutomationRolle.Registerliste;
@@ -149,7 +149,7 @@ public class Ribbon : Control
     public int SelectedIndex { get => GetValue(SelectedIndexProperty); set => SetValue(SelectedIndexProperty, value); }
     public RibbonTab? SelectedTab => SelectedIndex >= 0 && SelectedIndex < Tabs.Count ? Tabs[SelectedIndex] : null;
 
-    /// <summary>Die Zeile des Reiters im Wurzelraum — «die Spur nachziehen» (s059 Paragraf 9.2).</summary>
+    /// <summary>Die Zeile des Reiters im Wurzelraum — «die Spur nachziehen».</summary>
     public Wellavik.UI.Media.Rect Kopf(int index)
     {
         if (!_kopfVon.TryGetValue(index, out ToggleButton? knopf) || !LokalZuWurzel.TryInvert(out Wellavik.UI.Media.Matrix umkehr)) return Wellavik.UI.Media.Rect.Empty;
@@ -176,7 +176,7 @@ public class Ribbon : Control
         raster.Children.Add(_gruppen);
         raster.Children.Add(_keyTipEbene);
 
-        // Die Klappe des Anwendungsmenüs (s059 Paragraf 5): schließt sie sich, gilt das Menü als zu.
+        // Die Klappe des Anwendungsmenüs: schließt sie sich, gilt das Menü als zu.
         _menueKlappe = new Popup { Placement = PlacementMode.Bottom, StaysOpen = false };
         _menueKlappe.Closed += (_, _) => { if (_menue is not null) _menue.IsOpen = false; };
         raster.Children.Add(_menueKlappe);
@@ -192,7 +192,7 @@ public class Ribbon : Control
     internal void ReiterGeaendert()
     {
         if (_koepfe is null || _gruppen is null) return;
-        // Nur ein sichtbarer Reiter kann zeigen — sonst wählen die Gruppen ins Leere (s067).
+        // Nur ein sichtbarer Reiter kann zeigen — sonst wählen die Gruppen ins Leere.
         if (SelectedTab is { IsVisible: false } versteckt)
         {
             RibbonTab? erster = Tabs.FirstOrDefault(t => t.IsVisible);
@@ -204,7 +204,7 @@ public class Ribbon : Control
         BaueKopfzeile(_koepfe);
 
         // Die Gruppenleiste hält die Gruppen aller Reiter als Kinder: nur die des gewählten Reiters
-        // sind sichtbar und werden ausgelegt (s042 Paragrafen 6–7).
+        // sind sichtbar und werden ausgelegt.
         bool vereinfacht = Darstellung == RibbonDarstellung.Vereinfacht;
         _gruppen.Height = vereinfacht ? 36 : 88;
         _gruppen.Visibility = IsMinimized ? Visibility.Collapsed : Visibility.Visible;
@@ -217,7 +217,7 @@ public class Ribbon : Control
         foreach (RibbonGroup g in alle)
             if (!_gruppen.Children.Contains(g))
             {
-                // Aus dem bisherigen Elternteil lösen (s031).
+                // Aus dem bisherigen Elternteil lösen.
                 if (g.VisualParent is Wellavik.UI.Layout.Panel alterReiter) alterReiter.Children.Remove(g);
                 _gruppen.Children.Add(g);
             }
@@ -229,7 +229,7 @@ public class Ribbon : Control
         _gruppen.InvalidateMeasure();
     }
 
-    /// <summary>Der Schnellzugriff (IMG-1, s062): Schalter links neben den Reitern.</summary>
+    /// <summary>Der Schnellzugriff: Schalter links neben den Reitern.</summary>
     public RibbonQuickAccessCollection QuickAccessItems => _schnellzugriff ??= new RibbonQuickAccessCollection(this);
     private RibbonQuickAccessCollection? _schnellzugriff;
     public RibbonApplicationMenu? ApplicationMenu { get => _menue; set { if (ReferenceEquals(_menue, value)) return; if (value?.Besitzer is not null) throw new InvalidOperationException("Das Menü gehört schon zu einem Ribbon."); if (_menue is not null) _menue.Besitzer = null; _menue = value; if (value is not null) value.Besitzer = this; KopfzeileNeu(); } }
@@ -248,10 +248,10 @@ public class Ribbon : Control
     private Popup? _menueKlappe;
     private KeyTipEbene? _keyTipEbene;
 
-    /// <summary>Sind KeyTips angezeigt (s071)?</summary>
+    /// <summary>Sind KeyTips angezeigt?</summary>
     public bool KeyTipsAktiv => _keyTipStufe >= 0;
 
-    /// <summary>Die angezeigten KeyTips, in der Reihenfolge ihrer Aufnahme (s071).</summary>
+    /// <summary>Die angezeigten KeyTips, in der Reihenfolge ihrer Aufnahme.</summary>
     public IEnumerable<string> SichtbareKeyTips => _keyTips.Select(k => k.Tip);
 
     internal void KopfzeileNeu() => ReiterGeaendert();
@@ -311,7 +311,7 @@ public class Ribbon : Control
                 kopf.Background = new SolidColorBrush(Wellavik.UI.Media.Color.FromArgb(64, 242, 142, 43));
             kopf.Automation.Rolle = AutomationRolle.Registerkarte;
             kopf.Click += (_, _) => SelectedIndex = index;
-            // Doppeltippen auf einen Reiter klappt die Leiste ein oder auf (IMG-7, s068).
+            // Doppeltippen auf einen Reiter klappt die Leiste ein oder auf.
             kopf.AddHandler<TappedEventArgs>(DoubleTappedEvent, (_, _) => IsMinimized = !IsMinimized);
             _kopfVon[i] = kopf;
             koepfe.Children.Add(kopf);
@@ -327,7 +327,7 @@ public class Ribbon : Control
         return knopf;
     }
 
-    /// <summary>Ein Klick auf einen Menüeintrag schließt das Menü (s059 Paragraf 4).</summary>
+    /// <summary>Ein Klick auf einen Menüeintrag schließt das Menü.</summary>
     internal static void MeldeMenueeintrag(RibbonApplicationMenuItem e, RibbonApplicationMenu menue)
         => e.Click += (_, _) => menue.IsOpen = false;
 
@@ -337,7 +337,7 @@ public class Ribbon : Control
         ModifierKeys m = e.Modifikatoren;
         if (e.Key is Key.F1 && m is ModifierKeys.Control) { IsMinimized = !IsMinimized; e.Handled = true; return; }
 
-        // Die Alt-Taste zeigt die KeyTips der Reiter (s071).
+        // Die Alt-Taste zeigt die KeyTips der Reiter.
         if (e.Key is Key.LeftAlt or Key.RightAlt && _keyTipStufe < 0) { ZeigeKeyTips(0); e.Handled = true; return; }
         if (_keyTipStufe < 0) return;
 

@@ -2,7 +2,7 @@ using Wellavik.UI.Media;
 
 namespace Wellavik.UI.Controls;
 
-/// <summary>Der Eintrag im offenen Anwendungsmenü (IMG-12, s059 Paragraf 4).</summary>
+/// <summary>Der Eintrag im offenen Anwendungsmenü.</summary>
 public class RibbonApplicationMenuItem : Button
 {
     public RibbonApplicationMenuItem() { HorizontalContentAlignment = Wellavik.UI.HorizontalAlignment.Left; Padding = new Thickness(16, 6, 32, 6); }
@@ -11,7 +11,7 @@ public class RibbonApplicationMenuItem : Button
     public static readonly WellavikProperty<string?> HeaderProperty = WellavikProperty.Register<RibbonApplicationMenuItem, string?>(nameof(Header), new PropertyMetadata<string?>(null) { Geaendert = (o, _, neu) => ((RibbonApplicationMenuItem)o).Content = neu });
 }
 
-/// <summary>Das Anwendungsmenü: Beschriftung des Anwendungsknopfs und die Einträge seiner Klappe (IMG-12, s059 Paragraf 4).</summary>
+/// <summary>Das Anwendungsmenü: Beschriftung des Anwendungsknopfs und die Einträge seiner Klappe.</summary>
 public class RibbonApplicationMenu : WellavikObject
 {
     public string? Header { get => GetValue(HeaderProperty); set => SetValue(HeaderProperty, value); }
@@ -26,7 +26,7 @@ public class RibbonApplicationMenu : WellavikObject
     public static readonly WellavikProperty<bool> IsOpenProperty = WellavikProperty.Register<RibbonApplicationMenu, bool>(nameof(IsOpen), new PropertyMetadata<bool>(false) { Geaendert = (o, _, neu) => ((RibbonApplicationMenu)o).Besitzer?.MenueGeoeffnet(neu) });
 }
 
-/// <summary>Der Schnellzugriff — Schalter, die bleiben, wenn die Leiste eingeklappt wird (IMG-1, s062).</summary>
+/// <summary>Der Schnellzugriff — Schalter, die bleiben, wenn die Leiste eingeklappt wird.</summary>
 public sealed class RibbonQuickAccessCollection : System.Collections.ObjectModel.Collection<UIElement>
 {
     internal RibbonQuickAccessCollection(Ribbon ribbon) { _ribbon = ribbon; }
@@ -38,7 +38,7 @@ public sealed class RibbonQuickAccessCollection : System.Collections.ObjectModel
     protected override void ClearItems() { base.ClearItems(); _ribbon.KopfzeileNeu(); }
 }
 
-/// <summary>Der Schalter einer Gruppe (s042): <see cref="RibbonInhalt"/> baut den Inhalt je Größe.</summary>
+/// <summary>Der Schalter einer Gruppe: <see cref="RibbonInhalt"/> baut den Inhalt je Größe.</summary>
 public class RibbonButton : Button, IRibbonEintrag
 {
     private RibbonItemSize _groesse;
@@ -47,12 +47,12 @@ public class RibbonButton : Button, IRibbonEintrag
     {
         Baue();
     }
-    /// <summary>Der Buchstabe der Stichworthilfe (IMG-16, s071); ohne ihn zählt 1, 2, 3.</summary>
+    /// <summary>Der Buchstabe der Stichworthilfe; ohne ihn zählt 1, 2, 3.</summary>
     public string? KeyTip { get; set; }
     public string? Label { get => GetValue(LabelProperty); set => SetValue(LabelProperty, value); }
     public object? Icon { get => GetValue(IconProperty); set => SetValue(IconProperty, value); }
 
-    /// <summary>Die angezeigte Größe; ein Wechsel baut den Inhalt neu (s042).</summary>
+    /// <summary>Die angezeigte Größe; ein Wechsel baut den Inhalt neu.</summary>
     public RibbonItemSize ActualSize
     {
         get => _groesse;
