@@ -26,24 +26,24 @@ internal static class Segmente
         ReadOnlySpan<char> muster, Span<Segmentteil> ziel, out bool gekappt)
     {
         gekappt = false;
-        var antahl = 0;
+        var anzahl = 0;
         var stelle = 0;
         while (Musterzerleger.Naechster(muster, ref stelle, true, out var teil))
         {
             if (teil.Art == MusterArt.Literal)
             {
-                if (antahl > 0
-                        && ziel[antahl - 1].Art == Segmentart.Literal)
+                if (anzahl > 0
+                        && ziel[anzahl - 1].Art == Segmentart.Literal)
                 {
-                    ziel[antahl - 1].Ende = teil.Ende;
+                    ziel[anzahl - 1].Ende = teil.Ende;
                     continue;
                 }
-                if (antahl == ziel.Length)
+                if (anzahl == ziel.Length)
                 {
                     gekappt = true;
                     break;
                 }
-                ziel[antahl++] = new()
+                ziel[anzahl++] = new()
                 {
                     Art = Segmentart.Literal,
                     Start = teil.Start,
@@ -52,7 +52,7 @@ internal static class Segmente
             }
             else
             {
-                if (antahl == ziel.Length)
+                if (anzahl == ziel.Length)
                 {
                     gekappt = true;
                     break;
@@ -71,7 +71,7 @@ internal static class Segmente
                     's' => Segmentart.Sekunde,
                     _ => Segmentart.Tageszeit
                 };
-                ziel[antahl++] = new()
+                ziel[anzahl++] = new()
                 {
                     Art = art,
                     Start = teil.Start,
@@ -80,7 +80,7 @@ internal static class Segmente
                 };
             }
         }
-        return antahl;
+        return anzahl;
     }
 
     /// <summary>
