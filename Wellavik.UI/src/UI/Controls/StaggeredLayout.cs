@@ -132,17 +132,17 @@ public sealed class StaggeredLayout : VirtualizingLayout
         // Element alles andere in der falschen Spalte und wird beim naechsten Lauf neu befragt.
         Erweitere(k, z, 0, k.FensterBis);
         var sichtbare = Sichtbare(z, k.FensterVon, k.FensterBis);
-        var schwund = -1;
+        var ersteAbweichung = -1;
         foreach (var i in sichtbare)
         {
             var gemessen = k.Miss(i, z.Breite, double.PositiveInfinity);
-            if (gemessen.Gegenlage != z.Lagen[i].Quer && (schwund < 0 || i < schwund))
-                schwund = i;
+            if (gemessen.Gegenlage != z.Lagen[i].Quer && (ersteAbweichung < 0 || i < ersteAbweichung))
+                ersteAbweichung = i;
         }
 
-        if (schwund >= 0)
+        if (ersteAbweichung >= 0)
         {
-            z.Kuerze(schwund);
+            z.Kuerze(ersteAbweichung);
             Erweitere(k, z, 0, k.FensterBis);
             sichtbare = Sichtbare(z, k.FensterVon, k.FensterBis);
             foreach (var i in sichtbare)
@@ -183,11 +183,11 @@ public sealed class StaggeredLayout : VirtualizingLayout
     /// <summary>Liefert die Spalte mit dem kuerzesten Stand, die erste bei Gleichstand.</summary>
     private static int Kuerzeste(Zustand z)
     {
-        var besonforderung = 0;
+        var kuerzeste = 0;
         for (var i = 1; i < z.Ende.Length; i++)
-            if (z.Ende[i] < z.Ende[besonforderung])
-                besonforderung = i;
-        return besonforderung;
+            if (z.Ende[i] < z.Ende[kuerzeste])
+                kuerzeste = i;
+        return kuerzeste;
     }
 
     /// <summary>Elemente aller Spalten, die den Bereich von <paramref name="von" /> bis <paramref name="bis" />
