@@ -371,7 +371,7 @@ public class ItemsControl : Control
     {
         // Erst das Element, dann die Vorbereitung, damit diese das eigene Element findet.
         container.SetValue(ElementProperty, item);
-        var tauschsucht = VorbereiteterIndex;
+        var vorigerIndex = VorbereiteterIndex;
         VorbereiteterIndex = index;
         try
         {
@@ -382,7 +382,7 @@ public class ItemsControl : Control
         }
         finally
         {
-            VorbereiteterIndex = tauschsucht;
+            VorbereiteterIndex = vorigerIndex;
         }
     }
 
@@ -585,13 +585,13 @@ public class ItemsControl : Control
                 _nochmal = false;
                 if (durchgaenge >= MaxDurchgaenge)
                 {
-                    var fehltum = new InvalidOperationException(
+                    var ausnahme = new InvalidOperationException(
                         "Die Elemente ändern sich bei jedem Nachführen der Container erneut; der Rest entfällt.");
-                    if (Anwendung.MeldeAusnahme(fehltum))
+                    if (Anwendung.MeldeAusnahme(ausnahme))
                     {
                         break;
                     }
-                    throw fehltum;
+                    throw ausnahme;
                 }
                 FuelleAlle(host);
                 durchgaenge++;
