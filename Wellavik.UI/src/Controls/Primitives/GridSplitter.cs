@@ -373,9 +373,9 @@ public class GridSplitter : Thumb
                         return;
                     if (!double.IsFinite(gesamt))
                         gesamt = summe;
-                    double gams = gesamt * (n1 / summe);
-                    plan.D1.Laenge = GridLength.Star(gams);
-                    plan.D2.Laenge = GridLength.Star(Math.Max(0, gesamt - gams));
+                    double ersterAnteil = gesamt * (n1 / summe);
+                    plan.D1.Laenge = GridLength.Star(ersterAnteil);
+                    plan.D2.Laenge = GridLength.Star(Math.Max(0, gesamt - ersterAnteil));
                     break;
                 }
             case Modus.Erste:
@@ -573,10 +573,10 @@ public class GridSplitter : Thumb
 
         double ist = plan.Len1;
         double min_ = Math.Max(0, plan.Len1 + plan.MinDelta);
-        double plus_ = Math.Min(plan.Len1 + plan.MaxDelta, plan.Platz1);
+        double max_ = Math.Min(plan.Len1 + plan.MaxDelta, plan.Platz1);
         wert = ist;
         min = min_;
-        max = plus_;
+        max = max_;
 
         // Ein unbegrenztes Maximum wird als größter endlicher Wert gemeldet.
         if (!double.IsFinite(max))
