@@ -763,9 +763,9 @@ internal sealed class CodeAnsicht : FrameworkElement, IScrollInhalt
 
         protected override void OnRender(DrawingContext dc)
         {
-            if (_sichtbar && VisualParent is CodeAnsicht gewirt)
+            if (_sichtbar && VisualParent is CodeAnsicht ansicht)
             {
-                dc.DrawRectangle(TextElement.WirksamerVordergrund(gewirt._editor), null, new Rect(0, 0, Bounds.Width, Bounds.Height));
+                dc.DrawRectangle(TextElement.WirksamerVordergrund(ansicht._editor), null, new Rect(0, 0, Bounds.Width, Bounds.Height));
             }
         }
 
