@@ -21,7 +21,7 @@ public class AbsoluteLayout : Panel
             new PropertyMetadata<Rect>(new Rect(0, 0, AutoSize, AutoSize))
             {
                 Validierung = r => double.IsFinite(r.X) && double.IsFinite(r.Y)
-                    && Masz(r.Width) && Masz(r.Height),
+                    && IstGueltigesMass(r.Width) && IstGueltigesMass(r.Height),
                 Geaendert = (o, neu, _) => ElternNeuMessen<AbsoluteLayout>(o),
             });
 
@@ -44,7 +44,7 @@ public class AbsoluteLayout : Panel
             });
 
     /// <summary>Die Masse: -1 (Kind waehlt) oder ein endlicher Wert, nie unendlich oder negativ.</summary>
-    private static bool Masz(double wert) => wert == AutoSize || (double.IsFinite(wert) && wert >= 0);
+    private static bool IstGueltigesMass(double wert) => wert == AutoSize || (double.IsFinite(wert) && wert >= 0);
 
     /// <summary>Der Platz, der einem Kind beim Messen angeboten wird.</summary>
     private static double Seite(double wert, bool anteil, double verfuegbar) =>
