@@ -1752,7 +1752,7 @@ namespace Wellavik.UI.Controls
         private void MeldeTagBestaetigt(DateTime tag)
         {
             try { TagBestaetigt?.Invoke(tag); }
-            catch (Exception pfui) when (Anwendung.MeldeAusnahme(pfui)) { }
+            catch (Exception ausnahme) when (Anwendung.MeldeAusnahme(ausnahme)) { }
         }
 
         /// <summary>
