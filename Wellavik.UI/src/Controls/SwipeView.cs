@@ -39,9 +39,9 @@ public sealed class SwipeItem
 	public void Invoke()
 	{
 		Invoked?.Invoke(this, EventArgs.Empty);
-		if (Command is { } schurf && schurf.CanExecute(CommandParameter))
+		if (Command is { } befehl && befehl.CanExecute(CommandParameter))
 		{
-			schurf.Execute(CommandParameter);
+			befehl.Execute(CommandParameter);
 		}
 		Besitzer?.NachAktion(this);
 	}
