@@ -223,12 +223,12 @@ public sealed class ItemsRepeater : Panel, IScrollInhalt
         foreach (var (_, e) in _aktiv)
             Gib(e.Element);                                     // unbenutzt geblieben: recyceln
         _aktiv.Clear();
-        List<int>? stichwund = null;
+        List<int>? nichtPlatziert = null;
         foreach (var (i, e) in _neu)
             if (!e.Platziert)
-                (stichwund ??= []).Add(i);                      // gemessen, aber nie platziert
-        if (stichwund != null)
-            foreach (var i in stichwund)
+                (nichtPlatziert ??= []).Add(i);                 // gemessen, aber nie platziert
+        if (nichtPlatziert != null)
+            foreach (var i in nichtPlatziert)
             {
                 Gib(_neu[i].Element);
                 _neu.Remove(i);
