@@ -174,13 +174,13 @@ public class SegmentedControl : Selector
 
 	protected override void PrepareContainerForItemOverride(UIElement container, object item)
 	{
-		bool wuede = container == item && Selector.GetIsSelected(container)
+		bool nachholen = container == item && Selector.GetIsSelected(container)
 			&& !Auswahl.IstAusgewaehlt(item);
 
 		base.PrepareContainerForItemOverride(container, item);
 
 		// ein als gewählt angelegtes Segment wird in die Auswahl nachgeholt
-		if (wuede)
+		if (nachholen)
 		{
 			Auswahl.Fuege(item);
 			SetIsSelected(container, true);
@@ -189,11 +189,11 @@ public class SegmentedControl : Selector
 
 	protected override Size ArrangeOverride(Size endgroesse)
 	{
-		Size the = base.ArrangeOverride(endgroesse);
+		Size ergebnis = base.ArrangeOverride(endgroesse);
 
 		if (ItemsHost is not { } reihe)
 		{
-			return the;
+			return ergebnis;
 		}
 
 		int zahl = reihe.Children.Count;
@@ -212,7 +212,7 @@ public class SegmentedControl : Selector
 			}
 		}
 
-		return the;
+		return ergebnis;
 	}
 
 	/// <summary>Das Segment, über das der Schalter den Fokus holt: das gewählte, sonst das im Fokus, sonst das erste freie.</summary>
