@@ -145,8 +145,8 @@ public class TextBlock : FrameworkElement
 
     protected override Size ArrangeOverride(Size endgroesse)
     {
-        bool robust = TextWrapping == TextWrapping.Wrap || TextTrimming != TextTrimming.None || !LinksBuendig(TextAlignment);
-        Setze(robust ? endgroesse.Width : double.PositiveInfinity);
+        bool brauchtBreite = TextWrapping == TextWrapping.Wrap || TextTrimming != TextTrimming.None || !LinksBuendig(TextAlignment);
+        Setze(brauchtBreite ? endgroesse.Width : double.PositiveInfinity);
         AktualisiereVerweise(endgroesse);
         return endgroesse;
     }
@@ -571,7 +571,7 @@ public class TextBlock : FrameworkElement
             double basis = schrift / 10;
             var fläche = new Rect(0, 0, groesse.Width, groesse.Height);
             int zeilenstelle = 0;
-            double oben = double.PositiveInfinity, links = double.PositiveInfinity, rechts = double.NegativeInfinity, unten = double.NegativeInfinity;
+            double links = double.PositiveInfinity, oben = double.PositiveInfinity, rechts = double.NegativeInfinity, unten = double.NegativeInfinity;
             for (int i = 0; i < roh.Count; i++)
             {
                 var r = roh[i];
@@ -582,10 +582,10 @@ public class TextBlock : FrameworkElement
                 Rechtecke.Add(richtig);
                 var strich = Schneide(new(r.X, zeile.Grundlinie + basis, r.Width, strichdicke), fläche);
                 if (strich.Width > 0 && strich.Height > 0) Linien.Add(strich);
-                oben = Math.Min(oben, richtig.X); links = Math.Min(links, richtig.Y);
+                links = Math.Min(links, richtig.X); oben = Math.Min(oben, richtig.Y);
                 rechts = Math.Max(rechts, richtig.Right); unten = Math.Max(unten, richtig.Bottom);
             }
-            _vereinigung = Rechtecke.Count == 0 ? default : new(oben, links, rechts - oben, unten - links);
+            _vereinigung = Rechtecke.Count == 0 ? default : new(links, oben, rechts - links, unten - oben);
         }
 
         private static Rect Schneide(Rect a, Rect b)
