@@ -247,15 +247,15 @@ public sealed class ZiehVorgang
 
     private DragDropEffects Melde(UIElement ziel, RoutedEvent<DragEventArgs> vorschau, RoutedEvent<DragEventArgs> haupt)
     {
-        var wAbsender = new DragEventArgs(vorschau, Daten, Erlaubt, Vorgabe(), _lage, _tasten);
-        ziel.RaiseEvent(wAbsender);
-        DragDropEffects zugesagt = wAbsender.Effects;
-        var wHalter = new DragEventArgs(haupt, Daten, Erlaubt, zugesagt, _lage, _tasten) { Handled = wAbsender.Handled };
-        if (!wAbsender.Handled)
+        var vorschauArgs = new DragEventArgs(vorschau, Daten, Erlaubt, Vorgabe(), _lage, _tasten);
+        ziel.RaiseEvent(vorschauArgs);
+        DragDropEffects zugesagt = vorschauArgs.Effects;
+        var hauptArgs = new DragEventArgs(haupt, Daten, Erlaubt, zugesagt, _lage, _tasten) { Handled = vorschauArgs.Handled };
+        if (!vorschauArgs.Handled)
         {
-            ziel.RaiseEvent(wHalter);
+            ziel.RaiseEvent(hauptArgs);
         }
-        return Auswahl(wHalter.Effects);
+        return Auswahl(hauptArgs.Effects);
     }
 
     /// <summary>Was gilt, wenn das Ziel nicht von sich aus entscheidet.</summary>
