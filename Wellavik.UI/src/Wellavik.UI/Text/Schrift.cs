@@ -87,8 +87,8 @@ public sealed class Schrift
 		Kursiv = (macStil & 2) != 0;
 		if (os2.Anfang >= 0)
 		{
-			Gewicht = Math.Clamp((int)U16(daten, os2.Anfang + 4), 1, 1000);
-			Breite = Math.Clamp((int)U16(daten, os2.Anfang + 6), 1, 9);
+			Gewicht = Math.Clamp(U16(daten, os2.Anfang + 4), 1, 1000);
+			Breite = Math.Clamp(U16(daten, os2.Anfang + 6), 1, 9);
 			int auswahl = U16(daten, os2.Anfang + 62);
 			Kursiv = (auswahl & 0x201) != 0 || Kursiv;
 			if ((auswahl & 0x80) != 0)
