@@ -452,7 +452,7 @@ internal sealed class Walze : Control
         {
             for (int j = 0; j < _anzahl; j++)
             {
-                int nr = (int)ZahlVon(j);
+                int nr = ZahlVon(j);
                 if (nr >= niedrig && nr <= hoch) return true;
             }
             niedrig *= 10;
