@@ -240,7 +240,7 @@ internal sealed class Zeilenhoehen
 	{
 		index = Math.Clamp(index, 0, _anzahl);
 
-		var gesamt = index * (double)_grund;
+		var gesamt = index * _grund;
 
 		// Noch nicht gemessene Zeilen zählen mit der Schätzung.
 		if (_gemessen > 0 && _abweichungGesamt != 0)
