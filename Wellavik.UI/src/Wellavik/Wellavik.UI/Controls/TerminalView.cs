@@ -77,7 +77,7 @@ public class TerminalView : Control
                 var ungueltig = _puffer.Verworfen;
                 for (long z = Math.Max(_von.Zeile, ungueltig); z <= _bis.Zeile && z - ungueltig < _puffer.GesamtZeilen; z++)
                 {
-                    var inhalt = (TerminalZeile)_puffer.ZeileGesamt((int)(z - ungueltig));
+                    var inhalt = _puffer.ZeileGesamt((int)(z - ungueltig));
                     (int von, int bis) = Spalten(z, inhalt);
                     bool rechteck = _art == TerminalAuswahlArt.Rechteck;
                     bool umbruch = !rechteck && inhalt.Umgebrochen && bis >= inhalt.Breite && z < _bis.Zeile;
@@ -249,7 +249,7 @@ public class TerminalView : Control
             {
                 if (i > 0) text.Append('\n');
                 anfang[i] = text.Length;
-                text.Append(((TerminalZeile)_puffer.ZeileGesamt(i)).Text(0, int.MaxValue, true));
+                text.Append(_puffer.ZeileGesamt(i).Text(0, int.MaxValue, true));
             }
             _barriere = (_puffer.Stand, _puffer.Verworfen, text.ToString(), anfang);
             return (_barriere.Text, anfang);
@@ -344,7 +344,7 @@ public class TerminalView : Control
             if (_angesagt < 0) _angesagt = _puffer.Stand;
             for (int i = 0; i < _puffer.Zeilen; i++)
             {
-                var zeile = (TerminalZeile)_puffer.Bildschirmzeile(i);
+                var zeile = _puffer.Bildschirmzeile(i);
                 if (zeile.Stand <= _angesagt) continue;
                 string t = zeile.Text(0, int.MaxValue, true);
                 if (t != null && t.Length > 0)
@@ -859,7 +859,7 @@ public class TerminalView : Control
                 {
                     dc.DrawRectangle(pinsel, null, new Rect(0, 0, breite, hoehe));
                     TerminalZelle unter;
-                    lock (_puffer.Sperre) unter = (TerminalZelle)_puffer.Bildschirmzeile(_puffer.CursorY).Zellen[Math.Min(_puffer.CursorX, _puffer.Spalten - 1)];
+                    lock (_puffer.Sperre) unter = _puffer.Bildschirmzeile(_puffer.CursorY).Zellen[Math.Min(_puffer.CursorX, _puffer.Spalten - 1)];
                     if (unter.Zeichen > 0)
                     {
                         var (schrift, glyphe) = Glyphe(unter.Zeichen, Stil(unter.Merkmale));
