@@ -471,7 +471,7 @@ public class MaskedTextBox : TextBox
 
     private void Abgelehnt(Int32 stelle, System.ComponentModel.MaskedTextResultHint hinweis)
     {
-        MaskInputRejected?.Invoke(this, new(stelle, (MaskedTextResultHint)hinweis));
+        MaskInputRejected?.Invoke(this, new(stelle, hinweis));
     }
 
     private protected override Boolean PasstZumPuffer(String text)
