@@ -179,7 +179,7 @@ public class ListView : ListBox
                 object? wert = null;
                 try { wert = funktion(eintrag); }
                 catch (Exception e) when (Anwendung.Melde(e)) { /* ohne Schlüssel */ }
-                var schluessel = wert ?? (object)Leer;
+                var schluessel = wert ?? Leer;
                 if (!fassung.TryGetValue(schluessel, out var gruppe))
                 {
                     fassung[schluessel] = gruppe = [];
