@@ -391,7 +391,7 @@ public class TabStripItem : ContentControl
         schliessen.Click += (_, _) => reiter.Schliessen();
         var zeile = new StackPanel { Orientation = Orientation.Horizontal, Children = { ContentControl.Darsteller(k), schliessen } };
         var flaeche = new Border { Child = zeile };
-        k.Binde(flaeche, Border.BackgroundProperty, static c => ((Control)c).Background ?? ListBoxItem.Durchsichtig, null, Control.BackgroundProperty);
+        k.Binde(flaeche, Border.BackgroundProperty, static c => c.Background ?? ListBoxItem.Durchsichtig, null, Control.BackgroundProperty);
         k.Binde(flaeche, Border.PaddingProperty, Control.PaddingProperty);
         return flaeche;
     });
