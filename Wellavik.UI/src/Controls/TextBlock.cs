@@ -198,7 +198,7 @@ public class TextBlock : FrameworkElement
         // Ein selbst gesetzter Wert am Inline, sonst erbt es von den Eltern und am Ende vom TextBlock.
         int n = 0;
         WellavikObject o = inline;
-        while (o is Inline i && n++ <= 64)
+        while (o is Inline i && n++ <= InlineCollection.MaxTiefe)
         {
             if (i.TryReadLocalValue(eigenschaft, out var v)) return v;
             o = i.Eltern;
@@ -440,7 +440,7 @@ public class TextBlock : FrameworkElement
     {
         int n = 0;
         WellavikObject o = inline;
-        while (o is Inline i && n++ <= 64)
+        while (o is Inline i && n++ <= InlineCollection.MaxTiefe)
         {
             if (i is Hyperlink link) return link;
             o = i.Eltern;
@@ -474,7 +474,7 @@ public class TextBlock : FrameworkElement
     {
         int n = 0;
         WellavikObject o = quelle;
-        while (o is Inline i && n++ <= 64)
+        while (o is Inline i && n++ <= InlineCollection.MaxTiefe)
         {
             if (i.TryReadLocalValue(TextElement.ForegroundProperty, out var v)) return v ?? TextElement.WirksamerVordergrund(this);
             if (i is Hyperlink link) return VerweisFarbe(link);
