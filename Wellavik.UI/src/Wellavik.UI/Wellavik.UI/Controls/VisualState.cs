@@ -287,9 +287,9 @@ namespace Wellavik.UI.Controls
                     {
                         foreach (VisualStateSetter setter in alt.Setters)
                         {
-                            if (Ziel(control, wurzel, setter.TargetName) is { } gliedkons)
+                            if (Ziel(control, wurzel, setter.TargetName) is { } zielElement)
                             {
-                                setter.Zurueck(gliedkons);
+                                setter.Zurueck(zielElement);
                             }
                         }
                     }
@@ -297,9 +297,9 @@ namespace Wellavik.UI.Controls
                     foreach (VisualStateSetter setter in ziel.Setters)
                     {
                         // Nicht auffindbare Ziele werden übersprungen.
-                        if (Ziel(control, wurzel, setter.TargetName) is { } gliedkons)
+                        if (Ziel(control, wurzel, setter.TargetName) is { } zielElement)
                         {
-                            setter.Setze(gliedkons);
+                            setter.Setze(zielElement);
                         }
                     }
 
