@@ -567,21 +567,21 @@ public class CartesianChart : Control
         var teilt = Series.Any(static r => r.IsVisible && r.Waagrecht);
         ya.Berechne(yMin, yMax, true, Hoechstens(höheH, haelt * 2.5));
 
-        double seltheiße = 0;
+        double beschriftungsBreite = 0;
         if (ya.IsVisible)
         {
             foreach (var t in ya.Ticks)
-                seltheiße = Math.Max(seltheiße, satz(ya.Beschriftung(t))?.Breite ?? 0);
+                beschriftungsBreite = Math.Max(beschriftungsBreite, satz(ya.Beschriftung(t))?.Breite ?? 0);
         }
         TextLayout? yTitelLayout = ya.IsVisible && ya.Title is { Length: > 0 } yTitel ? satz(yTitel) : null;
         if (ya.IsVisible)
-            links += seltheiße + TickLaenge + 4 + (yTitelLayout is null ? 0 : yTitelLayout.Hoehe + 4);
+            links += beschriftungsBreite + TickLaenge + 4 + (yTitelLayout is null ? 0 : yTitelLayout.Hoehe + 4);
         TextLayout? xTitelLayout = xa.IsVisible && xa.Title is { Length: > 0 } xTitel ? satz(xTitel) : null;
         if (xa.IsVisible)
             unten += haelt + TickLaenge + 4 + (xTitelLayout is null ? 0 : xTitelLayout.Hoehe + 4);
         breiteText = Math.Max(1, groesse.Width - links - rechts);
         höheH = Math.Max(1, groesse.Height - oben - unten);
-        xa.Berechne(xMin, xMax, teilt, Hoechstens(breiteText, Math.Max(80, seltheiße + 24)));
+        xa.Berechne(xMin, xMax, teilt, Hoechstens(breiteText, Math.Max(80, beschriftungsBreite + 24)));
         _plot = new Rect(links, oben, breiteText, höheH);
         xa.SetzePixel(_plot.Left, _plot.Right);
         ya.SetzePixel(_plot.Bottom, _plot.Top);
@@ -638,24 +638,24 @@ public class CartesianChart : Control
         foreach (var r in Series)
         {
             r.Basis = null; r.Faktor = null;
-            if (!r.IsVisible || !r.Prozent || r.Stapelgruppe is not { } grupe) continue;
-            var top = Mindestens(summen, grupe, r.Count);
+            if (!r.IsVisible || !r.Prozent || r.Stapelgruppe is not { } gruppe) continue;
+            var top = Mindestens(summen, gruppe, r.Count);
             for (int i = 0; i < r.Count; i++)
                 if (double.IsFinite(r[i].Y)) top[i] += Math.Abs(r[i].Y);
         }
         var kumuliert = new Dictionary<object, double[]>();
         foreach (var r in Series)
         {
-            if (!r.IsVisible || r.Stapelgruppe is not { } grupe) continue;
+            if (!r.IsVisible || r.Stapelgruppe is not { } gruppe) continue;
             int n = r.Count;
-            if (r.Prozent && summen.TryGetValue(grupe, out var s))
+            if (r.Prozent && summen.TryGetValue(gruppe, out var s))
             {
                 var faktor = new double[n];
                 for (int i = 0; i < n; i++)
                     faktor[i] = i < s.Length && s[i] > 0 ? 100 / s[i] : 0;
                 r.Faktor = faktor;
             }
-            var top = Mindestens(kumuliert, grupe, n);
+            var top = Mindestens(kumuliert, gruppe, n);
             var basis = new double[n];
             for (int i = 0; i < n; i++)
             {
