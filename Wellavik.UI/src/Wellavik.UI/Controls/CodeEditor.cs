@@ -2163,8 +2163,8 @@ public class CodeEditor : Control
             return null;
         }
 
-        StringComparison kult = o.GrossKlein ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
-        for (int i = text.IndexOf(begriff, start, kult); i >= 0; i = i + 1 < text.Length ? text.IndexOf(begriff, i + 1, kult) : -1)
+        StringComparison vergleich = o.GrossKlein ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
+        for (int i = text.IndexOf(begriff, start, vergleich); i >= 0; i = i + 1 < text.Length ? text.IndexOf(begriff, i + 1, vergleich) : -1)
             if (!o.GanzesWort || GanzesWort(text, i, begriff.Length)) return (i, begriff.Length, null);
         return null;
     }
