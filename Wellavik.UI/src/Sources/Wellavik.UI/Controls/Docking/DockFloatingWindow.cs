@@ -276,10 +276,10 @@ public sealed class DockFloatingWindow : Control
             _zurueck.Automation.Name = DockFarben.Name(Standardtext.InhaltAndocken, Title);
         }
 
-        if (Nativ is { } naf)
+        if (Nativ is { } nativ)
         {
-            naf.Title = Title;
-            naf.AndockenEintrag.Header = DockFarben.Name(Standardtext.InhaltAndocken, Title);
+            nativ.Title = Title;
+            nativ.AndockenEintrag.Header = DockFarben.Name(Standardtext.InhaltAndocken, Title);
         }
 
         IsActive = Group.IsActive;
