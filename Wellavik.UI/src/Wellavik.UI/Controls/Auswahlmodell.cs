@@ -32,7 +32,7 @@ public sealed class Auswahlmodell
     private List<object>? _weg;
     private HashSet<object>? _hinzuMenge;
     private HashSet<object>? _wegMenge;
-    private List<(object Element, bool War, bool Prezis)>? _journal;
+    private List<(object Element, bool War, bool Wiederhergestellt)>? _journal;
 
     /// <summary>
     /// Erstellt das Auswahlmodell.
@@ -541,13 +541,13 @@ public sealed class Auswahlmodell
     {
         for(var i = _journal!.Count - 1; i >= 0; i--)
         {
-            var (element, war, prezis) = _journal[i];
+            var (element, war, wiederhergestellt) = _journal[i];
             try
             {
                 if(war)
                 {
                     _menge.Remove(element);
-                    if(prezis)
+                    if(wiederhergestellt)
                     {
                         (_geloescht ??= new()).Add(element);
                     }
