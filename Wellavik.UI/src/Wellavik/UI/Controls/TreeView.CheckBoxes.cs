@@ -310,14 +310,14 @@ public partial class TreeView
 
     private HakenErgebnis FuehreRegeln(CheckRegelArgs args, List<(object Knoten, bool? Alt)> ziele, bool? neu, bool trotzSperre)
     {
-        var psete = new Plan(this, args);
+        var plan = new Plan(this, args);
         foreach (var (knoten, alt) in ziele)
         {
-            psete.Ausdruecklich(knoten, alt, neu, ausloeser: true);
+            plan.Ausdruecklich(knoten, alt, neu, ausloeser: true);
         }
         int deckel = MaxFolgeaenderungen;
         _phase = Phase.Planung;
-        if (StandardRegelAktiv && !psete.Weitergeben(deckel))
+        if (StandardRegelAktiv && !plan.Weitergeben(deckel))
         {
             return Verstoss($"Mehr als {deckel} Folgeänderungen.");
         }
@@ -333,8 +333,8 @@ public partial class TreeView
             {
                 return Verstoss($"Die Regeln kommen nach {MaxRegelRunden} Runden nicht zur Ruhe.");
             }
-            args.BeginneRunde(runde, psete.GeplantSicht(), psete.NeueSeit(meldung));
-            meldung = psete.ProtokollLaenge;
+            args.BeginneRunde(runde, plan.GeplantSicht(), plan.NeueSeit(meldung));
+            meldung = plan.ProtokollLaenge;
             int meldungen = Anwendung.Meldungen;
             args.RoutedEvent = PreviewCheckRegelnAnwendenEvent;
             args.Source = null;
@@ -359,8 +359,8 @@ public partial class TreeView
                 bool neuGenannt = !aktuell.TryGetValue(knoten, out var vorige) || vorige != nennend;
                 aktuell[knoten] = nennend;
                 bool? rawAlt = LiesHaken(knoten);
-                bool abweichend = psete.GeplantNeu(knoten, rawAlt) != nennend;
-                if (psete.IstGesperrt(knoten) && (!trotzSperre || !psete.IstAusloeser(knoten)))
+                bool abweichend = plan.GeplantNeu(knoten, rawAlt) != nennend;
+                if (plan.IstGesperrt(knoten) && (!trotzSperre || !plan.IstAusloeser(knoten)))
                 {
                     // Eine Nennung, die am gesperrten Knoten nichts ändert, ist erlaubt.
                     if (nennend == rawAlt)
@@ -377,7 +377,7 @@ public partial class TreeView
                 {
                     gesetzt.Add(knoten);
                 }
-                if (psete.Ausdruecklich(knoten, rawAlt, nennend))
+                if (plan.Ausdruecklich(knoten, rawAlt, nennend))
                 {
                     mehr = true;
                 }
@@ -386,7 +386,7 @@ public partial class TreeView
             bool neuMitgetragen = args.NimmEntsperrWechsel();
             if (neuMitgetragen)
             {
-                psete.WeitergabeNeu();
+                plan.WeitergabeNeu();
                 mehr = true;
             }
             if (!mehr)
@@ -397,23 +397,23 @@ public partial class TreeView
             genanntBisher.UnionWith(genannt);
             if (StandardRegelAktiv)
             {
-                if (!(neuMitgetragen ? psete.Weitergeben(deckel, gesetztBisher, genanntBisher) : psete.Weitergeben(deckel, gesetzt, genannt)))
+                if (!(neuMitgetragen ? plan.Weitergeben(deckel, gesetztBisher, genanntBisher) : plan.Weitergeben(deckel, gesetzt, genannt)))
                 {
                     return Verstoss($"Mehr als {deckel} Folgeänderungen.");
                 }
             }
-            if (psete.Folgeaenderungen > deckel)
+            if (plan.Folgeaenderungen > deckel)
             {
                 return Verstoss($"Mehr als {deckel} Folgeänderungen.");
             }
         }
 
         _phase = Phase.Ruhe;
-        var aenderungen = psete.Aenderungen();
+        var aenderungen = plan.Aenderungen();
         foreach (var ae in aenderungen)
         {
             var knoten = ae.Knoten;
-            if (psete.IstGesperrt(knoten) && (!trotzSperre || !psete.IstAusloeser(knoten)))
+            if (plan.IstGesperrt(knoten) && (!trotzSperre || !plan.IstAusloeser(knoten)))
             {
                 return Verstoss($"Der Plan ändert den gesperrten Knoten „{knoten}“ ({LiesSperre(knoten)}).");
             }
