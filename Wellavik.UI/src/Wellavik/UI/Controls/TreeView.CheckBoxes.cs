@@ -939,18 +939,18 @@ public partial class TreeView
             {
                 if (_knoten[_reihe[e]].Ausdruecklich)
                 {
-                    Wachen(_baum.ElternVon(_reihe[e]), wennAusdruecklich: false);
+                    TrageVorfahrenEin(_baum.ElternVon(_reihe[e]), wennAusdruecklich: false);
                 }
             }
             foreach (var gesperrtesElternteil in _gesperrteEltern)
             {
-                Wachen(gesperrtesElternteil, wennAusdruecklich: true);
+                TrageVorfahrenEin(gesperrtesElternteil, wennAusdruecklich: true);
             }
             if (gesetzt != null)
             {
                 foreach (var knoten in gesetzt)
                 {
-                    Wachen(_baum.ElternVon(knoten), wennAusdruecklich: true);
+                    TrageVorfahrenEin(_baum.ElternVon(knoten), wennAusdruecklich: true);
                 }
             }
             var nachVorn = new List<(int Tiefe, object Knoten)>(vorfahren.Count);
@@ -1010,7 +1010,7 @@ public partial class TreeView
             return true;
 
             // Trägt den Knoten und seine noch unbekannten Vorfahren mit ihrer Tiefe ein, von oben gezählt.
-            void Wachen(object? von, bool wennAusdruecklich)
+            void TrageVorfahrenEin(object? von, bool wennAusdruecklich)
             {
                 var nachOben = new List<object>();
                 var schritt = von;
