@@ -153,8 +153,8 @@ namespace Wellavik.UI.Controls
         {
             // Kreise brechen: Tiefensuche mit den Knoten in aufsteigender Reihenfolge
             // als Wurzeln, Rückkanten entfallen — deterministisch
-            var rauss = new Dictionary<int, List<int>>();
-            foreach (int v in teil) rauss[v] = new List<int>();
+            var rausOhneRueckkanten = new Dictionary<int, List<int>>();
+            foreach (int v in teil) rausOhneRueckkanten[v] = new List<int>();
             var zustand = new Dictionary<int, int>(); // 1 offen, 2 fertig
             foreach (int anfang in teil)
             {
@@ -171,18 +171,18 @@ namespace Wellavik.UI.Controls
                         int w = raus[v][i];
                         if (!zustand.TryGetValue(w, out int wz))
                         {
-                            rauss[v].Add(w);
+                            rausOhneRueckkanten[v].Add(w);
                             zustand[w] = 1;
                             keller.Push((w, 0));
                         }
-                        else if (wz == 2) rauss[v].Add(w);
+                        else if (wz == 2) rausOhneRueckkanten[v].Add(w);
                     }
                     else zustand[v] = 2;
                 }
             }
 
             var eingang = teil.ToDictionary(v => v, _ => 0);
-            foreach (var (v, ziele) in rauss)
+            foreach (var (v, ziele) in rausOhneRueckkanten)
                 foreach (int w in ziele) eingang[w]++;
             var schicht = teil.ToDictionary(v => v, _ => 0);
             var offen = new SortedSet<int>(teil.Where(v => eingang[v] == 0));
@@ -190,7 +190,7 @@ namespace Wellavik.UI.Controls
             {
                 int v = offen.Min;
                 offen.Remove(v);
-                foreach (int w in rauss[v])
+                foreach (int w in rausOhneRueckkanten[v])
                 {
                     schicht[w] = Math.Max(schicht[w], schicht[v] + 1);
                     if (--eingang[w] == 0) offen.Add(w);
@@ -224,11 +224,11 @@ namespace Wellavik.UI.Controls
             for (int durchgang = 0; durchgang < Durchgaenge; durchgang++)
             {
                 bool abwaerts = durchgang % 2 == 0;
-                var azu = abwaerts ? hinein : heraus;
+                var nachbarn = abwaerts ? hinein : heraus;
                 for (int i = 0; i < schichten.Count; i++)
                 {
                     int zeile = abwaerts ? i : schichten.Count - 1 - i;
-                    var folge = schichten[zeile].OrderBy(v => azu[v].Count == 0 ? stelle[v] : azu[v].Average(w => stelle[w])).ToList();
+                    var folge = schichten[zeile].OrderBy(v => nachbarn[v].Count == 0 ? stelle[v] : nachbarn[v].Average(w => stelle[w])).ToList();
                     schichten[zeile] = folge;
                     Merken(folge);
                 }
