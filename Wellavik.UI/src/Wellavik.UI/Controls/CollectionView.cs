@@ -489,9 +489,9 @@ public class CollectionView : Control
 
 	private void LayoutGewechselt()
 	{
-		var zuietzt = ItemsLayout ?? LinearItemsLayout.Vertical;
-		_wiederholer.Layout = zuietzt.Baue();
-		var waagrecht = zuietzt.Orientation == Orientation.Horizontal;
+		var layout = ItemsLayout ?? LinearItemsLayout.Vertical;
+		_wiederholer.Layout = layout.Baue();
+		var waagrecht = layout.Orientation == Orientation.Horizontal;
 		_rollen.HorizontalScrollBarVisibility = waagrecht ? ScrollBarVisibility.Auto : ScrollBarVisibility.Disabled;
 		_rollen.VerticalScrollBarVisibility = waagrecht ? ScrollBarVisibility.Disabled : ScrollBarVisibility.Auto;
 	}
