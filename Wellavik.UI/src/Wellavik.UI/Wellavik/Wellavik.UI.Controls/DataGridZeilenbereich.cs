@@ -533,11 +533,11 @@ internal sealed class DataGridZeilenbereich : FrameworkElement, Layout.IScrollIn
                 _grid.BearbeitenBeimWegrollen();
             try { quelle?.Fordere(von, bis); }
             catch (Exception ex) when (Anwendung.Melde(ex)) { }
-            var wasAnforderung = _zwangVon;
-            var biAnforderung = _zwangBis;
+            var zwangVon = _zwangVon;
+            var zwangBis = _zwangBis;
             _zwangVon = int.MaxValue;
             _zwangBis = int.MinValue;
-            Realisiere(quelle, von, bis, wasAnforderung, biAnforderung);
+            Realisiere(quelle, von, bis, zwangVon, zwangBis);
             if (!_neuGemeldet) break;
         }
         _grid.VerteileBreiten(_vpB - _links, _aktiv);
