@@ -598,8 +598,8 @@ internal sealed class DataGridZeilenbereich : FrameworkElement, Layout.IScrollIn
             _neu.Clear();
         }
         // Nur wenige geparkte Zeilen bleiben im Visual-Baum.
-        var zelt = _aktiv.Count + 4 + 4;
-        while (_frei.Count > 0 && _aktiv.Count + _frei.Count > zelt)
+        var obergrenze = _aktiv.Count + 4 + 4;
+        while (_frei.Count > 0 && _aktiv.Count + _frei.Count > obergrenze)
         {
             RemoveVisualChild(_frei.Peek());
             _frei.Pop();
