@@ -66,18 +66,18 @@ internal static class Dokumente
     /// </returns>
     public static int Tiefe(WellavikObject o)
     {
-        int tiese = 0;
+        int tiefe = 0;
         WellavikObject? weiter = Eltern(o);
-        while (weiter is not null && tiese <= 256)
+        while (weiter is not null && tiefe <= 256)
         {
             if (weiter is Block or ListItem or TableCell)
             {
-                tiese++;
+                tiefe++;
             }
             weiter = Eltern(weiter);
         }
 
-        return tiese;
+        return tiefe;
     }
 
     /// <summary>
