@@ -58,8 +58,8 @@ public class Wizard : Control
 			var zurueck = k.Teil("PART_Zurueck", new Button { MinWidth = 88 });
 			var weiter = k.Teil("PART_Weiter", new Button { MinWidth = 88, IsDefault = true });
 			var fertig = k.Teil("PART_Fertig", new Button { MinWidth = 88, Visibility = Visibility.Collapsed });
-			var loeschen_ = k.Teil("PART_Abbrechen", new Button { MinWidth = 88, IsCancel = true });
-			var knoepfe = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right, Children = { zurueck, weiter, fertig, loeschen_ } };
+			var abbrechen = k.Teil("PART_Abbrechen", new Button { MinWidth = 88, IsCancel = true });
+			var knoepfe = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right, Children = { zurueck, weiter, fertig, abbrechen } };
 			var unten = new Border { Padding = new Thickness(16, 10, 16, 10), BorderThickness = new Thickness(0, 1, 0, 0), Child = knoepfe };
 			k.Binde(unten, Border.BackgroundProperty, c => c.FindResource<Brush>(ThemeFarben.Fenster));
 			k.Binde(unten, Border.BorderBrushProperty, c => c.FindResource<Brush>(ThemeFarben.Rand));
