@@ -71,11 +71,11 @@ namespace Wellavik.UI.Controls
         /// <summary>Lässt das Fenster neu vermessen.</summary>
         public void Neuvermessen() => _fenster.Neuvermessen();
 
-        /// <summary>Verbindet ein Bauteil der Seite mit seinem Element (<see cref="TaskDialogControl.Dar"/>)
+        /// <summary>Verbindet ein Bauteil der Seite mit seinem Element (<see cref="TaskDialogControl.Element"/>)
         /// und überträgt dessen Stand.</summary>
         public void Registriere(TaskDialogControl teil, UIElement element)
         {
-            teil.Dar = element;
+            teil.Element = element;
             Fuehre(teil);
         }
 
@@ -85,10 +85,10 @@ namespace Wellavik.UI.Controls
         /// </summary>
         public void Uebertrage(TaskDialogControl teil)
         {
-            if (teil.Dar is null) return;
-            Visibility? zuvor = (teil.Dar as ProgressBar)?.Visibility;
+            if (teil.Element is null) return;
+            Visibility? zuvor = (teil.Element as ProgressBar)?.Visibility;
             Fuehre(teil);
-            if (teil.Dar is ProgressBar balken && balken.Visibility == zuvor) return;
+            if (teil.Element is ProgressBar balken && balken.Visibility == zuvor) return;
             Neuvermessen();
         }
 
@@ -99,27 +99,27 @@ namespace Wellavik.UI.Controls
             {
                 switch (teil)
                 {
-                    case TaskDialogButton b when b.Dar is Button knopf:
+                    case TaskDialogButton b when b.Element is Button knopf:
                         knopf.IsEnabled = b.Enabled;
                         knopf.Visibility = b.Visible ? Visibility.Visible : Visibility.Collapsed;
                         Beschrifte(knopf, b);
                         break;
-                    case TaskDialogRadioButton o when o.Dar is RadioButton bt:
+                    case TaskDialogRadioButton o when o.Element is RadioButton bt:
                         bt.Content = Meldungsfenster.Kuerze(o.Text);
                         bt.IsEnabled = o.Enabled;
                         bt.IsChecked = o.Checked;
                         break;
-                    case TaskDialogVerificationCheckBox p when p.Dar is CheckBox feld:
+                    case TaskDialogVerificationCheckBox p when p.Element is CheckBox feld:
                         feld.Content = Meldungsfenster.Kuerze(p.Text);
                         feld.IsChecked = p.Checked;
                         break;
-                    case TaskDialogExpander d when d.Dar is DetailsAnsicht details:
+                    case TaskDialogExpander d when d.Element is DetailsAnsicht details:
                         details.Kopf.Header = Meldungsfenster.Kuerze(d.Kopf);
                         details.Kopf.IsExpanded = d.Expanded;
                         details.Inhalt.Text = Meldungsfenster.Kuerze(d.Text);
                         details.Inhalt.Visibility = d.Expanded ? Visibility.Visible : Visibility.Collapsed;
                         break;
-                    case TaskDialogProgressBar f when f.Dar is ProgressBar balken:
+                    case TaskDialogProgressBar f when f.Element is ProgressBar balken:
                         FuehreFortschritt(balken, f);
                         break;
                     case TaskDialogFootnote fn:

@@ -8,7 +8,7 @@ using System.Runtime.ExceptionServices;
 public abstract class TaskDialogControl
 {
     internal TaskDialogPage? Seite;
-    internal UIElement? Dar;
+    internal UIElement? Element;
 
     private protected TaskDialogControl() { }
 

@@ -253,13 +253,13 @@ public class TaskDialogPage
     {
         Fenster = null;
         Karte = null;
-        foreach (var k in Buttons) k.Dar = null;
-        if (_implizit is not null) _implizit.Dar = null;
-        foreach (var o in RadioButtons) o.Dar = null;
-        if (_pruefung is not null) _pruefung.Dar = null;
-        if (_details is not null) _details.Dar = null;
-        if (_fusszeile is not null) _fusszeile.Dar = null;
-        if (_fortschritt is not null) _fortschritt.Dar = null;
+        foreach (var k in Buttons) k.Element = null;
+        if (_implizit is not null) _implizit.Element = null;
+        foreach (var o in RadioButtons) o.Element = null;
+        if (_pruefung is not null) _pruefung.Element = null;
+        if (_details is not null) _details.Element = null;
+        if (_fusszeile is not null) _fusszeile.Element = null;
+        if (_fortschritt is not null) _fortschritt.Element = null;
     }
 
     internal void RaiseCreated(ref ExceptionDispatchInfo? fehler)
