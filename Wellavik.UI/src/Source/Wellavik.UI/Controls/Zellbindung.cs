@@ -182,8 +182,8 @@ internal sealed partial class Zellbindung<TZeile, TWert> : Zellbindung where TZe
         }
         if (typeof(TWert) == typeof(T?))
         {
-            ref var vorzeichenhaft = ref Unsafe.As<TWert, T?>(ref wert);
-            laenge = vorzeichenhaft is { } schreibeziel ? Text(schreibeziel, ziel, format, kultur) : 0;
+            ref var nullbar = ref Unsafe.As<TWert, T?>(ref wert);
+            laenge = nullbar is { } inhalt ? Text(inhalt, ziel, format, kultur) : 0;
             return true;
         }
         laenge = 0;
@@ -403,18 +403,18 @@ internal sealed partial class Zellbindung<TZeile, TWert> : Zellbindung where TZe
         }
     }
 
-    private static int Ergebnis<T>(bool ok, T mach, out TWert wert) where T : struct
+    private static int Ergebnis<T>(bool ok, T gelesen, out TWert wert) where T : struct
     {
         if (!ok)
         {
             wert = default!;
             return Misslungen;
         }
-        if (typeof(TWert) == typeof(T)) { wert = Unsafe.As<T, TWert>(ref mach); }
+        if (typeof(TWert) == typeof(T)) { wert = Unsafe.As<T, TWert>(ref gelesen); }
         else
         {
-            T? vorzeichenhaft = mach;
-            wert = Unsafe.As<T?, TWert>(ref vorzeichenhaft);
+            T? nullbar = gelesen;
+            wert = Unsafe.As<T?, TWert>(ref nullbar);
         }
         return Gelungen;
     }
