@@ -100,13 +100,13 @@ public class ToggleSwitch : ToggleButton
     private static readonly ControlTemplate Standard = ControlTemplate.Fuer<ToggleSwitch>(
         (_, k) =>
         {
-            Border pille = k.Teil("PART_Pille", new Border { Width = 40d, Height = 20d, CornerRadius = new CornerRadius(10d), BorderThickness = new Thickness(1d), VerticalAlignment = VerticalAlignment.Center });
+            Border pille = k.Teil("PART_Pille", new Border { Width = PillenBreite, Height = PillenHoehe, CornerRadius = new CornerRadius(PillenHoehe / 2d), BorderThickness = new Thickness(1d), VerticalAlignment = VerticalAlignment.Center });
             k.Binde(pille, Border.BackgroundProperty, c => An(c) ? TextElement.WirksamerVordergrund(c) : null,
                 null, Zustaende);
             k.Binde(pille, Border.BorderBrushProperty,
                 c => An(c) ? null : c.Background ?? Grau,
                 null, Zustaende);
-            Border knopf = k.Teil("PART_Knopf", new Border { Width = 12d, Height = 12d, CornerRadius = new CornerRadius(6d), HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Center });
+            Border knopf = k.Teil("PART_Knopf", new Border { Width = Knopf, Height = Knopf, CornerRadius = new CornerRadius(Knopf / 2d), HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Center });
             k.Binde(knopf, FrameworkElement.WidthProperty, c => Durchmesser(c), null, [ButtonBase.IsPressedProperty]);
             k.Binde(knopf, FrameworkElement.HeightProperty, c => Durchmesser(c), null, [ButtonBase.IsPressedProperty]);
             k.Binde(knopf, Border.CornerRadiusProperty, c => new CornerRadius(Durchmesser(c) / 2d),
