@@ -323,7 +323,7 @@ public class ColorView : Control
                 }
                 if (_hex is not null)
                 {
-                    Span<char> puffer = stackalloc char[9];
+                    Span<char> puffer = stackalloc char[MaxHexLaenge];
                     var laenge = Farbrechnung.Hex(farbe, puffer, IsAlphaEnabled);
                     if (!puffer[..laenge].SequenceEqual(_hex.Text.AsSpan())) _hex.Text = puffer[..laenge].ToString();
                     if (Validation.GetHasError(_hex)) Validation.Setze(_hex, null);
@@ -584,12 +584,12 @@ public class ColorView : Control
     {
         if (_hex is null) return;
         ReadOnlySpan<char> eingabe = _hex.Text.AsSpan().Trim();
-        Span<char> puffer = stackalloc char[9];
+        Span<char> puffer = stackalloc char[MaxHexLaenge];
         var gelesen = false;
         Color neu = default;
         // Fehlt das '#', wird es ergänzt; geprüft wird mit Color.TryParse.
         var mitWurzel = eingabe.Length == 0 || eingabe[0] == '#' ? 0 : 1;
-        if (eingabe.Length > 0 && mitWurzel + eingabe.Length <= 9)
+        if (eingabe.Length > 0 && mitWurzel + eingabe.Length <= MaxHexLaenge)
         {
             puffer[0] = '#';
             eingabe.CopyTo(puffer[mitWurzel..]);
