@@ -195,7 +195,7 @@ public class PieChart : Control
             => formatierer == null || text.Length == 0 ? null
                 : formatierer.Formatiere(text, schrift, textgroesse * faktor);
 
-        double oben = 8;
+        double oben = Abstand;
         string titel = Title;
         if (titel is { Length: > 0 })
         {
@@ -203,7 +203,7 @@ public class PieChart : Control
             if (layout != null)
             {
                 _texte.Add((layout, new Point(Math.Max(0, (groesse.Width - layout.Breite) / 2), oben)));
-                oben += layout.Hoehe + 8;
+                oben += layout.Hoehe + Abstand;
             }
         }
 
@@ -218,8 +218,8 @@ public class PieChart : Control
                 eintraege.Add((name, Slices[i].Fill ?? Chartpalette.Farbe(i),
                     Slices[i].IsVisible, Texte(name)));
         }
-        var rest = new Rect(8, oben, Math.Max(0, groesse.Width - 16),
-            Math.Max(0, groesse.Height - oben - 8));
+        var rest = new Rect(Abstand, oben, Math.Max(0, groesse.Width - 2 * Abstand),
+            Math.Max(0, groesse.Height - oben - Abstand));
         double hoehe = Legendensatz.Lege(LegendPosition, rest, eintraege, _legende, _legendenTexte);
         var feld = LegendPosition switch
         {
@@ -234,7 +234,7 @@ public class PieChart : Control
             _ => new Rect(0, oben, groesse.Width, groesse.Height - oben),
         };
         bool etikett = LabelMode != PieLabelMode.None;
-        double rand = etikett ? 8 + textgroesse * 4 : 8;
+        double rand = etikett ? Abstand + textgroesse * 4 : Abstand;
         _radius = Math.Max(0, Math.Min(feld.Width - 2 * rand, feld.Height - 2 * rand) / 2);
         _mitte = new Point(feld.X + feld.Width / 2, feld.Y + feld.Height / 2);
         if (_radius <= 0) return;
