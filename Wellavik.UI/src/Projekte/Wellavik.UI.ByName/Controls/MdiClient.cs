@@ -295,8 +295,7 @@ public partial class MdiClient : Control
                 f.Arrange(new Rect(0, 0, endgroesse.Width, endgroesse.Height));
             else
             {
-                var r = f.RestoreBounds;
-                f.Arrange(r);
+                f.Arrange(f.RestoreBounds);
             }
         }
         return endgroesse;
