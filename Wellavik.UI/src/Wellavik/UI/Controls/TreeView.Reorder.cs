@@ -156,8 +156,7 @@ public partial class TreeView
                 }
                 zeiger = e.GetPosition(zeile);
                 double imKnoten = zeiger.Y;
-                var zeilengr = zeile.Bounds;
-                double hoehe = zeilengr.Height;
+                double hoehe = zeile.Bounds.Height;
                 if (imKnoten < 0 || imKnoten >= hoehe)
                 {
                     continue;
