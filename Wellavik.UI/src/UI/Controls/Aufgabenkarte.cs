@@ -167,8 +167,7 @@ namespace Wellavik.UI.Controls
                     symbol.Automation.Name = Standardtexte.Text(text);
                 }
             }
-            string? text2 = f.Text;
-            FussZeile.Visibility = (text2 is { Length: > 0 }) || ikone != TaskDialogIcon.None
+            FussZeile.Visibility = (f.Text is { Length: > 0 }) || ikone != TaskDialogIcon.None
                 ? Visibility.Visible
                 : Visibility.Collapsed;
         }
