@@ -279,8 +279,7 @@ public bool IsVertical
 
     private double Neu(ZiehArgs e)
     {
-        double a = _startGroesse;
-        return a + Dock switch
+        return _startGroesse + Dock switch
         {
             Dock.Left => e.DeltaX,
             Dock.Right => -e.DeltaX,
