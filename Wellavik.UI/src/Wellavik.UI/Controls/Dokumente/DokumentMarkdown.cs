@@ -788,7 +788,7 @@ public static class DokumentMarkdown
 		bool alle = true;
 		bool einer = false;
 
-		void Pruefe(InlineCollection inlines, double unterhalb, int wochentlich, int tiefe)
+		void Pruefe(InlineCollection inlines, double geerbteGroesse, int geerbtesGewicht, int tiefe)
 		{
 			if (tiefe > 64)
 			{
@@ -799,8 +799,8 @@ public static class DokumentMarkdown
 			{
 				// Größe und Gewicht hier je durchreichen, denn ein Kind ohne eigene
 				// Angabe erbt die des Elternteils.
-				double groesseHier = x.TryReadLocalValue(TextElement.FontSizeProperty, out double d) ? d : unterhalb;
-				int gewicht = x.TryReadLocalValue(TextElement.FontWeightProperty, out int g) ? g : wochentlich;
+				double groesseHier = x.TryReadLocalValue(TextElement.FontSizeProperty, out double d) ? d : geerbteGroesse;
+				int gewicht = x.TryReadLocalValue(TextElement.FontWeightProperty, out int g) ? g : geerbtesGewicht;
 
 				if (x is Span s)
 				{
@@ -844,9 +844,9 @@ public static class DokumentMarkdown
 				_ => "",
 			};
 
-			if (x is Run rrr && rrr.TryReadLocalValue(TextElement.FontFamilyProperty, out string? schrift) && schrift == "monospace" && !rrr.Text.Contains('`'))
+			if (x is Run lauf && lauf.TryReadLocalValue(TextElement.FontFamilyProperty, out string? schrift) && schrift == "monospace" && !lauf.Text.Contains('`'))
 			{
-				text = "`" + rrr.Text + "`";
+				text = "`" + lauf.Text + "`";
 			}
 
 			if (x is Hyperlink hyperlink)
