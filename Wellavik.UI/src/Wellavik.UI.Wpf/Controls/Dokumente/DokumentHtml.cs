@@ -301,21 +301,21 @@ Oeffne("sub");
 }
 
 var attr = new System.Text.StringBuilder();
-if (i.TryReadLocalValue(TextElement.ForegroundProperty, out Brush _Farbe) && _Farbe is SolidColorBrush pinsel)
+if (i.TryReadLocalValue(TextElement.ForegroundProperty, out Brush farbe) && farbe is SolidColorBrush pinsel)
 {
 attr.Append("color:#").Append(pinsel.Color.R.ToString("x2", System.Globalization.CultureInfo.InvariantCulture))
 .Append(pinsel.Color.G.ToString("x2", System.Globalization.CultureInfo.InvariantCulture))
 .Append(pinsel.Color.B.ToString("x2", System.Globalization.CultureInfo.InvariantCulture)).Append(';');
 }
 
-if (i.TryReadLocalValue(TextElement.FontFamilyProperty, out String _Familie) && _Familie.Length > 0)
+if (i.TryReadLocalValue(TextElement.FontFamilyProperty, out String familie) && familie.Length > 0)
 {
-attr.Append("font-family:").Append(WebUtility.HtmlEncode(_Familie)).Append(';');
+attr.Append("font-family:").Append(WebUtility.HtmlEncode(familie)).Append(';');
 }
 
-if (i.TryReadLocalValue(TextElement.FontSizeProperty, out Double _Groesse) && Double.IsFinite(_Groesse))
+if (i.TryReadLocalValue(TextElement.FontSizeProperty, out Double groesse) && Double.IsFinite(groesse))
 {
-attr.Append("font-size:").Append(_Groesse.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture)).Append("px;");
+attr.Append("font-size:").Append(groesse.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture)).Append("px;");
 }
 
 if (i.Background is SolidColorBrush hintergrund)
@@ -642,7 +642,7 @@ return;
 }
 
 Object? besitzer = null;
-Boolean zu_tief = (_bloecke.Count + 1) * 4 > 64;
+Boolean zuTief = (_bloecke.Count + 1) * 4 > 64;
 switch (name)
 {
 case "p" or "div" or "pre" or "nav" or "blockquote" or "h1" or "h2" or "h3" or "h4" or "h5" or "h6"
@@ -654,7 +654,7 @@ s = s with { Gewicht = 700, Groesse = name[1] switch { '1' => 32, '2' => 24, '3'
 }
 
 TextAusrichtung? ausrichtung = name == "center" ? TextAusrichtung.Zentriert : null;
-if (attr.TryGetValue("align", out String? al) || StilWert(attr, "text-align") is String sal && (al = sal) is not null)
+if (attr.TryGetValue("align", out String? al) || StilWert(attr, "text-align") is String stilAusrichtung && (al = stilAusrichtung) is not null)
 {
 ausrichtung = al.ToLowerInvariant() switch
 {
@@ -671,7 +671,7 @@ break;
 
 case "ul" or "ol":
 AbsatzFertig();
-if (zu_tief)
+if (zuTief)
 {
 break;
 }
@@ -692,7 +692,7 @@ break;
 
 case "li":
 AbsatzFertig();
-if (zu_tief)
+if (zuTief)
 {
 break;
 }
@@ -712,7 +712,7 @@ break;
 
 case "table":
 AbsatzFertig();
-if (zu_tief)
+if (zuTief)
 {
 break;
 }
@@ -730,7 +730,7 @@ break;
 
 case "tr":
 AbsatzFertig();
-if (zu_tief)
+if (zuTief)
 {
 break;
 }
@@ -748,7 +748,7 @@ break;
 
 case "td" or "th":
 AbsatzFertig();
-if (zu_tief)
+if (zuTief)
 {
 break;
 }
@@ -756,14 +756,14 @@ break;
 TableRow? zeilenbesitz = Offen<TableRow>();
 if (zeilenbesitz is null)
 {
-Table? tname = Offen<Table>();
-if (tname is null)
+Table? offeneTabelle = Offen<Table>();
+if (offeneTabelle is null)
 {
 return;
 }
 
 zeilenbesitz = new TableRow();
-tname.RowGroups[^1].Rows.Add(zeilenbesitz);
+offeneTabelle.RowGroups[^1].Rows.Add(zeilenbesitz);
 }
 
 var zelle = new TableCell
@@ -877,22 +877,22 @@ if (!s.Vorformatiert)
 {
 // Leerraum zu einem Leerzeichen zusammenfassen; geschuetzte Leerzeichen bleiben.
 var sb = new System.Text.StringBuilder(text.Length);
-Boolean geld = _absatz is null || EndetMitLeerraum(_absatz);
+Boolean leerraumDavor = _absatz is null || EndetMitLeerraum(_absatz);
 foreach (Char c in text)
 {
 if (Char.IsWhiteSpace(c) && c != '\u00A0')
 {
-if (!geld)
+if (!leerraumDavor)
 {
 sb.Append(' ');
 }
 
-geld = true;
+leerraumDavor = true;
 }
 else
 {
 sb.Append(c);
-geld = false;
+leerraumDavor = false;
 }
 }
 
