@@ -1000,12 +1000,11 @@ lauf.BaselineAlignment = s.Lage;
 
 if (s.Verweis is Uri ziel)
 {
-Hyperlink link = new()
+return new Hyperlink()
 {
 NavigateUri = ziel,
 Inlines = { lauf },
 };
-return link;
 }
 
 return lauf;
