@@ -46,7 +46,7 @@ public static class DokumentRtf
 
     private sealed class Leser
     {
-        private string fzl;
+        private string _rtf;
         private readonly Dictionary<int, string> _schriften;
         private readonly List<Brush?> _farben;
         private readonly List<Zustand> _stapel;
@@ -68,7 +68,7 @@ public static class DokumentRtf
         private char? _hoheHaelfte;
         public Leser(string rtf)
         {
-            fzl = rtf;
+            _rtf = rtf;
             Dokument = new FlowDocument { PagePadding = new Thickness(0) };
             _schriften = new Dictionary<int, string>();
             _farben = [];
@@ -88,9 +88,9 @@ public static class DokumentRtf
         public void Lies()
         {
             int i = 0;
-            while (i < fzl.Length)
+            while (i < _rtf.Length)
             {
-                char c = fzl[i];
+                char c = _rtf[i];
                 if (c == '{')
                 {
                     if (_stapel.Count < MaxTiefe) _stapel.Add(Z with { });
@@ -114,8 +114,8 @@ public static class DokumentRtf
                 else
                 {
                     int anfang = i;
-                    while (i < fzl.Length && fzl[i] is not ('\n' or '\r' or '\\' or '{' or '}')) i++;
-                    Text(fzl[anfang..i]);
+                    while (i < _rtf.Length && _rtf[i] is not ('\n' or '\r' or '\\' or '{' or '}')) i++;
+                    Text(_rtf[anfang..i]);
                 }
             }
 
@@ -138,13 +138,13 @@ public static class DokumentRtf
         private int Steuerung(int i)
         {
             i++;
-            if (i >= fzl.Length) return i;
+            if (i >= _rtf.Length) return i;
 
-            char c = fzl[i];
+            char c = _rtf[i];
             if (c is '\\' or '{' or '}') { Text(c.ToString()); return i + 1; }
             if (c == '\'')
             {
-                if (i + 2 < fzl.Length && byte.TryParse(fzl.AsSpan(i + 1, 2), System.Globalization.NumberStyles.HexNumber,
+                if (i + 2 < _rtf.Length && byte.TryParse(_rtf.AsSpan(i + 1, 2), System.Globalization.NumberStyles.HexNumber,
                     System.Globalization.CultureInfo.InvariantCulture, out byte b))
                 {
                     if (_ueberspringeZeichen > 0) _ueberspringeZeichen--;
@@ -163,22 +163,22 @@ public static class DokumentRtf
             }
 
             int anfang = i;
-            while (i < fzl.Length && char.IsAsciiLetter(fzl[i])) i++;
-            string wort = fzl[anfang..i];
+            while (i < _rtf.Length && char.IsAsciiLetter(_rtf[i])) i++;
+            string wort = _rtf[anfang..i];
 
             int? zahl = null;
             int zahlAnfang = i;
-            if (i < fzl.Length && (fzl[i] == '-' || char.IsAsciiDigit(fzl[i])))
+            if (i < _rtf.Length && (_rtf[i] == '-' || char.IsAsciiDigit(_rtf[i])))
             {
                 i++;
-                while (i < fzl.Length && char.IsAsciiDigit(fzl[i])) i++;
-                if (int.TryParse(fzl.AsSpan(zahlAnfang, i - zahlAnfang),
+                while (i < _rtf.Length && char.IsAsciiDigit(_rtf[i])) i++;
+                if (int.TryParse(_rtf.AsSpan(zahlAnfang, i - zahlAnfang),
                     System.Globalization.NumberStyles.Integer,
                     System.Globalization.CultureInfo.InvariantCulture, out int z)) zahl = z;
                 // Eine Zahl, die sich nicht lesen laesst, wird mitsamt dem Wort ueberschlagen.
-                else { if (i < fzl.Length && fzl[i] == ' ') i++; return i; }
+                else { if (i < _rtf.Length && _rtf[i] == ' ') i++; return i; }
             }
-            if (i < fzl.Length && fzl[i] == ' ') i++;
+            if (i < _rtf.Length && _rtf[i] == ' ') i++;
 
             Wort(wort, zahl);
             return i;
