@@ -210,13 +210,13 @@ namespace Wellavik.UI.Controls
         /// <param name="zu">War die Stelle gefunden.</param>
         private static int EndeVon(ReadOnlySpan<char> z, int i, int modus, out bool zu)
         {
-            string stopf = modus == Kommentar ? "-->" : "]]>";
+            string endmarke = modus == Kommentar ? "-->" : "]]>";
             for (; i < z.Length; i++)
             {
-                if (Passt(z, i, stopf))
+                if (Passt(z, i, endmarke))
                 {
                     zu = true;
-                    return i + stopf.Length;
+                    return i + endmarke.Length;
                 }
             }
             zu = false;
@@ -444,7 +444,7 @@ namespace Wellavik.UI.Controls
                 }
                 string name = t[von..j];
                 int gt = Suche(t, j, ">");
-                bool borniert = gt > 0 && gt - 1 >= 0 && t[gt - 1] == '/';
+                bool selbstschliessend = gt > 0 && gt - 1 >= 0 && t[gt - 1] == '/';
                 if (zu)
                 {
                     if (stapel.Count > 0)
@@ -452,7 +452,7 @@ namespace Wellavik.UI.Controls
                         stapel.Pop();
                     }
                 }
-                else if (!borniert && name.Length > 0)
+                else if (!selbstschliessend && name.Length > 0)
                 {
                     stapel.Push(name);
                 }
