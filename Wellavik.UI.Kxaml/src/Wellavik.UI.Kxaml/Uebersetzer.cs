@@ -238,10 +238,10 @@ sealed partial class Uebersetzer
         bool vorschau = false)
     {
         Dokument d = eingabe.Dokument;
-        string htmlname = Hinweisname(d.Pfad);
+        string hinweisname = Hinweisname(d.Pfad);
         if (d.Wurzel is null)
         {
-            return new Ausgabe(d.Pfad, htmlname, null, d.Diagnosen);
+            return new Ausgabe(d.Pfad, hinweisname, null, d.Diagnosen);
         }
         var u = new Uebersetzer(d, c, ct, eingabe.Woerterbuecher, eingabe.Abgeschnitten, funde, vorschau);
         string code;
@@ -259,7 +259,7 @@ sealed partial class Uebersetzer
             u._meldungen.Add(new DiagnoseInfo("KX0001", Ort.Anfang, 0, "Interner Fehler des KXAML-Generators beim Übersetzen der Datei (" + e.GetType().Name + ")."));
             code = null;
         }
-        return new Ausgabe(d.Pfad, htmlname, code, new EquatableArray<DiagnoseInfo>(u._meldungen.ToArray()));
+        return new Ausgabe(d.Pfad, hinweisname, code, new EquatableArray<DiagnoseInfo>(u._meldungen.ToArray()));
     }
 
     /// <summary>Der generierte Dateiname: der bereinigte Name der KXAML-Datei, ein stabiler Hash ihres Pfads und das Ende <c>.g.cs</c>.</summary>
