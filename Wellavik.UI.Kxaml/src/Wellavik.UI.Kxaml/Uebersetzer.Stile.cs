@@ -538,15 +538,15 @@ internal sealed partial class Uebersetzer
             if (stilSchluessel is null)
                 return null;
             Ort ziel = Verschiebe(wert, e.Positionen[0].Stelle);
-            Wert? geloesst = Schluessel(stilSchluessel, rahmen, ziel);
-            if (geloesst is null)
+            Wert? geloest = Schluessel(stilSchluessel, rahmen, ziel);
+            if (geloest is null)
                 return null;
-            if (!SymbolEqualityComparer.Default.Equals(geloesst.Typ, feld.Typ))
+            if (!SymbolEqualityComparer.Default.Equals(geloest.Typ, feld.Typ))
             {
-                Melde("KX0700", ziel, stilSchluessel.Length, "Im Style muss der Schlüsseltyp genau passen: " + geloesst.Typ.ToDisplayString() + " statt " + feld.Typ.ToDisplayString() + ".");
+                Melde("KX0700", ziel, stilSchluessel.Length, "Im Style muss der Schlüsseltyp genau passen: " + geloest.Typ.ToDisplayString() + " statt " + feld.Typ.ToDisplayString() + ".");
                 return null;
             }
-            schluessel = geloesst.Ausdruck;
+            schluessel = geloest.Ausdruck;
             return null;
         }
         Wert? ergebnis = WertAusErweiterung(e, wert, feld.Typ, rahmen);
