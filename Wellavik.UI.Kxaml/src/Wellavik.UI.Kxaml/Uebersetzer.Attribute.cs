@@ -133,13 +133,13 @@ namespace Wellavik.UI.Kxaml {
                 if (!behandelt) ZielBindung(erw, a, obj, ziel, rahmen, ref behandelt);
                 if (!behandelt) ZielVorlage(erw, a, obj, ziel, rahmen, ref behandelt);
                 if (behandelt) return;
-                var wex = WertAusErweiterung(erw, a, ziel.Typ, rahmen);
-                if (wex != null) Zuweisen(obj, ziel, wex, a.Ort, a.Name.Length);
+                var wert = WertAusErweiterung(erw, a, ziel.Typ, rahmen);
+                if (wert != null) Zuweisen(obj, ziel, wert, a.Ort, a.Name.Length);
                 return;
             }
             if (ziel.Hinzu != null && ziel.Clr != null && ziel.Clr.SetMethod == null) { Melde("KX0200", a.Ort, a.Name.Length, $"„{a.Name}“ ist eine Sammlung; ihre Einträge stehen als Kindelemente im Eigenschaftselement."); return; }
-            var textex = Wandle(ErweiterungsLeser.Woertlich(a.Wert), ziel.Typ, ziel, rahmen, a.WertOrt);
-            if (textex != null) Zuweisen(obj, ziel, new Wert(textex, null, null, 0), a.Ort, a.Name.Length);
+            var gewandelt = Wandle(ErweiterungsLeser.Woertlich(a.Wert), ziel.Typ, ziel, rahmen, a.WertOrt);
+            if (gewandelt != null) Zuweisen(obj, ziel, new Wert(gewandelt, null, null, 0), a.Ort, a.Name.Length);
         }
 
         /// <summary>
