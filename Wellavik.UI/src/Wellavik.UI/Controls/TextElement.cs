@@ -113,10 +113,9 @@ public sealed class TextElement
     public static Schrift LoeseSchrift(FrameworkElement element)
     {
         ArgumentNullException.ThrowIfNull(element);
-        var schrift = LoeseSchrift(element, element.GetValue(FontFamilyProperty),
+        return LoeseSchrift(element, element.GetValue(FontFamilyProperty),
             element.GetValue(FontWeightProperty), element.GetValue(FontStyleProperty),
             element.GetValue(FontStretchProperty), element.GetValue(FontVariationsProperty));
-        return schrift;
     }
 
     /// <summary>
@@ -127,9 +126,8 @@ public sealed class TextElement
         FontStyle stil)
     {
         ArgumentNullException.ThrowIfNull(kontext);
-        var schrift = LoeseSchrift(kontext, familie, gewicht, stil,
+        return LoeseSchrift(kontext, familie, gewicht, stil,
             kontext.GetValue(FontStretchProperty), kontext.GetValue(FontVariationsProperty));
-        return schrift;
     }
 
     /// <summary>
