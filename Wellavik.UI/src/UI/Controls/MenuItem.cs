@@ -99,8 +99,7 @@ public class MenuItem : HeaderedItemsControl
         k.Binde(flaeche, Border.BackgroundProperty,
             static c => c.Background ?? ListBoxItem.Durchsichtig, null, Control.BackgroundProperty);
         k.Binde(flaeche, Border.PaddingProperty, Control.PaddingProperty);
-        Grid g = new() { Children = { Zeile(k, flaeche, haken, pfeil), Klappe(k, new Border()) } };
-        return g;
+        return new Grid { Children = { Zeile(k, flaeche, haken, pfeil), Klappe(k, new Border()) } };
     });
 
     private Popup? _popup;
