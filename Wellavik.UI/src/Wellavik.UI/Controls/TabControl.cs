@@ -237,12 +237,12 @@ public class TabControl : Selector
 	/// </summary>
 	internal void TabHaltNeu()
 	{
-		Panel? gast = ItemsHost;
-		if (gast is null)
+		Panel? traeger = ItemsHost;
+		if (traeger is null)
 			return;
 
 		TabItem? erste = null;
-		foreach (UIElement kind in gast.Children)
+		foreach (UIElement kind in traeger.Children)
 		{
 			if (kind is not TabItem reiter || !kind.IsEnabled)
 				continue;
@@ -255,7 +255,7 @@ public class TabControl : Selector
 			erste ??= reiter;
 		}
 
-		foreach (UIElement kind in gast.Children)
+		foreach (UIElement kind in traeger.Children)
 		{
 			if (kind is TabItem reiter)
 			{
@@ -271,17 +271,17 @@ public class TabControl : Selector
 	/// </summary>
 	private void Inhalt()
 	{
-		object? gast = SelectedItem;
+		object? eintrag = SelectedItem;
 
-		if (gast is TabItem reiter)
+		if (eintrag is TabItem reiter)
 		{
 			SetValue(SelectedContentPropertyKey, reiter.Content);
 			SetValue(SelectedContentTemplatePropertyKey, reiter.ContentTemplate);
 			return;
 		}
 
-		SetValue(SelectedContentPropertyKey, gast);
-		SetValue(SelectedContentTemplatePropertyKey, gast is null ? null : ContentTemplate);
+		SetValue(SelectedContentPropertyKey, eintrag);
+		SetValue(SelectedContentTemplatePropertyKey, eintrag is null ? null : ContentTemplate);
 	}
 
 	/// <summary>
