@@ -293,10 +293,10 @@ namespace Wellavik.UI.Controls
             // Die Seite führt höchstens 256 Links; jenseits der Grenze gilt der Text als reiner Text.
             int rest = 256;
             bool zuViele = false;
-            string erhob = "";
+            string hauptText = "";
             if (Beschreibung is { } haupt)
             {
-                erhob = Befuelle(haupt, seite.Text, ref rest, ref zuViele);
+                hauptText = Befuelle(haupt, seite.Text, ref rest, ref zuViele);
             }
             if (FussText is { } fuss)
             {
@@ -304,7 +304,7 @@ namespace Wellavik.UI.Controls
                 if (seite.Footnote is { } fn) FuehreFussnote(fn);
             }
             // Die Eingabehilfe meldet dem Bildschirmleser Überschrift und Hauptinhalt zusammen.
-            _fenster.SetzeBeschreibung(erhob.Length == 0 ? text : text.Length == 0 ? erhob : $"{text} {erhob}");
+            _fenster.SetzeBeschreibung(hauptText.Length == 0 ? text : text.Length == 0 ? hauptText : $"{text} {hauptText}");
             if (zuViele) Anwendung.Melde(new InvalidOperationException(
                 "Die Seite hat mehr als 256 Links; die weiteren bleiben Text."));
         }
@@ -365,9 +365,9 @@ namespace Wellavik.UI.Controls
             TaskDialogPage seite = Seite;
             verweis.Click += (_, _) =>
             {
-                System.Runtime.ExceptionServices.ExceptionDispatchInfo? rohr = null;
-                seite.RaiseLinkClicked(href, ref rohr);
-                rohr?.Throw();
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo? fehler = null;
+                seite.RaiseLinkClicked(href, ref fehler);
+                fehler?.Throw();
             };
             return verweis;
         }
