@@ -78,10 +78,10 @@ internal sealed class RichTextModell
         var puffer = new StringBuilder();
         for (var a = vonAbsatz; a <= bisAbsatz; a++)
         {
-            var stange = Absaetze[a].Text;
+            var absatzText = Absaetze[a].Text;
             var anfang = a == vonAbsatz ? vonStelle : 0;
-            var ende = a == bisAbsatz ? bisStelle : stange.Length;
-            puffer.Append(stange, anfang, ende - anfang);
+            var ende = a == bisAbsatz ? bisStelle : absatzText.Length;
+            puffer.Append(absatzText, anfang, ende - anfang);
             if (a < bisAbsatz)
             {
                 puffer.Append('\n');
