@@ -174,12 +174,12 @@ public class LayoutTransformControl : FrameworkElement
     {
         // Das Kind bekommt den größten eingepassten Platz, wenn dieser endlich ist
         // und mindestens so groß wie sein gewünschtes Maß; sonst sein eigenes Maß.
-        Size kindStoff = _traeger.DesiredSize;
-        Size stoff = GroessterPlatz(_wirksam, endgroesse);
-        bool passKante = double.IsFinite(stoff.Width) && double.IsFinite(stoff.Height)
-            && stoff.Width >= kindStoff.Width && stoff.Height >= kindStoff.Height;
-        double breite = passKante && double.IsFinite(stoff.Width) ? stoff.Width : kindStoff.Width;
-        double hoehe = passKante && double.IsFinite(stoff.Height) ? stoff.Height : kindStoff.Height;
+        Size kindGroesse = _traeger.DesiredSize;
+        Size platz = GroessterPlatz(_wirksam, endgroesse);
+        bool passKante = double.IsFinite(platz.Width) && double.IsFinite(platz.Height)
+            && platz.Width >= kindGroesse.Width && platz.Height >= kindGroesse.Height;
+        double breite = passKante && double.IsFinite(platz.Width) ? platz.Width : kindGroesse.Width;
+        double hoehe = passKante && double.IsFinite(platz.Height) ? platz.Height : kindGroesse.Height;
         // Der transformierte Umriss des Kindes wird im Endmaß zentriert.
         Rect weltRahmen = Umschliessendes(_wirksam, new Size(breite, hoehe));
         double verschiebungX = -weltRahmen.X + (endgroesse.Width - weltRahmen.Width) / 2;
