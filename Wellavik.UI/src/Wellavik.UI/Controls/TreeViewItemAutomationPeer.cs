@@ -122,14 +122,14 @@ public class TreeViewItemAutomationPeer : UIElementAutomationPeer, IExpandCollap
 
         var baum = Baum();
         var knoten = Knoten();
-        var wurf = baum.SchalteHaken(knoten, mitAuswahl: false);
-        if (wurf == HakenErgebnis.Gesperrt)
+        var ergebnis = baum.SchalteHaken(knoten, mitAuswahl: false);
+        if (ergebnis == HakenErgebnis.Gesperrt)
             throw new ElementNotEnabledException(baum.LiesSperre(knoten) ?? "Das Kästchen ist gesperrt.");
-        if (wurf == HakenErgebnis.Verstoss)
+        if (ergebnis == HakenErgebnis.Verstoss)
             throw new InvalidOperationException(
                 "Umschalten ist nicht möglich: " +
                 (baum.LetzterVerstoss ?? baum.LiesSperre(knoten) ?? "Die Regeln des Baums haben den Vorgang verworfen."));
-        if (wurf == HakenErgebnis.Abgebrochen)
+        if (ergebnis == HakenErgebnis.Abgebrochen)
             throw new InvalidOperationException(
                 "Umschalten ist nicht möglich: " +
                 (baum.LiesSperre(knoten) ?? "Eine Regel des Baums hat den Vorgang abgebrochen."));
