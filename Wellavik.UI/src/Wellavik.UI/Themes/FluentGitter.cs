@@ -69,7 +69,7 @@ internal static class FluentGitter
             c => Aktiv(c) ? R(c, ThemeFarben.ZeileFokusText)! : c.Foreground,
             Schnell, KopfZustaende);
 
-        Border hof;
+        Border trennlinie;
         var darsteller = new Border { Child = inhalt };
         k.Binde(darsteller, Border.PaddingProperty,
             static c => ((DataGridColumnHeader)c).SortDirection != null ? new Thickness(0, 0, PfeilPlatz, 0) : default,
@@ -94,8 +94,8 @@ internal static class FluentGitter
         k.Binde(pfeil, Visual.VisibilityProperty,
             static c => ((DataGridColumnHeader)c).SortDirection != null ? Visibility.Visible : Visibility.Collapsed, null, [DataGridColumnHeader.SortDirectionProperty]);
 
-        k.Binde(hof = new Border { Width = 1, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 6, 0, 6), IsHitTestVisible = false }, Border.BackgroundProperty, c => R(c, ThemeFarben.GitterLinie)!);
+        k.Binde(trennlinie = new Border { Width = 1, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 6, 0, 6), IsHitTestVisible = false }, Border.BackgroundProperty, c => R(c, ThemeFarben.GitterLinie)!);
 
-        return new Grid { Children = { flaeche, darsteller, pfeil, hof } };
+        return new Grid { Children = { flaeche, darsteller, pfeil, trennlinie } };
     }
 }
