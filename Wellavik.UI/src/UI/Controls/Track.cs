@@ -114,13 +114,13 @@ public class Track : FrameworkElement
     {
         (double laenge, double griff, double bereich) = Masse(new Size(Bounds.Width, Bounds.Height));
         double spur = laenge - griff;
-        double wegabgabe = Orientation == Orientation.Vertical ? dy : dx;
-        if (spur <= 0 || bereich <= 0 || !double.IsFinite(wegabgabe))
+        double verschiebung = Orientation == Orientation.Vertical ? dy : dx;
+        if (spur <= 0 || bereich <= 0 || !double.IsFinite(verschiebung))
         {
             return 0;
         }
 
-        double wert = wegabgabe * bereich / spur;
+        double wert = verschiebung * bereich / spur;
         if (IsDirectionReversed)
         {
             wert = -wert;
@@ -136,8 +136,8 @@ public class Track : FrameworkElement
     public double WertBei(Point lokal)
     {
         (double laenge, double griff, double bereich) = Masse(new Size(Bounds.Width, Bounds.Height));
-        double trieb = Orientation == Orientation.Vertical ? lokal.Y : lokal.X;
-        double anteil = laenge > griff ? (trieb - griff / 2) / (laenge - griff) : 0;
+        double lage = Orientation == Orientation.Vertical ? lokal.Y : lokal.X;
+        double anteil = laenge > griff ? (lage - griff / 2) / (laenge - griff) : 0;
         anteil = double.IsNaN(anteil) ? 0 : Math.Clamp(anteil, 0, 1);
         if (IsDirectionReversed)
         {
