@@ -19,7 +19,7 @@ public static class DragDrop
         ArgumentNullException.ThrowIfNull(quelle);
         ArgumentNullException.ThrowIfNull(daten);
         quelle.PruefeZugriff();
-        var gebäude = EingabeVerwaltung.Von(quelle);
-        return gebäude?.BeginneZiehen(quelle, daten, erlaubt & DragDropEffects.All, abbild);
+        var verwaltung = EingabeVerwaltung.Von(quelle);
+        return verwaltung?.BeginneZiehen(quelle, daten, erlaubt & DragDropEffects.All, abbild);
     }
 }
