@@ -72,10 +72,10 @@ namespace Wellavik.UI.Eingabe
                 gebraucht |= erkenner.Manipulation;
             }
 
-            ManipulationModes Zweifel = _element.ManipulationMode & ~_gesetzt;
+            ManipulationModes fremd = _element.ManipulationMode & ~_gesetzt;
 
-            _gesetzt = gebraucht & ~Zweifel;
-            _element.ManipulationMode = Zweifel | _gesetzt;
+            _gesetzt = gebraucht & ~fremd;
+            _element.ManipulationMode = fremd | _gesetzt;
         }
     }
 }
