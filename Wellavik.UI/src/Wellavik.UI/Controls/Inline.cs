@@ -67,7 +67,7 @@ public abstract class Inline : WellavikObject
         get
         {
             int schritte = 0;
-            for (WellavikObject? wächter = this; wächter is Inline inline && schritte <= MaxTiefe; wächter = inline.Eltern, schritte++)
+            for (WellavikObject? element = this; element is Inline inline && schritte <= MaxTiefe; element = inline.Eltern, schritte++)
             {
                 if (inline.BaselineAlignment != BaselineAlignment.Baseline)
                 {
