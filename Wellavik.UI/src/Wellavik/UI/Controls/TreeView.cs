@@ -166,12 +166,12 @@ public partial class TreeView : ItemsControl
     public bool IstAufgeklappt(object knoten)
     {
         ArgumentNullException.ThrowIfNull(knoten);
-        var wortladen = Baum;
-        if (wortladen != null)
+        var baum = Baum;
+        if (baum != null)
         {
             try
             {
-                if (wortladen.LiesAufgeklappt(knoten, out bool wort))
+                if (baum.LiesAufgeklappt(knoten, out bool wort))
                 {
                     return wort;
                 }
