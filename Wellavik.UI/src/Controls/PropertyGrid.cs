@@ -129,13 +129,13 @@ public class PropertyGrid : Control
             case IPropertyGridSource source:
                 var vertrag = source.GetProperties() ?? [];
                 return vertrag.Count <= MaxProperties ? vertrag : [.. vertrag.Take(MaxProperties)];
-            case WellavikObject dry:
-                PropertyGridProperty Bauen(WellavikProperty p) => new(p.Name, p.Werttyp, () => p.LiesAus(dry),
-                                                                    p.IsReadOnly ? null : v => p.SchreibeIn(dry, v))
+            case WellavikObject objekt:
+                PropertyGridProperty Bauen(WellavikProperty p) => new(p.Name, p.Werttyp, () => p.LiesAus(objekt),
+                                                                    p.IsReadOnly ? null : v => p.SchreibeIn(objekt, v))
                 {
                     Category = p.OwnerType.Name,
                 };
-                return [.. WellavikProperty.Fuer(dry.GetType()).Where(p => SupportsType(p.Werttyp)).Select(Bauen)
+                return [.. WellavikProperty.Fuer(objekt.GetType()).Where(p => SupportsType(p.Werttyp)).Select(Bauen)
                     .OrderBy(p => p.Category, StringComparer.Ordinal).ThenBy(p => p.Name, StringComparer.Ordinal).Take(MaxProperties)];
             default:
                 return [];
