@@ -185,9 +185,9 @@ public class TeachingTip : ContentControl
         Eintrag? eintrag = _eintrag;
         if (eintrag is null)
             return true;
-        TeachingTipClosingEventArgs fahrt = new(grund);
-        Closing?.Invoke(this, fahrt);
-        if (fahrt.Cancel)
+        TeachingTipClosingEventArgs args = new(grund);
+        Closing?.Invoke(this, args);
+        if (args.Cancel)
             return false;
         _eintrag = null;
         (eintrag.VisualParent as OverlayEbene)?.Schliesse(eintrag);
