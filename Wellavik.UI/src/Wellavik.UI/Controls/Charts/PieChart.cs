@@ -333,9 +333,9 @@ public class PieChart : Control
 
     protected override void OnRender(DrawingContext dc)
     {
-        var fondo = Background;
-        if (fondo != null)
-            dc.DrawRectangle(fondo, null, new Rect(0, 0, Bounds.Width, Bounds.Height));
+        var hintergrund = Background;
+        if (hintergrund != null)
+            dc.DrawRectangle(hintergrund, null, new Rect(0, 0, Bounds.Width, Bounds.Height));
 
         foreach (var (_, form, farbe, _, _) in _formen)
             dc.DrawGeometry(farbe, null, form);
