@@ -356,7 +356,7 @@ public class TableLayoutPanel : Panel
         }
 
         // 2. der Rest nach der Flusslogik; ein Kind mit nur Spalte oder Zeile sucht zuerst dort
-        int geweck = 0;                  // erste Stelle, an der die Flusslogik weitersucht
+        int suchStart = 0;               // erste Stelle, an der die Flusslogik weitersucht
         for (int i = 0; i < kinder.Length; i++)
         {
             if (kinder[i] is not UIElement ct || zellen[i].Column >= 0)
@@ -365,7 +365,7 @@ public class TableLayoutPanel : Panel
             }
             int bs = GetColumnSpan(ct), bz = GetRowSpan(ct);
             int wspalte = GetColumn(ct), wzeile = GetRow(ct);
-            for (int stelle = geweck; ; stelle++)
+            for (int stelle = suchStart; ; stelle++)
             {
                 int s, z;
                 if (prioritaetSpalten)
@@ -390,7 +390,7 @@ public class TableLayoutPanel : Panel
                         (wzeile >= zeilen || (wzeile > 0 && wzeile + bz > zeilen))))
                 {
                     // hinter oder außerhalb der verlangten Spalte oder Zeile: ohne Wunsch von vorn suchen
-                    stelle = geweck - 1;
+                    stelle = suchStart - 1;
                     wzeile = wspalte = -1;
                     continue;
                 }
@@ -432,7 +432,7 @@ public class TableLayoutPanel : Panel
                 {
                     break;   // ein verankertes Kind hat seine Stelle gefunden
                 }
-                geweck = stelle + 1;
+                suchStart = stelle + 1;
                 break;
             }
         }
