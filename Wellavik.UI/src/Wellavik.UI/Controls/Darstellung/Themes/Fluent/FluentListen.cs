@@ -213,10 +213,10 @@ internal static class FluentListen
                     ? R(c, Fluent.Farben.FlaecheGedrueckt)
                     : c.IsPointerOver ? R(c, Fluent.Farben.FlaecheUeber) : c.Background,
             Schnell, lagen);
-        var haltung = new FluentRand();
-        k.Binde(haltung, FluentRand.CornerRadiusProperty, Controls.Control.CornerRadiusProperty);
-        k.Binde(haltung, FluentRand.RandProperty, c => R(c, Fluent.Farben.Rand));
-        k.Binde(haltung, FluentRand.UntenProperty, c => R(c, Fluent.Farben.RandUnten));
+        var rand = new FluentRand();
+        k.Binde(rand, FluentRand.CornerRadiusProperty, Controls.Control.CornerRadiusProperty);
+        k.Binde(rand, FluentRand.RandProperty, c => R(c, Fluent.Farben.Rand));
+        k.Binde(rand, FluentRand.UntenProperty, c => R(c, Fluent.Farben.RandUnten));
 
         var pfeil = new FluentGlyphe
         {
@@ -237,7 +237,7 @@ internal static class FluentListen
         inhalt.Children.Add(box);
         var klappe = Controls.ComboBox.Klappe(k, Flyout(k, 0));
         klappe.VerticalOffset = 4;
-        return new Grid { Children = { feld, haltung, inhalt, FluentVorlagen.Fokusrahmen(k), klappe } };
+        return new Grid { Children = { feld, rand, inhalt, FluentVorlagen.Fokusrahmen(k), klappe } };
     }
 
     // Der Reiter: Fläche, Kopf und ein Auswahlstrich an der Innenkante.
