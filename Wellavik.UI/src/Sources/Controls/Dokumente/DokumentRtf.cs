@@ -329,8 +329,8 @@ public static class DokumentRtf
                 run.FontFamily = schrift;
             if (z.Farbe is > 0 and var f && f < _farben.Count && _farben[f] is Brush farbe)
                 run.Foreground = farbe;
-            if (z.Hintergrund is > 0 and var h && h < _farben.Count && _farben[h] is Brush hellung)
-                run.Background = hellung;
+            if (z.Hintergrund is > 0 and var h && h < _farben.Count && _farben[h] is Brush hintergrund)
+                run.Background = hintergrund;
 
             Inline(run);
         }
@@ -530,8 +530,8 @@ public static class DokumentRtf
         if (i.TryReadLocalValue(TextElement.ForegroundProperty, out Brush? v)
             && v is SolidColorBrush pinsel)
             sb.Append(@"\cf").Append(Farbnummer(farben, pinsel.Color).ToString(System.Globalization.CultureInfo.InvariantCulture));
-        if (i.Background is SolidColorBrush hellung)
-            sb.Append(@"\highlight").Append(Farbnummer(farben, hellung.Color).ToString(System.Globalization.CultureInfo.InvariantCulture));
+        if (i.Background is SolidColorBrush hintergrund)
+            sb.Append(@"\highlight").Append(Farbnummer(farben, hintergrund.Color).ToString(System.Globalization.CultureInfo.InvariantCulture));
     }
 
     private static int Farbnummer(List<Color> farben, Color c)
