@@ -272,9 +272,9 @@ namespace Wellavik.UI.Controls
 		{
 			var neu = SelectedIndex >= 0 ? Items[SelectedIndex] : null;
 			// Nur die Stelle desselben Eintrags hat sich verschoben: kein Ereignis.
-			var kam = _nurStelle && neu == _gewaehlt;
+			var nurVerschoben = _nurStelle && neu == _gewaehlt;
 			_gewaehlt = neu;
-			if (kam)
+			if (nurVerschoben)
 			{
 				return;
 			}
