@@ -66,10 +66,10 @@ internal static class Farbrechnung
                     _ => farbe with { B = b },
                 };
                 // Bei Alpha bleibt der HSV-Stand, sonst kommt er aus der neuen Farbe.
-                var kommand = kanal == ColorComponent.Alpha
+                var hsvNeu = kanal == ColorComponent.Alpha
                     ? hsv with { A = b / 255d }
                     : Mitgenommen(neu, hsv);
-                return (neu, kommand);
+                return (neu, hsvNeu);
             }
         }
     }
