@@ -131,10 +131,10 @@ public class TabStrip : Selector, ITaktTeilnehmer
         // Erster Eintrag wählt sich dezent — ein leeres Register wirkt kaputt.
         if (SelectedIndex < 0)
         {
-            int krallung = Naechster(-1, +1, kreisend: false);
-            if (krallung >= 0)
+            int erster = Naechster(-1, +1, kreisend: false);
+            if (erster >= 0)
             {
-                SelectedIndex = krallung;
+                SelectedIndex = erster;
             }
         }
         ItemsHost?.InvalidateArrange();
