@@ -417,17 +417,17 @@ public class RelativePanel : Panel
                     }
                     for (var q = p; q < tief; q++)
                     {
-                        var loop = _keller[q];
+                        var kreisIndex = _keller[q];
                         for (var kante = 0; kante < Kanten; kante++)
                         {
-                            if (_bez[loop * Kanten + kante] >= 0)
+                            if (_bez[kreisIndex * Kanten + kante] >= 0)
                             {
                                 // Der Bezug zu einem Geschwister fällt weg.
-                                _bez[loop * Kanten + kante] = KeinBezug;
+                                _bez[kreisIndex * Kanten + kante] = KeinBezug;
                             }
                         }
                         // Reihenfolge und Beginn gehen in die Prüfsumme ein.
-                        quersumme = unchecked(quersumme * 1000003 + (ulong)RuntimeHelpers.GetHashCode(_elemente[loop]!) + 1);
+                        quersumme = unchecked(quersumme * 1000003 + (ulong)RuntimeHelpers.GetHashCode(_elemente[kreisIndex]!) + 1);
                     }
                 }
             }
