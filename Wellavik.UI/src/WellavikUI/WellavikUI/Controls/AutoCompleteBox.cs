@@ -509,9 +509,9 @@ public class AutoCompleteBox : Control
     {
         _suchText = Text;
         if (_populator is { } p) { FuelleAsynchron(p, ergaenzen); return; }
-        var loop = new PopulatingEventArgs(_suchText);
-        Populating?.Invoke(this, loop);
-        if (loop.Cancel) return;
+        var args = new PopulatingEventArgs(_suchText);
+        Populating?.Invoke(this, args);
+        if (args.Cancel) return;
         FuelleFertig(ergaenzen);
     }
 
