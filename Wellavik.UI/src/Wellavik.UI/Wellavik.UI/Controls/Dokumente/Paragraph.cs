@@ -78,14 +78,14 @@ public class Paragraph : Block
         List<(int Anfang, int Länge, Inline Stück)> stuecke)
     {
         StringBuilder text = new();
-        int stuck = 0;
+        int besucht = 0;
         foreach (Inline stueck in Inlines)
         {
-            if (++stuck > 100000)
+            if (++besucht > 100000)
             {
                 break;
             }
-            stueck.Sammle(text, stuecke, ref stuck);
+            stueck.Sammle(text, stuecke, ref besucht);
         }
 
         return text.ToString();
