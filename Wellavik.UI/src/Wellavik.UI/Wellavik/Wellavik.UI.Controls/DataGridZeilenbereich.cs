@@ -664,7 +664,7 @@ internal sealed class DataGridZeilenbereich : FrameworkElement, Layout.IScrollIn
         var breite = Bounds.Width;
         var hoehe = Bounds.Height;
         var linien = _grid.GridLinesVisibility;
-        var entstellt = _grid.RowBackground;
+        var zeilenHintergrund = _grid.RowBackground;
         var abwechselnd = _grid.AlternatingRowBackground
                           ?? FindResource<Brush>(ThemeFarben.GitterZeileAbwechselnd);
         var horizontal = linien == DataGridGridLinesVisibility.Horizontal || linien == DataGridGridLinesVisibility.All;
@@ -680,7 +680,7 @@ internal sealed class DataGridZeilenbereich : FrameworkElement, Layout.IScrollIn
             var y = _karte.Oben(zeile.Index) - _offY;
             var h = _karte.Hoehe(zeile.Index);
             if (y + h <= 0d || y >= hoehe) continue;
-            var hintergrund = (zeile.Index & 1) == 1 && abwechselnd != null ? abwechselnd : entstellt;
+            var hintergrund = (zeile.Index & 1) == 1 && abwechselnd != null ? abwechselnd : zeilenHintergrund;
             if (hintergrund != null)
                 dc.DrawRectangle(hintergrund, null, new Rect(0, y, breite, h));
             var hover = zeile.IsPointerOver;
