@@ -131,13 +131,13 @@ public class InfoBadge : Control {
         k.Binde(fuellung, Visual.VisibilityProperty,
             c => ((InfoBadge)c).IstPunkt ? Visibility.Collapsed : Visibility.Visible, null, ValueProperty, IconProperty);
 
-        var fuer18 = new Border {
+        var plakette = new Border {
             Child = fuellung, Padding = new Thickness(4, 0, 4, 0)
         };
-        k.Binde(fuer18, Border.BackgroundProperty, c => Farbe(c, ((InfoBadge)c).Severity), null, SeverityProperty);
-        k.Binde(fuer18, Border.CornerRadiusProperty,
+        k.Binde(plakette, Border.BackgroundProperty, c => Farbe(c, ((InfoBadge)c).Severity), null, SeverityProperty);
+        k.Binde(plakette, Border.CornerRadiusProperty,
             c => new CornerRadius(((InfoBadge)c).IstPunkt ? 4 : 8), null, ValueProperty, IconProperty);
-        return fuer18;
+        return plakette;
     });
 
     protected override ControlTemplate? StandardVorlage => Standard;
