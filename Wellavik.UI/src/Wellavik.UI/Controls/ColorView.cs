@@ -604,9 +604,9 @@ public class ColorView : Control
     private protected static UIElement Baue(ColorView v, VorlagenKontext k)
     {
         var vorschau = k.Teil("PART_Vorschau", new Farbfeld { Height = 28, Margin = new Thickness(0, 12, 0, 0) });
-        var zangenknopf = k.Teil("PART_Pipette", new Button { Content = new PathIcon { Width = 16, Height = 16, Data = Pipettenform }, Margin = new Thickness(8, 12, 0, 0), VerticalAlignment = VerticalAlignment.Bottom });
-        DockPanel.SetDock(zangenknopf, Dock.Right);
-        var zeile = new DockPanel { Children = { zangenknopf, vorschau } };
+        var pipettenKnopf = k.Teil("PART_Pipette", new Button { Content = new PathIcon { Width = 16, Height = 16, Data = Pipettenform }, Margin = new Thickness(8, 12, 0, 0), VerticalAlignment = VerticalAlignment.Bottom });
+        DockPanel.SetDock(pipettenKnopf, Dock.Right);
+        var zeile = new DockPanel { Children = { pipettenKnopf, vorschau } };
         DockPanel.SetDock(zeile, Dock.Bottom);
         var wurzel = new DockPanel { Children = { zeile } };
 
@@ -631,16 +631,16 @@ public class ColorView : Control
 
     private static Grid BaueFlaeche(VorlagenKontext k)
     {
-        var tisch = new Grid { ColumnDefinitions = { new ColumnDefinition { Width = GridLength.Star() }, new ColumnDefinition { Width = GridLength.Auto }, new ColumnDefinition { Width = GridLength.Auto } } };
+        var raster = new Grid { ColumnDefinitions = { new ColumnDefinition { Width = GridLength.Star() }, new ColumnDefinition { Width = GridLength.Auto }, new ColumnDefinition { Width = GridLength.Auto } } };
         var spektrum = k.Teil("PART_Spektrum", new ColorSpectrum { Height = 200, MinWidth = 120 });
-        tisch.Children.Add(spektrum);
+        raster.Children.Add(spektrum);
         var dritter = k.Teil("PART_Dritter", new ColorSlider { Orientation = Orientation.Vertical, Margin = new Thickness(12, 0, 0, 0) });
         Grid.SetColumn(dritter, 1);
-        tisch.Children.Add(dritter);
+        raster.Children.Add(dritter);
         var alpha = k.Teil("PART_AlphaFlaeche", new ColorSlider { Orientation = Orientation.Vertical, ColorComponent = ColorComponent.Alpha, Margin = new Thickness(8, 0, 0, 0) });
         Grid.SetColumn(alpha, 2);
-        tisch.Children.Add(alpha);
-        return tisch;
+        raster.Children.Add(alpha);
+        return raster;
     }
 
     private static StackPanel BaueKanaele(VorlagenKontext k)
