@@ -100,13 +100,13 @@ public class Ribbon : Control
             double bedarf = Summe();
             while (bedarf > verfuegbar.Width)
             {
-                bool brach = false;
+                bool verkleinert = false;
                 for (int i = sichtbar.Count - 1; i >= 0 && bedarf > verfuegbar.Width; i--)
                 {
                     RibbonGroup g = sichtbar[i];
-                    if (!g.Fest && g.Stufe is not RibbonGroupStufe.Zugeklappt) { g.SetzeStufe(g.Stufe + 1); brach = true; bedarf = Summe(); }
+                    if (!g.Fest && g.Stufe is not RibbonGroupStufe.Zugeklappt) { g.SetzeStufe(g.Stufe + 1); verkleinert = true; bedarf = Summe(); }
                 }
-                if (!brach) break;
+                if (!verkleinert) break;
             }
             Belegt = bedarf;
             return new Wellavik.UI.Media.Size(double.IsFinite(verfuegbar.Width) ? Math.Min(bedarf, verfuegbar.Width) : bedarf, sichtbar.Count > 0 && sichtbar[0].Einzeilig ? 36 : 88);
