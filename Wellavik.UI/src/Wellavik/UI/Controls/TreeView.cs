@@ -171,9 +171,9 @@ public partial class TreeView : ItemsControl
         {
             try
             {
-                if (baum.LiesAufgeklappt(knoten, out bool wort))
+                if (baum.LiesAufgeklappt(knoten, out bool aufgeklappt))
                 {
-                    return wort;
+                    return aufgeklappt;
                 }
             }
             catch (Exception ex) when (Anwendung.MeldeAusnahme(ex))
@@ -192,13 +192,13 @@ public partial class TreeView : ItemsControl
         ArgumentNullException.ThrowIfNull(knoten);
         PruefeZugriff();
         var sichtbar = false;
-        var tagdaten = Baum;
-        if (tagdaten != null)
+        var baum = Baum;
+        if (baum != null)
         {
             SchreibtAufgeklappt = true;
             try
             {
-                sichtbar = tagdaten.SchreibeAufgeklappt(knoten, aufgeklappt);
+                sichtbar = baum.SchreibeAufgeklappt(knoten, aufgeklappt);
             }
             catch (Exception ex) when (Anwendung.MeldeAusnahme(ex))
             {
@@ -515,14 +515,14 @@ public partial class TreeView : ItemsControl
 
     internal bool HatKinder(object knoten)
     {
-        var tagdaten = Baum;
-        if (tagdaten == null)
+        var baum = Baum;
+        if (baum == null)
         {
             return false;
         }
         try
         {
-            return tagdaten.AnzahlKinder(knoten) > 0;
+            return baum.AnzahlKinder(knoten) > 0;
         }
         catch (Exception ex) when (Anwendung.MeldeAusnahme(ex))
         {
@@ -631,14 +631,14 @@ public partial class TreeView : ItemsControl
 
     private int Anzahl(object knoten)
     {
-        var tagdaten = Baum;
-        if (tagdaten == null)
+        var baum = Baum;
+        if (baum == null)
         {
             return 0;
         }
         try
         {
-            return Math.Max(tagdaten.AnzahlKinder(knoten), 0);
+            return Math.Max(baum.AnzahlKinder(knoten), 0);
         }
         catch (Exception ex) when (Anwendung.MeldeAusnahme(ex))
         {
