@@ -332,15 +332,15 @@ namespace Wellavik.UI.Controls
             block.Text = "";
             block.Inlines.Clear();
             // Zurück geht der Text der Stücke ohne die Auszeichnung.
-            StringBuilder erhebung = new StringBuilder();
+            StringBuilder klartext = new StringBuilder();
             foreach (TaskDialogAuszeichnung.Stueck s in _stuecke)
             {
-                erhebung.Append(s.Text);
+                klartext.Append(s.Text);
                 if (s.Href == null) block.Inlines.Add(new Run(s.Text));
                 else block.Inlines.Add(Verweis(s.Text, s.Href));
             }
             _stuecke.Clear();
-            return erhebung.ToString();
+            return klartext.ToString();
         }
 
         /// <summary>
