@@ -62,13 +62,7 @@ public class RibbonButton : Button, IRibbonEintrag
     internal void Baue()
     {
         // Ein gesetztes Symbol steht noch im alten Inhalt: erst frei geben, sonst fehlt es in der neuen Kachel.
-        if (Content is Wellavik.UI.Layout.StackPanel alt)
-            alt.Children.Clear();
-        else if (Content is UIElement { VisualParent: ContentPresenter darsteller })
-        {
-            darsteller.LeereSofort();
-            darsteller.ClearValue(ContentPresenter.ContentProperty);
-        }
+        RibbonInhalt.GibFrei(Content);
         Content = RibbonInhalt.Baue(Icon, Label, _groesse, this);
     }
 

@@ -68,14 +68,7 @@ public class RibbonToggleButton : ToggleButton, IRibbonEintrag
 
     internal void Baue()
     {
-        if (Content is StackPanel alt)
-            alt.Children.Clear();
-        else if (Content is UIElement { VisualParent: ContentPresenter darsteller })
-        {
-            // Das Symbol steht selbst im Darsteller: sofort frei geben, die Vorlage liefert den Inhalt weiter.
-            darsteller.LeereSofort();
-            darsteller.ClearValue(ContentPresenter.ContentProperty);
-        }
+        RibbonInhalt.GibFrei(Content);
         Content = null;
         Content = RibbonInhalt.Baue(Icon, Label, _groesse, this);
     }
@@ -86,6 +79,19 @@ public class RibbonToggleButton : ToggleButton, IRibbonEintrag
 /// </summary>
 internal static class RibbonInhalt
 {
+    /// <summary>Gibt das Symbol aus dem alten Inhalt einer Kachel frei, damit die neue es aufnehmen kann.</summary>
+    public static void GibFrei(object? alt)
+    {
+        if (alt is StackPanel kachel)
+            kachel.Children.Clear();
+        else if (alt is UIElement { VisualParent: ContentPresenter darsteller })
+        {
+            // Das Symbol steht selbst im Darsteller: sofort frei geben, die Vorlage liefert den Inhalt weiter.
+            darsteller.LeereSofort();
+            darsteller.ClearValue(ContentPresenter.ContentProperty);
+        }
+    }
+
     public static object? Baue(object? icon, string? label, RibbonItemSize groesse, UIElement besitzer)
     {
         if (!string.IsNullOrEmpty(label))
