@@ -93,12 +93,12 @@ public partial class TreeView
     public bool? LiesHaken(object knoten)
     {
         ArgumentNullException.ThrowIfNull(knoten);
-        var tagdaten = Baum;
-        if (tagdaten != null)
+        var baum = Baum;
+        if (baum != null)
         {
             try
             {
-                if (tagdaten.LiesHaken(knoten, out bool? zustand))
+                if (baum.LiesHaken(knoten, out bool? zustand))
                 {
                     return zustand;
                 }
@@ -118,12 +118,12 @@ public partial class TreeView
     public string? LiesSperre(object knoten)
     {
         ArgumentNullException.ThrowIfNull(knoten);
-        var tagdaten = Baum;
-        if (tagdaten != null)
+        var baum = Baum;
+        if (baum != null)
         {
             try
             {
-                if (tagdaten.LiesSperre(knoten, out string? grund))
+                if (baum.LiesSperre(knoten, out string? grund))
                 {
                     return string.IsNullOrWhiteSpace(grund) ? null : grund;
                 }
@@ -354,16 +354,16 @@ public partial class TreeView
             bool mehr = false;
             var gesetzt = new HashSet<object>(ReferenceEqualityComparer.Instance);
             var genannt = new HashSet<object>(ReferenceEqualityComparer.Instance);
-            foreach (var (knoten, nennend) in args.Folgeaenderungen)
+            foreach (var (knoten, zustand) in args.Folgeaenderungen)
             {
-                bool neuGenannt = !aktuell.TryGetValue(knoten, out var vorige) || vorige != nennend;
-                aktuell[knoten] = nennend;
+                bool neuGenannt = !aktuell.TryGetValue(knoten, out var vorige) || vorige != zustand;
+                aktuell[knoten] = zustand;
                 bool? rawAlt = LiesHaken(knoten);
-                bool abweichend = plan.GeplantNeu(knoten, rawAlt) != nennend;
+                bool abweichend = plan.GeplantNeu(knoten, rawAlt) != zustand;
                 if (plan.IstGesperrt(knoten) && (!trotzSperre || !plan.IstAusloeser(knoten)))
                 {
                     // Eine Nennung, die am gesperrten Knoten nichts ändert, ist erlaubt.
-                    if (nennend == rawAlt)
+                    if (zustand == rawAlt)
                     {
                         continue;
                     }
@@ -377,7 +377,7 @@ public partial class TreeView
                 {
                     gesetzt.Add(knoten);
                 }
-                if (plan.Ausdruecklich(knoten, rawAlt, nennend))
+                if (plan.Ausdruecklich(knoten, rawAlt, zustand))
                 {
                     mehr = true;
                 }
@@ -525,8 +525,8 @@ public partial class TreeView
 
     private void SchreibeHakenRoh(object knoten, bool? zustand)
     {
-        var tagdaten = Baum;
-        if (tagdaten != null && tagdaten.SchreibeHaken(knoten, zustand))
+        var baum = Baum;
+        if (baum != null && baum.SchreibeHaken(knoten, zustand))
         {
             return;
         }
@@ -535,8 +535,8 @@ public partial class TreeView
 
     private void SchreibeSperreRoh(object knoten, string? grund)
     {
-        var tagdaten = Baum;
-        if (tagdaten != null && tagdaten.SchreibeSperre(knoten, grund))
+        var baum = Baum;
+        if (baum != null && baum.SchreibeSperre(knoten, grund))
         {
             return;
         }
@@ -571,12 +571,12 @@ public partial class TreeView
     /// </summary>
     private object? ElternVon(object knoten)
     {
-        var tagdaten = Baum;
-        if (tagdaten != null && tagdaten.KenntEltern)
+        var baum = Baum;
+        if (baum != null && baum.KenntEltern)
         {
             try
             {
-                return tagdaten.Eltern(knoten);
+                return baum.Eltern(knoten);
             }
             catch (Exception ex) when (Anwendung.MeldeAusnahme(ex))
             {
