@@ -35,7 +35,7 @@ internal static class Farbrechnung
     /// Setzt einen Kanal, die Gegenrichtung zu <see cref="Lies"/>; der Wert
     /// wird auf den Bereich begrenzt. Gibt die neue Farbe und ihren HSV-Stand.
     /// </summary>
-    public static (Color Farbe, HsvColor Kommand) Setze(Color farbe, HsvColor hsv,
+    public static (Color Farbe, HsvColor Hsv) Setze(Color farbe, HsvColor hsv,
         ColorComponent kanal, double wert)
     {
         var (min, max) = Bereich(kanal);
