@@ -166,10 +166,10 @@ internal sealed partial class Zellbindung<TZeile, TWert> : Zellbindung where TZe
         {
             return laenge;
         }
-        if (wert is not { } nicht) { return 0; }
-        return nicht is ISpanFormattable spanne ? Text(spanne, ziel, format, kultur)
-            : nicht is IFormattable formatierbar ? Kopiere(formatierbar.ToString(format, kultur).AsSpan(), ziel)
-            : Kopiere(nicht.ToString().AsSpan(), ziel);
+        if (wert is not { } objekt) { return 0; }
+        return objekt is ISpanFormattable spanne ? Text(spanne, ziel, format, kultur)
+            : objekt is IFormattable formatierbar ? Kopiere(formatierbar.ToString(format, kultur).AsSpan(), ziel)
+            : Kopiere(objekt.ToString().AsSpan(), ziel);
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
