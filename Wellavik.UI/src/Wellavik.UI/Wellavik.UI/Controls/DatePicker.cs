@@ -715,12 +715,12 @@ public class DatePicker : Control, IKalenderBesitzer, IKlappenbesitzer
             else
             {
                 var sperre = Pruefe(tag);
-                if (sperre is { } und)
+                if (sperre is { } grund)
                 {
                     // Vollständig geparst, aber dieser Tag ist hier unzulässig: Fehlermeldung,
                     // SelectedDate bleibt.
-                    Fehler(Standardtexte.Text(und),
-                        new ArgumentOutOfRangeException(nameof(text), und == Standardtext.DatumGesperrt
+                    Fehler(Standardtexte.Text(grund),
+                        new ArgumentOutOfRangeException(nameof(text), grund == Standardtext.DatumGesperrt
                             ? "Das Datum ist gesperrt."
                             : "Das Datum liegt ausserhalb des erlaubten Bereichs."), text);
                 }
