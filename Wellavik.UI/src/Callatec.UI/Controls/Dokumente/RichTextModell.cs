@@ -442,9 +442,9 @@ internal sealed class RichTextModell
             }
 
             var position = 0;
-            foreach (var (druckkind, format) in absatz.Laeufe)
+            foreach (var (laenge, format) in absatz.Laeufe)
             {
-                if (druckkind == 0)
+                if (laenge == 0)
                 {
                     if (absatz.Text.Length == 0)
                     {
@@ -454,8 +454,8 @@ internal sealed class RichTextModell
                     continue;
                 }
 
-                paragraph.Inlines.Add(Inline(absatz.Text.ToString(position, druckkind), format));
-                position += druckkind;
+                paragraph.Inlines.Add(Inline(absatz.Text.ToString(position, laenge), format));
+                position += laenge;
             }
 
             if (absatz.Liste == TextMarkerStyle.None)
