@@ -506,10 +506,10 @@ public class SegmentedControl : Selector
 		{
 			if (kind is SegmentedControlItem segment && segment.Visibility == Visibility.Visible)
 			{
-				Point puenktchen = e.PositionIn(segment);
-				if (puenktchen.X >= 0 && puenktchen.Y >= 0
-					&& puenktchen.X < segment.Bounds.Width
-					&& puenktchen.Y < segment.Bounds.Height)
+				Point punkt = e.PositionIn(segment);
+				if (punkt.X >= 0 && punkt.Y >= 0
+					&& punkt.X < segment.Bounds.Width
+					&& punkt.Y < segment.Bounds.Height)
 				{
 					return segment;
 				}
@@ -527,7 +527,7 @@ internal sealed class Segmentreihe : Panel
 
 	protected override Size MeasureOverride(Size verfuegbar)
 	{
-		double breitete = 0, breiteste = 0, hoch = 0;
+		double gesamtBreite = 0, breiteste = 0, hoch = 0;
 		int zahl = 0;
 
 		using (KinderStand kinder = NimmKinderStand())
@@ -542,14 +542,14 @@ internal sealed class Segmentreihe : Panel
 					if (kind.Visibility != Visibility.Collapsed)
 					{
 						zahl++;
-						breitete += kind.DesiredSize.Width;
+						gesamtBreite += kind.DesiredSize.Width;
 						breiteste = Math.Max(breiteste, kind.DesiredSize.Width);
 						hoch = Math.Max(hoch, kind.DesiredSize.Height);
 					}
 				}
 			}
 
-			return new Size(GleicheBreite ? breiteste * zahl : breitete, hoch);
+			return new Size(GleicheBreite ? breiteste * zahl : gesamtBreite, hoch);
 		}
 	}
 
@@ -558,7 +558,7 @@ internal sealed class Segmentreihe : Panel
 		bool gleich = GleicheBreite;
 
 		int zahl = 0;
-		double breitete = 0;
+		double gesamtBreite = 0;
 
 		using (KinderStand kinder = NimmKinderStand())
 		{
@@ -567,14 +567,14 @@ internal sealed class Segmentreihe : Panel
 				if (kinder[i] is UIElement kind && kind.Visibility != Visibility.Collapsed)
 				{
 					zahl++;
-					breitete += kind.DesiredSize.Width;
+					gesamtBreite += kind.DesiredSize.Width;
 				}
 			}
 
 			double gleiche = zahl > 0 ? endgroesse.Width / zahl : 0;
 
 			// ohne gleiche Breiten wird die überschüssige Breite gleichmäßig verteilt
-			double drueber = !gleich && zahl > 0 && endgroesse.Width > breitete ? (endgroesse.Width - breitete) / zahl : 0;
+			double zuschlag = !gleich && zahl > 0 && endgroesse.Width > gesamtBreite ? (endgroesse.Width - gesamtBreite) / zahl : 0;
 
 			double x = 0;
 
@@ -588,10 +588,10 @@ internal sealed class Segmentreihe : Panel
 						continue;
 					}
 
-					double breitet = gleich ? gleiche : kind.DesiredSize.Width + drueber;
+					double breite = gleich ? gleiche : kind.DesiredSize.Width + zuschlag;
 
-					kind.Arrange(new Rect(x, 0, breitet, endgroesse.Height));
-					x += breitet;
+					kind.Arrange(new Rect(x, 0, breite, endgroesse.Height));
+					x += breite;
 				}
 			}
 
