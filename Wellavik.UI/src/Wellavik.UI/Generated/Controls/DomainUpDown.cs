@@ -183,12 +183,12 @@ namespace Wellavik.UI.Controls
 		/// <summary>Hat das Steuerelement selbst den Fokus, geht er nach dem Anordnen ans Textfeld.</summary>
 		protected override global::Wellavik.UI.Media.Size ArrangeOverride(global::Wellavik.UI.Media.Size endgroesse)
 		{
-			var abschl = base.ArrangeOverride(endgroesse);
+			var groesse = base.ArrangeOverride(endgroesse);
 			if (IsFocused)
 			{
 				_text?.Focus();
 			}
-			return abschl;
+			return groesse;
 		}
 
 		public void UpButton()
@@ -369,9 +369,9 @@ namespace Wellavik.UI.Controls
 			var n = Items.Count;
 			var begin = n > 0 ? (SelectedIndex < 0 ? -1 : SelectedIndex) : 0;
 			var runden = Math.Min(n, MaxSuche);
-			for (var λ = 1; λ <= runden; λ++)
+			for (var schritt = 1; schritt <= runden; schritt++)
 			{
-				var i = (begin + λ) % n;
+				var i = (begin + schritt) % n;
 				var treffer = Anzeige(Items[i]);
 				if (treffer.Length > 0 && char.ToUpperInvariant(treffer[0]) == buchstabe)
 				{
