@@ -29,7 +29,7 @@ namespace Wellavik.UI.Controls.Dokumente
 		public static readonly WellavikProperty<double> ZoomProperty
 			= WellavikProperty.Register<FlowDocumentScrollViewer, double>("Zoom", new PropertyMetadata<double>(1d) {
 			                                                            	Begrenzung = (o,z) => double.IsFinite(z) ? Math.Clamp(z,((FlowDocumentScrollViewer)o).MinZoom, ((FlowDocumentScrollViewer)o).MaxZoom) : 1,
-			                                                            	Geaendert = (o,altein,neu) =>
+			                                                            	Geaendert = (o,_,neu) =>
 			                                                            	            ((FlowDocumentScrollViewer)o).Uebernimm()	});
 		
 		/// <summary>
@@ -121,13 +121,13 @@ namespace Wellavik.UI.Controls.Dokumente
 			_zoom = new Wellavik.UI.Layout.LayoutTransformControl { Child = _ansicht };
 			_rollen = k.Teil<Wellavik.UI.Layout.ScrollViewer>("PART_Rollbereich",new Wellavik.UI.Layout.ScrollViewer {Content = _zoom,HorizontalScrollBarVisibility = Wellavik.UI.Layout.ScrollBarVisibility.Disabled});
 
-			var ausleerung = new Border { Child = _rollen };
-			k.Binde(ausleerung, Border.BackgroundProperty,   FlowDocumentScrollViewer.BackgroundProperty);
-			k.Binde(ausleerung, Border.BorderBrushProperty,  FlowDocumentScrollViewer.BorderBrushProperty);
-			k.Binde(ausleerung, Border.BorderThicknessProperty, FlowDocumentScrollViewer.BorderThicknessProperty);
+			var rahmen = new Border { Child = _rollen };
+			k.Binde(rahmen, Border.BackgroundProperty,   FlowDocumentScrollViewer.BackgroundProperty);
+			k.Binde(rahmen, Border.BorderBrushProperty,  FlowDocumentScrollViewer.BorderBrushProperty);
+			k.Binde(rahmen, Border.BorderThicknessProperty, FlowDocumentScrollViewer.BorderThicknessProperty);
 
 			Uebernimm();
-			return ausleerung;
+			return rahmen;
 		}
 		
 		private void Uebernimm()
