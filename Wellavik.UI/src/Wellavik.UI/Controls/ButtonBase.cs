@@ -160,11 +160,11 @@ public abstract class ButtonBase : ContentControl
         }
 
         e.Handled = true;
-        var auslosen = IsPressed && ClickMode == ClickMode.Release && Enthaelt(e);
+        var ausloesen = IsPressed && ClickMode == ClickMode.Release && Enthaelt(e);
         _zeiger = null;
         SetzeGedrueckt(false);
         ReleasePointerCapture(e.ZeigerId);
-        if (auslosen)
+        if (ausloesen)
         {
             Klicke();
         }
@@ -222,13 +222,13 @@ public abstract class ButtonBase : ContentControl
 
         e.Handled = true;
         _leertaste = false;
-        var auslosen = IsPressed && ClickMode == ClickMode.Release;
+        var ausloesen = IsPressed && ClickMode == ClickMode.Release;
         if (_zeiger is null)
         {
             SetzeGedrueckt(false);
         }
 
-        if (auslosen)
+        if (ausloesen)
         {
             Klicke();
         }
