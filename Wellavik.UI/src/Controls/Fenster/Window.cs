@@ -734,9 +734,9 @@ public partial class Window : ContentControl {
         Button? knopf = Suche(abbruch: false);
         UIElement? fokus = EingabeVerwaltung.Von(this)?.Fokus;
         bool frei = fokus is not null && (ReferenceEquals(fokus, knopf) || !NimmtEnterSelbst(fokus));
-        var deckelsatz = MaxSuchElemente;
+        var rest = MaxSuchElemente;
         _wirksamerKnopf = null;
-        SetzeWirksam(this, knopf, frei, ref deckelsatz, 0);
+        SetzeWirksam(this, knopf, frei, ref rest, 0);
         if (frei) {
             _wirksamerKnopf = knopf;
         }
