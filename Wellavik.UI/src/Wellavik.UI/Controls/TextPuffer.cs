@@ -150,10 +150,10 @@ public sealed class TextPuffer
 		if (neu.IsEmpty && von == bis) return false;
 
 		// Liegt der Ersatztext im eigenen Feld, wird er vorher kopiert.
-		char[]? staub = null;
-		if (neu.Overlaps(_text)) neu = staub = neu.ToArray();
+		char[]? kopie = null;
+		if (neu.Overlaps(_text)) neu = kopie = neu.ToArray();
 		try { Aendere(von, bis, neu, art); }
-		finally { if (staub is not null) Array.Clear(staub); }
+		finally { if (kopie is not null) Array.Clear(kopie); }
 		return true;
 	}
 
@@ -169,10 +169,10 @@ public sealed class TextPuffer
 		if (neu.Length > platz)
 			neu = neu[..Gekuerzt(neu, Math.Max(0, platz))];
 		// Liegt der Ersatztext im eigenen Feld, wird er vorher kopiert.
-		char[]? staub = null;
-		if (neu.Overlaps(_text)) neu = staub = neu.ToArray();
+		char[]? kopie = null;
+		if (neu.Overlaps(_text)) neu = kopie = neu.ToArray();
 		try { Tausche(von, bis, neu); }
-		finally { if (staub is not null) Array.Clear(staub); }
+		finally { if (kopie is not null) Array.Clear(kopie); }
 		Anker = Caret = von + neu.Length;
 		_offen = false;
 		return neu.Length;
@@ -324,11 +324,11 @@ public sealed class TextPuffer
 		}
 		var bedarf = alt.Length + neu.Length;
 		// Die ältesten Schritte fallen nach Schrittzahl und nach Protokollgröße weg.
-		var erstesLeben = Math.Min(_anzahl, Math.Max(0, _anzahl - _grenze + 1));
-		var ende = erstesLeben == 0 ? 0 : SchrittEnde(erstesLeben - 1);
-		while (erstesLeben < _anzahl && _protokollLaenge - ende + bedarf > MaxProtokoll)
-			ende = SchrittEnde(erstesLeben++);
-		EntferneAelteste(erstesLeben);
+		var ersterBleibender = Math.Min(_anzahl, Math.Max(0, _anzahl - _grenze + 1));
+		var ende = ersterBleibender == 0 ? 0 : SchrittEnde(ersterBleibender - 1);
+		while (ersterBleibender < _anzahl && _protokollLaenge - ende + bedarf > MaxProtokoll)
+			ende = SchrittEnde(ersterBleibender++);
+		EntferneAelteste(ersterBleibender);
 		if (_anzahl == _schritte.Length)
 			Array.Resize(ref _schritte, Math.Max(8, _schritte.Length * 2));
 		var eigener = new Schritt { Lage = von, AltAb = _protokollLaenge, AltLaenge = alt.Length,
@@ -432,14 +432,14 @@ public sealed class TextPuffer
 	// Länge des längsten Anfangs aus ganzen Textelementen, der in max Zeichen passt.
 	private static int Gekuerzt(ReadOnlySpan<char> text, int max)
 	{
-		int herbei = 0;
-		while (herbei < max)
+		int stelle = 0;
+		while (stelle < max)
 		{
-			var naechste = Math.Max(1, StringInfo.GetNextTextElementLength(text[herbei..]));
-			if (herbei + naechste > max) break;
-			herbei += naechste;
+			var naechste = Math.Max(1, StringInfo.GetNextTextElementLength(text[stelle..]));
+			if (stelle + naechste > max) break;
+			stelle += naechste;
 		}
-		return herbei;
+		return stelle;
 	}
 
 	/// <summary>Kürzt <paramref name="max"/> um eins, wenn sonst ein Surrogatpaar zerschnitten würde.</summary>
