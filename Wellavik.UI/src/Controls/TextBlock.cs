@@ -379,9 +379,9 @@ public class TextBlock : FrameworkElement
             int von = 0, bis = 0;
             if (i < _stuecke.Count)
             {
-                var istück = _stuecke[i];
-                von = istück.Start; bis = istück.Start + istück.Länge;
-                dieser = NaechsterLink(istück.Quelle);
+                var stueck = _stuecke[i];
+                von = stueck.Start; bis = stueck.Start + stueck.Länge;
+                dieser = NaechsterLink(stueck.Quelle);
             }
             if (dieser is not null && ReferenceEquals(dieser, link) && von == ende) { ende = bis; continue; }
             if (link is not null && ende > start)
