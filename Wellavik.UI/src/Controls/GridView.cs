@@ -175,10 +175,10 @@ internal sealed class GridViewRowPresenter : FrameworkElement
 		double hoehe = 0, breite = 0;
 		for (int i = 0; i < _zellen.Count; i++)
 		{
-			double lic = _spalten[i].ActualWidth;
-			_zellen[i].Measure(new Size(Math.Max(0, lic - Abstand * 2), verfuegbar.Height));
+			double spaltenBreite = _spalten[i].ActualWidth;
+			_zellen[i].Measure(new Size(Math.Max(0, spaltenBreite - Abstand * 2), verfuegbar.Height));
 			hoehe = Math.Max(hoehe, _zellen[i].DesiredSize.Height);
-			breite += lic;
+			breite += spaltenBreite;
 		}
 		return new(breite, hoehe);
 	}
@@ -188,9 +188,9 @@ internal sealed class GridViewRowPresenter : FrameworkElement
 		double x = 0;
 		for (int i = 0; i < _zellen.Count; i++)
 		{
-			double lic = _spalten[i].ActualWidth;
-			_zellen[i].Arrange(new(x + Abstand, 0, Math.Max(0, lic - Abstand * 2), endgroesse.Height));
-			x += lic;
+			double spaltenBreite = _spalten[i].ActualWidth;
+			_zellen[i].Arrange(new(x + Abstand, 0, Math.Max(0, spaltenBreite - Abstand * 2), endgroesse.Height));
+			x += spaltenBreite;
 		}
 		return endgroesse;
 	}
@@ -289,9 +289,9 @@ public sealed class GridViewHeaderRowPresenter : FrameworkElement
 		double x = -_versatz;
 		foreach (GridViewColumnHeader kopf in _koepfe)
 		{
-			double lic = kopf.Spalte?.ActualWidth ?? 0;
-			kopf.Arrange(new(x, 0, lic, endgroesse.Height));
-			x += lic;
+			double spaltenBreite = kopf.Spalte?.ActualWidth ?? 0;
+			kopf.Arrange(new(x, 0, spaltenBreite, endgroesse.Height));
+			x += spaltenBreite;
 		}
 		return endgroesse;
 	}
