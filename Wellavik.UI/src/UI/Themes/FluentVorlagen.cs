@@ -100,17 +100,17 @@ namespace Wellavik.UI.Themes
                 zeichen = haken;
             }
 
-            var makro = new Grid { VerticalAlignment = VerticalAlignment.Center };
-            k.Binde(makro, FrameworkElement.WidthProperty, c => Mass(c, ThemeMasse.Kaestchen, 20d));
-            k.Binde(makro, FrameworkElement.HeightProperty, c => Mass(c, ThemeMasse.Kaestchen, 20d));
-            makro.Children.Add(box);
-            makro.Children.Add(zeichen);
+            var kaestchen = new Grid { VerticalAlignment = VerticalAlignment.Center };
+            k.Binde(kaestchen, FrameworkElement.WidthProperty, c => Mass(c, ThemeMasse.Kaestchen, 20d));
+            k.Binde(kaestchen, FrameworkElement.HeightProperty, c => Mass(c, ThemeMasse.Kaestchen, 20d));
+            kaestchen.Children.Add(box);
+            kaestchen.Children.Add(zeichen);
 
             var darsteller = ContentControl.Darsteller(k);
             k.Binde(darsteller, TextElement.ForegroundProperty, c => Von(c) == Zustand.Aus ? R(c, Fluent.Farben.TextAus) : c.Foreground ?? R(c, Fluent.Farben.TextPrimaer), Schnell, Zustaende);
 
             var reihe = new StackPanel { Orientation = Orientation.Horizontal };
-            reihe.Children.Add(makro);
+            reihe.Children.Add(kaestchen);
             reihe.Children.Add(darsteller);
 
             return new Grid { Children = { reihe, Fokusrahmen(k) } };
