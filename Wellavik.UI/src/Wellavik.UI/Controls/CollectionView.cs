@@ -331,9 +331,9 @@ public class CollectionView : Control
 		{
 			return;
 		}
-		var lageort = ItemsLayout;
-		var waagrecht = lageort is { Orientation: Orientation.Horizontal };
-		var spannweite = lageort is GridItemsLayout g ? g.Span : 1;
+		var layout = ItemsLayout;
+		var waagrecht = layout is { Orientation: Orientation.Horizontal };
+		var spannweite = layout is GridItemsLayout g ? g.Span : 1;
 		var von = Math.Max(_auswahl.Aktuell, 0);
 		int? ort = taste switch
 		{
