@@ -979,11 +979,11 @@ namespace Wellavik.UI.Controls
         {
             if (DisplayMode != CalendarMode.Month)
                 return;
-            var formular = Format;
+            var format = Format;
             var erster = FirstDayOfWeek;
             for (int i = 0; i < _bloecke.Length; i++)
                 if (_bloecke[i].Wochentage != null)
-                    AktualisiereKopf(formular, _bloecke[i], erster);
+                    AktualisiereKopf(format, _bloecke[i], erster);
         }
 
         private void AktualisiereWochennummern(Kalenderformat format, Monatsblock b, Monatsraster raster)
