@@ -52,8 +52,8 @@ public class Expander : HeaderedContentControl
         }, false);
         EventManager.RegisterClassHandler<KeyEventArgs>(typeof(Expander), KeyDownEvent, (s, e) =>
         {
-            var tafel = e is { Handled: false } && s == e.Source && e.Modifikatoren == default;
-            if (tafel && e.Key is Key.Enter or Key.Space)
+            var eigeneTaste = e is { Handled: false } && s == e.Source && e.Modifikatoren == default;
+            if (eigeneTaste && e.Key is Key.Enter or Key.Space)
             {
                 e.Handled = true;
                 ((Expander)s).IsExpanded = !((Expander)s).IsExpanded;
