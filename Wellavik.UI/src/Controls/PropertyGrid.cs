@@ -127,8 +127,8 @@ public class PropertyGrid : Control
         switch (obj)
         {
             case IPropertyGridSource source:
-                var vertrag = source.GetProperties() ?? [];
-                return vertrag.Count <= MaxProperties ? vertrag : [.. vertrag.Take(MaxProperties)];
+                var eigenschaften = source.GetProperties() ?? [];
+                return eigenschaften.Count <= MaxProperties ? eigenschaften : [.. eigenschaften.Take(MaxProperties)];
             case WellavikObject objekt:
                 PropertyGridProperty Bauen(WellavikProperty p) => new(p.Name, p.Werttyp, () => p.LiesAus(objekt),
                                                                     p.IsReadOnly ? null : v => p.SchreibeIn(objekt, v))
