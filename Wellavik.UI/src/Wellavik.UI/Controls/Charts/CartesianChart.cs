@@ -484,10 +484,10 @@ public class CartesianChart : Control
             if (reihe is not SaeulenBasis) dc.DrawEllipse(reihe.Legendenfarbe, null, marke, 4, 4);
         }
         // Die Hilfslinie an der Stelle des Punkts.
-        var querSelten = waagrecht ? _y.ToPixel(_trackerIndex)
+        var linienLage = waagrecht ? _y.ToPixel(_trackerIndex)
             : _x.ToPixel(Series.First(r => r.IsVisible && r.Count > _trackerIndex)[_trackerIndex].X);
-        if (waagrecht) dc.DrawLine(hilfslinie, new Point(_plot.Left, querSelten), new Point(_plot.Right, querSelten));
-        else dc.DrawLine(hilfslinie, new Point(querSelten, _plot.Top), new Point(querSelten, _plot.Bottom));
+        if (waagrecht) dc.DrawLine(hilfslinie, new Point(_plot.Left, linienLage), new Point(_plot.Right, linienLage));
+        else dc.DrawLine(hilfslinie, new Point(linienLage, _plot.Top), new Point(linienLage, _plot.Bottom));
         // Das Blättchen am Zeiger, in die Zeichnung geklippt.
         if (_trackerLayout is not { } lay) return;
         var x = _zeiger.X + 12; var y = _zeiger.Y + 12;
