@@ -595,47 +595,47 @@ public sealed class Dispatcher : IDisposable
         var stelle = t.HeapStelle;
         t.HeapStelle = -1;
         var letzte = --_heapAnzahl;
-        var bündel = _heap[letzte]!;
+        var zeitgeber = _heap[letzte]!;
         _heap[letzte] = null;
         if (stelle == letzte) return;
-        _heap[stelle] = bündel;
-        bündel.HeapStelle = stelle;
+        _heap[stelle] = zeitgeber;
+        zeitgeber.HeapStelle = stelle;
         HeapAuf(stelle);
-        HeapAb(bündel.HeapStelle);
+        HeapAb(zeitgeber.HeapStelle);
     }
 
     /// <summary>Lässt den Zeitgeber an Stelle <paramref name="i"/> nach vorn steigen.</summary>
     private void HeapAuf(int i)
     {
-        var bündel = _heap[i]!;
+        var zeitgeber = _heap[i]!;
         for (; i > 0; i = (i - 1) / 2)
         {
             var vater = _heap[(i - 1) / 2]!;
-            if (!Frueher(bündel, vater)) break;
+            if (!Frueher(zeitgeber, vater)) break;
             _heap[i] = vater;
             vater.HeapStelle = i;
         }
-        _heap[i] = bündel;
-        bündel.HeapStelle = i;
+        _heap[i] = zeitgeber;
+        zeitgeber.HeapStelle = i;
     }
 
     /// <summary>Lässt den Zeitgeber an Stelle <paramref name="i"/> nach hinten sinken.</summary>
     private void HeapAb(int i)
     {
-        var bündel = _heap[i]!;
+        var zeitgeber = _heap[i]!;
         while (true)
         {
             int kind = 2 * i + 1;
             if (kind >= _heapAnzahl) break;
             if (kind + 1 < _heapAnzahl && Frueher(_heap[kind + 1]!, _heap[kind]!)) kind++;
             var kleinster = _heap[kind]!;
-            if (!Frueher(kleinster, bündel)) break;
+            if (!Frueher(kleinster, zeitgeber)) break;
             _heap[i] = kleinster;
             kleinster.HeapStelle = i;
             i = kind;
         }
-        _heap[i] = bündel;
-        bündel.HeapStelle = i;
+        _heap[i] = zeitgeber;
+        zeitgeber.HeapStelle = i;
     }
 
     /// <summary>Eine wachsende Ringwarteschlange der Einträge eines Vorrangs.</summary>
