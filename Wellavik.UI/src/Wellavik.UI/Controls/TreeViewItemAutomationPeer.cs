@@ -171,14 +171,14 @@ public class TreeViewItemAutomationPeer : UIElementAutomationPeer, IExpandCollap
                 return -1;
             }
 
-            if (Eltern(baum, ziel) is not { } eltern || baum.Baum is not { } buch)
+            if (Eltern(baum, ziel) is not { } eltern || baum.Baum is not { } daten)
                 return -1;
 
-            int anzahl = Math.Min(buch.AnzahlKinder(eltern), MaxGeschwisterSuche);
+            int anzahl = Math.Min(daten.AnzahlKinder(eltern), MaxGeschwisterSuche);
             for (int i = 0; i < anzahl; i++)
             {
                 ZuletztVerglichen++;
-                if (object.Equals(buch.Kind(eltern, i), ziel))
+                if (object.Equals(daten.Kind(eltern, i), ziel))
                     return i;
             }
             return -1;
@@ -201,9 +201,9 @@ public class TreeViewItemAutomationPeer : UIElementAutomationPeer, IExpandCollap
             if (Zeile.Tiefe == 0)
                 return baum.Items.Count;
 
-            if (Eltern(baum, ziel) is not { } eltern || baum.Baum is not { } buch)
+            if (Eltern(baum, ziel) is not { } eltern || baum.Baum is not { } daten)
                 return 0;
-            return Math.Max(0, buch.AnzahlKinder(eltern));
+            return Math.Max(0, daten.AnzahlKinder(eltern));
         }
         catch (Exception ausnahme) when (Anwendung.MeldeAusnahme(ausnahme))
         {
@@ -218,8 +218,8 @@ public class TreeViewItemAutomationPeer : UIElementAutomationPeer, IExpandCollap
     /// <returns>Der direkte Eltern; <c>null</c>, wenn er nicht zu finden ist.</returns>
     private object? Eltern(TreeView baum, object knoten)
     {
-        if (baum.Baum is { KenntEltern: true } buch)
-            return buch.Eltern(knoten);
+        if (baum.Baum is { KenntEltern: true } daten)
+            return daten.Eltern(knoten);
 
         int reihe = Row;
         int tiefe = Zeile.Tiefe;
