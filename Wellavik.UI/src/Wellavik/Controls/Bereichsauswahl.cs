@@ -418,9 +418,9 @@ public sealed class Bereichsauswahl
    private void ErsetzeAlles(int von, int bis)
    {
       var neu = Math.Max(0L, bis - (long)von);
-      var decke = neu > 0 ? Schnitt(von, bis) : 0L;
-      _weg += (int)(_gewaehlt - decke);
-      _hinzu += (int)(neu - decke);
+      var ueberschneidung = neu > 0 ? Schnitt(von, bis) : 0L;
+      _weg += (int)(_gewaehlt - ueberschneidung);
+      _hinzu += (int)(neu - ueberschneidung);
 
       if (neu > 0)
       {
@@ -473,15 +473,15 @@ public sealed class Bereichsauswahl
       var rechtsRest = nachher.Bis > bis;
       var reste = (linksRest ? 1 : 0) + (rechtsRest ? 1 : 0);
       if (_n - anzahl + reste > _max) return false; // übersteigt das limit
-      var decke = Schnitt(von, bis);
+      var ueberschneidung = Schnitt(von, bis);
 
       var linksNeu = new Zeilenbereich(vorher.Von, von);
       var rechtsNeu = new Zeilenbereich(bis, nachher.Bis);
       if (linksRest) Ersetze(lo, anzahl, linksNeu, rechtsNeu, rechtsRest ? 2 : 1);
       else Ersetze(lo, anzahl, rechtsNeu, default, rechtsRest ? 1 : 0);
 
-      _gewaehlt -= (int)decke;
-      _weg += (int)decke;
+      _gewaehlt -= (int)ueberschneidung;
+      _weg += (int)ueberschneidung;
       return true;
    }
 
@@ -525,15 +525,15 @@ public sealed class Bereichsauswahl
          var nachher = _b[hi];
          var linksRest = vorher.Von < ab;
          var rechtsRest = nachher.Bis > end;
-         var decke = Schnitt(ab, end);
+         var ueberschneidung = Schnitt(ab, end);
 
          var v = linksRest ? vorher.Von : ab;
          var b = rechtsRest ? nachher.Bis - abzieh : ab;
          if (linksRest || rechtsRest) Ersetze(lo, anzahl, new Zeilenbereich(v, b), default, 1);
          else Ersetze(lo, anzahl, default, default, 0);
 
-         _gewaehlt -= (int)decke;
-         _weg += (int)decke;
+         _gewaehlt -= (int)ueberschneidung;
+         _weg += (int)ueberschneidung;
          Rueck(lo + (linksRest || rechtsRest ? 1 : 0), -abzieh);
       }
       else
