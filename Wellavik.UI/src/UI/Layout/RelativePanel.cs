@@ -368,7 +368,7 @@ public class RelativePanel : Panel
     private void Ordne()
     {
         // Alle Kreise gehen in eine gemeinsame Prüfsumme ein.
-        ulong quersumme = 0;
+        ulong pruefsumme = 0;
         var platz = 0;
         // Eine Tiefensuche ohne Rekursion, weil das Panel 10 000 aneinandergereihte Kinder zulässt.
         for (var wurzel = 0; wurzel < _n; wurzel++)
@@ -427,12 +427,12 @@ public class RelativePanel : Panel
                             }
                         }
                         // Reihenfolge und Beginn gehen in die Prüfsumme ein.
-                        quersumme = unchecked(quersumme * 1000003 + (ulong)RuntimeHelpers.GetHashCode(_elemente[kreisIndex]!) + 1);
+                        pruefsumme = unchecked(pruefsumme * 1000003 + (ulong)RuntimeHelpers.GetHashCode(_elemente[kreisIndex]!) + 1);
                     }
                 }
             }
         }
-        _kreis = quersumme == 0 ? 0 : quersumme | 1;
+        _kreis = pruefsumme == 0 ? 0 : pruefsumme | 1;
         if (_kreis == 0)
         {
             _kreisGemeldet = 0;
