@@ -298,13 +298,13 @@ public sealed class Kalenderformat
                 return;
             foreach (var eintrag in value.GetInvocationList())
             {
-                var stich = (EventHandler)eintrag;
+                var handler = (EventHandler)eintrag;
                 lock (AboSperre)
                 {
                     var ziel = eintrag.Target;
                     if (ziel == null)
                     {
-                        _starkeHandler += stich;
+                        _starkeHandler += handler;
                         continue;
                     }
                     if (!SchwacheHandler.TryGetValue(ziel, out var abo))
@@ -317,7 +317,7 @@ public sealed class Kalenderformat
                         feld[feld.Length - 1] = new WeakReference<object>(ziel);
                         _ziele = feld;
                     }
-                    abo.Add(stich);
+                    abo.Add(handler);
                 }
             }
         }
@@ -327,17 +327,17 @@ public sealed class Kalenderformat
                 return;
             foreach (var eintrag in value.GetInvocationList())
             {
-                var stich = (EventHandler)eintrag;
+                var handler = (EventHandler)eintrag;
                 lock (AboSperre)
                 {
                     var ziel = eintrag.Target;
                     if (ziel == null)
                     {
-                        _starkeHandler -= stich;
+                        _starkeHandler -= handler;
                         continue;
                     }
                     if (SchwacheHandler.TryGetValue(ziel, out var abo))
-                        abo.Remove(stich);
+                        abo.Remove(handler);
                 }
             }
         }
@@ -372,8 +372,8 @@ public sealed class Kalenderformat
                     ziele.AddRange(abo);
             }
         }
-        foreach (var stich in ziele)
-            try { stich(null, System.EventArgs.Empty); } catch (System.Exception ausnahme) { try { Anwendung.MeldeAusnahme(ausnahme); } catch (System.Exception) { } }
+        foreach (var handler in ziele)
+            try { handler(null, System.EventArgs.Empty); } catch (System.Exception ausnahme) { try { Anwendung.MeldeAusnahme(ausnahme); } catch (System.Exception) { } }
     }
 
     /// <summary>Entfernt die Ziele, deren Objekte nicht mehr leben.</summary>
