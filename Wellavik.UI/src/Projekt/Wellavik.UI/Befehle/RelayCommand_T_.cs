@@ -49,9 +49,9 @@ public sealed class RelayCommand<T> : ICommand
 
     private static bool Passt(object? parameter, out T wert)
     {
-        if (parameter is T tvert)
+        if (parameter is T typisiert)
         {
-            wert = tvert;
+            wert = typisiert;
             return true;
         }
         wert = default!;
