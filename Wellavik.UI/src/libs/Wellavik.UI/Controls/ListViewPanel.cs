@@ -286,10 +286,10 @@ internal sealed class ListViewPanel : VirtualizingPanel, IScrollInhalt
     {
         if (_zeilenH > 0 || anzahl == 0) return _zeilenH > 0 ? _zeilenH : 1;
         var listenBau = ContainerFuerIndex(0) is null;
-        var guest = ContainerFuerIndex(0) ?? Realisiere(0);
-        guest.Measure(new Size(_inhaltB, double.PositiveInfinity));
-        var h = guest.DesiredSize.Height;
-        if (listenBau) Gib(guest); // nur ein eigens zum Messen geholter Gast geht zurück
+        var ersterGast = ContainerFuerIndex(0) ?? Realisiere(0);
+        ersterGast.Measure(new Size(_inhaltB, double.PositiveInfinity));
+        var h = ersterGast.DesiredSize.Height;
+        if (listenBau) Gib(ersterGast); // nur ein eigens zum Messen geholter Gast geht zurück
         return double.IsFinite(h) && h > 0 ? h : 1;
     }
 
