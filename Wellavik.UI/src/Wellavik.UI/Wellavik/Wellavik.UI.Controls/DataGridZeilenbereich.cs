@@ -742,12 +742,12 @@ internal sealed class DataGridZeilenbereich : FrameworkElement, Layout.IScrollIn
         var breite = _grid.SpaltenBreite(spalteIndex);
         var y = _karte.Oben(zeile) - _offY;
         var h = _karte.Hoehe(zeile);
-        foreach (var zeileKf in _aktiv)
+        foreach (var aktiveZeile in _aktiv)
         {
-            if (zeileKf.Index != zeile) continue;
-            var kopf = zeileKf.KopfHoehe;
+            if (aktiveZeile.Index != zeile) continue;
+            var kopf = aktiveZeile.KopfHoehe;
             y += kopf;
-            h = ZellenHoehe(zeileKf, h - kopf);
+            h = ZellenHoehe(aktiveZeile, h - kopf);
         }
         if (x < Kante(spalteIndex)) return;
         if (y + h <= 0d || y >= Bounds.Height) return;
