@@ -52,15 +52,15 @@ public class TreeViewAutomationPeer : UIElementAutomationPeer, ISelectionProvide
     public IReadOnlyList<UIElement> GetSelection()
     {
         var selection = new List<UIElement>();
-        int seen = 0;
+        int angesehen = 0;
         if (Baum.ItemsHost is Panel reihen)
             foreach (var reihe in reihen.Children)
             {
-                seen++;
+                angesehen++;
                 if (reihe is TreeViewItem { IsSelected: true, Knoten: not null })
                     selection.Add(reihe);
             }
-        ZuletztAngesehen = seen;
+        ZuletztAngesehen = angesehen;
         return selection;
     }
 
