@@ -88,14 +88,14 @@ public class DocumentViewer : Control
         get
         {
             if (PageCount == 0) return 0;
-            var pitch = Document!.Seitengroesse.Height * Zoom + Abstand;
+            var seitenSchritt = Document!.Seitengroesse.Height * Zoom + Abstand;
             var top = _rollen?.VerticalOffset ?? 0;
             var bottom = top + Math.Max(_rollen?.ViewportHeight ?? 0, 1);
-            var nummer = Math.Clamp((int)Math.Floor(top / pitch) + 1, 1, PageCount);
+            var nummer = Math.Clamp((int)Math.Floor(top / seitenSchritt) + 1, 1, PageCount);
             var bestDeckung = -1.0;
             for (var i = nummer; i <= PageCount; i++)
             {
-                var oben = Abstand + (i - 1) * pitch;
+                var oben = Abstand + (i - 1) * seitenSchritt;
                 if (oben >= bottom) break;
                 var deckung = Math.Min(bottom, oben + Document.Seitengroesse.Height * Zoom) - Math.Max(top, oben);
                 if (deckung > bestDeckung + 0.5) (nummer, bestDeckung) = (i, deckung);
@@ -231,9 +231,9 @@ public class DocumentViewer : Control
             var anzahl = viewer.PageCount;
             if (anzahl == 0 || viewer._rollen is not { } r) return;
             var zoom = viewer.Zoom;
-            var pitch = Seite.Height * zoom + Abstand;
-            var von = Math.Max(0, (int)Math.Floor(r.VerticalOffset / pitch) - 1);
-            var bis = Math.Min(anzahl - 1, (int)Math.Floor((r.VerticalOffset + Math.Max(r.ViewportHeight, pitch)) / pitch));
+            var seitenSchritt = Seite.Height * zoom + Abstand;
+            var von = Math.Max(0, (int)Math.Floor(r.VerticalOffset / seitenSchritt) - 1);
+            var bis = Math.Min(anzahl - 1, (int)Math.Floor((r.VerticalOffset + Math.Max(r.ViewportHeight, seitenSchritt)) / seitenSchritt));
 
             foreach (var fern in _gebaut.Keys.Where(i => i < von || i > bis).ToList())
             {
