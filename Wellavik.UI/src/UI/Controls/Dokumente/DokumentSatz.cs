@@ -246,7 +246,7 @@ internal sealed class DokumentSatz
         for (var zi = 0; zi < zeilen.Count; zi++)
         {
             zeilenoben[zi] = zeiley;
-            var zeilenhohe = 0.0;
+            var zeilenHoehe = 0.0;
             foreach (var (zelle, quellzeile, spalte) in lagen)
             {
                 if (quellzeile != zi) continue;
@@ -258,16 +258,16 @@ internal sealed class DokumentSatz
                 Flaechen.Add(((new Rect()), zelle.Background ?? zeilen[zi].Background, zelle.BorderBrush, rand));
                 var hoehe = zeiley + rand.Top + polster.Top;
                 SetzeBloecke(zelle.Blocks, ränder[spalte] + rand.Left + polster.Left, ref hoehe, Math.Max(0, breitezelle - rand.Left - rand.Right - polster.Left - polster.Right), tiefe + 1);
-                var zellhohe = hoehe - zeiley + polster.Bottom + rand.Bottom;
-                hoehen[zelle] = zellhohe;
-                Flaechen[index] = (new Rect(ränder[spalte], zeiley, breitezelle, zellhohe), Flaechen[index].Hintergrund, Flaechen[index].Rand, Flaechen[index].Staerke);
-                if (zelle.RowSpan == 1) zeilenhohe = Math.Max(zeilenhohe, zellhohe);
+                var zellHoehe = hoehe - zeiley + polster.Bottom + rand.Bottom;
+                hoehen[zelle] = zellHoehe;
+                Flaechen[index] = (new Rect(ränder[spalte], zeiley, breitezelle, zellHoehe), Flaechen[index].Hintergrund, Flaechen[index].Rand, Flaechen[index].Staerke);
+                if (zelle.RowSpan == 1) zeilenHoehe = Math.Max(zeilenHoehe, zellHoehe);
             }
             // Zeilen mit gestreckten Zellen gehen in einem zweiten Durchlauf.
             foreach (var (zelle, quellzeile, spalte) in lagen)
                 if (zelle.RowSpan != 1 && quellzeile + zelle.RowSpan - 1 == zi)
-                    zeilenhohe = Math.Max(zeilenhohe, hoehen[zelle] - (zeiley - zeilenoben[quellzeile]));
-            zeiley += zeilenhohe + abstand;
+                    zeilenHoehe = Math.Max(zeilenHoehe, hoehen[zelle] - (zeiley - zeilenoben[quellzeile]));
+            zeiley += zeilenHoehe + abstand;
         }
         zeilenoben[zeilen.Count] = zeiley;
         // Höhen der Zellflächen aus den fertigen Zeilen.
@@ -416,8 +416,8 @@ internal sealed class DokumentSatz
                 var x = absatz.Ursprung.X + zeile.X + lauf.X;
                 if (info.Hintergrund is { } hintergrund)
                     dc.DrawRectangle(hintergrund, null, new Rect(x, absatz.Ursprung.Y + zeile.Oben, lauf.Breite, zeile.Hoehe));
-                var rise = info.Lage == BaselineAlignment.Superscript ? -info.Groesse / Verkleinerung * .33 : info.Lage == BaselineAlignment.Subscript ? info.Groesse / Verkleinerung * .15 : 0;
-                var grundlinie = absatz.Ursprung.Y + zeile.Grundlinie + rise;
+                var versatz = info.Lage == BaselineAlignment.Superscript ? -info.Groesse / Verkleinerung * .33 : info.Lage == BaselineAlignment.Subscript ? info.Groesse / Verkleinerung * .15 : 0;
+                var grundlinie = absatz.Ursprung.Y + zeile.Grundlinie + versatz;
                 TextZeichner.DrawGlyphenLauf(dc, info.Pinsel, lauf, new Point(x, grundlinie));
                 if (info.Linien != TextDecorations.None)
                 {
