@@ -27,9 +27,9 @@ public class WizardStepItem : Control
             VerticalAlignment = VerticalAlignment.Center,
         });
         k.Binde(titel, TextElement.FontWeightProperty,
-            static c => AfState(c) == WizardStepState.Current ? 600 : 400, default, StateProperty);
+            static c => ZustandVon(c) == WizardStepState.Current ? 600 : 400, default, StateProperty);
         k.Binde(titel, TextElement.ForegroundProperty,
-            static c => c.FindResource<Brush>(AfState(c) is WizardStepState.Upcoming
+            static c => c.FindResource<Brush>(ZustandVon(c) is WizardStepState.Upcoming
                 ? ThemeFarben.TextSekundaer : ThemeFarben.Text), default, StateProperty);
 
         // Mit Kreisen steht die Nummer in einem gefüllten Kreis, der den Zustand trägt; sonst
@@ -40,7 +40,7 @@ public class WizardStepItem : Control
             VerticalAlignment = VerticalAlignment.Center,
         });
         k.Binde(nummer, TextElement.ForegroundProperty,
-            static c => c.FindResource<Brush>(AfState(c) is WizardStepState.Upcoming
+            static c => c.FindResource<Brush>(ZustandVon(c) is WizardStepState.Upcoming
                 ? ThemeFarben.TextSekundaer : ThemeFarben.TextAufAkzent), default, StateProperty);
         Border kreis = new()
         {
@@ -49,13 +49,13 @@ public class WizardStepItem : Control
             Child = nummer,
         };
         k.Binde(kreis, Visual.VisibilityProperty,
-            static c => AfKreise(c) ? Visibility.Visible : Visibility.Collapsed);
+            static c => ZeigtKreise(c) ? Visibility.Visible : Visibility.Collapsed);
         k.Binde(kreis, Border.BackgroundProperty,
-            static c => AfState(c) is WizardStepState.Upcoming ? null : c.FindResource<Brush>(ThemeFarben.Akzent), default, StateProperty);
+            static c => ZustandVon(c) is WizardStepState.Upcoming ? null : c.FindResource<Brush>(ThemeFarben.Akzent), default, StateProperty);
         k.Binde(kreis, Border.BorderBrushProperty,
             static c => c.FindResource<Brush>(ThemeFarben.Rand));
         k.Binde(kreis, Border.BorderThicknessProperty,
-            static c => AfState(c) is WizardStepState.Upcoming ? new Thickness(1) : default, default, StateProperty);
+            static c => ZustandVon(c) is WizardStepState.Upcoming ? new Thickness(1) : default, default, StateProperty);
 
         Grid raster = new()
         {
@@ -71,7 +71,7 @@ public class WizardStepItem : Control
             Child = raster,
         };
         k.Binde(rahmen, Border.BorderBrushProperty,
-            static c => AfState(c) == WizardStepState.Current && !AfKreise(c)
+            static c => ZustandVon(c) == WizardStepState.Current && !ZeigtKreise(c)
                 ? c.FindResource<Brush>(ThemeFarben.Akzent) : null, default, StateProperty);
         return rahmen;
     });
@@ -143,6 +143,6 @@ public class WizardStepItem : Control
             e.Handled = true;
     }
 
-    internal static bool AfKreise(Control c) => c.FindResource<bool>(ThemeFarben.AssistentKreise, false);
-    internal static WizardStepState AfState(Control c) => ((WizardStepItem)c).State;
+    internal static bool ZeigtKreise(Control c) => c.FindResource<bool>(ThemeFarben.AssistentKreise, false);
+    internal static WizardStepState ZustandVon(Control c) => ((WizardStepItem)c).State;
 }
