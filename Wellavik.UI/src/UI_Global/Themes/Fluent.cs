@@ -183,36 +183,36 @@ namespace Wellavik.UI.Themes
         /// </summary>
         private static void Befuelle(ResourceDictionary r, bool dunkel, Color? systemAkzent, string familie)
         {
-            Sch(Farben.TextPrimaer, 3825205248u, 0xFFFFFFFFu);  // 89 % Schwarz / Weiß
-            Sch(Farben.TextSekundaer, 2650800128u, 3321888767u);   // 62 % Schwarz / 77 % Weiß
-            Sch(Farben.TextAus, 1543503872u, 1577058303u);   // 36%                 /  37%
-            Sch(Farben.FensterHintergrund, 0xFFF3F3F3u, 0xFF202020u);
-            Sch(Farben.Flaeche, 3019898879u, 268435455u);   // 70% Weiß  /   6% Weiß
-            Sch(Farben.FlaecheUeber, 2163866105u, 369098751u);   // 50%                 /   8%
-            Sch(Farben.FlaecheGedrueckt, 1308228089u, 150994943u);   // 30%                 /   3%
-            Sch(Farben.FlaecheAus, 1308228089u, 201326591u);   // 30%                 /   4%
-            Sch(Farben.Rand, 251658240u, 318767103u);  // 6% Schwarz /   7% Weiß
-            Sch(Farben.RandUnten, 687865856u, 419430399u);  // 16%                 /   9%
-            Sch(Farben.RandStark, 1912602624u, 2348810239u);  // 45%                 /   55%
-            Sch(Farben.RandStarkAus, 922746880u, 687865855u);   // 22%                 /   16%
-            Sch(Farben.AltFlaeche, 100663296u, 419430400u); // 2% /  10%
-            Sch(Farben.AltUeber, 251658240u, 201326591u);  // 6%  /   4%
-            Sch(Farben.AltGedrueckt, 402653184u, 318767103u);   // 9%                 /   7%
-            Sch(Farben.AkzentAus, 922746880u, 687865855u);   // 22% /  16%
-            Sch(Farben.AkzentRand, 352321535u, 352321535u);  // 8 % Weiß
-            Sch(Farben.AkzentRandUnten, 1711276032u, 603979776u);  // 40 % Schwarz / 14 % Schwarz
-            Sch(Farben.TextAufAkzent, 0xFFFFFFFFu, 0xFF000000u);
-            Sch(Farben.TextAufAkzentAus, 0xFFFFFFFFu, 2281701375u);   // Weiß / 53 % Weiß
-            Sch(Farben.FokusAussen, 3825205248u, 0xFFFFFFFFu);   // 89 % Schwarz / Weiß
-            Sch(Farben.FokusInnen, 3019898879u, 3003121664u);   // 70% Weiß  /  70% Schwarz
-            Sch(Farben.ToolTipFlaeche, 0xFFF9F9F9u, 0xFF2C2C2Cu);
-            Sch(Farben.ToolTipRand, 251658240u, 855638016u);  // 6% Schwarz / 20 % Schwarz
-            Sch(Farben.LeisteFlaeche, 3875142137u, 3861654572u);  // F9F9F9 / 2C2C2C, je 90 % deckend
-            Sch(Farben.EingabeAktiv, 0xFFFFFFFFu, 0xFF1E1E1Eu);
-            Sch(Farben.Kritisch, 0xFFC42B1Cu, 0xFFFF99A4u);
-            Sch(Farben.Erfolg, 0xFF0F7B0Fu, 0xFF6CCB5Fu);
-            Sch(Farben.Warnung, 0xFF9D5D00u, 0xFFFCE100u);
-            Sch(Farben.KnopfFlaeche, 0xFFFFFFFFu, 0xFF454545u);
+            SetzePaar(Farben.TextPrimaer, 3825205248u, 0xFFFFFFFFu);  // 89 % Schwarz / Weiß
+            SetzePaar(Farben.TextSekundaer, 2650800128u, 3321888767u);   // 62 % Schwarz / 77 % Weiß
+            SetzePaar(Farben.TextAus, 1543503872u, 1577058303u);   // 36%                 /  37%
+            SetzePaar(Farben.FensterHintergrund, 0xFFF3F3F3u, 0xFF202020u);
+            SetzePaar(Farben.Flaeche, 3019898879u, 268435455u);   // 70% Weiß  /   6% Weiß
+            SetzePaar(Farben.FlaecheUeber, 2163866105u, 369098751u);   // 50%                 /   8%
+            SetzePaar(Farben.FlaecheGedrueckt, 1308228089u, 150994943u);   // 30%                 /   3%
+            SetzePaar(Farben.FlaecheAus, 1308228089u, 201326591u);   // 30%                 /   4%
+            SetzePaar(Farben.Rand, 251658240u, 318767103u);  // 6% Schwarz /   7% Weiß
+            SetzePaar(Farben.RandUnten, 687865856u, 419430399u);  // 16%                 /   9%
+            SetzePaar(Farben.RandStark, 1912602624u, 2348810239u);  // 45%                 /   55%
+            SetzePaar(Farben.RandStarkAus, 922746880u, 687865855u);   // 22%                 /   16%
+            SetzePaar(Farben.AltFlaeche, 100663296u, 419430400u); // 2% /  10%
+            SetzePaar(Farben.AltUeber, 251658240u, 201326591u);  // 6%  /   4%
+            SetzePaar(Farben.AltGedrueckt, 402653184u, 318767103u);   // 9%                 /   7%
+            SetzePaar(Farben.AkzentAus, 922746880u, 687865855u);   // 22% /  16%
+            SetzePaar(Farben.AkzentRand, 352321535u, 352321535u);  // 8 % Weiß
+            SetzePaar(Farben.AkzentRandUnten, 1711276032u, 603979776u);  // 40 % Schwarz / 14 % Schwarz
+            SetzePaar(Farben.TextAufAkzent, 0xFFFFFFFFu, 0xFF000000u);
+            SetzePaar(Farben.TextAufAkzentAus, 0xFFFFFFFFu, 2281701375u);   // Weiß / 53 % Weiß
+            SetzePaar(Farben.FokusAussen, 3825205248u, 0xFFFFFFFFu);   // 89 % Schwarz / Weiß
+            SetzePaar(Farben.FokusInnen, 3019898879u, 3003121664u);   // 70% Weiß  /  70% Schwarz
+            SetzePaar(Farben.ToolTipFlaeche, 0xFFF9F9F9u, 0xFF2C2C2Cu);
+            SetzePaar(Farben.ToolTipRand, 251658240u, 855638016u);  // 6% Schwarz / 20 % Schwarz
+            SetzePaar(Farben.LeisteFlaeche, 3875142137u, 3861654572u);  // F9F9F9 / 2C2C2C, je 90 % deckend
+            SetzePaar(Farben.EingabeAktiv, 0xFFFFFFFFu, 0xFF1E1E1Eu);
+            SetzePaar(Farben.Kritisch, 0xFFC42B1Cu, 0xFFFF99A4u);
+            SetzePaar(Farben.Erfolg, 0xFF0F7B0Fu, 0xFF6CCB5Fu);
+            SetzePaar(Farben.Warnung, 0xFF9D5D00u, 0xFFFCE100u);
+            SetzePaar(Farben.KnopfFlaeche, 0xFFFFFFFFu, 0xFF454545u);
 
             // Akzent: die Systemfarbe, für das Thema abgeleitet; sonst der Fluent-Standardakzent.
             var akzent = systemAkzent is { } s ? Abgeleitet(s, dunkel) : (dunkel ? AkzentDunkel : AkzentHell);
@@ -229,15 +229,15 @@ namespace Wellavik.UI.Themes
             r.Setze(Theme.Schriftgroesse, 14d);
 
             // Allgemeine Themenfarben.
-            Sch(ThemeFarben.RandUeber, 0x0F000000, 0x12FFFFFF); // 6 % Schwarz / 7 % Weiß
-            Sch(ThemeFarben.SchaltflaecheText, 0xE4000000, 0xFFFFFFFF); // 89 % Schwarz / Weiß
-            Sch(ThemeFarben.QuickInfoText, 0xE4000000, 0xFFFFFFFF); // 89 % Schwarz / Weiß
-            Sch(ThemeFarben.LeisteGriff, 0x72000000, 0x8BFFFFFF); // 45 % Schwarz / 55 % Weiß
+            SetzePaar(ThemeFarben.RandUeber, 0x0F000000, 0x12FFFFFF); // 6 % Schwarz / 7 % Weiß
+            SetzePaar(ThemeFarben.SchaltflaecheText, 0xE4000000, 0xFFFFFFFF); // 89 % Schwarz / Weiß
+            SetzePaar(ThemeFarben.QuickInfoText, 0xE4000000, 0xFFFFFFFF); // 89 % Schwarz / Weiß
+            SetzePaar(ThemeFarben.LeisteGriff, 0x72000000, 0x8BFFFFFF); // 45 % Schwarz / 55 % Weiß
 
             // Fluent-Maße.
             Gestalt.TrageMasse(r, Designsprache.Fluent);
 
-            void Sch(RessourcenSchluessel<Brush> k, uint hell, uint dunkelWert) => r.Setze(k, Pinsel(dunkel ? dunkelWert : hell));
+            void SetzePaar(RessourcenSchluessel<Brush> k, uint hell, uint dunkelWert) => r.Setze(k, Pinsel(dunkel ? dunkelWert : hell));
         }
 
         /// <summary>Leitet aus der Systemfarbe einen zum Thema passenden Akzent ab: im Dunkeln aufgehellt, im Hellen abgedunkelt.</summary>
