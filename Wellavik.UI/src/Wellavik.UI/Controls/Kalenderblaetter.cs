@@ -57,7 +57,7 @@ public sealed class CalendarBlackoutDatesCollection : Collection<CalendarDateRan
 
     /// <summary>Ob ein Tag gesperrt ist.</summary>
     public bool Contains(DateTime date)
-        => Sucht(date.Date.Ticks, date.Date.Ticks);
+        => BeruehrtGesperrte(date.Date.Ticks, date.Date.Ticks);
 
     /// <summary>Ob ein Bereich genau so gesperrt ist, auf Tage gerundet.</summary>
     public bool Contains(DateTime start, DateTime end)
@@ -82,7 +82,7 @@ public sealed class CalendarBlackoutDatesCollection : Collection<CalendarDateRan
     public bool ContainsAny(CalendarDateRange range)
     {
         ArgumentNullException.ThrowIfNull(range);
-        return Sucht(range.Start.Date.Ticks, range.End.Date.Ticks);
+        return BeruehrtGesperrte(range.Start.Date.Ticks, range.End.Date.Ticks);
     }
 
     /// <summary>Sperrt alle vergangenen Tage bis gestern.</summary>
@@ -227,7 +227,7 @@ public sealed class CalendarBlackoutDatesCollection : Collection<CalendarDateRan
 
     /// <summary>Ob der Zeitraum einen gesperrten Bereich berührt: linear bis
     /// zur Schwelle, sonst auf der aktuellen Hilfsspalte.</summary>
-    private bool Sucht(long von, long bis)
+    private bool BeruehrtGesperrte(long von, long bis)
     {
         if (von > bis)
         {
