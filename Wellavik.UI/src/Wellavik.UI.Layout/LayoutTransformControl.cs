@@ -120,24 +120,24 @@ public class LayoutTransformControl : FrameworkElement
             return Sauber(bMax, gegen(0));
         }
         double besteB = bMax, besteFlaeche = double.NegativeInfinity;
-        bTesten(bMax);
+        PruefeBreite(bMax);
         // Der Schnittpunkt beider Grenzen, sofern die 2x2-Lösung nicht entartet ist.
         if (a1 && a2)
         {
             double d = p1 * q2 - p2 * q1;
             if (d != 0)
             {
-                bTesten((w1 * q2 - w2 * q1) / d);
+                PruefeBreite((w1 * q2 - w2 * q1) / d);
             }
         }
         // Die Flächenmaxima entlang jeweils einer Grenze.
         if (a1 && p1 > 0 && q1 > 0)
         {
-            bTesten(w1 / (2 * p1));
+            PruefeBreite(w1 / (2 * p1));
         }
         if (a2 && p2 > 0 && q2 > 0)
         {
-            bTesten(w2 / (2 * p2));
+            PruefeBreite(w2 / (2 * p2));
         }
         return Sauber(besteB, gegen(besteB));
 
@@ -157,7 +157,7 @@ public class LayoutTransformControl : FrameworkElement
         }
 
         // Eine Kandidatenbreite prüfen und bei größerer Fläche übernehmen.
-        void bTesten(double b)
+        void PruefeBreite(double b)
         {
             if (!(b >= 0) || b > bMax) return;
             double h = gegen(b);
