@@ -318,15 +318,15 @@ public class FlexLayout : Panel
             }
         }
 
-        double ende = oben;
+        double querLage = oben;
         foreach (int z in Wrap == FlexWrap.Reverse ? Enumerable.Range(0, n).Reverse() : Enumerable.Range(0, n))
         {
-            (int anfang, int terminus, _) = _zeilen[z];
+            (int anfang, int ende, _) = _zeilen[z];
             double zeilenLaenge = 0d;
-            for (int i = anfang; i < terminus; i++) zeilenLaenge += _teile[i].Haupt;
+            for (int i = anfang; i < ende; i++) zeilenLaenge += _teile[i].Haupt;
             double reihenfolgeRest = System.Math.Max(0d, haupt - zeilenLaenge);
             double vorn = 0d, zwischen = 0d;
-            int kindAnzahl = terminus - anfang;
+            int kindAnzahl = ende - anfang;
             switch (JustifyContent)
             {
                 case FlexJustify.Center: vorn = reihenfolgeRest / 2d; break;
@@ -337,7 +337,7 @@ public class FlexLayout : Panel
             }
 
             double reihenFolge = vorn;
-            for (int i = anfang; i < terminus; i++)
+            for (int i = anfang; i < ende; i++)
             {
                 Teil t = _teile[i];
                 FlexAlignSelf eigen = GetAlignSelf(t.Element);
@@ -352,11 +352,11 @@ public class FlexLayout : Panel
                 };
                 double vonLinks = reversiert ? haupt - reihenFolge - t.Haupt : reihenFolge;
                 t.Element.Arrange(waagrecht
-                    ? new Wellavik.UI.Media.Rect(vonLinks, ende + spalte, t.Haupt, zeilenQuer)
-                    : new Wellavik.UI.Media.Rect(ende + spalte, vonLinks, zeilenQuer, t.Haupt));
+                    ? new Wellavik.UI.Media.Rect(vonLinks, querLage + spalte, t.Haupt, zeilenQuer)
+                    : new Wellavik.UI.Media.Rect(querLage + spalte, vonLinks, zeilenQuer, t.Haupt));
                 reihenFolge += t.Haupt + zwischen;
             }
-            ende += hoehe[z] + raum;
+            querLage += hoehe[z] + raum;
         }
         return endgroesse;
     }
