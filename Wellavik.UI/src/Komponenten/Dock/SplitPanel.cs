@@ -252,10 +252,10 @@ public class DockSplitPanel : Panel
         // Die Sterne teilen den Rest. Reicht ihr Anteil einem Kind mit Sternmaß nicht bis an sein
         // Mindestmaß, wird es darauf gerastet und aus der Rechnung genommen.
         var rest = Math.Max(0, frei - pixel);
-        var verwies = true;
-        while (verwies && sternsumme > 0)
+        var nochmal = true;
+        while (nochmal && sternsumme > 0)
         {
-            verwies = false;
+            nochmal = false;
             for (var i = 0; i < n; i++)
             {
                 if (_groessen[i] >= 0) continue;
@@ -265,7 +265,7 @@ public class DockSplitPanel : Panel
                 _groessen[i] = -(2 + min); // markiert: auf das Mindestmaß gerastet
                 rest = Math.Max(0, rest - min);
                 sternsumme -= l.Value;
-                verwies = true; // die Probe gilt für den verbliebenen Rest — von vorn
+                nochmal = true; // die Probe gilt für den verbliebenen Rest — von vorn
             }
         }
         // Was noch offen ist, teilt sich der Rest nach seinem bleibenden Anteil.
