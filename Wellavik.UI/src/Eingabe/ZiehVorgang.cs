@@ -202,7 +202,7 @@ public sealed class ZiehVorgang
         {
             return;
         }
-        DragDropEffects hergabe = DragDropEffects.None;
+        DragDropEffects ergebnis = DragDropEffects.None;
         try
         {
             if (lage != _lage)
@@ -213,7 +213,7 @@ public sealed class ZiehVorgang
             {
                 if (Wirkung != DragDropEffects.None)
                 {
-                    hergabe = Melde(ziel, UIElement.PreviewDropEvent, UIElement.DropEvent);
+                    ergebnis = Melde(ziel, UIElement.PreviewDropEvent, UIElement.DropEvent);
                 }
                 else
                 {
@@ -223,7 +223,7 @@ public sealed class ZiehVorgang
         }
         finally
         {
-            Ende(hergabe);
+            Ende(ergebnis);
         }
     }
 
