@@ -114,12 +114,12 @@ namespace Wellavik.UI.Threading
 
         protected internal override void WeckeUm(long zeitpunkt, Dispatcher dispatcher)
         {
-            bool heran;
+            bool faellig;
             lock (_sperre)
             {
                 var i = Suche(dispatcher);
-                heran = zeitpunkt <= _jetzt;
-                if (zeitpunkt == long.MaxValue || heran)
+                faellig = zeitpunkt <= _jetzt;
+                if (zeitpunkt == long.MaxValue || faellig)
                 {
                     if (i >= 0) Entferne(i);
                 }
@@ -140,7 +140,7 @@ namespace Wellavik.UI.Threading
             }
 
             // Ein schon erreichter Zeitpunkt weckt sofort.
-            if (heran && zeitpunkt != long.MaxValue)
+            if (faellig && zeitpunkt != long.MaxValue)
             {
                 Uhr.Wecke(dispatcher);
             }
