@@ -143,10 +143,10 @@ public abstract class UIElement : Visual
 			if (_raiseTiefe >= MaxAusloesungsTiefe)
 			{
 				// Ein Handler, der das Ereignis immer wieder aus sich selbst auslöst, endet nicht.
-				var schwer = new System.InvalidOperationException(
+				var ausnahme = new System.InvalidOperationException(
 					$"RaiseEvent({ereignis}) ist über {MaxAusloesungsTiefe} Stufen verschachtelt " +
 					"(ein Handler löst das Ereignis immer wieder aus); das weitere Auslösen entfällt.");
-				if (!SignalArgs.MeldeEinmal(schwer)) throw schwer;
+				if (!SignalArgs.MeldeEinmal(ausnahme)) throw ausnahme;
 				return;
 			}
 			e.Source ??= this;
