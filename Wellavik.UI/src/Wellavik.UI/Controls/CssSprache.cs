@@ -188,8 +188,8 @@ public sealed class CssSprache : ICodeSprache, ICodeVorschlaege
             {
                 i++;
                 while (i < z.Length && WortCss(z[i])) i++;
-                var handvoll = i - (anf + 1);
-                var hex = handvoll is 3 or 4 or 6 or 8 && NurHex(z.Slice(anf + 1, i - anf - 1));
+                var stellen = i - (anf + 1);
+                var hex = stellen is 3 or 4 or 6 or 8 && NurHex(z.Slice(anf + 1, i - anf - 1));
                 abschnitte.Add(new CodeAbschnitt(anf, i - anf, hex ? CodeArt.Zahl : CodeArt.Bezeichner));
                 continue;
             }
