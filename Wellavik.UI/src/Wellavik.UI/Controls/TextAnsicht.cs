@@ -124,12 +124,12 @@ internal sealed class TextAnsicht : FrameworkElement {
             layout.Auswahl(von, bis, _auswahl);
             if (_auswahl.Count == 0) return _auswahlFlaeche = null;
 
-            PathBuilder fluss = new();
+            PathBuilder pfad = new();
             foreach (Rect rechteck in _auswahl) {
-                fluss.MoveTo(rechteck.X, rechteck.Y).LineTo(rechteck.Right, rechteck.Y)
+                pfad.MoveTo(rechteck.X, rechteck.Y).LineTo(rechteck.Right, rechteck.Y)
                     .LineTo(rechteck.Right, rechteck.Bottom).LineTo(rechteck.X, rechteck.Bottom).Close();
             }
-            return _auswahlFlaeche = fluss.Build(FillRule.NonZero);
+            return _auswahlFlaeche = pfad.Build(FillRule.NonZero);
         }
 
         private void ZeichneText(DrawingContext dc, TextLayout layout, Brush? vordergrund) {
