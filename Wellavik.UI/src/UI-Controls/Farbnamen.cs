@@ -60,16 +60,16 @@ internal static class Farbnamen
         {
             return text.Grau[farbe.V > 0.92 ? 4 : farbe.V > 0.7 ? 3 : farbe.V > 0.4 ? 2 : 1];
         }
-        var toen = 0;
+        var tonIndex = 0;
         for (var i = 0; i < Grenzen.Length; i++)
         {
             if (farbe.H < Grenzen[i])
             {
                 break;
             }
-            toen = (i + 1) % Grenzen.Length;
+            tonIndex = (i + 1) % Grenzen.Length;
         }
-        var t = text.Toene[toen];
+        var t = text.Toene[tonIndex];
         if (farbe.V < 0.5)
         {
             return text.Dunkel(t);
