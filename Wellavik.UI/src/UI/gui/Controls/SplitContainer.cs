@@ -329,7 +329,7 @@ public class SplitContainer : Control
             {
                 raster.ColumnDefinitions.Add(new ColumnDefinition());
             }
-            (spurEins, spurTeiler, spurZwei) = ((Layout.DefinitionBase)raster.ColumnDefinitions[0], (Layout.DefinitionBase)raster.ColumnDefinitions[1], (Layout.DefinitionBase)raster.ColumnDefinitions[2]);
+            (spurEins, spurTeiler, spurZwei) = (raster.ColumnDefinitions[0], raster.ColumnDefinitions[1], raster.ColumnDefinitions[2]);
         }
         else
         {
@@ -341,7 +341,7 @@ public class SplitContainer : Control
             {
                 raster.RowDefinitions.Add(new RowDefinition());
             }
-            (spurEins, spurTeiler, spurZwei) = ((Layout.DefinitionBase)raster.RowDefinitions[0], (Layout.DefinitionBase)raster.RowDefinitions[1], (Layout.DefinitionBase)raster.RowDefinitions[2]);
+            (spurEins, spurTeiler, spurZwei) = (raster.RowDefinitions[0], raster.RowDefinitions[1], raster.RowDefinitions[2]);
         }
 
         PlatziereKind(eins, spalten, 0);
