@@ -583,7 +583,7 @@ public sealed class Bereichsauswahl
       var n = _n - alt + neu;
       if (n > _b.Length)
       {
-         var puffer = new Zeilenbereich[(int)Math.Min(Math.Max((long)n, 2L * _b.Length), _max)];
+         var puffer = new Zeilenbereich[(int)Math.Min(Math.Max(n, 2L * _b.Length), _max)];
          Array.Copy(_b, puffer, _n);
          _b = puffer;
       }
