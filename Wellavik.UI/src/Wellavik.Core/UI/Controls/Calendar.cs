@@ -1861,7 +1861,7 @@ namespace Wellavik.UI.Controls
         }
         private static DateTime? AddTage(DateTime d, int tage)
         {
-            long t = d.Ticks + (long)tage * TimeSpan.TicksPerDay;
+            long t = d.Ticks + tage * TimeSpan.TicksPerDay;
             return t < DateTime.MinValue.Ticks || t > DateTime.MaxValue.Ticks
                 ? null : new DateTime(t, d.Kind);
         }
