@@ -376,7 +376,7 @@ internal sealed class Farbbahn(ColorSlider regler) : FrameworkElement
 
         if (sonderverlauf)
         {
-            ReadOnlySpan<GradientStop> farben = ((GradientBrush)Farbvorrat.FarbtonVerlauf).Stops;
+            ReadOnlySpan<GradientStop> farben = Farbvorrat.FarbtonVerlauf.Stops;
             _pinsel = new LinearGradientBrush(von2, bis2, farben);
         }
         else if (regler.ColorComponent == ColorComponent.Hue)
