@@ -112,7 +112,7 @@ public partial class TreeView
         }
         object? eltern = _zeilen[index].Eltern;
         return eltern == null
-            ? Listenziehen.Veraenderbar((ItemsControl)this)
+            ? Listenziehen.Veraenderbar(this)
             : Listenziehen.Veraenderbar(Baum?.KinderListe(eltern));
     }
 
@@ -189,7 +189,7 @@ public partial class TreeView
             }
         }
         // Der Zeiger traf keine Zeile: abgelegt wird ans Ende.
-        var ende = Listenziehen.Veraenderbar((ItemsControl)this);
+        var ende = Listenziehen.Veraenderbar(this);
         return ende == null ? null : new Ablage(ende, ende.Count, null, 0, 0, 0);
     }
 
