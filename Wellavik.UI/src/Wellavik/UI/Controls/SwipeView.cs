@@ -250,7 +250,7 @@ public sealed class SwipeView : ContentControl
     {
         for (var v = quelle; v != null; v = v.VisualParent)
         {
-            if (v == (Visual)_links || v == _rechts) return true;
+            if (v == _links || v == _rechts) return true;
             if (v == this) return false;
         }
         return false;
