@@ -109,7 +109,7 @@ namespace Wellavik.UI.Bindung {
             }
 
             public IDisposable Abonniere(TQuelle quelle, Action geaendert) {
-                return quelle == null ? LeeresAbo.Instanz : quelle.Abonniere((WellavikProperty)_eigenschaft, geaendert);
+                return quelle == null ? LeeresAbo.Instanz : quelle.Abonniere(_eigenschaft, geaendert);
             }
         }
 
@@ -141,7 +141,7 @@ namespace Wellavik.UI.Bindung {
             public bool TrySet(TQuelle quelle, TWert wert) { return false; }
 
             public IDisposable Abonniere(TQuelle quelle, Action geaendert) {
-                return quelle == null ? LeeresAbo.Instanz : quelle.Abonniere((WellavikProperty)_eigenschaft, geaendert);
+                return quelle == null ? LeeresAbo.Instanz : quelle.Abonniere(_eigenschaft, geaendert);
             }
         }
 

@@ -1596,8 +1596,8 @@ public class DockManager : Control
             Ziele = new DockZielEbene(manager, fenster);
             Content = new Grid { Children = { _huelle, Ziele } };
             LocationChanged += (_, _) => Uebernimm();
-            Abonniere((WellavikProperty)FrameworkElement.WidthProperty, Uebernimm);
-            Abonniere((WellavikProperty)FrameworkElement.HeightProperty, Uebernimm);
+            Abonniere(FrameworkElement.WidthProperty, Uebernimm);
+            Abonniere(FrameworkElement.HeightProperty, Uebernimm);
             AndockenEintrag = new MenuItem { Header = DockFarben.Name(Standardtext.InhaltAndocken, fenster.Title) };
             AndockenEintrag.Click += (_, _) =>
             {
