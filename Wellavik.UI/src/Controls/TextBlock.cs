@@ -515,12 +515,12 @@ public class TextBlock : FrameworkElement
         static Verweisflaeche()
         {
             UIElement.FocusableProperty.OverrideMetadata(typeof(Verweisflaeche), true);
-            EventManager.RegisterClassHandler(typeof(Verweisflaeche), UIElement.PointerPressedEvent, (RoutedEventHandler<PointerEventArgs>)((s, e) => ((Verweisflaeche)s).Gedrueckt(e)));
-            EventManager.RegisterClassHandler(typeof(Verweisflaeche), UIElement.PointerMovedEvent, (RoutedEventHandler<PointerEventArgs>)((s, e) => ((Verweisflaeche)s).Bewegt(e)));
-            EventManager.RegisterClassHandler(typeof(Verweisflaeche), UIElement.PointerReleasedEvent, (RoutedEventHandler<PointerEventArgs>)((s, e) => ((Verweisflaeche)s).Losgelassen(e)));
-            EventManager.RegisterClassHandler(typeof(Verweisflaeche), UIElement.PointerCaptureLostEvent, (RoutedEventHandler<PointerEventArgs>)((s, e) => ((Verweisflaeche)s).FangVerloren(e)));
-            EventManager.RegisterClassHandler(typeof(Verweisflaeche), UIElement.PointerEnteredEvent, (RoutedEventHandler<PointerEventArgs>)((s, _) => ((Verweisflaeche)s).Ueber(true)), handledEventsToo: true);
-            EventManager.RegisterClassHandler(typeof(Verweisflaeche), UIElement.PointerExitedEvent, (RoutedEventHandler<PointerEventArgs>)((s, _) => ((Verweisflaeche)s).Ueber(false)), handledEventsToo: true);
+            EventManager.RegisterClassHandler(typeof(Verweisflaeche), UIElement.PointerPressedEvent, (s, e) => ((Verweisflaeche)s).Gedrueckt(e));
+            EventManager.RegisterClassHandler(typeof(Verweisflaeche), UIElement.PointerMovedEvent, (s, e) => ((Verweisflaeche)s).Bewegt(e));
+            EventManager.RegisterClassHandler(typeof(Verweisflaeche), UIElement.PointerReleasedEvent, (s, e) => ((Verweisflaeche)s).Losgelassen(e));
+            EventManager.RegisterClassHandler(typeof(Verweisflaeche), UIElement.PointerCaptureLostEvent, (s, e) => ((Verweisflaeche)s).FangVerloren(e));
+            EventManager.RegisterClassHandler(typeof(Verweisflaeche), UIElement.PointerEnteredEvent, (s, _) => ((Verweisflaeche)s).Ueber(true), handledEventsToo: true);
+            EventManager.RegisterClassHandler(typeof(Verweisflaeche), UIElement.PointerExitedEvent, (s, _) => ((Verweisflaeche)s).Ueber(false), handledEventsToo: true);
             EventManager.RegisterClassHandler<KeyEventArgs>(typeof(Verweisflaeche), UIElement.KeyDownEvent, (s, e) => ((Verweisflaeche)s).TasteRunter(e));
             EventManager.RegisterClassHandler<RoutedEventArgs>(typeof(Verweisflaeche), UIElement.GotFocusEvent, (s, e) => ((Verweisflaeche)s).FokusGewechselt(e), handledEventsToo: true);
             EventManager.RegisterClassHandler<RoutedEventArgs>(typeof(Verweisflaeche), UIElement.LostFocusEvent, (s, e) => ((Verweisflaeche)s).FokusGewechselt(e), handledEventsToo: true);

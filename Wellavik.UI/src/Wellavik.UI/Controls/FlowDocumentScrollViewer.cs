@@ -57,9 +57,9 @@ namespace Wellavik.UI.Controls.Dokumente
 		static FlowDocumentScrollViewer()
 		{
 			UIElement.FocusableProperty.OverrideMetadata(typeof(FlowDocumentScrollViewer), true);
-			EventManager.RegisterClassHandler<KeyEventArgs>(typeof(FlowDocumentScrollViewer),UIElement.KeyDownEvent, (RoutedEventHandler<KeyEventArgs>)((s,e)=>((FlowDocumentScrollViewer)s).Taste(e)));
-			EventManager.RegisterClassHandler<PointerWheelEventArgs>(typeof(FlowDocumentScrollViewer),UIElement.PreviewPointerWheelChangedEvent, (RoutedEventHandler<PointerWheelEventArgs>)((s,e)=>{if (e.Handled || (e.Modifikatoren & ModifierKeys.Control) == 0 || e.RadY == 0) return;var v =(FlowDocumentScrollViewer)s;
-			                                                                                                                                                                        if (e.RadY > 0) v.IncreaseZoom();else v.DecreaseZoom();e.Handled = true;}));
+			EventManager.RegisterClassHandler<KeyEventArgs>(typeof(FlowDocumentScrollViewer),UIElement.KeyDownEvent, (s,e)=>((FlowDocumentScrollViewer)s).Taste(e));
+			EventManager.RegisterClassHandler<PointerWheelEventArgs>(typeof(FlowDocumentScrollViewer),UIElement.PreviewPointerWheelChangedEvent, (s,e)=>{if (e.Handled || (e.Modifikatoren & ModifierKeys.Control) == 0 || e.RadY == 0) return;var v =(FlowDocumentScrollViewer)s;
+			                                                                                                                                                                        if (e.RadY > 0) v.IncreaseZoom();else v.DecreaseZoom();e.Handled = true;});
 
 		}
 		

@@ -188,15 +188,15 @@ public class DatePicker : Control, IKalenderBesitzer, IKlappenbesitzer
         FocusableProperty.OverrideMetadata(typeof(DatePicker), false);
 
         EventManager.RegisterClassHandler<KeyEventArgs>(typeof(DatePicker), PreviewKeyDownEvent,
-            (RoutedEventHandler<KeyEventArgs>)((s, e) => ((DatePicker)s).TasteRunter(e)));
+            (s, e) => ((DatePicker)s).TasteRunter(e));
         EventManager.RegisterClassHandler<RoutedEventArgs>(typeof(DatePicker), GotFocusEvent,
-            (RoutedEventHandler<RoutedEventArgs>)((s, e) => ((DatePicker)s).FokusWechsel(e.Source, true)),
+            (s, e) => ((DatePicker)s).FokusWechsel(e.Source, true),
             true);
         EventManager.RegisterClassHandler<RoutedEventArgs>(typeof(DatePicker), LostFocusEvent,
-            (RoutedEventHandler<RoutedEventArgs>)((s, e) => ((DatePicker)s).FokusWechsel(e.Source, false)),
+            (s, e) => ((DatePicker)s).FokusWechsel(e.Source, false),
             true);
         EventManager.RegisterClassHandler<RoutedEventArgs>(typeof(DatePicker), TextBoxBase.TextChangedEvent,
-            (RoutedEventHandler<RoutedEventArgs>)((s, e) => ((DatePicker)s).FeldTextGeaendert(e)),
+            (s, e) => ((DatePicker)s).FeldTextGeaendert(e),
             true);
     }
 

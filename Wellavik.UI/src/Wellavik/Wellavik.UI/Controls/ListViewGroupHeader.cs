@@ -150,7 +150,7 @@ public sealed class ListViewGroupHeader : FrameworkElement
     static ListViewGroupHeader()
     {
         EventManager.RegisterClassHandler<PointerEventArgs>(typeof(ListViewGroupHeader),
-            PointerPressedEvent, (RoutedEventHandler<PointerEventArgs>)((s, e) =>
-                ((ListViewGroupHeader)s).Gedrueckt(e)));
+            PointerPressedEvent, (s, e) =>
+                ((ListViewGroupHeader)s).Gedrueckt(e));
     }
 }

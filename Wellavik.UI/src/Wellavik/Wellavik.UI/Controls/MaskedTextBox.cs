@@ -191,13 +191,13 @@ public class MaskedTextBox : TextBox
     static MaskedTextBox()
     {
         EventManager.RegisterClassHandler<KeyEventArgs>(typeof(MaskedTextBox),
-            KeyDownEvent, (RoutedEventHandler<KeyEventArgs>)((s, e) => ((MaskedTextBox)s).Taste(e)));
+            KeyDownEvent, (s, e) => ((MaskedTextBox)s).Taste(e));
         EventManager.RegisterClassHandler<RoutedEventArgs>(typeof(MaskedTextBox),
-            GotFocusEvent, (RoutedEventHandler<RoutedEventArgs>)((s, e) =>
-            { if (ReferenceEquals(s, e.Source)) ((MaskedTextBox)s).FokusGeaendert(); }));
+            GotFocusEvent, (s, e) =>
+            { if (ReferenceEquals(s, e.Source)) ((MaskedTextBox)s).FokusGeaendert(); });
         EventManager.RegisterClassHandler<RoutedEventArgs>(typeof(MaskedTextBox),
-            LostFocusEvent, (RoutedEventHandler<RoutedEventArgs>)((s, e) =>
-            { if (ReferenceEquals(s, e.Source)) ((MaskedTextBox)s).FokusGeaendert(); }));
+            LostFocusEvent, (s, e) =>
+            { if (ReferenceEquals(s, e.Source)) ((MaskedTextBox)s).FokusGeaendert(); });
     }
 
     /// <summary>
