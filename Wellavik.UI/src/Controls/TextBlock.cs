@@ -361,9 +361,8 @@ public class TextBlock : FrameworkElement
         if (Inlines.Count == 0 || _layout is null) { if (_verweise.Count > 0) EntferneVerweise(0); _verweisLayout = null; return; }
         if (ReferenceEquals(_layout, _verweisLayout) && groesse == _verweisGroesse) return;
         var layout = _layout;
-        var vergabe = groesse;
-        _verweisLayout = layout; _verweisGroesse = vergabe;
-        BaueVerweise(layout, vergabe);
+        _verweisLayout = layout; _verweisGroesse = groesse;
+        BaueVerweise(layout, groesse);
     }
 
     private void BaueVerweise(TextLayout layout, Size groesse)
