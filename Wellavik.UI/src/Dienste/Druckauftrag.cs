@@ -127,8 +127,7 @@ public sealed class Druckauftrag
         System.ArgumentOutOfRangeException.ThrowIfGreaterThanOrEqual(index, Seitenzahl);
         var element = _seite is not null ? _seite(index) : _seiteNachEinrichtung!(index, Einrichtung);
         if (element is null) throw new System.InvalidOperationException($"Die Fabrik des Druckauftrags lieferte für Seite {index + 1} kein Element.");
-        var inhalt = element;
-        if (inhalt.VisualParent is not null)
+        if (element.VisualParent is not null)
             throw new System.InvalidOperationException($"Seite {index + 1}: die Fabrik muss jedes Mal ein neues Element liefern (dieses hängt schon in einem Baum).");
         var einrichtung = Einrichtung;
         var seite = einrichtung.Seite;
@@ -139,7 +138,7 @@ public sealed class Druckauftrag
             Background = new Media.SolidColorBrush(Media.Color.FromRgb(255, 255, 255)),
             // Der Innenabstand umschließt den bedruckbaren Bereich von allen vier Seiten.
             Padding = new Thickness(innen.X, innen.Y, seite.Width - innen.Right, seite.Height - innen.Bottom),
-            ClipToBounds = true, Child = inhalt
+            ClipToBounds = true, Child = element
         };
     }
 }
