@@ -322,8 +322,7 @@ public class DockTabGroup : Control
         foreach (var inhalt in Items)
         {
             var eintrag = new MenuFlyoutItem { Text = inhalt.Title.Length == 0 ? "(ohne Titel)" : inhalt.Title };
-            var ziel = inhalt;
-            eintrag.Click += (_, _) => NachVorn(ziel);
+            eintrag.Click += (_, _) => NachVorn(inhalt);
             menu.Items.Add(eintrag);
         }
         ((Button)sender!).Flyout = menu;
