@@ -46,12 +46,11 @@ internal static class Farbrechnung
             case ColorComponent.Saturation:
             case ColorComponent.Value:
             {
-                var bisher = hsv;
                 var neu = kanal switch
                 {
-                    ColorComponent.Hue => HsvColor.FromHsv(wert, bisher.S, bisher.V, farbe.A / 255d),
-                    ColorComponent.Saturation => HsvColor.FromHsv(bisher.H, wert / 100, bisher.V, farbe.A / 255d),
-                    _ => HsvColor.FromHsv(bisher.H, bisher.S, wert / 100, farbe.A / 255d),
+                    ColorComponent.Hue => HsvColor.FromHsv(wert, hsv.S, hsv.V, farbe.A / 255d),
+                    ColorComponent.Saturation => HsvColor.FromHsv(hsv.H, wert / 100, hsv.V, farbe.A / 255d),
+                    _ => HsvColor.FromHsv(hsv.H, hsv.S, wert / 100, farbe.A / 255d),
                 };
                 return (neu.ToColor(), neu);
             }
