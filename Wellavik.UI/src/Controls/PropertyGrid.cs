@@ -498,7 +498,7 @@ public class PropertyGrid : Control
         var s = text.Trim();
         wert = null;
         if (typ == typeof(string)) { wert = text; return true; }
-        if (typ == typeof(Color)) { var c = default(Color); var ok = Color.TryParse(s.AsSpan(), out c); wert = c; return ok; }
+        if (typ == typeof(Color)) { var ok = Color.TryParse(s.AsSpan(), out var c); wert = c; return ok; }
         if (typ == typeof(int)) { var ok = int.TryParse(s, NumberStyles.Integer, kultur, out var v); wert = v; return ok; }
         if (typ == typeof(long)) { var ok = long.TryParse(s, NumberStyles.Integer, kultur, out var v); wert = v; return ok; }
         if (typ == typeof(short)) { var ok = short.TryParse(s, NumberStyles.Integer, kultur, out var v); wert = v; return ok; }
