@@ -134,8 +134,7 @@ public sealed class AdornerLayer : FrameworkElement
 
     private Rect Lage(UIElement element)
     {
-        Matrix zuLokal = default;
-        if (!Sichtbar(element) || !GleicheWurzel(element) || !LokalZuWurzel.TryInvert(out zuLokal))
+        if (!Sichtbar(element) || !GleicheWurzel(element) || !LokalZuWurzel.TryInvert(out var zuLokal))
             return Rect.Empty;
 
         var transform = element.LokalZuWurzel * zuLokal;

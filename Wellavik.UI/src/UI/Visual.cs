@@ -757,8 +757,7 @@ public abstract class Visual : WellavikObject
 		{
 			return null;
 		}
-		Media.Matrix zuLokal = default;
-		if (!LokalZuEltern.TryInvert(out zuLokal))
+		if (!LokalZuEltern.TryInvert(out var zuLokal))
 		{
 			return null;
 		}

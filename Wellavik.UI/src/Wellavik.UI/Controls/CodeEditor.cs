@@ -518,8 +518,7 @@ public class CodeEditor : Control
         if (!IsFocused || _ansicht is null || EingabeVerwaltung.Von(this) is not { } eingabe) return;
 
         Rect caret = _ansicht.CaretBereich();
-        Matrix um = default;
-        if (!LokalZuWurzel.TryInvert(out um)) return;
+        if (!LokalZuWurzel.TryInvert(out var um)) return;
 
         Point lage = um.Transform(_ansicht.LokalZuWurzel.Transform(new Point(caret.X, caret.Y)));
         eingabe.MeldeTexteingabe(this, !IsReadOnly, new Rect(lage.X, lage.Y, caret.Width, caret.Height),
@@ -1214,8 +1213,7 @@ public class CodeEditor : Control
     /// </summary>
     internal Rect ZeichenRechteck(int index)
     {
-        Matrix um = default;
-        if (_ansicht is null || !LokalZuWurzel.TryInvert(out um)) return default;
+        if (_ansicht is null || !LokalZuWurzel.TryInvert(out var um)) return default;
 
         var (zeile, spalte) = _dokument.Position(Math.Clamp(index, 0, _dokument.Laenge));
         if (Verborgen.IstVerborgen(zeile)) return default;

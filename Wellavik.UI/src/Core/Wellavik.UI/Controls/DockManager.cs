@@ -466,10 +466,8 @@ public class DockManager : Control
     private Point? ManagerAufBildschirm()
     {
         var fenster = Window.FensterVon(this);
-        var eigene = default(Wellavik.UI.Media.Matrix);
-        if (fenster is null || !fenster.HatLage || !LokalZuWurzel.TryInvert(out eigene)) return null;
-        var rueck = default(Wellavik.UI.Media.Matrix);
-        var versatz = fenster.LokalZuWurzel.TryInvert(out rueck)
+        if (fenster is null || !fenster.HatLage || !LokalZuWurzel.TryInvert(out var eigene)) return null;
+        var versatz = fenster.LokalZuWurzel.TryInvert(out var rueck)
             ? rueck.Transform(LokalZuWurzel.Transform(new Point(0, 0)))
             : default;
         return new Point(fenster.Left + versatz.X, fenster.Top + versatz.Y);
@@ -1568,15 +1566,13 @@ public class DockManager : Control
     /// <summary>Die Lage des Elements in Koordinaten des Bereichs, auch aus einem eigenen schwebenden Fenster heraus.</summary>
     private Rect LageIn(UIElement element)
     {
-        var rueck = default(Wellavik.UI.Media.Matrix);
-        if (Window.FensterVon(element) is DockSchwebefenster nativ && nativ.LokalZuWurzel.TryInvert(out rueck))
+        if (Window.FensterVon(element) is DockSchwebefenster nativ && nativ.LokalZuWurzel.TryInvert(out var rueck))
         {
             var imFenster = rueck.Transform(element.LokalZuWurzel.Transform(new Point(0, 0)));
             var ort = AusNativ(nativ.Fenster, imFenster);
             return new Rect(ort.X, ort.Y, element.Bounds.Width, element.Bounds.Height);
         }
-        var eigene = default(Wellavik.UI.Media.Matrix);
-        if (!LokalZuWurzel.TryInvert(out eigene)) return default;
+        if (!LokalZuWurzel.TryInvert(out var eigene)) return default;
         var punkt = eigene.Transform(element.LokalZuWurzel.Transform(new Point(0, 0)));
         return new Rect(punkt.X, punkt.Y, element.Bounds.Width, element.Bounds.Height);
     }
@@ -1836,8 +1832,7 @@ public class DockManager : Control
 
         protected override Size ArrangeOverride(Size endgroesse)
         {
-            var rueck = default(Wellavik.UI.Media.Matrix);
-            if (!LokalZuWurzel.TryInvert(out rueck)) return endgroesse;
+            if (!LokalZuWurzel.TryInvert(out var rueck)) return endgroesse;
             foreach (var trenner in _trenner)
             {
                 var r = trenner.Panel.TrennerLage(trenner.Index);
