@@ -271,7 +271,7 @@ internal sealed class DokumentSatz
         }
         zeilenoben[zeilen.Count] = zeiley;
         // Höhen der Zellflächen aus den fertigen Zeilen.
-        var index2 = flaecheBeginn;
+        int index2;
         for (var zi = 0; zi < zeilen.Count; zi++)
             foreach (var (zelle, quellzeile, spalte) in lagen)
             {
