@@ -330,7 +330,7 @@ public static class ToolTipService
         /// <summary>Von innen nach aussen, mit Notbremse gegen Schleifen.</summary>
         private static UIElement? Finde(Visual? v)
         {
-            for (int i = 0; v != null && i < 1024; v = v.VisualParent, i++)
+            for (int i = 0; v != null && i < WellavikObject.MaxBaumTiefe; v = v.VisualParent, i++)
             {
                 if (v is UIElement element && element.GetValue(ToolTipService.ToolTipProperty) != null)
                 {

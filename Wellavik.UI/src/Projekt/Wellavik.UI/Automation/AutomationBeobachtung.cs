@@ -69,7 +69,7 @@ internal static class AutomationBeobachtung
     {
         Wurzelgaenge++;
         Visual w = element;
-        for (int i = 0; i < 1024 && w.VisualParent is { } eltern; i++)
+        for (int i = 0; i < WellavikObject.MaxBaumTiefe && w.VisualParent is { } eltern; i++)
             w = eltern;
         return w as Fensterwurzel;
     }

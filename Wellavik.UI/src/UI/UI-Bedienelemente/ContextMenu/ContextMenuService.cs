@@ -87,7 +87,7 @@ public static class ContextMenuService
 	private static (UIElement Ziel, WellavikObject Kontext)? Finde(Visual quelle)
 	{
 		var weg = 0;
-		for (Visual? sichtbar = quelle; sichtbar != null && weg < 1024; sichtbar = sichtbar.RoutenEltern, weg++)
+		for (Visual? sichtbar = quelle; sichtbar != null && weg < WellavikObject.MaxBaumTiefe; sichtbar = sichtbar.RoutenEltern, weg++)
 		{
 			// Innerhalb eines Kontextmenüs öffnet kein weiteres.
 			if (sichtbar is ContextMenu)
@@ -302,7 +302,7 @@ public static class ContextMenuService
 				return false;
 			}
 			var weg = 0;
-			for (Visual? sichtbar = ziel; sichtbar != null && weg < 1024; sichtbar = sichtbar.VisualParent, weg++)
+			for (Visual? sichtbar = ziel; sichtbar != null && weg < WellavikObject.MaxBaumTiefe; sichtbar = sichtbar.VisualParent, weg++)
 			{
 				if (sichtbar.Visibility != Visibility.Visible)
 				{

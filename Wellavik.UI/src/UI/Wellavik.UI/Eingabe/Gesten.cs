@@ -79,7 +79,7 @@ public static class Gesten
         ArgumentNullException.ThrowIfNull(element);
         Media.Matrix kette = Media.Matrix.Identity;
         int tiefe = 0;
-        for (Visual? v = element; v != null && tiefe < 1024; v = v.VisualParent, tiefe++)
+        for (Visual? v = element; v != null && tiefe < WellavikObject.MaxBaumTiefe; v = v.VisualParent, tiefe++)
             kette *= v.LokalZuEltern;
         return kette.TryInvert(out var inv) ? inv.Transform(wurzel) : new Media.Point(double.NaN, double.NaN);
     }
@@ -354,7 +354,7 @@ public static class Gesten
         private static UIElement? Kandidat(UIElement quelle, ZeigerArt art)
         {
             int tiefe = 0;
-            for (Visual? v = quelle; v != null && tiefe < 1024; v = v.RoutenEltern, tiefe++)
+            for (Visual? v = quelle; v != null && tiefe < WellavikObject.MaxBaumTiefe; v = v.RoutenEltern, tiefe++)
             {
                 if (v is not UIElement el) continue;
                 ManipulationModes m = el.ManipulationMode;
@@ -368,7 +368,7 @@ public static class Gesten
         private static bool Enthaelt(UIElement quelle, UIElement ziel)
         {
             int tiefe = 0;
-            for (Visual? v = quelle; v != null && tiefe < 1024; v = v.RoutenEltern, tiefe++)
+            for (Visual? v = quelle; v != null && tiefe < WellavikObject.MaxBaumTiefe; v = v.RoutenEltern, tiefe++)
                 if (v == ziel) return true;
             return false;
         }
@@ -376,7 +376,7 @@ public static class Gesten
         private static UIElement? AlsElement(object? quelle)
         {
             int tiefe = 0;
-            for (Visual? v = quelle as Visual; v != null && tiefe < 1024; v = v.RoutenEltern, tiefe++)
+            for (Visual? v = quelle as Visual; v != null && tiefe < WellavikObject.MaxBaumTiefe; v = v.RoutenEltern, tiefe++)
                 if (v is UIElement el) return el;
             return null;
         }
@@ -418,7 +418,7 @@ public static class Gesten
             int i = Finde(e.ZeigerId);
             int tiefe = 0;
             for (Visual? v = i >= 0 ? _kontakte[i].Quelle : null;
-                 v != null && v != _ziel && tiefe < 1024;
+                 v != null && v != _ziel && tiefe < WellavikObject.MaxBaumTiefe;
                  v = v.RoutenEltern, tiefe++)
                 if (v is ScrollViewer sv && sv.SchiebtOderFaengtFinger(e)) return true;
             return false;

@@ -38,7 +38,7 @@ public static class FocusManager
         var wurzel = element;
         var schutz = 0;
 
-        for (Visual? eltern = element.RoutenEltern; eltern is not null && schutz < 1024; eltern = eltern.RoutenEltern, schutz++)
+        for (Visual? eltern = element.RoutenEltern; eltern is not null && schutz < WellavikObject.MaxBaumTiefe; eltern = eltern.RoutenEltern, schutz++)
         {
             if (eltern is not UIElement elterElement)
                 continue;
@@ -87,7 +87,7 @@ public static class FocusManager
     internal static void Vergiss(Visual entfernt, Visual eltern)
     {
         var schutz = 0;
-        for (Visual? zeiger = eltern; zeiger is not null && schutz < 1024; zeiger = zeiger.RoutenEltern, schutz++)
+        for (Visual? zeiger = eltern; zeiger is not null && schutz < WellavikObject.MaxBaumTiefe; zeiger = zeiger.RoutenEltern, schutz++)
         {
             if (zeiger is not UIElement elterElement)
                 continue;
@@ -101,7 +101,7 @@ public static class FocusManager
     private static bool LiegtUnter(Visual element, Visual teil)
     {
         var schutz = 0;
-        for (Visual? zeiger = element; zeiger is not null && schutz < 1024; zeiger = zeiger.RoutenEltern, schutz++)
+        for (Visual? zeiger = element; zeiger is not null && schutz < WellavikObject.MaxBaumTiefe; zeiger = zeiger.RoutenEltern, schutz++)
         {
             if (ReferenceEquals(zeiger, teil))
                 return true;

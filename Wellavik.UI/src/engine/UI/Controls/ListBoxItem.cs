@@ -202,7 +202,7 @@ internal static class Listenziehen
     {
         Matrix m = Matrix.Identity;
         int tiefe = 0;
-        for (Visual? v = element; v != null && tiefe < 1024; v = v.VisualParent, tiefe++)
+        for (Visual? v = element; v != null && tiefe < WellavikObject.MaxBaumTiefe; v = v.VisualParent, tiefe++)
             m *= v.LokalZuEltern;
         return m.Transform(punkt);
     }
