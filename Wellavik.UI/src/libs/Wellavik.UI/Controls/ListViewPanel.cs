@@ -255,7 +255,7 @@ internal sealed class ListViewPanel : VirtualizingPanel, IScrollInhalt
         // Zeilenhöhe: im Raster die der Zelle, sonst die Messung des ersten Gastes.
         double zeilenH = raster ? zelleH : ZeilenHoehe(anzahl);
         _zeilenH = zeilenH;
-        _vpH = double.IsFinite(verfuegbar.Height) ? verfuegbar.Height : zeilenH * 2000;
+        _vpH = double.IsFinite(verfuegbar.Height) ? verfuegbar.Height : zeilenH * MaxContainer;
 
         Plane(anzahl, zeilenH);
 
