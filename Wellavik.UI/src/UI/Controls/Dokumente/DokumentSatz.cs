@@ -242,7 +242,6 @@ internal sealed class DokumentSatz
         var hoehen = new Dictionary<TableCell, double>(ReferenceEqualityComparer.Instance);
         var zellindizes = new Dictionary<TableCell, int>(ReferenceEqualityComparer.Instance);
         // Zellflächen zuerst, damit die Ränder und Hintergründe unter dem Inhalt liegen.
-        var flaecheBeginn = Flaechen.Count;
         for (var zi = 0; zi < zeilen.Count; zi++)
         {
             zeilenoben[zi] = zeiley;
@@ -271,19 +270,17 @@ internal sealed class DokumentSatz
         }
         zeilenoben[zeilen.Count] = zeiley;
         // Höhen der Zellflächen aus den fertigen Zeilen.
-        int index2;
         for (var zi = 0; zi < zeilen.Count; zi++)
             foreach (var (zelle, quellzeile, spalte) in lagen)
             {
                 if (quellzeile != zi) continue;
-                index2 = zellindizes[zelle];
+                var index2 = zellindizes[zelle];
                 if (index2 >= Flaechen.Count) break;
                 var unten = Math.Min(zi + zelle.RowSpan, zeilen.Count);
                 var flaeche = Flaechen[index2].Flaeche;
                 flaeche.Height = zeilenoben[unten] - zeilenoben[zi] - abstand;
                 Flaechen[index2] = (flaeche, Flaechen[index2].Hintergrund, Flaechen[index2].Rand, Flaechen[index2].Staerke);
                 Zellen[zelle] = flaeche;
-                index2++;
             }
         y = zeiley;
     }
