@@ -262,7 +262,8 @@ public class ShellTests
 	public void NavigationView_KlickAufEintrag_WaehltIhnAus()
 	{
 		using KopflosesFenster k = new();
-		var start = new NavigationViewItem { Content = "Start" };
+		var unter = new NavigationViewItem { Content = "Unter" };
+		var start = new NavigationViewItem { Content = "Start", MenuItems = { new NavigationViewItem { Content = "Erstes" }, unter }, IsExpanded = true };
 		var konto = new NavigationViewItem { Content = "Konto" };
 		var nav = new NavigationView { MenuItems = { start, konto }, PaneDisplayMode = NavigationViewPaneDisplayMode.Left, IsPaneOpen = true };
 		NavigationViewItem? gemeldet = null;
@@ -274,6 +275,11 @@ public class ShellTests
 		Assert.Same(konto, gemeldet);
 		Assert.True(konto.IsSelected);
 		Assert.False(start.IsSelected);
+
+		start.MenuItems.Move(1, 0);   // verschobener Untereintrag findet seine Navigationsansicht weiter
+		k.Arbeite();
+		Klicke(k, unter);
+		Assert.Same(unter, nav.SelectedItem);
 	}
 
 	[Fact]

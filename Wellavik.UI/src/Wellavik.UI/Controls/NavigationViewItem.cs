@@ -121,8 +121,8 @@ public class NavigationViewItem : ContentControl
         Automation.Aktionen = AutomationAktionen.Auswaehlen;
         MenuItems.CollectionChanged += (_, e) =>
         {
-            if (e.NewItems is not null) foreach (NavigationViewItem k in e.NewItems) k._eltern = this;
             if (e.OldItems is not null) foreach (NavigationViewItem k in e.OldItems) k._eltern = null;
+            if (e.NewItems is not null) foreach (NavigationViewItem k in e.NewItems) k._eltern = this;
             BaueVorlageNeu();
         };
     }
